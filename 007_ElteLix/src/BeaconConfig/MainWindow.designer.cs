@@ -1,0 +1,11 @@
+using Foundation;
+
+namespace BeaconConfig
+{
+    partial class MainWindow
+    {
+        void ReleaseDesignerOutlets()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ElteLix.PrintAgent
+{
+    public static class Misc
+    {
+        public static string MachineName => Environment.MachineName.Split('.')[0];
+    }
+}

@@ -1,0 +1,13 @@
+namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+{
+    /// <summary>
+    /// 2 has no member.
+    /// </summary>
+    public enum SupplyClass
+    {
+        None = 0,
+        Other = 1,
+        SupplyThatIsConsumed = 3,
+        ReceptacleThatIsFilled = 4
+    }
+}

@@ -1,0 +1,22 @@
+namespace ElteLix.AssetManagement.Library.Smi
+{
+    using System;
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+    using Lextm.SharpSnmpLib;
+    using ElteLix.AssetManagement.Library.ExtensionMethods;
+
+    [Serializable]
+    [DebuggerDisplay("Augments: {Module}::{Name}")]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "1.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    [System.Xml.Serialization.XmlRootAttribute("augments", Namespace = "", IsNullable = false)]
+    public class Augments
+    {
+        [System.Xml.Serialization.XmlAttributeAttribute("module")]
+        public string Module { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute("name")]
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+namespace ElteLix.AssetManagement.Library.Smi
+{
+    using System;
+    using System.Diagnostics;
+    using System.Xml.Serialization;
+
+    [Serializable]
+    [DebuggerDisplay("Sparse: {Module}::{Name}")]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "1.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    [System.Xml.Serialization.XmlRootAttribute("sparse", Namespace = "", IsNullable = false)]
+    public class Sparse
+    {
+        [System.Xml.Serialization.XmlAttributeAttribute("module")]
+        public string Module { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute("name")]
+        public string Name { get; set; }
+    }
+}

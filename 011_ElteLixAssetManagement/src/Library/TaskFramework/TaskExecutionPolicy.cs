@@ -1,0 +1,7 @@
+namespace ElteLix.AssetManagement.Library.TaskFramework
+{
+    /// <summary>
+    /// SingleInstance is 0 and so is the default policy.
+    /// </summary>
+    public enum TaskExecutionPolicy { SingleInstance = 0, MultipleInstances, RunOnce }
+}

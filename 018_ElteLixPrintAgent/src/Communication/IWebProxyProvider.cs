@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace ElteLix.PrintAgent.Communication
+{
+    public interface IWebProxyProvider
+    {
+        WebProxy GetWebProxy();
+    }
+}

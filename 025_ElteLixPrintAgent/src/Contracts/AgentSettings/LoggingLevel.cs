@@ -1,0 +1,28 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    /// <summary>
+    /// The level of logging required
+    /// </summary>
+    public enum LoggingLevel
+    {
+		/// <summary>
+		/// no logging.
+		/// </summary>
+        None,
+
+		/// <summary>
+		/// log for the error
+		/// </summary>
+        ErrorsOnly,
+
+		/// <summary>
+		/// information plus errors
+		/// </summary>
+        Default,
+
+		/// <summary>
+		/// Verbose information
+		/// </summary>
+        Verbose
+    }
+}

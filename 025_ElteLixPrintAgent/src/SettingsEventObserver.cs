@@ -1,0 +1,53 @@
+using System;
+using System.Threading;
+using ElteLix.Library.Diagnostics;
+
+namespace ElteLix.PrintAgent
+{
+    internal static class SettingsEventObserver
+    {
+        public static void StartWaitingForInvalidateEvent()
+        {
+            try
+            {
+                waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset,
+                    Const.EventNames.SettingsInvalidationEventName);
+
+                WaitOrTimerCallback waitOrTimerCallback = delegate(object state, bool timedOut)
+                {
+                    if (timedOut)
+                        return;
+
+                    Logger.Instance.LogDebug("Handling settings cache invalidation signal from Agent Control");
+                    SettingsManager.Instance.RefreshSettingsIfNeeded(DateTime.Now, synchronous: true);
+                };
+
+                registeredWaitHandle = ThreadPool.RegisterWaitForSingleObject(
+                    waitHandle,
+                    waitOrTimerCallback,
+                    null,
+                    10 * 1000, // set-timeout to 10s so we can gracefully stop on tear-down
+                    executeOnlyOnce: false);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogExceptionWarning(ex, "Failed to register wait for SettingsInvalidationEventName! - !{0}!");
+            }
+        }
+
+        public static void StopWaitingForInvalidateEvent()
+        {
+            try
+            {
+                registeredWaitHandle?.Unregister(null);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogExceptionWarning(ex, "Failed to unregister wait for SettingsInvalidationEventName! - !{0}!");
+            }
+        }
+
+        static RegisteredWaitHandle registeredWaitHandle;
+        static EventWaitHandle waitHandle;
+    }
+}

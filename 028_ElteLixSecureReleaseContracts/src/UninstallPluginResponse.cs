@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.Serialization;
+using ElteLix.Communications.Contracts;
+
+namespace ElteLix.SecureRelease.Contracts
+{
+    /// <summary>
+    /// The response message containing information about removed plugin.
+    /// </summary>
+    [Serializable]
+    [DataContract(Namespace = "http://schemas.securerelease.example/SecureRelease/Contracts")]
+    public class UninstallPluginResponse : BasePropertyStorageDataContract
+    {
+        /// <summary>
+        /// Declares no members of its own, so an empty instance is the whole reply.
+        /// </summary>
+        public UninstallPluginResponse()
+        {
+        }
+    }
+}
