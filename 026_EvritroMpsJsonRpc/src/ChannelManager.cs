@@ -316,6 +316,9 @@ namespace Evritro.Mps.JsonRpc
                 if (returnType != typeof(void) && returnType != null)
                 {
                     var r = response.Result;
+                    // a primitive result is read from JSON as long, double or string: convert it as a token
+                    if (r != null && !(r is JToken) && !returnType.IsInstanceOfType(r))
+                        r = JToken.FromObject(r);
                     if(r is JToken jt)
                     {
                         r = jt.ToObject(returnType);

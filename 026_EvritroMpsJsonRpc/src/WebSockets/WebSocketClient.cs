@@ -14,12 +14,18 @@ namespace Evritro.Mps.JsonRpc.WebSockets
     public class WebSocketClient : WebSocketBase
     {
         /// <summary>
-        /// Runs once per process before any instance exists. On runtime major version 4 it
+        /// Mono reports version 4 as well, but its WebSocket.RegisterPrefixes throws
+        /// PlatformNotSupportedException; Mono takes the ClientWebSocket path instead.
+        /// </summary>
+        private static readonly bool IsFrameworkRuntime = Environment.Version.Major == 4 && Type.GetType("Mono.Runtime") == null;
+
+        /// <summary>
+        /// Runs once per process before any instance exists. On the .NET Framework runtime it
         /// registers the ws/wss prefixes so WebRequest.Create can build the handshake request.
         /// </summary>
         static WebSocketClient()
         {
-            if (Environment.Version.Major == 4)
+            if (IsFrameworkRuntime)
                 WebSocket.RegisterPrefixes();
         }
 
@@ -55,9 +61,9 @@ namespace Evritro.Mps.JsonRpc.WebSockets
 
             try
             {
-                // Major version 4 selects the handshake built on HttpWebRequest. Any other runtime
-                // uses ClientWebSocket.
-                if (Environment.Version.Major == 4)
+                // The .NET Framework runtime selects the handshake built on HttpWebRequest. Any
+                // other runtime (Mono included) uses ClientWebSocket.
+                if (IsFrameworkRuntime)
                     await ConnectAsync_FrameworkRuntime().ConfigureAwait(false);
                 else
                     await ConnectAsync_NetCoreRuntime().ConfigureAwait(false);
