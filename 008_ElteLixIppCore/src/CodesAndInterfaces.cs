@@ -115,6 +115,10 @@ namespace ElteLix.IppCore
 
     // Octet Strings
     OctetString = 0x30,
+    /// <summary>
+    /// octetString with unspecified format: the same tag as OctetString.
+    /// </summary>
+    OctetStringUnspecified = 0x30,
     DateTime = 0x31,
     Resolution = 0x32,
     RangeOfInteger = 0x33,
@@ -335,7 +339,8 @@ namespace ElteLix.IppCore
     OpcNearEol = 32,
     OpcLifeOver = 33,
     DeveloperLow = 34,
-    InterpreterResourceUnavailable = 35	// AirPrint
+    InterpreterResourceUnavailable = 35,	// AirPrint
+    PrinterStopped = 36
   }
 
   /// <summary>
@@ -389,6 +394,7 @@ namespace ElteLix.IppCore
   
   public enum RequiredByIpp
   {
+    NotRequired = 0x00,
     V11 = 0x01,
     V20 = 0x02,
     AirPrint = 0x04,

@@ -45,6 +45,14 @@ namespace ElteLix.IppCore
             ValueRawBytes = valueBytes ?? throw new ArgumentNullException(nameof(valueBytes));
         }
 
+        /// <summary>
+        /// An attribute without a value, e.g. NoValue or Unsupported.
+        /// </summary>
+        public IppAttribute(IppAttributeTag tag, string name)
+            : this(tag, name, null)
+        {
+        }
+
         public IppAttribute(IppAttributeTag tag, string name, object value)
         {
             if (name == null)

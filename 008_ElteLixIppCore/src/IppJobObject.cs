@@ -1,4 +1,3 @@
-using ElteLix.IppJobInfo;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

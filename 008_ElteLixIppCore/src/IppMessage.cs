@@ -77,6 +77,14 @@ namespace ElteLix.IppCore
 		{
 		}
 
+		/// <summary>
+		/// Stream input with in-memory job storage, e.g. a response read by the client.
+		/// </summary>
+		public IppMessage(Stream stream)
+			: this(stream, null)
+		{
+		}
+
 		public IppMessage(IppOperation operation)
 		{
 			Version = new Version(1, 0);
@@ -126,7 +134,7 @@ namespace ElteLix.IppCore
 
 		public IJobDataStorage JobDataStorage { get; }
 
-		public byte[] GetBytes(bool includingJobData = false)
+		public byte[] GetBytes(bool withData = false)
 		{
 			List<byte> bytes = new List<byte>();
 
@@ -155,7 +163,7 @@ namespace ElteLix.IppCore
 
 			write(new byte[] { (byte)IppAttributeTag.EndOfAttributes });
 
-			if (includingJobData)
+			if (withData)
 				write(JobDataStorage.GetBytes());
 
 			return bytes.ToArray();

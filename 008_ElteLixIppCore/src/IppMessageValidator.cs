@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Runtime.ExceptionServices;
@@ -31,6 +32,7 @@ namespace ElteLix.IppCore
                 "Operation.attributes-charset",
                 "Operation.attributes-natural-language",
             };
+            CheckRequired(universalRequiredAttributes);
         }
 
         public void ValidatePrintJobRequest()
@@ -55,6 +57,7 @@ namespace ElteLix.IppCore
                 "Operation.job-impressions",
                 "Operation.job-media-sheets",
             };
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidatePrintJobResponse()
@@ -75,6 +78,7 @@ namespace ElteLix.IppCore
                 "Job.number-of-intervening-jobs",
             };
 
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidateGetPrinterAttributesRequest()
@@ -91,6 +95,7 @@ namespace ElteLix.IppCore
                 "document-format",
             };
 
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidateGetPrinterAttributesResposne()
@@ -134,6 +139,7 @@ namespace ElteLix.IppCore
                 "job-impressions-supported",
                 "job-media-sheets-supported",
             };
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidateCreateJobRequest()
@@ -153,6 +159,7 @@ namespace ElteLix.IppCore
                 "which-jobs",
                 "my-jobs",
             };
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidateCreateJobResposne()
@@ -160,6 +167,7 @@ namespace ElteLix.IppCore
             string[] requiredAttributes = { };
 
             string[] optionalAttributes = { };
+            CheckRequired(requiredAttributes);
         }
         public void ValidateSendDocumentRequest()
         {
@@ -179,12 +187,14 @@ namespace ElteLix.IppCore
                 "compression",
                 "",
             };
+            CheckRequired(requiredAttributes);
         }
         public void ValidateSendDocumentResposne()
         {
             string[] requiredAttributes = { };
 
             string[] optionalAttributes = { };
+            CheckRequired(requiredAttributes);
         }
         public void ValidateCancelJobRequest()
         {
@@ -197,6 +207,7 @@ namespace ElteLix.IppCore
             {
                 "Operatoin.message",
             };
+            CheckRequired(requiredAttributes);
         }
 
         public void ValidateCancelJobResponse()
@@ -214,6 +225,7 @@ namespace ElteLix.IppCore
             {
                 "Operatoin.requested-attributes",
             };
+            CheckRequired(requiredAttributes);
         }
         public void ValidateGetJobAttributesResponse()
         {
@@ -222,7 +234,7 @@ namespace ElteLix.IppCore
             var requiredAttributes = new[]
             {
                 "job-uri",
-                "job-id ",
+                "job-id",
                 "job-printer-uri",
                 "job-name",
                 "job-originating-user-name",
@@ -262,6 +274,34 @@ namespace ElteLix.IppCore
                 "Job.print-quality",
             };
 
+            CheckRequired(requiredAttributes);
+        }
+
+        /// <summary>
+        /// Throws ValidationException naming the first required attribute the message lacks. The
+        /// prefix before the dot picks the group (Operation, Job, Printer); a name without a known
+        /// prefix is looked for in every group.
+        /// </summary>
+        private void CheckRequired(string[] requiredAttributes)
+        {
+            foreach (var required in requiredAttributes)
+            {
+                var dot = required.IndexOf('.');
+                var group = dot < 0 ? null : required.Substring(0, dot);
+                var name = required.Substring(dot + 1);
+                IEnumerable<IppAttribute> attrs;
+                switch (group)
+                {
+                    case "Operation": attrs = msg.OperationAttributes; break;
+                    case "Job": attrs = msg.JobAttributes; break;
+                    case "Printer": attrs = msg.PrinterAttributes; break;
+                    default: attrs = msg.OperationAttributes.Concat(msg.JobAttributes).Concat(msg.PrinterAttributes); break;
+                }
+                if (!attrs.Any(a => a.Name == name))
+                {
+                    throw new ValidationException($"Required attribute '{required}' is missing from {msg.OperationId} message.");
+                }
+            }
         }
     }
 }

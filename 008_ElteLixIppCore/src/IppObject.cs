@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 
 namespace ElteLix.IppCore
@@ -227,6 +228,15 @@ namespace ElteLix.IppCore
 			return aa;
 		}
 
+		/// <summary>
+		/// Form used by the printer properties: the property name comes from the caller. The unused
+		/// last parameter keeps SetValue(name, stringValue) bound to the (name, value) form below.
+		/// </summary>
+		protected void SetValue<T>(T value, [CallerMemberName] string propertyName = null, bool callerNamed = true)
+		{
+			SetValue(propertyName, value);
+		}
+
 		protected void SetValue<T>(string propertyName, T value)
 		{
 			var aa = GetAnnotation(propertyName);
@@ -257,7 +267,7 @@ namespace ElteLix.IppCore
 			FirePropertyChanged(propertyName);
 		}
 
-		protected T GetValue<T>(string propertyName)
+		protected T GetValue<T>([CallerMemberName] string propertyName = null)
 		{
 			try
 			{

@@ -39,6 +39,11 @@ namespace ElteLix.IppCore
             Unit = unit;
         }
 
+        public Resolution(uint xFeed, uint feed, ResolutionUnit unit)
+            : this(xFeed, feed, (byte)unit)
+        {
+        }
+
         public uint CrossFeedResolution { get; }
         public uint FeedResolution { get; }
         public byte Unit { get; }
