@@ -147,6 +147,21 @@ namespace ElteLix.Library
             }
         }
 
+        /// <summary>
+        /// Returns the value marked as UTC: null stays null, an Unspecified kind is taken as UTC
+        /// (the ticks are kept), a Local kind throws.
+        /// </summary>
+        /// <param name="value">The time being validated.</param>
+        public static DateTime? ValidateDateTimeIsUtc(DateTime? value)
+        {
+            if (value.HasValue && value.Value.Kind == DateTimeKind.Local)
+            {
+                throw new ArgumentException(SR.ErrorTimeNotUtc, "value");
+            }
+
+            return value.HasValue ? DateTime.SpecifyKind(value.Value, DateTimeKind.Utc) : value;
+        }
+
         #endregion
     }
 }

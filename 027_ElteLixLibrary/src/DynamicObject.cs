@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Dynamic;
 using System.Threading;
+using ElteLix.AssetManagement.Library;
 
 namespace ElteLix.Library
 {

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using ElteLix.AssetManagement.Library;
 using System.Data.Common;
 
 namespace ElteLix.Library
@@ -250,7 +251,7 @@ namespace ElteLix.Library
 
     internal enum CompletedState
     {
-        Pending,
+        NotCompleted,
         CompletedSynchronously,
         CompletedAsynchronously
     }

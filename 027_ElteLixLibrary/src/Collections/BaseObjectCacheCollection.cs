@@ -13,7 +13,7 @@ namespace ElteLix.Library.Collections
 	/// CacheItems. Reads skip entries whose token is no longer current, and a background sweep
 	/// removes those entries.
 	/// </summary>
-	public abstract class BaseObjectCacheCollection<TItem> : IObjectCacheCollection<TItem>
+	public abstract class BaseObjectCacheCollection<TItem> : IObjectCacheCollection<TItem>, IObjectLifetimeTokenChecker
 	{
 		protected abstract IEnumerable<CacheObject<TItem>> CacheItems { get; }
 

@@ -647,6 +647,15 @@ namespace ElteLix.Library.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Time must have a DateTimeKind of UTC.
+        /// </summary>
+        public static string ErrorTimeNotUtc {
+            get {
+                return ResourceManager.GetString("ErrorTimeNotUtc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Unable to retrieve XCV data. Error occurred: {0}..
         /// </summary>
         public static string ErrorXcvData {

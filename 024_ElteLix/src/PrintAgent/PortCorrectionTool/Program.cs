@@ -24,7 +24,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 		static bool unschedule = false;
 		static TimeSpan scheduleTime;
 
-		static PrintHelper printHelper;
+		static IPrintHelper printHelper;
 
 		/// <summary>
 		/// The Win32 API function to determine if the current user belongs to the administrator group.
