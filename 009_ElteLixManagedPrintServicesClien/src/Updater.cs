@@ -13,6 +13,8 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using PropertiesStrings = ElteLix.ManagedPrintServices.Client.Agent.Updater.Properties.Strings;
+using Task = System.Threading.Tasks.Task;
+using AgentConfiguration = ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
 {

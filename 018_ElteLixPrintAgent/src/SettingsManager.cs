@@ -6,9 +6,10 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using ElteLix.PrintAgent.Communication;
-using ElteLix.PrintAgent.Communication.Channels;
+using static ElteLix.PrintAgent.Communication.Channels;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
+using AgentSettings = ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent
@@ -109,6 +110,18 @@ namespace ElteLix.PrintAgent
             lock (this)
             {
                 this.cacheInvalidated = true;
+            }
+        }
+
+        /// <summary>
+        /// Marks the cache stale; with refreshNow the settings are fetched from the server at once.
+        /// </summary>
+        public void InvalidateSettings(bool refreshNow)
+        {
+            InvalidateSettingsCache();
+            if (refreshNow)
+            {
+                RefreshSettings();
             }
         }
 
@@ -328,7 +341,7 @@ namespace ElteLix.PrintAgent
                     DateSettingsUpdated = DateTime.MinValue,
                     ApplicationTracking = null,
                     NormalizationRules = null,
-                    SNMP = new Snmp()
+                    SNMP = new AgentSettings.Snmp()
                     {
                         Enabled = true,
                         Port = 161,
@@ -387,7 +400,7 @@ namespace ElteLix.PrintAgent
                             settings.ApplicationTracking = new ApplicationTracking();
                             settings.JobTracking = new JobTracking();
                             settings.NormalizationRules = "";
-                            settings.SNMP = new Snmp();
+                            settings.SNMP = new AgentSettings.Snmp();
                             settings.DeviceMonitoring = new DeviceMonitoring();
 
                             if (isBlueprintServerlessOperatingMode)

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using ElteLix.PrintAgent.Communication;
-using ElteLix.PrintAgent.Communication.Channels;
+using static ElteLix.PrintAgent.Communication.Channels;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
 

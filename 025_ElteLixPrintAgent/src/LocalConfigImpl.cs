@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using ElteLix.Library;
 using ElteLix.PrintAgent.Communication;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Resources;
 using static ElteLix.Library.StringResources;
 using static ElteLix.Library.RegistryOperations;
 
@@ -43,6 +42,12 @@ namespace ElteLix.PrintAgent
         public LocalConfigImpl()
         {
         }
+
+        /// <summary>
+        /// The store of the server, proxy and path values; a host sets it before first use of
+        /// LocalConfig.Current (the Mac hosts hand in their plist store). Unset, the registry is used.
+        /// </summary>
+        public static Func<IKeyValueStorage> KeyValueStorageFactory { get; set; }
 
         /// <summary>
         /// Implementation to initialize the configuration settings from
@@ -84,15 +89,26 @@ namespace ElteLix.PrintAgent
 
             PublicApis = SettingsCacheHelper.ReadPublicApis();
 
+            OpMode = SettingsCacheHelper.Read(Constants.RegValueNameOperatingMode);
+
+            DefaultDataPrivacyRegion = SettingsCacheHelper.Read(Constants.RegValueDefaultDataPrivacyRegion);
+
+            EnforceCertificateValidation = string.Equals(SettingsCacheHelper.Read(Constants.RegValueEnforceCertificateValidation), "true", StringComparison.OrdinalIgnoreCase);
+
+            BaseInstallPath = SettingsCacheHelper.Read("BaseInstallPath") ?? AppDomain.CurrentDomain.BaseDirectory;
+
+            ApplicationDataPath = SettingsCacheHelper.Read(Constants.RegValueNameApplicationDataPath)
+                ?? Utilities.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.ElteLix, Constants.GarnoDor);
+
             #endregion
 
-            if (Log.CheckDataFolder() == false)
+            if (Utilities.EnsureFolderCreated(ApplicationDataPath) == false)
             {
                 return;
             }
 
             #region "Version Settings"
-            CurrentVersion = new Version(AssemblyInfo.BootstrapVersion);
+            CurrentVersion = BootstrapVersion;
 
             IsPrintServer = string.Equals(DeploymentType, DeploymentType_PrintServer,
                 StringComparison.CurrentCultureIgnoreCase);
@@ -114,7 +130,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override bool DeferAgentRegistration()
         {
-            return string.Equals("true", PSLocal.OverrideAgentRegistration, StringComparison.OrdinalIgnoreCase);
+            return string.Equals("true", SettingsCacheHelper.Read("OverrideAgentRegistration"), StringComparison.OrdinalIgnoreCase);
         }
 
         public override bool IsVdiImage()
@@ -176,6 +192,15 @@ namespace ElteLix.PrintAgent
             SettingsCacheHelper.WritePublicApis(PublicApis);
             SettingsCacheHelper.FlushApplicationSettings();
         }
+        protected override void SaveOperatingMode()
+        {
+            SettingsCacheHelper.Write(Constants.RegValueNameOperatingMode, OpMode);
+        }
+
+        protected override void SaveDefaultDataPrivacyRegion()
+        {
+            SettingsCacheHelper.Write(Constants.RegValueDefaultDataPrivacyRegion, DefaultDataPrivacyRegion);
+        }
 		#endregion
 
 		#region "Unique machine identifier management"
@@ -195,7 +220,16 @@ namespace ElteLix.PrintAgent
 		/// self healing of this issue and eventual removal of notifications.</remarks>
 		public override Guid PrepareMachineGuid(string salt = null, bool writeBack = false)
         {
-            return Current.ReadClientGuid();
+            if (Guid.TryParse(SettingsCacheHelper.Read(Constants.RegValueNameMachineGuid), out var machineGuid))
+            {
+                return machineGuid;
+            }
+            machineGuid = salt == null ? Guid.NewGuid() : Utilities.CreateGuid(salt + Environment.MachineName);
+            if (writeBack)
+            {
+                SettingsCacheHelper.Write(Constants.RegValueNameMachineGuid, machineGuid.ToString());
+            }
+            return machineGuid;
         }
 
         public override DateTime? GetLastJobPostedTime()
@@ -213,12 +247,10 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override void GetFaultStatus(ref int faulted, ref string reason)
         {
-            var faultRegistration = LocalConfig.Current.ServerProtocolVersion.GreaterThan(CommunicationProtocolVersion.V320)
-                                            ? RegistrationWrapperV3.FaultRegistration
-                                            : RegistrationWrapper.FaultRegistration;
-            faulted = Convert.ToInt32(ReadRegistryValue(faultRegistration, "IsFaulted", 0));
+            var faultRegistration = Constants.RegKeyNamePrintAgent;
+            faulted = Convert.ToInt32(ReadRegistryValue(faultRegistration, Constants.RegValueNameFaulted, 0));
 
-            reason = Convert.ToString(ReadRegistryValue(faultRegistration, "FaultReason", _("")));
+            reason = Convert.ToString(ReadRegistryValue(faultRegistration, Constants.RegValueNameFaultReason, _("")));
         }
 
         /// <summary>
@@ -226,7 +258,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override bool MachineRequiresReboot()
         {
-            return Environment.HasShutdownStarted || this.GetCurrentVersion() < new Version(AssemblyInfo.BootstrapVersion);
+            return Environment.HasShutdownStarted || this.GetCurrentVersion() < BootstrapVersion;
         }
 
         /// <summary>
@@ -234,7 +266,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override bool AutomaticUpdateDisabled()
         {
-            return UpdateModuleHelper.AutomaticUpdateDisabled();
+            return Convert.ToInt32(ReadRegistryValue(Constants.RegKeyNamePrintAgent, Constants.RegValueNameDisableAutomaticUpdate, 0)) != 0;
         }
 
         /// <summary>
@@ -242,7 +274,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override MemCache.Policy GetPolicyFromRegistry(string category)
         {
-            return NpmPolicy.CreatePolicyFromRegistry(category);
+            return base.GetPolicyFromRegistry(category);
         }
 
         /// <summary>
@@ -250,17 +282,12 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public override string GetRegisteredRegion()
         {
-            var regionUrl = SettingsCacheHelper.ReadServerUrl();
-            var backupUrl = SettingsCacheHelper.ReadCustomizedDomain();
-            if ((string.Equals(regionUrl, PrintAgentConstants.AusRegion, StringComparison.OrdinalIgnoreCase) == false) && Uri.IsWellFormedUriString(backupUrl, UriKind.Absolute))
-            {
-                var uriBuilder = new UriBuilder(backupUrl);
-                if ((string.Equals(uriBuilder.Host, "aus-hc.region.example", StringComparison.OrdinalIgnoreCase)))
-                    regionUrl = PrintAgentConstants.AusRegion;
-            }
-            return regionUrl;
+            var regionUrl = SettingsCacheHelper.Read(Constants.RegValueRegisteredRegion);
+            return string.IsNullOrEmpty(regionUrl) ? SettingsCacheHelper.ReadServerUrl() : regionUrl;
         }
         #endregion
+
+        private static Version BootstrapVersion => typeof(LocalConfigImpl).Assembly.GetName().Version;
 
         #region "Private functions to get information required for configuribility"
         /// <summary>
@@ -275,7 +302,7 @@ namespace ElteLix.PrintAgent
             try
             {
                 RegistryKey agentkey = null;
-                installKey = InstallationInfo.ReadInstallKey();
+                installKey = Constants.RegKeyNamePrintTracker;
 
                 try
                 {

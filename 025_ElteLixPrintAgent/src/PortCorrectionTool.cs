@@ -12,7 +12,7 @@ namespace ElteLix.PrintAgent
         private PortCorrectionTool()
         {
             var printServer = RegistryOperations.ReadRegistryValue(Constants.RegKeyNamePrintTracker, Constants.RegValueNamePrintServer, 0);
-            if (printServer == 1)
+            if (Convert.ToInt32(printServer) == 1)
             {
                 Log.ReportDebug(5, "[PortCorrectionTool] Initializing and listening for SettingsChanged events");
                 // Settings loaded before this subscription will not raise SettingsChanged again,

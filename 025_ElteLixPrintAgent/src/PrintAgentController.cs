@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using ElteLix.Library;
 using ElteLix.PrintAgent.Communication;
 using ElteLix.PrintAgent.Interop;
+using ElteLix.PrintAgent.Registration;
 
 namespace ElteLix.PrintAgent
 {
@@ -40,8 +41,12 @@ namespace ElteLix.PrintAgent
             SettingsManager.Instance.SettingsChanged += OnSettingsChanged;
             SettingsManager.Instance.InvalidateSettings(true);
 
-            SecurePullPrintManager.Instance.Start();
-            PortCorrectionTool.Start();
+            // The secure-pull-print service and the port tool are Windows services/queues (SCM, WMI).
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                SecurePullPrintManager.Instance.Start();
+                PortCorrectionTool.Start();
+            }
 
             StartHealthReportingTask();
         }
@@ -49,7 +54,10 @@ namespace ElteLix.PrintAgent
         public static void Stop()
         {
             SettingsManager.Instance.SettingsChanged -= OnSettingsChanged;
-            SecurePullPrintManager.Instance.Stop();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                SecurePullPrintManager.Instance.Stop();
+            }
         }
 
         private static void OnSettingsChanged(object sender, EventArgs e)

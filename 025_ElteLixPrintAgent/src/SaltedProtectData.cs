@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ElteLix.Library.Job;
-using ElteLix.Utilities;
 
 namespace ElteLix.PrintAgent
 {

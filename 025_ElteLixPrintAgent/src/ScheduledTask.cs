@@ -1,13 +1,12 @@
 using System;
 using System.Threading;
 using Microsoft.Win32;
-using ElteLix.Library.Diagnostics;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 
 namespace ElteLix.PrintAgent
 {
-    public class ScheduledTask : IDisposable
+    public partial class ScheduledTask : IDisposable
     {
         public ScheduledTask(string taskName, ParameterizedThreadStart threadStart)
         {
@@ -38,7 +37,7 @@ namespace ElteLix.PrintAgent
 
         public void ReadFromRegistry()
         {
-            RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryKeyName);
+            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryKeyName);
             if (key.GetValueNames().Length == 0)
             {
                 SaveToRegistry();
@@ -55,7 +54,7 @@ namespace ElteLix.PrintAgent
 
         public void SaveToRegistry()
         {
-            RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryKeyName);
+            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryKeyName);
             key.SetValue("StartTime", runStartTime.ToString());
             key.SetValue("EndTime", runEndTime.ToString());
             key.SetValue("Period", period.ToString());
@@ -254,7 +253,7 @@ namespace ElteLix.PrintAgent
         private void ScheduleRetry()
         {
             retryCount++;
-            Logger.Instance.LogInformation("Scheduling {0} to retry (retries {1} of {2})", TaskName, retryCount, MaxRetryCount);
+            Logging.Logger.Log("Scheduling {0} to retry (retries {1} of {2})", TaskName, retryCount, MaxRetryCount);
             timer.Change(retryPeriod.Add(TimeSpan.FromMinutes(exponentialBackoff)), Timeout.InfiniteTimeSpan);
         }
 

@@ -36,7 +36,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public void Start()
         {
-            var securePullPrintEnabled = SettingsManager.Instance.Settings.SecurePullPrintEnabled;
+            var securePullPrintEnabled = SettingsManager.Instance.Settings.SecurePullPrint?.Enabled == true;
             var isSecurePullPrintServiceRunning = IsSecurePullPrintServiceRunning();
 
             if (securePullPrintEnabled)
@@ -69,7 +69,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         private void OnSettingsChanged(object sender, EventArgs e)
         {
-            var securePullPrintEnabled = SettingsManager.Instance.Settings.SecurePullPrintEnabled;
+            var securePullPrintEnabled = SettingsManager.Instance.Settings.SecurePullPrint?.Enabled == true;
             var isSecurePullPrintServiceRunning = IsSecurePullPrintServiceRunning();
 
             if (!securePullPrintEnabled && isSecurePullPrintServiceRunning)
@@ -181,7 +181,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         private bool DoesSpoolerServiceExeExist()
         {
-            var exePath = RegistryOperations.ReadRegistryValue(Constants.RegKeyNameDistributionAgent, Constants.RegValueNamePath, string.Empty);
+            var exePath = (string)RegistryOperations.ReadRegistryValue(Constants.RegKeyNameDistributionAgent, Constants.RegValueNamePath, string.Empty);
             var exe = Path.Combine(exePath, "ElteLix.PrintSpooler", "EvritroSecureReleaseService.exe");
 
             if (!File.Exists(exe))
@@ -198,7 +198,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         private bool DoesSecureKeyExisit()
         {
-            var keyPath = RegistryOperations.ReadRegistryValue(Constants.RegKeyNamePrintAgent, Constants.RegValueNameApplicationDataPath, string.Empty);
+            var keyPath = (string)RegistryOperations.ReadRegistryValue(Constants.RegKeyNamePrintAgent, Constants.RegValueNameApplicationDataPath, string.Empty);
             var keyPathAndFile = Path.Combine(keyPath, "Files", "Key.txt");
             const string machineGuidPlaceHolder = "#machineGuid";
             const string printSourceTrackerPlaceHolder = "#MonitorQueue";
@@ -236,7 +236,7 @@ namespace ElteLix.PrintAgent
             // again. The other checks run only for a service that is absent.
             if (!this.DoesSecurePullPrintServiceExist() && this.IsValidInstallType() && this.DoesSpoolerServiceExeExist() && this.DoesSecureKeyExisit())
             {
-                string path = RegistryOperations.ReadRegistryValue(Constants.RegKeyNameDistributionAgent, Constants.RegValueNamePath, string.Empty);
+                string path = (string)RegistryOperations.ReadRegistryValue(Constants.RegKeyNameDistributionAgent, Constants.RegValueNamePath, string.Empty);
                 string binaryPath = Path.Combine(path, "ElteLix.PrintSpooler", "EvritroSecureReleaseService.exe");
                 Log.ReportDebug(20072, "[InstallSecurePullPrintService]");
                 // sc.exe needs the space after each "option=". start= demand registers a
@@ -273,7 +273,7 @@ namespace ElteLix.PrintAgent
                 }
 
                 var regKey = PrintServer.StaticDriverRegKeyName;
-                var val = RegistryOperations.ReadRegistryValue(regKey, PrintServer.RegValueNameSecurePortName, string.Empty);
+                var val = (string)RegistryOperations.ReadRegistryValue(regKey, PrintServer.RegValueNameSecurePortName, string.Empty);
 
                 if (!string.IsNullOrEmpty(val))
                 {
@@ -282,7 +282,7 @@ namespace ElteLix.PrintAgent
                     managementPortMonitors.RemovePort(securepPort);
                     // The registry value is cleared only after RemovePort returns. If removal
                     // throws, the value stays and a later run tries again.
-                    RegistryOperations.RemoveRegistryValue(regKey, PrintServer.RegValueNameSecurePortName);
+                    RegistryOperations.DeleteRegistryValueNoThrow(regKey, PrintServer.RegValueNameSecurePortName);
                 }
             }
         }

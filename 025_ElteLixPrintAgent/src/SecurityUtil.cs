@@ -6,11 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
-using ElteLix.Library.AuditLogs;
-using ElteLix.Library.Diagnostics;
-using ElteLix.Library.Job;
-using ElteLix.Library.Security;
-using ElteLix.Library.Security.ProtectData;
+using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent
 {
@@ -27,9 +23,9 @@ namespace ElteLix.PrintAgent
             }
             catch (Exception ex)
             {
-                OperationalEvents.PrintAgentEncryptedString.Log(isSuccess : false, message : ex.GetExceptionMessage());
+                Logger.LogVerbose("[SecurityUtil] PrintAgentEncryptedString failed: {0}", ex.Message);
 
-                Logger.Instance.LogExceptionDebug(ex, "Call to ElteLix.PrintAgent.SecurityUtil.Protect - !{0}!");
+                Logger.LogVerbose("Call to ElteLix.PrintAgent.SecurityUtil.Protect - !{0}!", ex.Message);
                 // try legacy encrypt
                 var workAroundData = ProtectDataWorkAround(data, encrypt: true);
                 r = ProtectedData.Protect(workAroundData, entropy, DataProtectionScope.CurrentUser);
@@ -44,13 +40,13 @@ namespace ElteLix.PrintAgent
             {
                 string password = ProtectDataPasswordProvider();
                 r = SaltedProtectData.Unprotect(password, data);
-                OperationalEvents.PrintAgentEncryptedString.Log(isSuccess: true);
+                Logger.LogVerbose("[SecurityUtil] PrintAgentEncryptedString succeeded");
             }
             catch (Exception ex)
             {
-                OperationalEvents.PrintAgentEncryptedString.Log(isSuccess: false, message : ex.GetExceptionMessage());
+                Logger.LogVerbose("[SecurityUtil] PrintAgentEncryptedString failed: {0}", ex.Message);
 
-                Logger.Instance.LogExceptionDebug(ex, "Call to ElteLix.PrintAgent.SecurityUtil.Unprotect - !{0}!");
+                Logger.LogVerbose("Call to ElteLix.PrintAgent.SecurityUtil.Unprotect - !{0}!", ex.Message);
                 r = ProtectedData.Unprotect(data, aditionalEntropy, DataProtectionScope.CurrentUser);
                 // try legacy if it fails
                 r = ProtectDataWorkAround(r, encrypt : false);
@@ -122,7 +118,7 @@ namespace ElteLix.PrintAgent
             }
             catch (Exception e)
             {
-                Logger.Instance.LogExceptionError(e, "Unable to encrypt items. {0}");
+                Logger.LogError("Unable to encrypt items. {0}", e.Message);
                 throw;   // throw error will avoid data out loss!
             }
         }
@@ -183,22 +179,6 @@ namespace ElteLix.PrintAgent
         // See Encrypt. Make sure you update that method when updating this one.
         public static string Decrypt(string base64,  Func<string> passwordProvider = null, bool throwOnError = false) // true to throw exception
         {
-            var known_prefix = OSEncryption.GetKnownPrefix(base64);
-            if (known_prefix != null)
-            {
-                string new_value;
-                if (OSEncryption.TryDecrypt(base64, out new_value))
-                    return new_value;
-
-                if (!throwOnError)
-                {
-                    Logger.Instance.LogError(string.Format("Failed to decrypt {0}", known_prefix));
-                    return base64;
-                }
-
-                throw new ArgumentException(string.Format("Failed to decrypt {0}", known_prefix));
-            }
-
             string password = passwordProvider.CustomeProviderOrDefault() ?? PlatformProtectData.Get2OrDefaultPassword(0, base64, throwOnError);
             try
             {
@@ -208,10 +188,19 @@ namespace ElteLix.PrintAgent
             }
             catch (Exception ex)
             {
-                Logger.Instance.LogExceptionDebug(ex, "Failed to decrypt salted value, trying legacy method - !{0}!");
+                Logger.LogVerbose("Failed to decrypt salted value, trying legacy method - !{0}!", ex.Message);
             }
 
             return LegacyDecrypt(base64, throwOnError); // legacy method that supports what is in RTM
+        }
+
+        /// <summary>
+        /// The site password is written by Encrypt like every other value of InstallConfig.ini, so
+        /// it reads back the same way.
+        /// </summary>
+        public static string Decrypt(string base64, Func<string> passwordProvider, bool isReversible, bool throwOnError = false)
+        {
+            return Decrypt(base64, passwordProvider, throwOnError);
         }
 
         internal static string EncryptWithPassword(string input, string password)
@@ -333,8 +322,7 @@ namespace ElteLix.PrintAgent
                 if (throwOnError)
                     throw;
 
-                Logger.Instance.LogExceptionDebug(exception,
-                    "Failed to convert decrypt result into string! Will return base64 (e.g. assuming value is in plain text). Cause: {0}");
+                Logger.LogVerbose("Failed to convert decrypt result into string! Will return base64 (e.g. assuming value is in plain text). Cause: {0}", exception.Message);
 
                 // So, we may be looking at a value that resembles base-64 but is not encrypted. We need
                 // to return such values as-is for backward compatibility. Thankfully, decrypted result
@@ -345,7 +333,7 @@ namespace ElteLix.PrintAgent
                 }
                 catch (Exception e)
                 {
-                    Logger.Instance.LogExceptionError(e, "Double failure to convert base64! {0}");
+                    Logger.LogError("Double failure to convert base64! {0}", e.Message);
                 }
                 if(legacyClear == null)
                     legacyClear = base64;

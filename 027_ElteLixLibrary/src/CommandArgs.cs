@@ -56,8 +56,8 @@ namespace ElteLix.Library {
 						required = Properties.SR.CommandLineParameterCompulsory;
 					}
 					// The 19/43/15 column widths keep parameter rows lined up with the 19/59
-					// switch rows above.
-					Console.Out.WriteLine("{0,-19} {1,-43} {2,-15}", string.Format(CultureInfo.CurrentCulture, Properties.SR.CommandLineParameterValueUsageColumn, parameterAttribute.Name), parameterAttribute.Explanation, required);
+					// switch rows above. The usage column takes the name and the value's type.
+					Console.Out.WriteLine("{0,-19} {1,-43} {2,-15}", string.Format(CultureInfo.CurrentCulture, Properties.SR.CommandLineParameterValueUsageColumn, parameterAttribute.Name, property.PropertyType.Name), parameterAttribute.Explanation, required);
 					break;
 				}
 			}

@@ -104,6 +104,35 @@ namespace ElteLix.Library
         {
             log.ReportInfo(format, args);
         }
+        public static void ReportInfo(int eventId, string logMessage)
+        {
+            log.ReportInfo(EventText(eventId, logMessage));
+        }
+        public static void ReportInfo(int eventId, string format, params object[] args)
+        {
+            log.ReportInfo(EventText(eventId, format, args));
+        }
+        public static void ReportWarning(int eventId, string format, params object[] args)
+        {
+            log.ReportWarning(EventText(eventId, format, args));
+        }
+        public static void ReportError(int eventId, string format, params object[] args)
+        {
+            log.ReportError(EventText(eventId, format, args));
+        }
+        public static void ReportError(int eventId, string logMessage, Exception exception)
+        {
+            log.ReportError(EventText(eventId, logMessage));
+            log.ReportException(exception);
+        }
+        /// <summary>
+        /// The event id is written before the message text, e.g. "[101523] Initialize".
+        /// </summary>
+        private static string EventText(int eventId, string format, params object[] args)
+        {
+            var text = args.Length > 0 ? String.Format(CultureInfo.InvariantCulture, format, args) : format;
+            return String.Format(CultureInfo.InvariantCulture, "[{0}] {1}", eventId, text);
+        }
         public static void ReportWarning(string logMessage)
         {
             log.ReportWarning(logMessage);

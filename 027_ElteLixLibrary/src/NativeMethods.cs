@@ -265,6 +265,23 @@ namespace ElteLix.Library
             public string pDLLName;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct OSVERSIONINFOEX
+        {
+            public int dwOSVersionInfoSize;
+            public int dwMajorVersion;
+            public int dwMinorVersion;
+            public int dwBuildNumber;
+            public int dwPlatformId;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string szCSDVersion;
+            public short wServicePackMajor;
+            public short wServicePackMinor;
+            public short wSuiteMask;
+            public byte wProductType;
+            public byte wReserved;
+        }
+
         /// <summary>Header of a mount point reparse buffer; the path bytes follow it.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct REPARSE_DATA_BUFFER
@@ -408,6 +425,18 @@ namespace ElteLix.Library
         [DllImport("kernel32.dll", EntryPoint = "FormatMessageW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern uint FormatMessage(FormatMessageOptions dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId,
             StringBuilder lpBuffer, uint nSize, IntPtr arguments);
+
+        [DllImport("kernel32.dll", EntryPoint = "GetVersionExW", CharSet = CharSet.Unicode)]
+        public static extern bool GetVersionEx(ref OSVERSIONINFOEX osVersionInfo);
+
+        [DllImport("kernel32.dll")]
+        public static extern bool GetProductInfo(int osMajorVersion, int osMinorVersion, int spMajorVersion, int spMinorVersion, out int productType);
+
+        [DllImport("kernel32.dll")]
+        public static extern bool IsWow64Process(IntPtr hProcess, ref bool wow64Process);
+
+        [DllImport("kernel32.dll")]
+        public static extern IntPtr GetCurrentProcess();
 
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CloseServiceHandle(IntPtr hSCObject);

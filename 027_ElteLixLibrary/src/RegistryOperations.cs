@@ -89,6 +89,14 @@ namespace ElteLix.Library
         }
 
         /// <summary>
+        /// Opens an HKLM key for reading; null when it does not exist. The caller closes it.
+        /// </summary>
+        public static RegistryKey ReadRegistryKey(string keyName)
+        {
+            return Registry.LocalMachine.OpenSubKey(keyName);
+        }
+
+        /// <summary>
         /// Deletes registry key, without throwing an exception if it fails.
         /// </summary>
         /// <param name="keyName"></param>
@@ -347,7 +355,16 @@ namespace ElteLix.Library
                 {
                     if (registryKey != null)
                     {
-                        registryKey.SetValue(valueName, theValue, valueKind);
+                        // Unknown lets the value's type choose the kind (Mono only takes that from the
+                        // two-argument form).
+                        if (valueKind == RegistryValueKind.Unknown)
+                        {
+                            registryKey.SetValue(valueName, theValue);
+                        }
+                        else
+                        {
+                            registryKey.SetValue(valueName, theValue, valueKind);
+                        }
                     }
                     else if (throwOnNoKey)
                     {

@@ -1,4 +1,5 @@
 using System;
+using ElteLix.Library;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;

@@ -13,6 +13,11 @@ namespace ElteLix.SecureRelease.Contracts
         public const string Namespace = "http://schemas.evritro.example/SecureRelease/Contracts";
 
         /// <summary>
+        /// The 'namespace' of the data contracts.
+        /// </summary>
+        public const string ContractsNamespace = Namespace;
+
+        /// <summary>
         /// The 'namespace' of the services contracts.
         /// </summary>
         public const string ServicesNamespace = "http://schemas.evritro.example/SecureRelease/Services";

@@ -1,4 +1,5 @@
 using System;
+using ElteLix.Library;
 using System.Globalization;
 
 namespace ElteLix.SecureRelease.Contracts

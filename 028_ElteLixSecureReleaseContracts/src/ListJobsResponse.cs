@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
-using ElteLix.SecureRelease.Contracts.Internals;
 using ElteLix.SecureRelease.Contracts.Resources;
 
 namespace ElteLix.SecureRelease.Contracts

@@ -35,7 +35,8 @@ namespace Autofac.Extras.DynamicProxy2
         public static IRegistrationBuilder<TLimit, TActivatorData, TStyle> EnableInterfaceInterceptors<TLimit, TActivatorData, TStyle>(
             this IRegistrationBuilder<TLimit, TActivatorData, TStyle> registration)
         {
-            registration.OnActivating(e =>
+            // The untyped handler list: the proxy implements the services, not the component type.
+            registration.RegistrationData.ActivatingHandlers.Add((sender, e) =>
             {
                 var interceptors = ResolveInterceptors(e.Component, e.Context);
                 var interfaces = e.Component.Services.OfType<IServiceWithType>().Select(s => s.ServiceType)

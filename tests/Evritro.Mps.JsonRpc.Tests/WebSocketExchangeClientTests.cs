@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net.NetworkInformation;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -11,12 +12,18 @@ namespace Evritro.Mps.JsonRpc.Tests
             public string GetAuthorization(string tag) => "signed:" + tag;
         }
 
-        static WebSocketExchangeClient NewClient(TestWebSocketServer server) =>
-            new WebSocketExchangeClient(server.Uri, "customer#device-scout-group#agent", () => null, false, 7)
+        static WebSocketExchangeClient NewClient(TestWebSocketServer server)
+        {
+            // Mono closes its netlink socket when Stop removes the last NetworkAddressChanged handler, under a
+            // pending receive whose late completion meets the next client's socket and kills the test host.
+            // A handler kept beside each client's means Stop never removes the last one.
+            NetworkChange.NetworkAddressChanged += delegate { };
+            return new WebSocketExchangeClient(server.Uri, "customer#device-scout-group#agent", () => null, false, 7)
             {
                 AuthorizationProvider = new TagAuthorization(),
                 AdditionalClientInfoProvider = () => new Dictionary<string, string> { { "ClientType", "DeviceScout" } },
             };
+        }
 
         static string[] AnswerRoutingKeyPlease(TestConnection connection, string request)
         {

@@ -131,7 +131,7 @@ namespace ElteLix.AssetManagement.Asset
         {
             // Returns null when no address of exactly this interface type is stored. T must be the
             // key interface, not a concrete class.
-            return assetAddresses.ContainsKey(typeof (T)) ? (T) assetAddresses[typeof(T)] : null;
+            return assetAddresses.ContainsKey(typeof (T)) ? (T) assetAddresses[typeof(T)] : default(T);
         }
 
         string IAssetAddressing.Hostname

@@ -125,7 +125,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile
 						foreach (var continuationTest in Continuation)
 						{
 							var continuationType = continuationTest.Test(collectedData, assetDataCollectedSoFar);
-							if (continuationType == ContinuationType.Continue)
+							if (continuationType == ContinuationType.Resume)
 							{
 								break;
 							}

@@ -54,19 +54,19 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
             => AssetDataCollectors?.OfType<Asset.IAssetDataCollector>() ?? Enumerable.Empty<Asset.IAssetDataCollector>();
 
         Asset.IAssetData Asset.IAssetDataCollectorProfile.Collect(string networkAddress, Configuration.IAssetManagementConfiguration configuration, CancellationTokenSource cancellationTokenSource) {
-            Library.ArgumentValidator.ValidateArgumentNotNullOrEmpty(nameof(networkAddress), networkAddress);
+            ArgumentValidator.ValidateArgumentNotNullOrEmpty(nameof(networkAddress), networkAddress);
 
             return ((Asset.IAssetDataCollectorProfile)this).Collect(new Asset.AssetProvider(new Asset.IAsset[]{ new Asset.Asset(networkAddress) }), configuration, cancellationTokenSource);
         }
 
         Asset.IAssetData Asset.IAssetDataCollectorProfile.Collect(Asset.IAsset asset, Configuration.IAssetManagementConfiguration configuration, CancellationTokenSource cancellationTokenSource) {
-            Library.ArgumentValidator.ValidateArgumentNotNull(nameof(asset), asset);
+            ArgumentValidator.ValidateArgumentNotNull(nameof(asset), asset);
 
             return ((Asset.IAssetDataCollectorProfile)this).Collect(new Asset.AssetProvider(new Asset.IAsset[] { asset }), configuration, cancellationTokenSource);
         }
 
         Asset.IAssetData Asset.IAssetDataCollectorProfile.Collect(Asset.IAssetProvider assetProvider, Configuration.IAssetManagementConfiguration configuration, CancellationTokenSource cancellationTokenSource) {
-            Library.ArgumentValidator.ValidateArgumentNotNull(nameof(assetProvider), assetProvider);
+            ArgumentValidator.ValidateArgumentNotNull(nameof(assetProvider), assetProvider);
 
             configuration = configuration ?? Configuration.AssetManagementConfiguration.Default;
             if (configuration.Instrumentation == null) {

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using ElteLix.AssetManagement.Configuration.Snmp;
-using ElteLix.AssetManagement.Configuration.Web;
 
 namespace ElteLix.AssetManagement.Configuration
 {

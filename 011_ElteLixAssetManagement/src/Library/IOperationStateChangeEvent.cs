@@ -22,6 +22,16 @@ namespace ElteLix.AssetManagement.Library
         Faulted         = 6,
 
         RanToCompletion = 7,
+
+        // Names used by discovery (014).
+        Ready = Idle,
+        Starting = WaitingToRun,
+        Started = WaitingToRun,
+        Stopping = WaitingToCancel,
+        Cancelling = WaitingToCancel,
+        Cancelled = Canceled,
+        Failed = Faulted,
+        Completed = RanToCompletion,
     }
 
     public interface IOperationStateChangeEvent

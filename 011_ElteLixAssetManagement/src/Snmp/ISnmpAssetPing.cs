@@ -3,7 +3,6 @@ using Lextm.SharpSnmpLib.Messaging;
 using ElteLix.AssetManagement.Library;
 using ElteLix.AssetManagement.Library.Snmp;
 using ElteLix.AssetManagement.Asset;
-using ElteLix.AssetManagement.Snmp.Options;
 
 namespace ElteLix.AssetManagement.Snmp
 {

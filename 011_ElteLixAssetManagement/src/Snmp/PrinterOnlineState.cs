@@ -161,9 +161,9 @@ namespace ElteLix.AssetManagement.Snmp
 
 		private interface IPrinterData
 		{
-			Collectors.AssetDataEnums.DeviceStatus? DeviceStatus { get; }
-			Collectors.AssetDataEnums.PrinterStatus? PrinterStatus { get; }
-			Collectors.AssetDataEnums.PrinterDetectedErrorState? PrinterDetectedErrorState { get; }
+			AssetDataEnums.DeviceStatus? DeviceStatus { get; }
+			AssetDataEnums.PrinterStatus? PrinterStatus { get; }
+			AssetDataEnums.PrinterDetectedErrorState? PrinterDetectedErrorState { get; }
 			string LogDescription { get; }
 		}
 

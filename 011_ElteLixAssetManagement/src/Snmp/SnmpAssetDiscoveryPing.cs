@@ -35,12 +35,12 @@ namespace ElteLix.AssetManagement.Snmp
 		}
 
 		public SnmpAssetDiscoveryPing(Configuration.IAssetManagementConfiguration assetManagementConfiguration, IAssetDataCollectorProfile assetDataCollectorProfile, IEnumerable<string> communityCollection, bool runCollectionAfterDiscovery)
-			: this(assetManagementConfiguration, assetDataCollectorProfile, SnmpProtocolConfiguration.CommunityListToConfigurations(communityCollection), SnmpAssetPing.RunCollectionAfterDiscoveryToControlOption(runCollectionAfterDiscovery))
+			: this(assetManagementConfiguration, assetDataCollectorProfile, SnmpProtocolConfiguration.CommunityListToConfigurations(communityCollection), Snmp.SnmpAssetPing.RunCollectionAfterDiscoveryToControlOption(runCollectionAfterDiscovery))
 		{
 		}
 
 		public SnmpAssetDiscoveryPing(Configuration.IAssetManagementConfiguration assetManagementConfiguration, IAssetDataCollectorProfile assetDataCollectorProfile, ISnmpProtocolConfigurations protocolConfigurations, bool runCollectionAfterDiscovery)
-			: this(assetManagementConfiguration, assetDataCollectorProfile, protocolConfigurations, SnmpAssetPing.RunCollectionAfterDiscoveryToControlOption(runCollectionAfterDiscovery))
+			: this(assetManagementConfiguration, assetDataCollectorProfile, protocolConfigurations, Snmp.SnmpAssetPing.RunCollectionAfterDiscoveryToControlOption(runCollectionAfterDiscovery))
 		{
 		}
 

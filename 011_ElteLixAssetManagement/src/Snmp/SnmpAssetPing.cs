@@ -103,7 +103,7 @@ namespace ElteLix.AssetManagement.Snmp
                     // If no SnmpAssetDataCollector is found here, snmpAssetDataValueCollector
                     // stays null. SendPingToAgents then skips pinging altogether.
                     assetDataCollector.Collectors.Single()
-                    .As<SnmpAssetDataCollector>()
+                    .As<global::ElteLix.AssetManagement.AssetDataCollectorProfile.SnmpAssetDataCollector>()
                     .IfNotNull(snmpAssetDataCollector =>
                     {
                         this.snmpAssetDataValueCollector = snmpAssetDataCollector.AssetDataCollectors.Single().As<SnmpAssetDataValueCollector>();
@@ -366,7 +366,7 @@ namespace ElteLix.AssetManagement.Snmp
                     // still advances progress.
                     throw;
                 }
-                catch (TimeoutException)
+                catch (System.TimeoutException)
                 {
                     Logger.LogError("[SnmpAssetPing] (ExecuteCollectionFor) Collection from asset '{0}' timed out.", asset.ToString());
                 }
@@ -559,7 +559,7 @@ namespace ElteLix.AssetManagement.Snmp
                         .Select(v => $"{v.Id}.")
                         .Any(ri => responseObjectIdentifiers.Any(ro => ro.StartsWith(ri, StringComparison.OrdinalIgnoreCase)))) // Do not limit matching with length
                 {
-                    IMutableAssetData assetData = this.snmpAssetDataValueCollector.ConvertVariablesToAssetData(response.Pdu().Variables.UsableVariables());
+                    IMutableAssetData assetData = this.snmpAssetDataValueCollector.ConvertVariablesToAssetData(response.Pdu().Variables.UsableVariables(), null);
                     // Collection reads this key to choose the protocol configuration, so it must
                     // name the configuration that got the answer.
                     assetData["Asset.SnmpSettings.ProtocolConfigurationName"] = protocolConfigurationName;  // Actually defines protocol config/scheme for collection!

@@ -387,6 +387,13 @@ namespace ElteLix.PrintAgent.AgentStatus
 
         private void RegisterKnownActions()
         {
+            Register(new UninstallAction());
+            Register(new RemoteLogTransferAction(PrintAgentController.LifetimeEvents));
+        }
+
+        private void Register(IAction action)
+        {
+            actions[action.Name] = action;
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Text;
 
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
-using ElteLix.PrintAgent.Subject;
 
 namespace ElteLix.PrintAgent.AgentStatus
 {

@@ -13,7 +13,6 @@ using Ionic.Zip;
 using ElteLix.AssetManagement.Asset;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
-using ElteLix.PrintAgent.Subject;
 
 namespace ElteLix.PrintAgent.AgentStatus
 {

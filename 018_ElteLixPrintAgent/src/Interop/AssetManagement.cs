@@ -8,11 +8,11 @@ using Newtonsoft.Json;
 using ElteLix.AssetManagement.Asset;
 using ElteLix.AssetManagement.Configuration;
 using ElteLix.AssetManagement.Library.Logging;
-using ElteLix.AssetManagement.Library.Serialization;
 using ElteLix.AssetManagement.Library.Snmp;
 using ElteLix.AssetManagement.Snmp;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
+using AgentSettings = ElteLix.PrintAgent.Contracts.AgentSettings;
 using Logger = ElteLix.PrintAgent.Logging.Logger;
 
 namespace ElteLix.PrintAgent.Interop
@@ -300,7 +300,7 @@ namespace ElteLix.PrintAgent.Interop
     /// A plain dictionary wrapper. The indexer throws KeyNotFoundException for a missing key, so
     /// call ContainsKey first.
     /// </summary>
-    internal class KeyValueBag : IKeyValueBag
+    internal class KeyValueBag : IKeyValueBag, IMachineIdProvider
     {
         private Dictionary<string, object> dictionary = new Dictionary<string, object>();
 
@@ -329,6 +329,19 @@ namespace ElteLix.PrintAgent.Interop
         public void SetStringValue(string key, string value)
         {
             this[key] = value;
+        }
+
+        public const string MachineIdAndTypeKey = "MachineIdAndType";
+        public const string UseReceivedMachineIdAndTypeKey = "UseReceivedMachineIdAndType";
+
+        public string ReceiveMachineIdAndType()
+        {
+            return ContainsKey(MachineIdAndTypeKey) ? GetValueAsString(MachineIdAndTypeKey) : null;
+        }
+
+        public bool UseReceivedMachineIdAndType()
+        {
+            return ContainsKey(UseReceivedMachineIdAndTypeKey) && string.Equals(GetValueAsString(UseReceivedMachineIdAndTypeKey), "true", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -7,28 +7,28 @@ namespace ElteLix.PrintAgent.Logging
     /// <summary>
     /// Makes it possible to use our logging context from within the AssetManagement DLL.
     /// </summary>
-    internal sealed class AssetManagementLoggerAdapter : ILogger
+    internal sealed class AssetManagementLoggerAdapter : ElteLix.AssetManagement.Library.Logging.ILogger
     {
         /// <summary>
         /// Every member forwards unchanged to the static Logger, so verbose filtering and the
         /// source name come from Logger.
         /// </summary>
-        public void LogVerbose([NotNull, StringFormatMethod("args"), LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
+        public void LogVerbose([NotNull, LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
         {
             Logger.LogVerbose(messageFormat, args);
         }
 
-        public void Log([NotNull, StringFormatMethod("args"), LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
+        public void Log([NotNull, LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
         {
             Logger.Log(messageFormat, args);
         }
 
-        public void LogError(Exception exception, [NotNull, StringFormatMethod("args"), LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
+        public void LogError(Exception exception, [NotNull, LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
         {
             Logger.LogError(exception, messageFormat, args);
         }
 
-        public void LogError([NotNull, StringFormatMethod("args"), LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
+        public void LogError([NotNull, LocalizationRequired(false)] string messageFormat, [UsedImplicitly, CanBeNull] [ItemNotNull]params object[] args)
         {
             Logger.LogError(messageFormat, args);
         }

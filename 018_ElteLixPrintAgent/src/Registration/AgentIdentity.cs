@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ElteLix.PrintAgent.Communication;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Diagnostics;
 using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent.Registration

@@ -23,6 +23,10 @@ namespace ElteLix.PrintAgent.Contracts
 		/// <summary>
 		/// OpenId Linux Print Agent
 		/// </summary>
-		OpenIdLinux
+		OpenIdLinux,
+
+		DirectPrint,
+
+		PrintManager
 	}
 }

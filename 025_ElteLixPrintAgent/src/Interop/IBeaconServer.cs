@@ -12,12 +12,9 @@ using System.ServiceModel.Channels;
 using Newtonsoft.Json;
 
 using ElteLix.Library;
-using ElteLix.Library.Windows32;
 
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
-using ElteLix.PrintAgent.PrintAgent;
-using ElteLix.PrintAgent.Beacon;
 
 namespace ElteLix.PrintAgent.Interop
 {

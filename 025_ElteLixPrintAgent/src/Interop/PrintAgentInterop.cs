@@ -1,17 +1,9 @@
 using Ionic.Zip;
-using Evritro.Schemas.OutputServices.Destination._2009;
-using Evritro.Schemas.OutputServices.JobContents._2009;
-using Evritro.Schemas.OutputServices.LogicalPrinter._2009;
-using Evritro.Schemas.OutputServices.PrinterInfo._2009;
-using Evritro.Schemas.OutputServices.PrintJob._2009;
 using ElteLix.Library;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Utility.Media;
-using ElteLix.PrintAgent.Utility.Xml;
 using System;
 using System.Runtime.InteropServices;
 using System.Xml.XPath;
-using ElteLix.PrintAgent.Utility.Logging;
 
 namespace ElteLix.PrintAgent.Interop
 {
@@ -43,20 +35,32 @@ namespace ElteLix.PrintAgent.Interop
 
         public bool Initialize(IKeyValueBag settings)
         {
-            return true;
+            Logging.Logger.InitializeDefaultLogging("PrintAgent", LocalConfig.Current.LogsPath);
+            Interop.AssetManagement.InitializeSettings();
+            SettingsManager.Instance.RegisterAction(new AgentStatus.UninstallAction());
+            SettingsManager.Instance.RegisterAction(new AgentStatus.RemoteLogTransferAction(PrintAgentController.LifetimeEvents));
+            SettingsManager.Instance.InitFromLocalCache();
+            return PrintAgentController.Initialize(settings);
         }
 
         public void Start()
         {
+            PrintAgentController.Start();
+            JobUploadProcessing.Start();
+            SnmpConfigurationsManager.Instance.RefreshSettings();
+            PrintAgentController.LifetimeEvents.RaiseServiceStarting();
         }
 
         public void Stop()
         {
+            PrintAgentController.LifetimeEvents.RaiseServiceStopping();
+            PrintAgentController.Stop();
+            JobUploadProcessing.Stop();
         }
 
         public IBeaconServer BeaconServer
         {
-            get { return null; }
+            get { return beaconServer ?? (beaconServer = new BeaconServer()); }
         }
 
         public IPolicyNotificationService NotificationService
@@ -66,13 +70,16 @@ namespace ElteLix.PrintAgent.Interop
 
         public IAssetManagement AssetManagement
         {
-            get { return null; }
+            get { return assetManagement ?? (assetManagement = new AssetManagement()); }
         }
 
         public IDeviceMonitor DeviceMonitor
         {
             get { return null; }
         }
+
+        private IBeaconServer beaconServer;
+        private IAssetManagement assetManagement;
 
         #endregion
     }

@@ -2,9 +2,7 @@ using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Security;
 using System.Security.Principal;
-using ElteLix.Utility;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Utility;
 
 namespace ElteLix.PrintAgent.Registration
 {
@@ -20,7 +18,7 @@ namespace ElteLix.PrintAgent.Registration
         {
             get
             {
-                return CountryCode.GetRegion();
+                return LocalConfig.Current.GetRegisteredRegion();
             }
         }
 
@@ -39,13 +37,13 @@ namespace ElteLix.PrintAgent.Registration
             {
                 if (!File.Exists(path))
                 {
-                    LogError.WriteEntry("Site Encryption Key not found at " + path + ", exiting");
+                    Logging.Logger.LogError("Site Encryption Key not found at " + path + ", exiting");
                     return null;
                 }
 
                 string encrypted = File.ReadAllText(path);
                 // Decryption is bound to this machine and takes the current region code as input.
-                password = CryptoProviderAes.DecryptOnMachine(encrypted, CurrentRegion);
+                password = SecurityUtil.DecryptWithPassword(encrypted, CurrentRegion);
                 if (folder == null)
                 {
                     _password = password;

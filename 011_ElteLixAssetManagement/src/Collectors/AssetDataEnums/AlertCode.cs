@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// Explicit numbers are the stored codes. Gaps, such as 1508, have no name, and an integer
     /// outside the list still converts to the enum unnamed.
@@ -107,4 +109,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         InterpreterComplexPageEncountered = 1509,
         AlertRemovalOfBinaryChangeEntry = 1801
     }
+}
 }

@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// The value 2 has no member, and there is a gap between 18 and 30.
     /// </summary>
@@ -28,4 +30,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         FinSupplyMediaInput = 32,
         FinAttribute = 33
     }
+}
 }

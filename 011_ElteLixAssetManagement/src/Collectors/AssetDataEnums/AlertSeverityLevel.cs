@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// There is no member for 2.
     /// </summary>
@@ -11,4 +13,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         Warning = 4,
         WarningBinaryChangeEvent = 5
     }
+}
 }

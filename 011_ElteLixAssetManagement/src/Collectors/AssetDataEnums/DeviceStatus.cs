@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// Starts at 1 for Unknown. 0 is the library's own None.
     /// </summary>
@@ -12,4 +14,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         Testing = 4,
         Down = 5
     }
+}
 }

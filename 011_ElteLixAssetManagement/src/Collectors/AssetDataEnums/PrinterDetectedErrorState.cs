@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// Flags enum: states combine bitwise, for example LowPaper|NoToner = 0x9000. Ok (0) means no
     /// bit is set.
@@ -33,4 +35,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         OverduePreventMaint = 0x0002,
         NotAssigned         = 0x0001
     }
+}
 }

@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// 0 is None; the named states start at 1.
     /// </summary>
@@ -12,4 +14,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         Printing = 4,
         Warmup = 5
     }
+}
 }

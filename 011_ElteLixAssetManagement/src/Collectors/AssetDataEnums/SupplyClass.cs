@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// 2 has no member.
     /// </summary>
@@ -10,4 +12,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         SupplyThatIsConsumed = 3,
         ReceptacleThatIsFilled = 4
     }
+}
 }

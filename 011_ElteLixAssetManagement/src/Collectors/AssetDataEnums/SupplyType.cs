@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// Explicit values are stored as numbers, so reordering or renumbering changes how existing
     /// data reads. None=0 stands for no value.
@@ -42,4 +44,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         Inserts = 33,
         Covers = 34
     }
+}
 }

@@ -1,5 +1,7 @@
-namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
+namespace ElteLix.AssetManagement.Collectors
 {
+    public static partial class AssetDataEnums
+    {
     /// <summary>
     /// Numbering is sparse: 5, 6, 9 and 10 have no member.
     /// </summary>
@@ -22,4 +24,5 @@ namespace ElteLix.AssetManagement.Collectors.AssetDataEnums
         Items = 18,
         Percent = 19
     }
+}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Mono.System;
 using ElteLix.AssetManagement.Library.ExtensionMethods;
 
 namespace ElteLix.AssetManagement.Library.Eventing

@@ -13,7 +13,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
         public AssignmentOperator()
         {
             this.ElementType = ElementType.Assignment;
-            this.Precedence = (int)Precedence.Assignment;
+            this.Precedence = (int)SimpleExpressionEvaluator.Precedence.Assignment;
             // Right association groups a = b = c as a = (b = c).
             this.Association = Association.Right;
             // Installs Evaluate as the handler for new operators; copies take the source's handler
@@ -30,7 +30,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
             : base(operatorString)
         {
             this.ElementType = ElementType.Assignment;
-            this.Precedence = (int)Precedence.Assignment;
+            this.Precedence = (int)SimpleExpressionEvaluator.Precedence.Assignment;
             this.Association = Association.Right;
             if (EvaluateDelegate == null)
                 EvaluateDelegate = Evaluate;

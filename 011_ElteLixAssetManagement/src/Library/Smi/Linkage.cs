@@ -15,7 +15,7 @@ namespace ElteLix.AssetManagement.Library.Smi
     {
         public Linkage()
         {
-            this.Items = new List<Object>();
+            this.Items = new List<System.Object>();
             this.Implied = linkageImplied.@false;
         }
 
@@ -24,7 +24,7 @@ namespace ElteLix.AssetManagement.Library.Smi
         [System.Xml.Serialization.XmlElementAttribute("index", typeof(Index), Order = 0)]
         [System.Xml.Serialization.XmlElementAttribute("reorders", typeof(Reorders), Order = 0)]
         [System.Xml.Serialization.XmlElementAttribute("sparse", typeof(Sparse), Order = 0)]
-        public List<Object> Items { get; set; }
+        public List<System.Object> Items { get; set; }
 
         [System.Xml.Serialization.XmlAttributeAttribute("implied")]
         [System.ComponentModel.DefaultValueAttribute(linkageImplied.@false)]

@@ -21,13 +21,13 @@ namespace ElteLix.AssetManagement.Library.Smi
             this.Compliances = new List<Compliance>();
             this.Groups = new List<Group>();
             this.Notifications = new List<Notification>();
-            this.Nodes = new List<Object>();
+            this.Nodes = new List<System.Object>();
             this.Typedefs = new List<Typedef>();
             this.Imports = new List<Import>();
             this.Module = new Module();
         }
      
-        public void Add(Object o)
+        public void Add(System.Object o)
         {
             this.Nodes.Add(o);
         }
@@ -47,7 +47,7 @@ namespace ElteLix.AssetManagement.Library.Smi
         [System.Xml.Serialization.XmlArrayItemAttribute("node", typeof(Node), IsNullable = false)]
         [System.Xml.Serialization.XmlArrayItemAttribute("scalar", typeof(Scalar), IsNullable = false)]
         [System.Xml.Serialization.XmlArrayItemAttribute("table", typeof(Table), IsNullable = false)]
-        public List<Object> Nodes { get; set; }
+        public List<System.Object> Nodes { get; set; }
 
         [System.Xml.Serialization.XmlArrayAttribute("notifications", Order = 4)]
         [System.Xml.Serialization.XmlArrayItemAttribute("notification", typeof(Notification), IsNullable = false)]

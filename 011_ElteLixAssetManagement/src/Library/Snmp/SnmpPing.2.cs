@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ElteLix.AssetManagement.Asset;
-using ElteLix.AssetManagement.ExtensionMethods;
 using ElteLix.AssetManagement.Library;
 using ElteLix.AssetManagement.Library.ExtensionMethods;
 using ElteLix.AssetManagement.Library.Instrumentation;

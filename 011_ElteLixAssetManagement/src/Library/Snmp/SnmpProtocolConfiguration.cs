@@ -7,7 +7,6 @@ using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using Lextm.SharpSnmpLib.Security;
 
-using ElteLix.AssetManagement.IPAddressEnumeration;
 using ElteLix.AssetManagement.Library.Logging;
 
 namespace ElteLix.AssetManagement.Library.Snmp

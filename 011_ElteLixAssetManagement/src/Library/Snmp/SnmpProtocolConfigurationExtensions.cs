@@ -105,7 +105,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
         {
             switch (snmpConfig.VersionCode)
             {
-                case VersionCode.V1:
+                case SnmpVersion.V1:
                     {
                         ISnmpMessage message = new GetRequestMessage(Messenger.GetNextMessageId(), VersionCode.V1,
                             new OctetString(snmpConfig.V1SnmpProtocolConfiguration.Community), variables);
@@ -113,7 +113,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
                     }
                 default:
                     {
-                        return snmpConfig.V3SnmpProtocolConfiguration.CreateGetRequestMessage(endpoint, discoveryData, variables);
+                        return V3SnmpProtocolConfiguration.CreateGetRequestMessage(snmpConfig.V3SnmpProtocolConfiguration, endpoint, discoveryData, variables);
                     }
             }
         }
@@ -123,7 +123,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
         {
             switch (snmpConfig.VersionCode)
             {
-                case VersionCode.V1:
+                case SnmpVersion.V1:
                     {
                         ISnmpMessage message = new GetNextRequestMessage(Messenger.GetNextMessageId(), VersionCode.V1,
                             new OctetString(snmpConfig.V1SnmpProtocolConfiguration.Community), variables);
@@ -131,7 +131,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
                     }
                 default:
                     {
-                        return snmpConfig.V3SnmpProtocolConfiguration.CreateGetNextRequestMessage(endpoint, discoveryData, variables);
+                        return V3SnmpProtocolConfiguration.CreateGetNextRequestMessage(snmpConfig.V3SnmpProtocolConfiguration, endpoint, discoveryData, variables);
                     }
             }
         }
@@ -140,7 +140,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
         {
             switch (snmpConfig.VersionCode)
             {
-                case VersionCode.V1:
+                case SnmpVersion.V1:
                     return false;
                 default:
                     return result.FirstOrDefault()?.Id == Messenger.UsmNotInTimeWindows;

@@ -16,6 +16,15 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         public TimeSpan Interval { get; private set; }
         [DataMember(IsRequired = false)]
         public DateTime StartTime { get; private set; }
+
+        /// <summary>
+        /// The interval in whole minutes.
+        /// </summary>
+        public Int32 Minutes
+        {
+            get { return (Int32)Interval.TotalMinutes; }
+            set { Interval = TimeSpan.FromMinutes(value); Validate(); }
+        }
         #endregion Public Properties
 
         #region Public Methods

@@ -7,6 +7,7 @@ namespace ElteLix.AssetManagement.Library.WebCrawl
     {
         None,
         Http,
-        Socks5
+        Socks5,
+        Custom
     }
 }

@@ -67,14 +67,14 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 		{
 			DataRow supply = (from row in supplies.AsEnumerable()
 				where
-					row.Field<string>("Type") == ((int)AssetDataEnums.Type.Toner).ToString() &&
+					row.Field<string>("Type") == ((int)AssetDataEnums.SupplyType.Toner).ToString() &&
 					string.Compare(row.Field<string>("Colorant"), colorant, StringComparison.OrdinalIgnoreCase) == 0
 				select row)
 			.FirstOrDefault();
 			if (tonerPercentage.HasValue && supply != null)
 			{
 				if (
-					supply.Field<string>("Unit") != ((int)CapacityUnit.PercentOfMaxCapacity).ToString() ||
+					supply.Field<string>("Unit") != ((int)AssetDataEnums.SupplyUnit.Percent).ToString() ||
 					int.Parse(supply.Field<string>("Level")) < 0 ||
 					int.Parse(supply.Field<string>("MaxCapacity")) < 0
 				)
@@ -85,7 +85,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 					);
 					supply.SetField("Level", (int)tonerPercentage);
 					supply.SetField("MaxCapacity", 100);
-					supply.SetField("Unit", (int)CapacityUnit.PercentOfMaxCapacity);
+					supply.SetField("Unit", (int)AssetDataEnums.SupplyUnit.Percent);
 				}
 			}
 		}

@@ -54,7 +54,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                             // NOTE: Found new toner level in secret OID...
                             blackTonerRow.SetField("Level", tonerLevel);
                             blackTonerRow.SetField("MaxCapacity", 100);
-                            blackTonerRow.SetField("Unit", (int)AssetDataEnums.SuppliesLevelUnits.Percent);
+                            blackTonerRow.SetField("Unit", (int)AssetDataEnums.SupplyUnit.Percent);
                         }
                     }
                 }

@@ -34,12 +34,12 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
             {
                 var supplyTable = assetDataCollectedSoFar.GetValueOrDefault<DataTable>("Asset.Supplies.Supply");
                 var supply = supplyTable?.AsEnumerable().FirstOrDefault(row =>
-                    row.Field<string>("Type") == ((int)SupplyTypes.Toner).ToString()
+                    row.Field<string>("Type") == ((int)ElteLix.AssetManagement.Collectors.AssetDataEnums.SupplyType.Toner).ToString()
                     && string.Compare(row.Field<string>("Colorant"), "black", StringComparison.OrdinalIgnoreCase) == 0);
                 if (supply != null)
                 {
                     // process if the supply unit is anything other then "percent" or supply levels / capacity are bad
-                    if (supply.Field<string>("Unit") != ((int)SupplyLevelUnitTypes.Percent).ToString()
+                    if (supply.Field<string>("Unit") != ((int)ElteLix.AssetManagement.Collectors.AssetDataEnums.SupplyUnit.Percent).ToString()
                         || int.Parse(supply.Field<string>("Level")) < 0
                         || int.Parse(supply.Field<string>("MaxCapacity")) < 0)
                     {
@@ -49,7 +49,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                             Logger.LogVerbose("[KMSuppliesProcessor] (Process) Adjusting black toner to {0}%.", blackTonerPercentage);
                             supply.SetField("Level", blackTonerPercentage.Value);
                             supply.SetField("MaxCapacity", 100);
-                            supply.SetField("Unit", (int)SupplyLevelUnitTypes.Percent);
+                            supply.SetField("Unit", (int)ElteLix.AssetManagement.Collectors.AssetDataEnums.SupplyUnit.Percent);
                         }
                     }
                 }

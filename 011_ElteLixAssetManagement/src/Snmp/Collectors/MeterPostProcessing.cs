@@ -38,10 +38,10 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
             if (SnmpAssetDataCollectorSettings.IsProfileDebugging)
             {
                 SnmpAssetDataOIDSubscriber.PublishEvent(
-                    eventType: "InstructionProcessed",
+                    eventName: "InstructionProcessed",
                     eventArgs: new AssetCollectDebugEventArgs(
-                        instructionName: "MeterPostProcessing",
-                        instructionKey: GetHashCode().ToString()));
+                        name: "MeterPostProcessing",
+                        UID: GetHashCode().ToString()));
             }
 
             return result;

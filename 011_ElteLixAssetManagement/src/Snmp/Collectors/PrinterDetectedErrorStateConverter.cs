@@ -1,6 +1,6 @@
 namespace ElteLix.AssetManagement.Snmp.Collectors
 {
-    using ElteLix.AssetManagement.Collectors.AssetDataEnums;
+    using static ElteLix.AssetManagement.Collectors.AssetDataEnums;
     using ElteLix.AssetManagement.Library.ExtensionMethods;
     using ElteLix.AssetManagement.Library.Snmp;
     using Lextm.SharpSnmpLib;

@@ -2,7 +2,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 {
     using ElteLix.AssetManagement.Asset;
     using ElteLix.AssetManagement.Configuration;
-    using ElteLix.AssetManagement.Collectors.AssetDataEnums;
+    using static ElteLix.AssetManagement.Collectors.AssetDataEnums;
     using ElteLix.AssetManagement.Interfaces;
     using ElteLix.AssetManagement.Library.ExtensionMethods;
     using ElteLix.AssetManagement.Library.Snmp;
@@ -24,7 +24,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
         /// already be in the collected asset data for characters beyond the default encoding to
         /// decode correctly.
         /// </summary>
-        private static readonly ISnmpAssetDataCollector PrinterConsoleDisplayBufferTableCollector = SnmpAssetDataCollector
+        private static readonly ISnmpAssetDataCollector PrinterConsoleDisplayBufferTableCollector = Snmp.SnmpAssetDataCollector
                                                         .GetTable("#prtConsoleDisplayBufferTable", "1.3.6.1.2.1.43.16.5.1")
                                                         .Column("2", "prtConsoleDisplayBufferText", PrinterLocalizationVariableConverter.ConsoleLocalization);
         #endregion Private Members
@@ -74,8 +74,8 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                     if (SnmpAssetDataCollectorSettings.IsProfileDebugging)
                     {
                         SnmpAssetDataOIDSubscriber.PublishEvent(
-                            eventType: "InstructionProcessed",
-                            eventArgs: new AssetCollectDebugEventArgs(instructionName: "PrinterDisplayText", instructionKey: GetHashCode().ToString()));
+                            eventName: "InstructionProcessed",
+                            eventArgs: new AssetCollectDebugEventArgs(name: "PrinterDisplayText", UID: GetHashCode().ToString()));
                     }
                 }
             }

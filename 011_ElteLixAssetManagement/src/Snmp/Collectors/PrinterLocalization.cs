@@ -36,8 +36,8 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 
         #region Data.
         private static readonly ISnmpAssetDataCollector PrinterLocalizationValuesCollector =
-            SnmpAssetDataCollector
-            .GetValues(AssetDataCollectorProfile.SnmpValuesMode.Specified)
+            Snmp.SnmpAssetDataCollector
+            .GetValues(global::ElteLix.AssetManagement.AssetDataCollectorProfile.SnmpValuesMode.Specified)
             .Value<int>("1.3.6.1.2.1.43.5.1.1.2.1", GeneralCurrentLocalizationKey)
             .Value<int>("1.3.6.1.2.1.43.5.1.1.10.1", ConsoleLocalizationKey);
 
@@ -254,7 +254,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
             IAssetData localizationData,
             IAssetManagementConfiguration configuration)
         {
-            ISnmpAssetDataCollector localizationValueCollector = new SnmpAssetDataValueCollector(AssetDataCollectorProfile.SnmpValuesMode.Specified);
+            ISnmpAssetDataCollector localizationValueCollector = new SnmpAssetDataValueCollector(global::ElteLix.AssetManagement.AssetDataCollectorProfile.SnmpValuesMode.Specified);
             var generalCurrentLocalizationIndex = GetLocalizationIndex(localizationData, GeneralCurrentLocalizationKey);
             var consoleCurrentLocalizationIndex = GetLocalizationIndex(localizationData, ConsoleLocalizationKey);
             // True only when both indices are present, positive and equal; then the character set

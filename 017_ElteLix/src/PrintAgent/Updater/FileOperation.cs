@@ -51,7 +51,10 @@ namespace ElteLix.PrintAgent.Updater
 
         public enum Action
         {
-            None,Add,Update,Delete
+            None,Add,Update,Delete,
+            // The newer manifest names: both copy the package file over the installed one, which
+            // ApplyUpdateFiles does for Update (and for Add when the file is not there yet).
+            Copy = Update, Replace = Update
         }
     }
 }

@@ -641,7 +641,7 @@ namespace ElteLix.PrintAgent.Updater
             System.Threading.Thread.Sleep(500);
             foreach (FileOperation fileOp in backupFileList) {
                 string destFile = Path.Combine(AppInfo.InstallPath, fileOp.DestFilePath);
-                string srcFile = Path.Combine(backupFolderPath, fileOp.SourceFilePath + backupMark);
+                string srcFile = Path.Combine(backupFolderPath, fileOp.DestFilePath + backupMark);
 
                 Helper.NotifyProgress("Rollback file {0}", fileOp);
 

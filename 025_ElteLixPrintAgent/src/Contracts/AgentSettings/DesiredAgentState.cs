@@ -18,6 +18,11 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
 		/// <summary>
 		/// The backspool is disabled and all data collected has been uninstalled.
 		/// </summary>
-        Uninstalled
+        Uninstalled,
+
+        /// <summary>
+        /// JobPosting reads the enabled state under this name.
+        /// </summary>
+        Available = Enabled
     }
 }

@@ -47,7 +47,8 @@ namespace ElteLix.PrintAgent.Updater.Utilities
                 var versionAttribute = VersionAssembly.GetCustomAttributes(false).SingleOrDefault(attribute => attribute.GetType().Name == "AssemblyProductShortAttribute");
                 if (versionAttribute != null)
                 {
-                    var map = versionAttribute.GetType().GetProperty("ProductShort");
+                    // Older attribute classes name the property ProductShort, the newer ones Value.
+                    var map = versionAttribute.GetType().GetProperty("ProductShort") ?? versionAttribute.GetType().GetProperty("Value");
                     if (map != null && map.CanRead)
                         return (string)map.GetValue(versionAttribute, null);
                 }

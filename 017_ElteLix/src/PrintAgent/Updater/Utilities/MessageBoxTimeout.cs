@@ -7,7 +7,7 @@ namespace ElteLix.PrintAgent.Updater.Utilities
     {
         public const int DefaultMessageBoxTimeout = 20 * 1000;     // 20s
         /// <summary>
-        /// Returned when user32 has no MessageBoxTimeout export, so callers treat it as a timeout.
+        /// Returned when user32 or its MessageBoxTimeout export is missing, so callers treat it as a timeout.
         /// </summary>
         public const DialogResult DialogResultTimedOut = (DialogResult)0x7D00;     // 32000
 
@@ -31,7 +31,7 @@ namespace ElteLix.PrintAgent.Updater.Utilities
                 var result = NativeMethods.MessageBoxTimeout(hwnd, text, title ?? "", style, 0, timeoutInMilliseconds);
                 return (DialogResult)result;
             }
-            catch (EntryPointNotFoundException )
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
             {
                 return DialogResultTimedOut;
             }

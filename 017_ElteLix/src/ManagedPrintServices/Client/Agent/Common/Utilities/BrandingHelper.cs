@@ -26,7 +26,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities
         /// <summary>
         /// Gets the branded name.
         /// </summary>
-        public static string GetBrandedName(string name)
+        public static string GetBrandedName(this string name)
         {
             // Prefixes the product short name, e.g. short name "Agent" and name "Updater" give
             // "Agent Updater".

@@ -1,0 +1,58 @@
+using System;
+using ElteLix.Library.Collections;
+using Xunit;
+
+namespace ElteLix.Library.Tests
+{
+    public class ObjectCacheTests
+    {
+        private class Item : IDisposable
+        {
+            public string Name;
+            public bool Disposed;
+            public void Dispose() { Disposed = true; }
+        }
+
+        [Fact]
+        public void ExpiredItemsAreRemovedAndDisposedByTheSweep()
+        {
+            var cache = ObjectCacheManager.CreateKeyedObjectCacheCollection<string, Item>(item => item.Name);
+            var expired = new Item { Name = "expired" };
+            var kept = new Item { Name = "kept" };
+            cache.Add(expired, new AbsoluteLifetimeToken(TimeSpan.FromSeconds(-1)));
+            cache.Add(kept, new PerpetualLifetimeToken());
+
+            Item found;
+            Assert.False(cache.TryGet("expired", out found));
+            Assert.True(cache.TryGet("kept", out found));
+
+            cache.CheckObjectLifetimeTokens();
+
+            Assert.True(expired.Disposed);
+            Assert.False(kept.Disposed);
+            Assert.False(cache.ContainsKey("expired"));
+            Assert.Equal(new[] { kept }, cache);
+        }
+
+        private class CountingToken : IObjectLifetimeToken
+        {
+            public bool IsCurrent { get; set; }
+            public int Renewals;
+            public void Renew() { Renewals++; }
+        }
+
+        [Fact]
+        public void ReadingRenewsCurrentItemsAndSkipsStaleOnes()
+        {
+            var current = new CountingToken { IsCurrent = true };
+            var stale = new CountingToken { IsCurrent = false };
+            var cache = ObjectCacheManager.CreateObjectCacheCollection<string>();
+            cache.Add("current", current);
+            cache.Add("stale", stale);
+
+            Assert.Equal(new[] { "current" }, cache);
+            Assert.Equal(1, current.Renewals);
+            Assert.Equal(0, stale.Renewals);
+        }
+    }
+}
