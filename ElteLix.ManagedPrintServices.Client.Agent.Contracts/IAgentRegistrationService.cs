@@ -53,16 +53,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts
     }
 
     /// <summary>
-    /// A named public endpoint (same shape as the print agent's Api, part 018).
+    /// A named public endpoint: the print agent's <see cref="PrintAgent.Contracts.Api"/> (part 018).
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
-    public class Api
+    public class Api : PrintAgent.Contracts.Api
     {
-        [DataMember(IsRequired = true)]
-        public string Name { get; set; }
-
-        [DataMember(IsRequired = true)]
-        public string Endpoint { get; set; }
     }
 
     /// <summary>

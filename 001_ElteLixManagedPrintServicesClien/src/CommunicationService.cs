@@ -1,24 +1,17 @@
-using ElteLix.AsyncHttpMessaging.MessageHandlers;
 using ElteLix.ManagedPrintServices.Client.Agent.Common;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Communications.JsonSupport;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Communications.Model;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Extensions;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Contracts;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Models;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Views;
-using ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewWrappers;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts;
-using ElteLix.ManagedPrintServices.Dto;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Configuration;
 using System.IO;
 using System.Net;
-using HttpWebResponseMessageHandler = ElteLix.AsyncHttpMessaging.MessageHandlers.HttpWebResponseMessageHandler;
 using System.Xml.Serialization;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Resources;
 

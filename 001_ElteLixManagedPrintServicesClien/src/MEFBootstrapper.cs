@@ -12,8 +12,13 @@ using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Resources;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration
 {
-    internal sealed class MEFBootstrapper : Bootstrapper<IShell>, IDisposable
+    internal sealed class MEFBootstrapper : BootstrapperBase, IDisposable
     {
+        public MEFBootstrapper()
+        {
+            Initialize();
+        }
+
         CompositionContainer container;
         AggregateCatalog catalog;
 
@@ -61,6 +66,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration
         protected override void OnStartup(object sender, StartupEventArgs e)
         {
             base.OnStartup(sender, e);
+            DisplayRootViewFor<IShell>();
             // From here on, resource strings are looked up for the user's current culture.
             Strings.Culture = CultureInfo.CurrentCulture;
         }

@@ -16,7 +16,7 @@ namespace ElteLix.SecureRelease.Library
     /// <remarks>In case you want to enable Secure Release to work behind a firewall (even though it is not supported as of this writing), a number of configuration steps must be taken. See the online documentation
     /// for more details: http://msdn.microsoft.com/en-us/library/ms733025.aspx
     /// </remarks>
-    public sealed class JobServiceClient : IJobServiceClient
+    public sealed class JobServiceClient : IJobServiceClient, IJobServiceCallback
     {
         /// <summary>
         /// Raised from the service callback OnReleaseStarting, on whichever thread the channel

@@ -233,7 +233,7 @@ namespace ElteLix.SecureRelease.Library
 
                 if (e.InnerException != null)
                 {
-                    LogTracer.TraceError( LogComponents.SecurePrinters, e.InnerException);
+                    LogTracer.TraceErrorEntry( LogComponents.SecurePrinters, e.InnerException);
                 }
             }
 

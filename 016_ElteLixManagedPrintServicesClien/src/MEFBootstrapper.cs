@@ -19,8 +19,13 @@ using Default = ElteLix.ManagedPrintServices.Client.Agent.Monitor.Resources.Stri
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor
 {
-    sealed class MEFBootstrapper : Bootstrapper<IShell>, IDisposable
+    sealed class MEFBootstrapper : BootstrapperBase, IDisposable
     {
+        public MEFBootstrapper()
+        {
+            Initialize();
+        }
+
         private bool closeToMinimize;
         private CompositionContainer container;
         private Window mainWindow;
@@ -74,6 +79,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor
         protected override void OnStartup(object sender, StartupEventArgs e)
         {
             base.OnStartup(sender, e);
+            DisplayRootViewFor<IShell>();
             Default.Culture = CultureInfo.CurrentCulture;
             // bool.Parse throws if the CloseToMinimize setting is missing or is not "true" or
             // "false", which aborts startup.

@@ -32,12 +32,14 @@ namespace ElteLix.PrintAgent
             return result;
         }
 
+        /// <summary>
+        /// MD5 of the MD5: a 16-byte (AES-128) key.
+        /// </summary>
         public static byte[] DoubleMd5(this byte[] data)
         {
             using (var md5 = MD5.Create())
             {
-                var first = md5.ComputeHash(data);
-                return first.Concat(md5.ComputeHash(first));
+                return md5.ComputeHash(md5.ComputeHash(data));
             }
         }
 

@@ -17,6 +17,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
     using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
     using ElteLix.ManagedPrintServices.Client.Agent.Contracts.DeviceInformation;
     using Timer = System.Timers.Timer;
+    using ArgumentValidator = ElteLix.Library.ArgumentValidator;
 
     /// <summary>
     /// Queues device collected event to later by processed.

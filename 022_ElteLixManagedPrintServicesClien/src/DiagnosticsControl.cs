@@ -10,6 +10,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration;
 using ElteLix.ManagedPrintServices.Client.Agent.Resources;
+using ArgumentValidator = ElteLix.Library.ArgumentValidator;
 
 
 namespace ElteLix.ManagedPrintServices.Client.Agent

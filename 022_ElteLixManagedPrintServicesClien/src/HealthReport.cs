@@ -6,7 +6,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using System;
 using System.IO;
 using System.Threading;
-using UpdatesProcessing;
+using static ElteLix.ManagedPrintServices.Client.Agent.UpdatesProcessing;
 using DisplayNameAttribute = ElteLix.ManagedPrintServices.Client.Agent.Common.DisplayNameAttribute;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent
@@ -107,7 +107,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
         /// <param name="configuration">The configuration.</param>
         /// <param name="agentState"> The state of agent.</param>
         /// <param name="cancellationTokenSource">The cancellation token source.</param>
-        internal void ReportAgentInformation(object configuration, AgentState agentState, CancellationTokenSource cancellationTokenSource)
+        internal void ReportAgentInformation(object configuration, AgentState agentState, CancellationTokenSource cancellationTokenSource = null)
         {
             Logger.Log("[HealthReport] Reporting agent with state {0}...", agentState);
 

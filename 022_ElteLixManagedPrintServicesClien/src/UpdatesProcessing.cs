@@ -118,7 +118,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
         /// Execute unhandled
         /// </summary>
         /// <param name="configuration"></param>
-        public void ExecuteNoThrow(object configuration, CancellationTokenSource cancellationTokenSource)
+        public void ExecuteNoThrow(object configuration, CancellationTokenSource cancellationTokenSource = null)
         {
             try
             {

@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Net;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.Library;
+using ElteLix.PrintAgent.Contracts.Counter;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using System.Xml.Linq;
 using System.Runtime.InteropServices;

@@ -24,7 +24,11 @@ namespace ElteLix.Library
         ExcludeTerminalServicesRedirected = 0x01,
         IncludeTerminalServicesRedirected = 0x02,
         ExcludeVMWareRedirected = 0x04,
-        IncludeVMWareRedirected = 0x08
+        IncludeVMWareRedirected = 0x08,
+        ListAttributes = 0x10,
+        ListPortProperties = 0x20,
+        DetailLevel1 = 0x40,
+        IncludeClusterPrinters = 0x80
     }
 
     [Flags]
@@ -131,7 +135,9 @@ namespace ElteLix.Library
         RawOnly = 0x00001000,
         Published = 0x00002000,
         Fax = 0x00004000,
-        TerminalServer = 0x00008000
+        TerminalServer = 0x00008000,
+        TSPrinter = TerminalServer,
+        DoNotSaveJobs = 0x00010000
     }
 
     /// <summary>
@@ -143,6 +149,8 @@ namespace ElteLix.Library
         AddPrinter = 0x00000001,
         SetPrinter = 0x00000002,
         DeletePrinter = 0x00000004,
+        Add = AddPrinter,
+        Delete = DeletePrinter,
 
         FailedConnectionPrinter = 0x00000008,
 

@@ -16,6 +16,8 @@ namespace ElteLix.Library
     /// </summary>
     static public class Log
     {
+        /// <summary>Debug level of routine detail messages (ReportDebug(Log.DetailMedium, ...)).</summary>
+        public const int DetailMedium = 5;
         private static LogImpl log = new LogImpl();
         public static int DebugLevel
         {

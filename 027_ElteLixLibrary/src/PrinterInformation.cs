@@ -530,6 +530,14 @@ namespace ElteLix.Library
          this.Initialize(printerName, infoLevel);
       }
 
+      /// <summary>
+      /// Attributes and port names are both held at level 5, the level read for these options.
+      /// </summary>
+      protected internal PrinterInformation(String printerName, ListPrinterOptions options)
+         : this(printerName, PrinterInformationLevel5)
+      {
+      }
+
       #endregion
 
       #region PrinterCommandMethods

@@ -62,6 +62,14 @@ namespace ElteLix.PrintAgent.Server
             thread.Start();
         }
 
+        /// <summary>
+        /// Stops answering (the agent sees the server down) until Start is called again.
+        /// </summary>
+        public void Stop()
+        {
+            listener.Stop();
+        }
+
         public void Dispose()
         {
             try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { }

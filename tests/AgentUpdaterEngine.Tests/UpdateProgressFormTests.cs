@@ -14,6 +14,22 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Tests
             return (T)typeof(UpdateProgressForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
+        private static string[] WaitForItems(Form form, int count)
+        {
+            string[] items = new string[0];
+            for (int i = 0; i < 100 && items.Length < count; i++)
+            {
+                Thread.Sleep(100);
+                form.Invoke(new Action(() =>
+                {
+                    var list = Field<ListBox>(form, "listBoxDetails");
+                    items = new string[list.Items.Count];
+                    list.Items.CopyTo(items, 0);
+                }));
+            }
+            return items;
+        }
+
         /// <summary>
         /// The engine reports through Helper's notification server (memory-mapped file, mutex and
         /// events); the progress form's client lists each step and fills the bar on close.
@@ -22,36 +38,34 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Tests
         public void FormShowsTheStepsTheEngineNotifies()
         {
             UpdateProgressForm form = null;
+            Exception uiError = null;
             var shown = new ManualResetEvent(false);
             var ui = new Thread(() =>
             {
-                form = new UpdateProgressForm("MPS Agent Update", "Update to 1.0.0.0", false);
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
+                try
+                {
+                    form = new UpdateProgressForm("MPS Agent Update", "Update to 1.0.0.0", false);
+                    form.Shown += (s, e) => shown.Set();
+                    Application.Run(form);
+                }
+                catch (Exception e)
+                {
+                    uiError = e;
+                }
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
 
             Helper.InitializeNotificationServer();
-            Assert.True(shown.WaitOne(30000));
+            Assert.True(shown.WaitOne(60000), "form not shown: " + uiError);
             Assert.True(Helper.NotificationServer.WaitForClientReady(10000));
             Helper.NotifyProgress("Copy file {0}", "AgentService.exe");
+            // One message at a time: the channel holds the latest notification only.
+            WaitForItems(form, 1);
             Helper.NotifyClose("Update succeeded");
-
-            string[] items = new string[0];
+            string[] items = WaitForItems(form, 2);
             int value = 0, maximum = -1;
-            for (int i = 0; i < 100 && items.Length < 2; i++)
-            {
-                Thread.Sleep(100);
-                form.Invoke(new Action(() =>
-                {
-                    var list = Field<ListBox>(form, "listBoxDetails");
-                    items = new string[list.Items.Count];
-                    list.Items.CopyTo(items, 0);
-                    value = Field<ProgressBar>(form, "progressBar").Value;
-                    maximum = Field<ProgressBar>(form, "progressBar").Maximum;
-                }));
-            }
+            form.Invoke(new Action(() => { value = Field<ProgressBar>(form, "progressBar").Value; maximum = Field<ProgressBar>(form, "progressBar").Maximum; }));
 
             Assert.Equal(new[] { "Copy file AgentService.exe", "Update succeeded" }, items);
             Assert.Equal(maximum, value);

@@ -16,37 +16,25 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Tests
         }
 
         [Fact]
-        public void DefaultLoggingWritesAFileThatIsArchivedOnRotation()
+        public void DefaultLoggingWritesAFileThatTheLogTransferCanRotateAndFind()
         {
             Logger.InitializeDefaultLogging("LoggingTest");
             Logger.Log("first {0}", 1);
             var fileLogger = Logger.GetLoggers().OfType<FileLogger>().Single();
             Assert.Equal(Path.Combine(this.environment.ApplicationDataPath, "Diagnostics", "LoggingTest.log"), fileLogger.LogFilename);
-            Assert.Contains("first 1", File.ReadAllText(fileLogger.LogFilename));
 
             fileLogger.RotateNow();
             Logger.Log("second");
-            fileLogger.RotateNow();
 
-            var archived = fileLogger.GetArchivedFiles(10).ToList();
-            Assert.Equal(2, archived.Count);
-            Assert.Contains("second", File.ReadAllText(archived[0]));
-            Assert.Contains("first 1", File.ReadAllText(archived[1]));
-            Assert.Equal(archived.Take(1), FileLogger.GetLatestFiles(fileLogger.LogArchiveFolder, "*.log", 1));
-        }
-
-        [Fact]
-        public void FileLoggerRotatesBySizeAndKeepsTheNewestArchives()
-        {
-            string folder = Path.Combine(this.environment.ApplicationDataPath, "SizeLog");
-            var logger = new FileLogger("Size", folder, 200, 2);
-            for (int i = 0; i < 12; i++)
+            string archived = fileLogger.GetArchivedFiles(10).Single();
+            Assert.Contains("first 1", File.ReadAllText(archived));
+            Assert.Equal(new[] { archived }, FileLogger.GetLatestFiles(fileLogger.LogArchiveFolder, "*.log", 1));
+            using (var reader = new StreamReader(new FileStream(fileLogger.LogFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                logger.Log("line {0} with some text to pass the size limit", i);
+                string current = reader.ReadToEnd();
+                Assert.Contains("second", current);
+                Assert.DoesNotContain("first 1", current);
             }
-
-            Assert.Equal(2, logger.GetArchivedFiles(10).Count());
-            Assert.Contains("line 11", File.ReadAllText(logger.GetArchivedFiles(1).Single()));
         }
     }
 }

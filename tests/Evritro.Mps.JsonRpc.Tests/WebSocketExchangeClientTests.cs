@@ -14,9 +14,9 @@ namespace Evritro.Mps.JsonRpc.Tests
 
         static WebSocketExchangeClient NewClient(TestWebSocketServer server)
         {
-            // Mono closes its netlink socket when Stop removes the last NetworkAddressChanged handler, under a
-            // pending receive whose late completion meets the next client's socket and kills the test host.
-            // A handler kept beside each client's means Stop never removes the last one.
+            // Mono closes its netlink socket by bare fd when Stop removes the last NetworkAddressChanged handler;
+            // the receive left pending on it then lands on the next socket given that fd and can kill the test
+            // host. Mono also swaps in a fresh watcher after each removal, so each client gets a kept handler.
             NetworkChange.NetworkAddressChanged += delegate { };
             return new WebSocketExchangeClient(server.Uri, "customer#device-scout-group#agent", () => null, false, 7)
             {

@@ -39,6 +39,8 @@ namespace SecurePullPrint.Service.Tests
             using (var host = new TestHost())
             {
                 host.Cloud = (path, body) => path.EndsWith("/Settings") ? SettingsJson : throw new WebException("offline");
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsManager.CacheFile));
+                File.WriteAllText(SettingsManager.CacheFile, SettingsJson);   // the cached settings, read at start
                 var service = new SecurePrintService();
                 service.Start();
                 try

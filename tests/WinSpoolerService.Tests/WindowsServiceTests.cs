@@ -8,8 +8,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using ElteLix.IppCore.Client;
 using ElteLix.SecurePullPrint.Core;
+using User = ElteLix.PrintAgent.Contracts.User;
 using ElteLix.SecurePullPrint.Service;
 using ElteLix.SecurePullPrint.Service.OsSpecific;
+using ElteLix.PrintAgent;
+using ElteLix.PrintAgent.Communication;
+using LocalUserAssociation = ElteLix.PrintAgent.Contracts.LocalUserAssociation;
 using Newtonsoft.Json.Linq;
 using SecurePullPrint.Service.Windows;
 using Xunit;
@@ -20,6 +24,12 @@ namespace WinSpoolerService.Tests
 {
     public class WindowsServiceTests
     {
+        static WindowsServiceTests()
+        {
+            // Mono keeps its registry in this folder; set before anything reads the registry.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "spp-win-registry-" + Guid.NewGuid().ToString("N")));
+        }
+
         /// <summary>
         /// Stands for the user's session: "starting a program in session 1" runs it here, under
         /// mono when the tests run on Mono.
@@ -64,6 +74,26 @@ namespace WinSpoolerService.Tests
         }
 
         [Fact]
+        public void AgentSettings_AreReadFromThePrintAgentKey()
+        {
+            using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+            using (var key = baseKey.CreateSubKey(@"SOFTWARE\ElteLix\PrintAgent"))
+            {
+                key.SetValue("PublicAPIs", new[] { "LoginApi=https://login.example/", "no-equals-sign" }, Microsoft.Win32.RegistryValueKind.MultiString);
+                key.SetValue("EnforceCertificateValidation", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                key.SetValue("SecurePrinterName", "Floor 2 Secure");
+            }
+
+            var registry = new Registry();
+            ServiceLocator.Register(registry, null, null, null, null, null);
+            Assert.Equal("https://login.example/", registry.PublicApis.Single(x => x.Key == "LoginApi").Value);
+            Assert.False(registry.EnforceCertificateValidation);
+            Assert.Equal("Floor 2 Secure", Settings.SecurePrinterName);
+            registry.SetCurrentUsersLocale("de-DE");
+            Assert.Equal("de-DE", registry.GetCurrentUsersLocale());
+        }
+
+        [Fact]
         public void ServiceWithTheWindowsClasses_AnswersThePrintAgent_AndTakesJobsOnItsIppQueue()
         {
             var folder = Path.Combine(Path.GetTempPath(), "spp-win-" + Guid.NewGuid().ToString("N"));
@@ -82,12 +112,17 @@ namespace WinSpoolerService.Tests
                 // The Print Agent reads the port from SpoolerService.config.
                 var port = (int)JObject.Parse(File.ReadAllText(Path.Combine(folder, "SpoolerService", "SpoolerService.config")))["LocalServicePort"];
                 Assert.Equal($"http://127.0.0.1:{port}/SecurePrintService", service.LocalServiceBaseUri);
-                using (var client = new WebClient { Encoding = Encoding.UTF8, Proxy = null })
-                {
-                    client.Headers.Add("Content-Type", "application/json");
-                    Assert.Equal("\"Device\"", client.UploadString(service.LocalServiceBaseUri + "/RegisterUser/CORP/alice", "POST", ""));
-                    Assert.Equal("null", client.DownloadString(service.LocalServiceBaseUri + "/Users/CORP/alice/OpenIdLoginEmail"));
-                }
+                // The Print Agent's own client finds the service through LocalConfig's ApplicationDataPath.
+                var agent = new PrintAgentClient(folder);
+                agent.Call("AssociateUser", new LocalUserAssociation { UserName = "alice", DomainName = Environment.MachineName, ReportedUserName = "alice", ReportedDomainName = "CORP", IsLocalUser = false });
+                Assert.Equal("corp\\alice", UserFactory.UserFrom("alice", Environment.MachineName, true).Key);
+                var alice = new User { Name = "alice", Domain = "CORP" };
+                Assert.Equal("Device", agent.Call("RegisterUser", alice));
+                Assert.Null(agent.Call("GetOpenIdLoginEmail", alice));
+                Assert.Null(agent.Call("GetUserDataProtectionSettings", alice));
+                Assert.Empty(((GetDataPrivacyRegionsResponse)agent.Call("GetDataPrivacyRegions", false)).Regions);
+                Assert.Contains("<UserName>alice</UserName>", (string)agent.Call("GetUserPolicyInformation", "<Request><UserName>alice</UserName></Request>", 1));
+                agent.Call("PostJobMetaData", Guid.NewGuid(), "{}");
 
                 Assert.Equal(PrinterPortType.Ipp, printers.PrinterPortType);
                 new IppClient(new Uri(printers.IppUrl.Replace("http://", "ipp://"))).ReleaseJob(new IppClientPrintJob

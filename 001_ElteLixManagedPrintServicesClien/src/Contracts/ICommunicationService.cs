@@ -8,6 +8,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Models;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration;
 using Newtonsoft.Json;
 using ElteLix.ManagedPrintServices.Client.Agent.Common;
+using AgentConfiguration = ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 using System.Windows.Interop;
 using System.Windows.Controls;
 using Caliburn.Micro;

@@ -20,6 +20,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.Contracts
 		/// </summary>
 		bool InInitialSetup { set; }
 		bool CanPingServer();
+		bool CanTestServer { get; }
 		bool HasUnsavedSettings { get; }
 		void RestartMPSService();
 		void ResetUI();

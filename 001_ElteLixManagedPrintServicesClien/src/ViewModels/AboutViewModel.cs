@@ -7,7 +7,6 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Events;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Resources;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Extensions;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using System.ComponentModel.Composition;
 

@@ -505,7 +505,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
             // below raise change notifications from that worker thread.
             ThreadPool.QueueUserWorkItem(_ =>
                 {
-                    events.Publish(new BusyEvent(true, "Test Server Connection..."));
+                    events.PublishOnUIThread(new BusyEvent(true, "Test Server Connection..."));
 
                     // Uses the current, possibly unsaved, address, certificate setting and proxy,
                     // so a test reflects what is on screen rather than what is stored.
@@ -523,7 +523,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                         // Clearing this re-enables testing and proxy editing through the dependent
                         // Can... properties.
                         IsTestingServer = false;
-                        events.Publish(new BusyEvent(false, "Please Wait..."));
+                        events.PublishOnUIThread(new BusyEvent(false, "Please Wait..."));
                         ServerTestResultDesc = resultMessage;
                     }
                 }
@@ -597,7 +597,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                 // During first-time setup the result of the last connection test, not a new test,
                 // is reported to the setup flow.
                 if (InInitialSetup)
-                    events.Publish(new ConfigurationDoneEvent() { ConnectionTestSucceeded = CanPingServer() } );
+                    events.PublishOnUIThread(new ConfigurationDoneEvent() { ConnectionTestSucceeded = CanPingServer() } );
             }
             catch (Exception exception)
             {

@@ -1,7 +1,6 @@
 using Caliburn.Micro;
 using ElteLix.ManagedPrintServices.Client.Agent.Common;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.EventAggregator;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Integration;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
@@ -181,7 +180,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
 
             // Busy is cleared in the finally block, so it is reset on every early return and on
             // exceptions too.
-            events.Publish(new BusyEvent(true, "Please Wait..."));
+            events.PublishOnUIThread(new BusyEvent(true, "Please Wait..."));
 
             try
             {
@@ -285,7 +284,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
             }
             finally
             {
-                events.Publish(new BusyEvent(false, "Please Wait..."));
+                events.PublishOnUIThread(new BusyEvent(false, "Please Wait..."));
             }
         }
 
@@ -295,7 +294,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
 
             // The busy message is replaced here. It is cleared only by the finally block in
             // FirstTimeSetup.
-            events.Publish(new BusyEvent(true, "Testing Server Connection"));
+            events.PublishOnUIThread(new BusyEvent(true, "Testing Server Connection"));
 
             ProxySetting proxySetting = new ProxySetting(config);
             bool success = communicationService.TestServerUri(config.Communication.ServerUrl, config.Communication.EnforceCertificateValidation, proxySetting, out _);
@@ -306,7 +305,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         {
             Logger.Log("[InitialSetupViewModel.RegisterAgent] Registering device scout...");
 
-            events.Publish(new BusyEvent(true, "Registering " + BrandingHelper.ProductShortName));
+            events.PublishOnUIThread(new BusyEvent(true, "Registering " + BrandingHelper.ProductShortName));
 
             // Reuses an existing registration if one was set, otherwise starts a fresh one.
             MPSRegistration mpsRegistration = MpsRegistration ?? new MPSRegistration();
@@ -341,7 +340,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
             mpsRegistration.Register();
             if (mpsRegistration.IsRegistered)
             {
-                events.Publish(new RegisterEvent(mpsRegistration.CustomerName));
+                events.PublishOnUIThread(new RegisterEvent(mpsRegistration.CustomerName));
             }
 
             return mpsRegistration.IsRegistered;
@@ -374,7 +373,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         {
             if (nextAction == NextActionEnum.Configuration)
             {
-                events?.Publish(new ConfigurationRequiredEvent());
+                events?.PublishOnUIThread(new ConfigurationRequiredEvent());
                 return;
             }
 
@@ -415,7 +414,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                 IsDeviceDiscoveryScheduled = true;
                 try
                 {
-                    events.Publish(new BusyEvent(true, "Starting device discovery application"));
+                    events.PublishOnUIThread(new BusyEvent(true, "Starting device discovery application"));
 
                     // If the entry assembly location is unknown, the path resolves against the
                     // working directory.
@@ -429,7 +428,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                         process?.WaitForInputIdle(5000); // Workaround to wait the window loaded
                         System.Threading.Thread.Sleep(800);
 
-                        events.Publish(new RequestingShutDownEvent());
+                        events.PublishOnUIThread(new RequestingShutDownEvent());
                     });
                 }
                 catch (Exception ex)
@@ -438,19 +437,19 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                 }
 
                 // Busy is cleared whether the launch succeeded or threw.
-                events.Publish(new BusyEvent(false, "Please Wait..."));
+                events.PublishOnUIThread(new BusyEvent(false, "Please Wait..."));
                 return;
             }
 
             if (nextAction == NextActionEnum.Exit)
             {
-                events.Publish(new RequestingShutDownEvent());
+                events.PublishOnUIThread(new RequestingShutDownEvent());
             }
         }
 
         public void GoConfiguration()
         {
-            events?.Publish(new ConfigurationRequiredEvent());
+            events?.PublishOnUIThread(new ConfigurationRequiredEvent());
         }
 
         /// <summary>

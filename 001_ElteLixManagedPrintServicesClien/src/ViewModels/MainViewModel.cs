@@ -88,7 +88,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
           }
           else
           {
-            this.events?.Publish(new ConfigurationDoneEvent());
+            this.events?.PublishOnUIThread(new ConfigurationDoneEvent());
           }
 
           return;

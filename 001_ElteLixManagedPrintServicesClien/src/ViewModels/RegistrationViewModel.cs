@@ -5,10 +5,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
   using System.Globalization;
   using Caliburn.Micro;
   using Common.AgentConfiguration;
-  using Common.Exceptions;
   using Common.Integration;
   using Common.Logging;
-  using Common.Proxy;
   using Common.Utilities;
   using Configuration.Events;
   using Configuration.Resources;
@@ -43,7 +41,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         if (this.IsRegistered)
         {
           // Announce the customer only when a registration was found.
-          events.Publish(new RegisterEvent(this.CustomerName));
+          events.PublishOnUIThread(new RegisterEvent(this.CustomerName));
         }
       }
       catch (Exception ex)

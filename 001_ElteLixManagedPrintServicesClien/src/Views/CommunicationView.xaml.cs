@@ -5,20 +5,14 @@ using System.Windows.Controls;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 using System.Net.Sockets;
 using Newtonsoft.Json;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Communications;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Communications.Model;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Communications.JsonSupport;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Extensions;
 using System.Windows.Threading;
 using Timer = System.Threading.Timer;
 using TimerCallback = System.Threading.TimerCallback;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Views;
-using ElteLix.ManagedPrintServices.Client.Agent.Communications.ManagedPrintServices.Communications;
 using ElteLix.ManagedPrintServices.Client.Agent.Configuration.Resources;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
-using ElteLix.ManagedPrintServices.Client.Agent.Communications;
 using System.Net.NetworkInformation;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.Views

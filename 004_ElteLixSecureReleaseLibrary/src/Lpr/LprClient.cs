@@ -224,7 +224,11 @@ namespace ElteLix.SecureRelease.Library.Lpr
             // connection is left open to read that reply.
             SendLprCommand(subCommand, false, false);
 
-            return GetAsciiResponse();
+            // The server ends the reply by closing, so the connection is closed here too and the
+            // next command connects again.
+            string response = GetAsciiResponse();
+            CloseConnection();
+            return response;
         }
 
         /// <summary>

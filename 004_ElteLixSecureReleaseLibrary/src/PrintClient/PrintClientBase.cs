@@ -185,9 +185,11 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                             // The next port wraps inside the inclusive range. For example, with
                             // Min 100 and Max 102 the range is 3, and after port 102 it goes back
                             // to 100 + (2 + 1) % 3 = 100.
-                            this.tcpClient.Client.Bind(new IPEndPoint(IPAddress.Any, this.currentSourcePort));
-                            // Try the next port in the range on the next attempt.
+                            int sourcePort = this.currentSourcePort;
+                            // Try the next port in the range on the next attempt, also when this
+                            // one cannot be bound.
                             this.currentSourcePort = this.MinAlternativeSourcePort + ((this.currentSourcePort - this.MinAlternativeSourcePort + 1) % alternatePortRange);
+                            this.tcpClient.Client.Bind(new IPEndPoint(IPAddress.Any, sourcePort));
                         }
 
                         IAsyncResult handle = null;

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.ServiceProcess;
 using System.Threading;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Extensions.System.ServiceProcess;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using ElteLix.ManagedPrintServices.Client.Agent.Monitor.Contracts;

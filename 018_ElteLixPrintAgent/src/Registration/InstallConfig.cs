@@ -276,7 +276,8 @@ namespace ElteLix.PrintAgent.Registration
                             case "proxypassword":
                                 // Encrypted entries are decrypted as each line is read, before the
                                 // required-entry check.
-                                proxyPassword = SecurityUtil.Decrypt(value, defaultDecryptPassword);
+                                // WriteInstallConfigFile writes an empty entry when there is no password.
+                                proxyPassword = string.IsNullOrEmpty(value) ? "" : SecurityUtil.Decrypt(value, defaultDecryptPassword);
                                 break;
                             case "secureprintername":
                                 // Users can wrap the printer name in quotes for readability, we don't want to keep them in the reg.

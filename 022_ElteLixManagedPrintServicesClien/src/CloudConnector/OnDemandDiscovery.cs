@@ -36,7 +36,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.CloudConnector
 
         /// <summary>
         /// When set, it replaces the real discovery action and makes status reports synchronous and
-        /// unbuffered.
+        /// lets their errors through.
         /// </summary>
         internal IDeviceTaskAction UnitTestDiscoveryOverride { get; set; }
 
@@ -132,14 +132,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.CloudConnector
             //Forward to NCW
             if (UnitTestDiscoveryOverride != null)
             {
-                // Synchronous and unbuffered, so the report is made before ReportProgress returns.
+                // Synchronous and throwing, so the report is made before ReportProgress returns.
                 AgentService.ReportOperationStatus(operationStatus, false);
             }
             else
             {
                 // Fire-and-forget, so event handlers and timer callbacks never wait on the
                 // network.
-                Task.Run(() => AgentService.ReportOperationStatus(operationStatus, buffered: true));
+                Task.Run(() => AgentService.ReportOperationStatus(operationStatus, noThrow: true));
             }
         }
     }

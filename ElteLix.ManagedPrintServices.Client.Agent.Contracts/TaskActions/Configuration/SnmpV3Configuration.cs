@@ -5,36 +5,12 @@ using System.Runtime.Serialization;
 namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration
 {
     /// <summary>
-    /// One SNMPv3 credential set (same shape as the print agent's SnmpV3Configuration, part 018).
-    /// Protocol names are the <see cref="AuthenticationProtocol"/> and <see cref="PrivacyProtocol"/> names.
+    /// One SNMPv3 credential set: the print agent's <see cref="PrintAgent.Contracts.SnmpV3Configuration"/>
+    /// (part 018). Protocol names are the <see cref="AuthenticationProtocol"/> and <see cref="PrivacyProtocol"/> names.
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
-    public class SnmpV3Configuration
+    public class SnmpV3Configuration : PrintAgent.Contracts.SnmpV3Configuration
     {
-        [DataMember(IsRequired = true, EmitDefaultValue = false)]
-        public string ConfigurationGuid { get; set; }
-
-        [DataMember(IsRequired = true, EmitDefaultValue = false)]
-        public string ConfigurationName { get; set; }
-
-        [DataMember(IsRequired = true, EmitDefaultValue = false)]
-        public string Username { get; set; }
-
-        [DataMember(EmitDefaultValue = false)]
-        public string AuthenticationProtocol { get; set; }
-
-        [DataMember(EmitDefaultValue = false)]
-        public string AuthenticationPassword { get; set; }
-
-        [DataMember(EmitDefaultValue = false)]
-        public string PrivacyProtocol { get; set; }
-
-        [DataMember(EmitDefaultValue = false)]
-        public string PrivacyPassword { get; set; }
-
-        [DataMember(EmitDefaultValue = false)]
-        public string ContextName { get; set; }
-
         public SnmpV3Configuration Copy()
         {
             return (SnmpV3Configuration)this.MemberwiseClone();

@@ -39,7 +39,7 @@ namespace ElteLix.PrintAgent.Updater
                 InstallPath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar, '\\').Any(part => String.Compare(part, jalvitorFolder, true) == 0);
         }
 
-        public string ApplicationName { get { return BrandingHelper.GetBrandedName("Print Agent"); } }
+        public string ApplicationName { get { return Utilities.BrandingHelper.GetBrandedName("Print Agent"); } }
         public Version ApplicationVersion { get; private set; }
         public string InstallPath { get; private set; }
         public string ApplicationDataPath { get; private set; }

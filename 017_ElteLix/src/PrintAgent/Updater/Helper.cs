@@ -106,26 +106,16 @@ namespace ElteLix.PrintAgent.Updater
         }
 
         /// <summary>
-        /// Logs the message, and shows it in a message box that closes after 20 s when a user can see
-        /// it; otherwise it goes to the error output.
+        /// Logs the message and writes it to the error output, and shows it in a message box that
+        /// closes after 20 s when a user can see it.
         /// </summary>
         public static void ShowErrorWhenInteractive(string message, params object[] args)
         {
             string formatedMessage = GetFormatedMessage(message, args);
             Logger.LogError("[Helper](ShowErrorWhenInteractive) {0}", formatedMessage);
-            if (IsInteractive)
-            {
-                try
-                {
-                    Utilities.MessageBoxTimeout.Show(null, formatedMessage, BrandedApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand, 20000);
-                    return;
-                }
-                catch (DllNotFoundException)
-                {
-                    // No user32 here: the error output below carries the message.
-                }
-            }
             Console.Error.WriteLine(formatedMessage);
+            if (IsInteractive)
+                Utilities.MessageBoxTimeout.Show(null, formatedMessage, BrandedApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand, 20000);
         }
 
         public static void WriteEventLog(string source, string message, EventLogEntryType type)
@@ -415,7 +405,7 @@ namespace ElteLix.PrintAgent.Updater
 
         public static string BrandedApplicationTitle
         {
-            get { return BrandingHelper.GetBrandedName("Updater"); }
+            get { return Utilities.BrandingHelper.GetBrandedName("Updater"); }
         }
 
         /// <summary>

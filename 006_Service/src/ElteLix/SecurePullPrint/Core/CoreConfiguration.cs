@@ -7,7 +7,8 @@ namespace ElteLix.SecurePullPrint.Core
     /// <summary>
     /// Where the agent's data folder (GarnoDor AppData) and the spooler service's folder inside it
     /// are. A program may inject how the data folder is found; otherwise the registered
-    /// IRegistry.GarnoDorAppDataPath is used, then the common application data folder.
+    /// IRegistry.GarnoDorAppDataPath is used, then the Print Agent's default
+    /// (&lt;common application data&gt;\ElteLix\GarnoDor).
     /// </summary>
     public static class CoreConfiguration
     {
@@ -29,7 +30,7 @@ namespace ElteLix.SecurePullPrint.Core
                 }
 
                 return string.IsNullOrEmpty(folder)
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElteLix", "GarnoDor", "AppData")
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElteLix", "GarnoDor")
                     : folder;
             }
         }

@@ -21,6 +21,8 @@ namespace ElteLix.SecurePullPrint.Service
     /// </summary>
     public class SettingsManager
     {
+        private readonly object lockObj = new object();
+
         public SppSettings Settings { get; private set; }
 
         /// <summary>
@@ -50,9 +52,12 @@ namespace ElteLix.SecurePullPrint.Service
             {
                 var json = await CloudApi.GetStringAsync("SecurePullPrint/Settings").ConfigureAwait(false);
                 var settings = JsonConvert.DeserializeObject<SppSettings>(json) ?? throw new InvalidDataException("no settings");
-                Directory.CreateDirectory(Path.GetDirectoryName(CacheFile));
-                File.WriteAllText(CacheFile, json);
-                this.Settings = settings;
+                lock (this.lockObj)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(CacheFile));
+                    File.WriteAllText(CacheFile, json);
+                    this.Settings = settings;
+                }
                 this.IsCloudOnline = true;
                 Logger.Log("[SettingsManager.RefreshAsync] Settings refreshed for customer '{0}'.", settings.CustomerId);
                 return true;

@@ -206,7 +206,7 @@ namespace ElteLix.PrintAgent.PrintTracker.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {2-0}.spl.
+        ///   Looks up a localized string similar to {0:00000}.spl.
         /// </summary>
         internal static string JobSpoolFileNameFormat {
             get {

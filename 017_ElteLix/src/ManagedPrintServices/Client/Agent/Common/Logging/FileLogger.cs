@@ -1,132 +1,67 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
-using ElteLix.AssetManagement.Library.Logging;
+using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
 {
     /// <summary>
-    /// Writes log lines to <c>&lt;folder&gt;\&lt;source&gt;.log</c>. When the file passes its size
-    /// limit (or on <see cref="RotateNow"/>) it is moved into <c>&lt;source&gt;LogArchive</c>, where the
-    /// newest archives are kept.
+    /// The agent programs' file log: the print agent's <see cref="PrintAgent.Logging.FileLogger"/>
+    /// (<c>&lt;folder&gt;\&lt;source&gt;.log</c>, archived into <c>&lt;source&gt;LogArchive</c> when it
+    /// passes its size or on <see cref="RotateNow"/>), as the logger the log transfer looks for.
     /// </summary>
-    public sealed class FileLogger : FormattedLogger, IDisposable
+    public sealed class FileLogger : ILogger, IDisposable
     {
-        public const int DefaultArchiveCount = 10;
+        private readonly PrintAgent.Logging.FileLogger fileLogger;
 
-        private readonly object lockObj = new object();
-        private readonly long maxFileSizeInBytes;
-        private readonly int archiveCount;
-
-        public FileLogger(string sourceName, string logFolder, long maxFileSizeInBytes, int archiveCount)
+        public FileLogger(string sourceName, string logFolder, bool includeVerbose, long maxFileSizeInBytes)
         {
-            this.SourceName = sourceName ?? throw new ArgumentNullException(nameof(sourceName));
-            this.maxFileSizeInBytes = maxFileSizeInBytes;
-            this.archiveCount = Math.Max(1, archiveCount);
-            this.LogFilename = Path.Combine(logFolder, sourceName + ".log");
-            this.LogArchiveFolder = Path.Combine(logFolder, sourceName + "LogArchive");
-            Directory.CreateDirectory(logFolder);
+            this.fileLogger = new PrintAgent.Logging.FileLogger(sourceName, logFolder, includeVerbose, true, maxFileSizeInBytes);
         }
 
-        public string LogFilename { get; }
+        public string LogFilename => this.fileLogger.LogFilename;
 
-        public string LogArchiveFolder { get; }
+        public string LogArchiveFolder => this.fileLogger.LogArchiveFolder;
+
+        public bool IncludeVerbose
+        {
+            get => this.fileLogger.IncludeVerbose;
+            set => this.fileLogger.IncludeVerbose = value;
+        }
+
+        public string SourceName => this.fileLogger.SourceName;
 
         /// <summary>
         /// The newest archived log files, newest first.
         /// </summary>
-        public IEnumerable<string> GetArchivedFiles(int maxCount)
-        {
-            lock (this.lockObj)
-            {
-                return GetLatestFiles(this.LogArchiveFolder, Path.GetFileNameWithoutExtension(this.LogFilename) + "*.*", maxCount).ToList();
-            }
-        }
+        public IEnumerable<string> GetArchivedFiles(int maxCount) => this.fileLogger.GetArchivedFiles(maxCount);
 
         /// <summary>
         /// Archives the current log file now, so the next line starts a new file.
         /// </summary>
-        public void RotateNow()
-        {
-            lock (this.lockObj)
-            {
-                this.Rotate();
-            }
-        }
+        public void RotateNow() => this.fileLogger.RotateNow();
 
         /// <summary>
         /// The newest files of a folder matching a pattern, newest first; none when the folder is missing.
         /// </summary>
         public static IEnumerable<string> GetLatestFiles(string folder, string searchPattern, int maxCount)
         {
-            if (!Directory.Exists(folder))
-            {
-                return Enumerable.Empty<string>();
-            }
-
-            return new DirectoryInfo(folder).GetFiles(searchPattern)
-                .OrderByDescending(file => file.LastWriteTimeUtc)
-                .ThenByDescending(file => file.Name, StringComparer.Ordinal)
-                .Take(maxCount)
-                .Select(file => file.FullName)
-                .ToList();
+            return Directory.Exists(folder)
+                ? new DirectoryInfo(folder).GetFiles(searchPattern).OrderByDescending(file => file.LastWriteTimeUtc).Take(maxCount).Select(file => file.FullName).ToList()
+                : new List<string>();
         }
 
-        public void Dispose()
-        {
-        }
+        public void LogError(string messageFormat, params object[] args) => this.fileLogger.LogError(messageFormat, args);
 
-        protected override void Log(MessageType messageType, string message)
-        {
-            if (messageType == MessageType.Verbose && !this.IncludeVerbose)
-            {
-                return;
-            }
+        public void LogError(Exception exception, string messageFormat, params object[] args) => this.fileLogger.LogError(exception, messageFormat, args);
 
-            lock (this.lockObj)
-            {
-                try
-                {
-                    File.AppendAllText(this.LogFilename, message + Environment.NewLine, Encoding.UTF8);
-                    if (new FileInfo(this.LogFilename).Length > this.maxFileSizeInBytes)
-                    {
-                        this.Rotate();
-                    }
-                }
-                catch (IOException)
-                {
-                    // A log line that cannot be written is dropped; logging must not fail the caller.
-                }
-                catch (UnauthorizedAccessException)
-                {
-                }
-            }
-        }
+        public void LogWarning(string messageFormat, params object[] args) => this.fileLogger.LogWarning(messageFormat, args);
 
-        private void Rotate()
-        {
-            if (!File.Exists(this.LogFilename))
-            {
-                return;
-            }
+        public void Log(string messageFormat, params object[] args) => this.fileLogger.Log(messageFormat, args);
 
-            Directory.CreateDirectory(this.LogArchiveFolder);
-            string archiveBase = string.Format(CultureInfo.InvariantCulture, "{0}_{1:yyyyMMdd_HHmmss_fff}", Path.GetFileNameWithoutExtension(this.LogFilename), DateTime.Now);
-            string archive = Path.Combine(this.LogArchiveFolder, archiveBase + ".log");
-            for (int n = 1; File.Exists(archive); n++)
-            {
-                archive = Path.Combine(this.LogArchiveFolder, string.Format(CultureInfo.InvariantCulture, "{0}_{1}.log", archiveBase, n));
-            }
+        public void LogVerbose(string messageFormat, params object[] args) => this.fileLogger.LogVerbose(messageFormat, args);
 
-            File.Move(this.LogFilename, archive);
-
-            foreach (string old in GetLatestFiles(this.LogArchiveFolder, Path.GetFileNameWithoutExtension(this.LogFilename) + "*.*", int.MaxValue).Skip(this.archiveCount))
-            {
-                File.Delete(old);
-            }
-        }
+        public void Dispose() => this.fileLogger.Dispose();
     }
 }

@@ -1,36 +1,28 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using ElteLix.AssetManagement.Library.Logging;
+using ElteLix.PrintAgent.Logging;
 using AssetManagementLogger = ElteLix.AssetManagement.Library.Logging.Logger;
+using PrintAgentLogger = ElteLix.PrintAgent.Logging.Logger;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
 {
     /// <summary>
-    /// Logging of the agent programs: every message goes to each logger set up by one of the
-    /// Initialize* calls (file, trace, console), using the asset-management logger types.
+    /// Logging of the agent programs, on the print agent's logging (018 <c>ElteLix.PrintAgent.Logging</c>):
+    /// the Initialize* calls set up its loggers (file, trace, console) the way each program needs.
     /// </summary>
     public static class Logger
     {
+        private const long BytesPerKilobyte = 1024L;
         private const long BytesPerMegabyte = 1024L * 1024L;
         private static readonly object lockObj = new object();
-        private static List<ILogger> loggers = new List<ILogger>();
-        private static bool includeVerbose;
 
-        public static string SourceName { get; private set; }
+        public static string SourceName => PrintAgentLogger.SourceName;
 
         public static bool IncludeVerbose
         {
-            get => includeVerbose;
-            set
-            {
-                lock (lockObj)
-                {
-                    includeVerbose = value;
-                    loggers.ForEach(logger => logger.IncludeVerbose = value);
-                }
-            }
+            get => PrintAgentLogger.IncludeVerbose;
+            set => PrintAgentLogger.IncludeVerbose = value;
         }
 
         /// <summary>
@@ -41,18 +33,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
         {
             var configuration = AgentConfiguration.AgentConfiguration.Instance;
             var logging = configuration.Logging;
-            var newLoggers = new List<ILogger>();
+            var loggers = new List<ILogger>();
             if (logging.UseFileLog)
             {
-                newLoggers.Add(new FileLogger(sourceName, configuration.Product.ChooseWriteableDiagnosticsPath(), logging.MaxLogFileSizeInMb * BytesPerMegabyte, FileLogger.DefaultArchiveCount));
+                loggers.Add(new FileLogger(sourceName, configuration.Product.ChooseWriteableDiagnosticsPath(), logging.IncludeVerbose, logging.MaxLogFileSizeInMb * BytesPerMegabyte));
             }
 
             if (logging.UseTraceLog)
             {
-                newLoggers.Add(new TraceLogger(sourceName));
+                loggers.Add(new TraceLogger(sourceName, logging.IncludeVerbose));
             }
 
-            Initialize(sourceName, newLoggers, logging.IncludeVerbose);
+            Initialize(sourceName, loggers, logging.IncludeVerbose);
         }
 
         /// <summary>
@@ -61,85 +53,64 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
         public static void InitializeDefaultLoggingWithAssetManagement(string sourceName)
         {
             InitializeDefaultLogging(sourceName);
-            AssetManagementLogger.SetLogger(new ForwardingLogger());
+            AssetManagementLogger.SetLogger(new AssetManagementForwarder());
         }
 
         /// <summary>
-        /// Logging of the updater: a file in <paramref name="logFolder"/> keeping <paramref name="archiveCount"/>
-        /// archived files, plus the trace (system) log and the console when asked.
+        /// Logging of the updater: a verbose file log in <paramref name="logFolder"/> of at most
+        /// <paramref name="maxLogSizeInKb"/> KB a file, plus the trace (system) log and the console when asked.
         /// </summary>
-        public static void InitializeUpdaterLogging(string sourceName, string logFolder, bool useSyslog, bool useConsole, int archiveCount)
+        public static void InitializeUpdaterLogging(string sourceName, string logFolder, bool useSyslog, bool useConsole, int maxLogSizeInKb)
         {
-            var newLoggers = new List<ILogger> { new FileLogger(sourceName, logFolder, 32 * BytesPerMegabyte, archiveCount) };
+            var loggers = new List<ILogger> { new FileLogger(sourceName, logFolder, true, maxLogSizeInKb * BytesPerKilobyte) };
             if (useSyslog)
             {
-                newLoggers.Add(new TraceLogger(sourceName));
+                loggers.Add(new TraceLogger(sourceName, true));
             }
 
             if (useConsole)
             {
-                newLoggers.Add(new ConsoleLogger(sourceName, true));
+                loggers.Add(new ConsoleLogger(sourceName));
             }
 
-            Initialize(sourceName, newLoggers, true);
+            Initialize(sourceName, loggers, true);
         }
 
-        public static ILogger[] GetLoggers()
+        public static ILogger[] GetLoggers() => PrintAgentLogger.GetLoggers();
+
+        public static void Log(string messageFormat, params object[] args) => PrintAgentLogger.Log(messageFormat, args);
+
+        public static void LogVerbose(string messageFormat, params object[] args) => PrintAgentLogger.LogVerbose(messageFormat, args);
+
+        public static void LogError(string messageFormat, params object[] args) => PrintAgentLogger.LogError(messageFormat, args);
+
+        public static void LogError(Exception exception, string messageFormat = null, params object[] args) => PrintAgentLogger.LogError(exception, messageFormat, args);
+
+        private static void Initialize(string sourceName, List<ILogger> loggers, bool includeVerbose)
         {
             lock (lockObj)
             {
-                return loggers.ToArray();
-            }
-        }
+                var previous = PrintAgentLogger.GetLoggers();
 
-        public static void Log(string messageFormat, params object[] args)
-        {
-            foreach (var logger in GetLoggers())
-            {
-                logger.Log(messageFormat, args);
-            }
-        }
+                // The first logger replaces the current ones; a program that logs nowhere keeps a
+                // silent trace logger only to carry its source name.
+                var first = loggers.FirstOrDefault() ?? new TraceLogger(sourceName, false);
+                PrintAgentLogger.InitializeDefaultLogging(first);
+                loggers.Skip(1).ToList().ForEach(PrintAgentLogger.AddLogger);
+                if (loggers.Count == 0)
+                {
+                    PrintAgentLogger.RemoveLogger(first);
+                }
 
-        public static void LogVerbose(string messageFormat, params object[] args)
-        {
-            foreach (var logger in GetLoggers())
-            {
-                logger.LogVerbose(messageFormat, args);
-            }
-        }
-
-        public static void LogError(string messageFormat, params object[] args)
-        {
-            foreach (var logger in GetLoggers())
-            {
-                logger.LogError(messageFormat, args);
-            }
-        }
-
-        public static void LogError(Exception exception, string messageFormat = null, params object[] args)
-        {
-            foreach (var logger in GetLoggers())
-            {
-                logger.LogError(exception, messageFormat ?? string.Empty, args);
-            }
-        }
-
-        private static void Initialize(string sourceName, List<ILogger> newLoggers, bool verbose)
-        {
-            lock (lockObj)
-            {
-                loggers.OfType<IDisposable>().ToList().ForEach(logger => logger.Dispose());
-                SourceName = sourceName;
-                loggers = newLoggers;
-                includeVerbose = verbose;
-                loggers.ForEach(logger => logger.IncludeVerbose = verbose);
+                PrintAgentLogger.IncludeVerbose = includeVerbose;
+                previous.OfType<IDisposable>().ToList().ForEach(logger => logger.Dispose());
             }
         }
 
         /// <summary>
         /// Hands the asset-management library's messages to these loggers.
         /// </summary>
-        private sealed class ForwardingLogger : ILogger
+        private sealed class AssetManagementForwarder : AssetManagement.Library.Logging.ILogger
         {
             public bool IncludeVerbose
             {
@@ -156,6 +127,20 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
             public void LogError(string messageFormat, params object[] args) => Logger.LogError(messageFormat, args);
 
             public void LogError(Exception exception, string messageFormat, params object[] args) => Logger.LogError(exception, messageFormat, args);
+        }
+
+        /// <summary>
+        /// Writes the updater's log lines to the console.
+        /// </summary>
+        private sealed class ConsoleLogger : FormattedLogger
+        {
+            public ConsoleLogger(string sourceName)
+            {
+                this.SourceName = sourceName;
+                this.IncludeVerbose = true;
+            }
+
+            protected override void Log(MessageType messageType, string message) => Console.WriteLine(message);
         }
     }
 }

@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyTitle("ElteLix.PrintAgent.Server")]
+[assembly: AssemblyVersion("1.0.0.0")]
