@@ -64,14 +64,14 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
 
                 var printer = batch.Element(XName.Get("LogicalPrinterBatch", NamespaceConstants.LogicalPrinterBatch)).Element(Lp + "LogicalPrinter");
                 Assert.Equal("6.0", (string)printer.Attribute("Version"));
-                Assert.Equal("Laser 5", (string)printer.Element("PrinterName"));
-                Assert.Equal("IP_10.0.0.5,LPT1:", (string)printer.Element("PortName"));
-                Assert.Equal("LASER5", (string)printer.Element("ShareName"));
-                Assert.Equal(@"\\PRINT01", (string)printer.Element("ServerName"));
-                Assert.Equal("next to  the lift", (string)printer.Element("Comments"));
-                Assert.Equal("true", (string)printer.Element("ColorCapable"));
-                Assert.Equal("Generic PCL", (string)printer.Element("DriverName"));
-                Assert.Equal("winprint", (string)printer.Element("PrintProcessorName"));
+                Assert.Equal("Laser 5", (string)printer.Element(Lp + "PrinterName"));
+                Assert.Equal("IP_10.0.0.5,LPT1:", (string)printer.Element(Lp + "PortName"));
+                Assert.Equal("LASER5", (string)printer.Element(Lp + "ShareName"));
+                Assert.Equal(@"\\PRINT01", (string)printer.Element(Lp + "ServerName"));
+                Assert.Equal("next to  the lift", (string)printer.Element(Lp + "Comments"));
+                Assert.Equal("true", (string)printer.Element(Lp + "ColorCapable"));
+                Assert.Equal("Generic PCL", (string)printer.Element(Lp + "DriverName"));
+                Assert.Equal("winprint", (string)printer.Element(Lp + "PrintProcessorName"));
                 Assert.Empty(batch.Element(XName.Get("PrintJobBatch", NamespaceConstants.PrintJobBatch)).Elements());
             }
             finally
@@ -112,26 +112,27 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
             {
                 new PrintJobInfo(job, "/spool/" + guid + ".spl", guid).WriteXml(writer);
             }
+            // The child elements carry no prefix, so they are in the PrintJob namespace too.
             var printJob = XElement.Parse(text.ToString());
 
             Assert.Equal(Pj + "PrintJob", printJob.Name);
             Assert.Equal("7.4", (string)printJob.Attribute("Version"));
-            Assert.Equal(guid.ToString(), (string)printJob.Element("JobGuid"));
-            Assert.Equal("alice", (string)printJob.Element("UserName"));
-            Assert.Equal(submitted, DateTime.Parse((string)printJob.Element("JobTimeUtc")).ToUniversalTime());
-            Assert.Equal("2", (string)printJob.Element("JobSize"));
-            Assert.Equal("Quarterly report.docx", (string)printJob.Element("JobName"));
-            Assert.Equal("RAW", (string)printJob.Element("JobDataType"));
+            Assert.Equal(guid.ToString(), (string)printJob.Element(Pj + "JobGuid"));
+            Assert.Equal("alice", (string)printJob.Element(Pj + "UserName"));
+            Assert.Equal(submitted, DateTime.Parse((string)printJob.Element(Pj + "JobTimeUtc")).ToUniversalTime());
+            Assert.Equal("2", (string)printJob.Element(Pj + "JobSize"));
+            Assert.Equal("Quarterly report.docx", (string)printJob.Element(Pj + "JobName"));
+            Assert.Equal("RAW", (string)printJob.Element(Pj + "JobDataType"));
 
-            var info = printJob.Element("WindowsPrintInfo");
-            Assert.Equal("4", (string)info.Element("JobInfoPages"));
-            Assert.Equal("3", (string)info.Element("DevModeCopies"));
-            Assert.Equal("1", (string)info.Element("DevModeDuplex"));
-            Assert.Equal("1", (string)info.Element("DevModeTumble"));
-            Assert.Equal("0", (string)info.Element("DevModeColor"));
-            Assert.Equal("0", (string)info.Element("DevModePrintQuality"));
-            Assert.Null(info.Element("DevModePaperSize"));
-            Assert.Null(info.Element("AttributeInfoPagesPerSide"));
+            var info = printJob.Element(Pj + "WindowsPrintInfo");
+            Assert.Equal("4", (string)info.Element(Pj + "JobInfoPages"));
+            Assert.Equal("3", (string)info.Element(Pj + "DevModeCopies"));
+            Assert.Equal("1", (string)info.Element(Pj + "DevModeDuplex"));
+            Assert.Equal("1", (string)info.Element(Pj + "DevModeTumble"));
+            Assert.Equal("0", (string)info.Element(Pj + "DevModeColor"));
+            Assert.Equal("0", (string)info.Element(Pj + "DevModePrintQuality"));
+            Assert.Null(info.Element(Pj + "DevModePaperSize"));
+            Assert.Null(info.Element(Pj + "AttributeInfoPagesPerSide"));
         }
     }
 }

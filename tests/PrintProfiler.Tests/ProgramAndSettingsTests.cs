@@ -1,5 +1,5 @@
 using System;
-using System.Reflection;
+using System.Diagnostics;
 using ElteLix.Library;
 using Microsoft.Win32;
 using Xunit;
@@ -18,19 +18,39 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
             TestSupport.DeleteTrackerKey();
         }
 
-        static int RunMain()
+        /// <summary> Starts PrintProfiler.exe as its own process (with mono when the tests run under Mono). </summary>
+        static int RunProgram(out string error)
         {
-            return (int)typeof(Profiler).Assembly.GetType("ElteLix.PrintAgent.PrintTracker.Program")
-                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var exe = typeof(Profiler).Assembly.Location;
+            var onMono = Type.GetType("Mono.Runtime") != null;
+            var start = new ProcessStartInfo(onMono ? "mono" : exe, onMono ? "\"" + exe + "\"" : string.Empty)
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(start))
+            {
+                error = process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                return process.ExitCode;
+            }
         }
 
         [Fact]
         public void StartExitsWithOneWhileTheProfilerIsNotEnabled()
         {
-            Assert.Equal(1, RunMain());
+            string error;
+            Assert.Equal(1, RunProgram(out error));
+            Assert.Contains("The profiler is not enabled.", error);
 
+            RegistryOperations.CreateRegistryKey(Settings.ProfilerRegistryKey);
             RegistryOperations.WriteRegistryValue(Settings.ProfilerRegistryKey, Resources.Registry.EnabledValue, 0, RegistryValueKind.DWord);
-            Assert.Equal(1, RunMain());
+            Assert.Equal(1, RunProgram(out error));
+
+            // Enabled, the start goes on to the profiler, which fails here for want of a spool folder.
+            RegistryOperations.WriteRegistryValue(Settings.ProfilerRegistryKey, Resources.Registry.EnabledValue, 1, RegistryValueKind.DWord);
+            Assert.Equal(2, RunProgram(out error));
+            Assert.Contains("An error occurred while attempting to run the profiler", error);
         }
 
         [Fact]
@@ -47,6 +67,8 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
             Assert.Equal(string.Empty, Settings.JobTag);
             Assert.Empty(Settings.StalledJobPurgeStates);
 
+            RegistryOperations.CreateRegistryKey(profilerKey + @"\StalledJobPurgeStates");
+            RegistryOperations.CreateRegistryKey(TestSupport.TrackerRootKey + @"\FaultTolerance");
             RegistryOperations.WriteRegistryValue(profilerKey, "MaxPrintJobProcessingFailures", 7, RegistryValueKind.DWord);
             RegistryOperations.WriteRegistryValue(profilerKey, "MissedJobPollPeriod", "00:00:30", RegistryValueKind.String);
             RegistryOperations.WriteRegistryValue(profilerKey, "<TAG>", " (OM)", RegistryValueKind.String);
@@ -66,6 +88,8 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
         public void FaultedIsOnlyRecordedWhileFaultCheckingIsEnabled()
         {
             var faultToleranceKey = TestSupport.TrackerRootKey + @"\FaultTolerance";
+            RegistryOperations.CreateRegistryKey(faultToleranceKey);
+            RegistryOperations.CreateRegistryKey(Settings.ProfilerRegistryKey);
             RegistryOperations.WriteRegistryValue(faultToleranceKey, "FaultCheckingEnabled", 0, RegistryValueKind.DWord);
 
             Settings.ProfilerFaulted = false;

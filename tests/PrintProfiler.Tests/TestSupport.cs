@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using ElteLix.Library;
 using Microsoft.Win32;
 using Xunit;
@@ -31,14 +32,18 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
             return path;
         }
 
-        /// <summary> A printer as EnumPrinters/GetPrinter level 2 describes it; no spooler call is made. </summary>
+        /// <summary>
+        /// A printer as GetPrinter level 2 describes it. Made without its constructor, which also
+        /// looks the printer up in System.Drawing's printer settings (CUPS under Mono).
+        /// </summary>
         public static PrinterInformation Printer(NativeMethods.PRINTER_INFO_2 info, bool colorCapable)
         {
-            var printer = (PrinterInformation)typeof(PrinterInformation)
-                .GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(NativeMethods.PRINTER_INFO_2) }, null)
-                .Invoke(new object[] { info });
+            var printer = (PrinterInformation)FormatterServices.GetUninitializedObject(typeof(PrinterInformation));
+            const BindingFlags fields = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(PrinterInformation).GetField("printerInfo2", fields).SetValue(printer, info);
+            typeof(PrinterInformation).GetField("printerInfoLevel", fields).SetValue(printer, 2);
             // DeviceCapabilities is winspool's: the answer it would give is set beforehand.
-            typeof(PrinterInformation).GetField("colorCapable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(printer, (bool?)colorCapable);
+            typeof(PrinterInformation).GetField("colorCapable", fields).SetValue(printer, (bool?)colorCapable);
             return printer;
         }
 
