@@ -8,6 +8,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Updater.Notification;
 using ElteLix.ManagedPrintServices.Client.Agent.Updater.Properties;
 using ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared;
 using ElteLix.Library;
+using ServiceOperations = ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities.ServiceOperations;
 using System;
 using System.Diagnostics;
 using System.Globalization;

@@ -10,6 +10,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.TaskActions;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
     {

@@ -13,6 +13,8 @@ using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configurat
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Converters;
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Events;
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models;
+using DiscoverySettings = ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models.DiscoverySettings;
+using ProxyType = ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration.ProxyType;
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Properties;
 using System;
 using System.Collections.Generic;
@@ -439,7 +441,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
                     // A custom proxy is configured after the channel manager is created. The
                     // channel only receives the useWebProxy flag.
-                    if (proxyConfiguration.ProxyType == ProxyType.Custom)
+                    if (proxyConfiguration.ProxyType == ProxyType.CustomWebProxy)
                     {
                         AgentConfiguration.Instance.Communication.Proxy.ConfigureCustomWebProxy();
                     }

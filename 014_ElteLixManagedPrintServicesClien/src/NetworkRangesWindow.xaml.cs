@@ -14,6 +14,7 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration;
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Controls;
 using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models;
+using DiscoverySettings = ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models.DiscoverySettings;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 {

@@ -7,7 +7,6 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 	using AssetManagement.Library;
 	using AssetManagement.Library.ExtensionMethods;
 	using Common.DeviceProcessing;
-	using Common.Extensions;
 	using Common.Logging;
 	using Contracts.DeviceInformation;
 	using Contracts.TaskActions.Configuration;

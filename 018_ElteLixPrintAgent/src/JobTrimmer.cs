@@ -169,13 +169,13 @@ namespace ElteLix.PrintAgent
                 }
 
                 // A property is descended into only when its value was left unchanged. A hashed or
-                // omitted object is replaced as a whole, and only types whose namespace starts
-                // with "Evritro" are walked into.
+                // omitted object is replaced as a whole, and only the agent's own contract types
+                // (namespace ElteLix.PrintAgent...) are walked into.
                 if (oldValue != newValue)
                 {
                     prop.SetValue(obj, newValue, null);
                 }
-                else if (prop.PropertyType.Namespace.StartsWith("Evritro"))
+                else if (prop.PropertyType.Namespace.StartsWith("ElteLix.PrintAgent"))
                 {
                     Trim(oldValue, name, recursionTtl - 1);
                 }

@@ -159,7 +159,8 @@ namespace ElteLix.PrintAgent
                                 select file).Take(10));
             }
 
-            foreach (var userDir in Directory.GetDirectories("/Users"))
+            // Utilities.MacOS is also true on other Unix systems, which have no /Users.
+            foreach (var userDir in Directory.Exists("/Users") ? Directory.GetDirectories("/Users") : new string[0])
             {
                 var sha256 = new SHA256CryptoServiceProvider();
                 // The user folder name is hashed the same way as above, so user names do not

@@ -54,12 +54,17 @@ namespace ElteLix.PrintAgent
 
         public void SaveToRegistry()
         {
-            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryKeyName);
-            key.SetValue("StartTime", runStartTime.ToString());
-            key.SetValue("EndTime", runEndTime.ToString());
-            key.SetValue("Period", period.ToString());
-            key.SetValue("RetryCount", maxRetryCount.ToString());
-            key.Close();
+            // Schedule runs on the caller and again at once on the timer thread; one writer at a
+            // time (Mono's registry drops a key shared by two open handles when one closes).
+            lock (this)
+            {
+                RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryKeyName);
+                key.SetValue("StartTime", runStartTime.ToString());
+                key.SetValue("EndTime", runEndTime.ToString());
+                key.SetValue("Period", period.ToString());
+                key.SetValue("RetryCount", maxRetryCount.ToString());
+                key.Close();
+            }
         }
 
         protected virtual void Dispose(bool disposing)

@@ -1,5 +1,6 @@
 // Stand-in of the MPS server (not the product's server): the registration and agents REST APIs of
-// the agent contracts on 127.0.0.1, answering from what agents send and what is put into its data folder.
+// the agent contracts (XML bodies as WCF web hosting writes them) on 127.0.0.1, served by an
+// HttpListener, answering from what agents send and what is put into its data folder.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,8 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
-using System.ServiceModel;
-using System.ServiceModel.Web;
+using System.Threading;
 using System.Text;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.DeviceInformation;
@@ -19,38 +19,19 @@ using Tasks = ElteLix.ManagedPrintServices.Client.Agent.Contracts.Tasks;
 namespace ElteLix.ManagedPrintServices.Server
 {
     /// <summary>
-    /// The registration API plus the server test (<c>GET AgentRegistration/Ping</c>).
-    /// </summary>
-    [ServiceContract(Namespace = AgentDataContract.Namespace)]
-    public interface IRegistrationEndpoint : IAgentRegistrationService
-    {
-        [OperationContract]
-        [WebGet(UriTemplate = "Ping")]
-        Stream Ping();
-    }
-
-    /// <summary>
-    /// Files the server hands out (<c>GET Downloads/{file}</c>, the download links of agent updates).
-    /// </summary>
-    [ServiceContract(Namespace = AgentDataContract.Namespace)]
-    public interface IDownloadEndpoint
-    {
-        [OperationContract]
-        [WebGet(UriTemplate = "{file}")]
-        Stream Download(string file);
-    }
-
-    /// <summary>
     /// Data folder: <c>CustomerKeys.xml</c> (the customer's keys, made on first start), <c>agents.xml</c>
     /// (registered agents); put in by the operator: <c>tasks.xml</c>, <c>snmpconfigurations.xml</c>
     /// (plain passwords; RSA-encrypted with the customer key when served), <c>collectorrules/&lt;version&gt;.zip</c>,
     /// <c>downloads.xml</c> (AgentDownload[]) and <c>downloads/</c>; written from what agents send:
     /// <c>uploads/&lt;agent&gt;/&lt;kind&gt;/&lt;correlation&gt;/&lt;file&gt;</c>, <c>devices/&lt;agent&gt;-&lt;source&gt;.xml</c>.
+    /// Also <c>GET AgentRegistration/Ping</c> (the server test) and <c>GET Downloads/{file}</c> (update download links).
+    /// Mono's WCF web stack cannot carry the raw Stream bodies of the agents API, so requests are dispatched here by route.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
-    public sealed class MpsServerStub : IMetersAndAlertsService, IRegistrationEndpoint, IDownloadEndpoint, IDisposable
+    public sealed partial class MpsServerStub : IMetersAndAlertsService, IAgentRegistrationService, IDisposable
     {
-        private readonly List<WebServiceHost> hosts = new List<WebServiceHost>();
+        [ThreadStatic]
+        private static HttpListenerContext current;
+        private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, AgentRegistrationResponse> agents;
 
         public MpsServerStub(string serverUrl, string dataFolder, string cloudConnectorUrl)
@@ -103,23 +84,29 @@ namespace ElteLix.ManagedPrintServices.Server
 
         public void Start()
         {
-            this.Open(typeof(IMetersAndAlertsService), "Agents");
-            this.Open(typeof(IRegistrationEndpoint), "AgentRegistration");
-            this.Open(typeof(IDownloadEndpoint), "Downloads");
+            this.listener.Prefixes.Add(this.ServerUrl);
+            this.listener.Start();
+            new Thread(this.Listen) { IsBackground = true, Name = "MPS server" }.Start();
         }
 
         public void Dispose()
         {
-            this.hosts.ForEach(host => host.Abort());
+            this.listener.Close();
         }
 
         public static void Save<T>(T value, string file)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var previous = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
             using (var stream = File.Create(file))
             {
                 new DataContractSerializer(typeof(T)).WriteObject(stream, value);
             }
+
+            // HTTP dates hold whole seconds: each version gets a later second than the one before,
+            // so an agent's If-Modified-Since sees the change.
+            var now = DateTime.UtcNow;
+            File.SetLastWriteTimeUtc(file, previous.AddSeconds(1) > now ? previous.AddSeconds(1) : now);
         }
 
         public static T Load<T>(string file)
@@ -132,7 +119,7 @@ namespace ElteLix.ManagedPrintServices.Server
 
         public Stream Ping()
         {
-            WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain";
+            current.Response.ContentType = "text/plain";
             return new MemoryStream(Encoding.UTF8.GetBytes("OK"));
         }
 
@@ -201,10 +188,10 @@ namespace ElteLix.ManagedPrintServices.Server
                 return null;
             }
 
-            Version.TryParse(version ?? "", out Version current);
+            Version.TryParse(version ?? "", out Version loaded);
             var newest = (Directory.Exists(this.CollectorRulesFolder) ? Directory.GetFiles(this.CollectorRulesFolder, "*.zip") : new string[0])
                 .Select(file => Version.TryParse(Path.GetFileNameWithoutExtension(file), out Version v) ? Tuple.Create(v, file) : null)
-                .Where(rules => rules != null && (current == null || rules.Item1 > current))
+                .Where(rules => rules != null && (loaded == null || rules.Item1 > loaded))
                 .OrderByDescending(rules => rules.Item1)
                 .FirstOrDefault();
             if (newest == null)
@@ -212,7 +199,7 @@ namespace ElteLix.ManagedPrintServices.Server
                 return Fail<Stream>(HttpStatusCode.NotModified);
             }
 
-            var response = WebOperationContext.Current.OutgoingResponse;
+            var response = current.Response;
             response.Headers["AgentRulesVersion"] = newest.Item1.ToString();
             response.ContentType = "application/zip";
             Log("Agent {0} (rules {1}) gets collector rules {2}", agentGuid, version, newest.Item1);
@@ -319,7 +306,7 @@ namespace ElteLix.ManagedPrintServices.Server
                 return Fail<Stream>(HttpStatusCode.NotFound);
             }
 
-            WebOperationContext.Current.OutgoingResponse.ContentType = "application/octet-stream";
+            current.Response.ContentType = "application/octet-stream";
             Log("Download of '{0}'", file);
             return File.OpenRead(path);
         }
@@ -339,7 +326,7 @@ namespace ElteLix.ManagedPrintServices.Server
         /// </summary>
         private bool Authorized(string agentGuid)
         {
-            string authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
+            string authorization = current.Request.Headers["Authorization"];
             lock (this.agents)
             {
                 if (this.agents.TryGetValue(agentGuid ?? "", out var agent)
@@ -360,7 +347,6 @@ namespace ElteLix.ManagedPrintServices.Server
         /// </summary>
         private T Serve<T>(string file) where T : class
         {
-            var context = WebOperationContext.Current;
             if (!File.Exists(file))
             {
                 return Fail<T>(HttpStatusCode.NotFound);
@@ -368,13 +354,13 @@ namespace ElteLix.ManagedPrintServices.Server
 
             var modified = File.GetLastWriteTimeUtc(file);
             modified = new DateTime(modified.Ticks - modified.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
-            DateTime? since = context.IncomingRequest.IfModifiedSince?.ToUniversalTime();
-            if (since.HasValue && modified <= since.Value)
+            if (DateTime.TryParse(current.Request.Headers["If-Modified-Since"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime since)
+                && modified <= since)
             {
                 return Fail<T>(HttpStatusCode.NotModified);
             }
 
-            context.OutgoingResponse.LastModified = modified;
+            current.Response.Headers[HttpResponseHeader.LastModified] = modified.ToString("R", CultureInfo.InvariantCulture);
             lock (this.agents)
             {
                 return Load<T>(file);
@@ -396,10 +382,7 @@ namespace ElteLix.ManagedPrintServices.Server
 
         private static T Fail<T>(HttpStatusCode status) where T : class
         {
-            // Mono's System.ServiceModel.Web has no WebFaultException: set the status directly.
-            var response = WebOperationContext.Current.OutgoingResponse;
-            response.StatusCode = status;
-            response.SuppressEntityBody = true;
+            current.Response.StatusCode = (int)status;
             return null;
         }
 
@@ -427,14 +410,6 @@ namespace ElteLix.ManagedPrintServices.Server
                     PublicKey = rsa.ToXmlString(false),
                 };
             }
-        }
-
-        private void Open(Type contract, string path)
-        {
-            var host = new WebServiceHost(this, new Uri(this.ServerUrl + path));
-            host.AddServiceEndpoint(contract, new WebHttpBinding { MaxReceivedMessageSize = 64 * 1024 * 1024 }, "");
-            host.Open();
-            this.hosts.Add(host);
         }
     }
 }

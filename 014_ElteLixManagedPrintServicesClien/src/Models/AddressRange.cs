@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 
-using ElteLix.ManagedPrintServices.Client.Agent.Discovery.Infrastructure;
 
 using ElteLix.AssetManagement.Library.IPAddressEnumeration;
 using ElteLix.AssetManagement.Library.Networking;

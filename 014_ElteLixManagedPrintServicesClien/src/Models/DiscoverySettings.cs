@@ -8,7 +8,6 @@ using ElteLix.AssetManagement.Library.IPAddressEnumeration;
 using ElteLix.AssetManagement.Snmp;
 using ElteLix.ManagedPrintServices.Client.Agent.Common;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Extensions;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.Tasks;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration;

@@ -16,7 +16,8 @@ namespace ElteLix.PrintAgent.AgentStatus
 
         public bool Execute(object arg)
         {
-            RemoteLogTransferer.Initiate((arg as Contracts.AgentSettings.RemoteLogTransfer), lifetimeEvents);
+            // A server action (ActionProcessor) hands in no settings object: the action itself is the request.
+            RemoteLogTransferer.Initiate((arg as Contracts.AgentSettings.RemoteLogTransfer) ?? new Contracts.AgentSettings.RemoteLogTransfer(), lifetimeEvents);
             // False means no service stop is pending, so the caller goes on to process downloads.
             return false;
         }

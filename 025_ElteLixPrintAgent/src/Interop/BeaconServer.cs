@@ -68,8 +68,11 @@ namespace ElteLix.PrintAgent.Interop
                 }
 
                 JobParser.CollectSnmpInfo(job.Printer.Destination);
-                var informationProtection = InformationProtectionManager.Instance.ResolveInformationProtection(job.User, false)
-                    ?? settings.InformationProtection;
+                // Per-user and per-region protection comes from the secure print service; without it
+                // the settings' protection applies.
+                var informationProtection = settings.SecurePullPrint?.Enabled == true
+                    ? InformationProtectionManager.Instance.ResolveInformationProtection(job.User, false)
+                    : settings.InformationProtection;
                 JobParser.ApplyOpenIdEmail(job);
                 JobParser.TrimJob(job, informationProtection);
 

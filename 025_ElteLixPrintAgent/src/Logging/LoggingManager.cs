@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using System;
 using SolmeLio.SerilogUtilities;
+using ElteLix.Library;
 
 namespace ElteLix.PrintAgent.Logging
 {
@@ -72,7 +73,7 @@ namespace ElteLix.PrintAgent.Logging
 
         private void ReadSettings()
         {
-            var newServiceLogLevel = Utilities.MacOS ? LoggingLevel.Error : SettingsManager.Instance.SppService.Advanced.Logging.LoggingLevel;
+            var newServiceLogLevel = Utilities.MacOS ? LoggingLevel.Error : SettingsManager.Instance.Settings.RemoteDiagnosticsControl?.ServiceLoggingLevel;
             var newInjectedLogLevel = (_currentInjectedLoggingLevel?.ToString()?.ToLower() == "none") ? _currentInjectedLoggingLevel : LoggingLevel.Error;
 
             ChangeLogging(newServiceLogLevel, newInjectedLogLevel);

@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using System.Security;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Service;
+using BrandingHelper = ElteLix.PrintAgent.BrandingHelper;
 
 namespace SecurePullPrint.Service.Windows
 {

@@ -106,7 +106,7 @@ namespace SecurePullPrint.Service.Windows
                     {
                         try
                         {
-                            CustomizedDomain = ElteLix.SecurePullPrint.Service.SecurityUtil.Unprotect( domainEncrypted );
+                            CustomizedDomain = ElteLix.PrintAgent.SecurityUtil.Unprotect( domainEncrypted );
                         }
                         catch( Exception )
                         {

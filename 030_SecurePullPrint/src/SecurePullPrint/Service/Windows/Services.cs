@@ -8,6 +8,8 @@ using System.Net;
 using System.Net.NetworkInformation;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Service;
+using BrandingHelper = ElteLix.PrintAgent.BrandingHelper;
+using ServiceOperations = ElteLix.SecurePullPrint.Core.ServiceOperations;
 using ElteLix.SecurePullPrint.Service.OsSpecific;
 using Microsoft.Win32;
 using ElteLix.Library;

@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Service;
+using BrandingHelper = ElteLix.PrintAgent.BrandingHelper;
 using ElteLix.SecurePullPrint.Service.OsSpecific;
 
 namespace SecurePullPrint.Service.Windows
