@@ -48,6 +48,7 @@ namespace ElteLix.PrintAgent.Interop
             PrintAgentController.Start();
             JobUploadProcessing.Start();
             SnmpConfigurationsManager.Instance.RefreshSettings();
+            Logging.LoggingManager.Start();
             PrintAgentController.LifetimeEvents.RaiseServiceStarting();
         }
 

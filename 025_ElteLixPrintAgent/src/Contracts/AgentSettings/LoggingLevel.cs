@@ -23,6 +23,18 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
 		/// <summary>
 		/// Verbose information
 		/// </summary>
-        Verbose
+        Verbose,
+
+        /// <summary>
+        /// The names LoggingManager uses for the tracing levels: Error, Info and Trace are the levels
+        /// above; Debug is Info plus the page-counter trace.
+        /// </summary>
+        Error = ErrorsOnly,
+
+        Info = Default,
+
+        Trace = Verbose,
+
+        Debug
     }
 }
