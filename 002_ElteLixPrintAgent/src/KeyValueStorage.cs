@@ -51,7 +51,7 @@ namespace ElteLix.PrintAgent
 		public string ReadString(StorageType storageType, string key, bool throwOnError = false)
 		{
 			// Any storage type other than VOLATILE reads the main settings.
-			NSMutableDictionary? settings = (storageType == StorageType.VOLATILE) ? volatileSettings : mainSettings;
+			NSMutableDictionary? settings = (storageType == StorageType.Volatile) ? volatileSettings : mainSettings;
 			lock (settings)
 			{
 				return ReadString(settings, key, throwOnError);
@@ -66,7 +66,7 @@ namespace ElteLix.PrintAgent
 		{
 			try
 			{
-				return ReadString(StorageType.PERSISTENT, key, true);
+				return ReadString(StorageType.Main, key, true);
 			}
 			catch
 			{
@@ -81,7 +81,7 @@ namespace ElteLix.PrintAgent
 		public void WriteString(StorageType storageType, string key, string? value)
 		{
 			value ??= "";
-			if (storageType == StorageType.VOLATILE)
+			if (storageType == StorageType.Volatile)
 			{
 				lock (volatileSettings)
 				{

@@ -9,7 +9,7 @@ namespace ElteLix.PrintAgent
     /// <summary>
     /// Byte, string and stream helpers used by SecurityUtil and SaltedProtectData.
     /// </summary>
-    internal static class CryptoExtensions
+    internal static partial class CryptoExtensions
     {
         public static byte[] Base64Decode(this string base64) => Convert.FromBase64String(base64);
 

@@ -14,7 +14,15 @@ namespace ElteLix.PrintAgent
         /// <summary>
         /// Volatile storage.
         /// </summary>
-        Volatile
+        Volatile,
+        /// <summary>
+        /// Machine-wide storage (the Mac hosts' plist).
+        /// </summary>
+        Machine,
+        /// <summary>
+        /// Local storage (the Mac hosts' plist).
+        /// </summary>
+        Local
     }
 
     /// <summary>

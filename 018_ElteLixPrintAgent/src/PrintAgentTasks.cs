@@ -71,6 +71,10 @@ namespace ElteLix.PrintAgent
     {
         public override TimeSpan Period => TimeSpan.FromMinutes(1);
 
-        public override void Run() => JobUploadProcessing.Pump();
+        public override void Run()
+        {
+            AutomaticHrFileUpload.Pump();
+            JobUploadProcessing.Pump();
+        }
     }
 }

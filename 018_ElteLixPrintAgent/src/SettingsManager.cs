@@ -309,6 +309,52 @@ namespace ElteLix.PrintAgent
             }
         }
 
+        /// <summary>
+        /// HR integration is on when the settings carry Active Directory settings.
+        /// </summary>
+        public bool IsHRIntegrationEnabled()
+        {
+            return SettingsLoaded && !string.IsNullOrEmpty(Settings.ActiveDirectorySettings);
+        }
+
+        /// <summary>
+        /// The HR integration settings of the server: its ActiveDirectorySettings XML, read; null without.
+        /// </summary>
+        public object HrIntegrationSettings
+        {
+            get
+            {
+                string xml = Settings.ActiveDirectorySettings;
+                return string.IsNullOrEmpty(xml) ? null : DirectoryService.ActiveDirectorySettings.LoadSettings(xml);
+            }
+        }
+
+        /// <summary>
+        /// Gives each AD field the protection type the agent's information protection sets for
+        /// one of its mapped properties.
+        /// </summary>
+        public static void ApplyInformationProtection(DirectoryService.ActiveDirectorySettings adSettings)
+        {
+            var fields = instance.SettingsLoaded ? instance.Settings.InformationProtection?.Fields : null;
+            if (fields == null || adSettings.Fields == null)
+                return;
+            foreach (var field in adSettings.Fields)
+            {
+                var match = fields.FirstOrDefault(f => field.Mappings != null && field.Mappings.SelectMany(m => m.GetMappingProperties())
+                    .Any(p => string.Equals(p, f.Field, StringComparison.OrdinalIgnoreCase)));
+                if (match != null)
+                    field.ProtectionType = match.Type;
+            }
+        }
+
+        /// <summary>
+        /// Writes the current settings to the encrypted settings cache.
+        /// </summary>
+        public static void WriteSettings()
+        {
+            SettingCache.SaveSettingsToFileNoThrow(instance.Settings);
+        }
+
         public bool SettingsLoaded
         {
             get
@@ -361,7 +407,7 @@ namespace ElteLix.PrintAgent
                         },
                         UserLookup = true,
                     },
-                    DeviceMonitoring = new DeviceMonitoring()
+                    DeviceMonitoring = new AgentSettings.DeviceMonitoring()
                     {
                         Mode = "Passive",
                     },
@@ -401,11 +447,11 @@ namespace ElteLix.PrintAgent
                             settings.JobTracking = new JobTracking();
                             settings.NormalizationRules = "";
                             settings.SNMP = new AgentSettings.Snmp();
-                            settings.DeviceMonitoring = new DeviceMonitoring();
+                            settings.DeviceMonitoring = new AgentSettings.DeviceMonitoring();
 
                             if (isBlueprintServerlessOperatingMode)
                             {
-                                settings.SecurePullPrint = new SecurePullPrint();
+                                settings.SecurePullPrint = new AgentSettings.SecurePullPrint();
                                 settings.SecurePullPrint.Enabled = true;
                             }
 
@@ -544,7 +590,7 @@ namespace ElteLix.PrintAgent
             }
 
 
-            private static void SaveSettingsToFileNoThrow(AgentSettings.Settings settings)
+            internal static void SaveSettingsToFileNoThrow(AgentSettings.Settings settings)
             {
                 try
                 {

@@ -1,5 +1,5 @@
 using System.IO;
-using ElteLix.SecurePullPrint.Core;
+using static ElteLix.PrintAgent.Communication.Channels;
 
 namespace ElteLix.PrintAgent
 {
@@ -9,12 +9,11 @@ namespace ElteLix.PrintAgent
     {
         public static PostStatus UploadSettings(string username, string password, string adsettings)
         {
-            using (BeaconHelper beaconHelper = new BeaconHelper(username, password))
-            using (Stream stream = BeaconHelper.Serialize(adsettings))
             {
-                IBeaconService beaconService = beaconHelper.BeaconService;
+                IBeaconService beaconService = BeaconService;
 
-                return beaconService.UploadAdSettings(Agent.Hostname, stream, out _);
+                beaconService.PutActiveDirectorySettings(new PutSettingsRequest { SchemaVersion = new System.Version(1, 0), UserName = username, Password = password, Settings = adsettings });
+                return PostStatus.Succeeded;
             }
         }
     }

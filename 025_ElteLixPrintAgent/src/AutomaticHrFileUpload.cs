@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using ElteLix.SecurePullPrint.Core;
+using ElteLix.PrintAgent.Logging;
+using ElteLix.PrintAgent.Contracts.AgentSettings;
 
 namespace ElteLix.PrintAgent
 {
@@ -23,7 +24,7 @@ namespace ElteLix.PrintAgent
 
             try
             {
-                var autoUploadFolder = PathHelpers.GetPathToClientCacheSubfolder("ADAutoUpload");
+                var autoUploadFolder = LocalConfig.Current.AutomaticHrFileUploadPath;
 
                 if(!Directory.Exists(autoUploadFolder))
                 {
@@ -99,7 +100,7 @@ namespace ElteLix.PrintAgent
                             Logger.LogError(ex, "Automatic AD upload failed uploading file, '{0}'", destinationPath);
                         }
 
-                        if(Agent.Settings.UploadedAdFileSettings == UploadedAdFileSettings.AutomaticDeletion)
+                        if(SettingsManager.Instance.Settings.ActiveDirectoryScheduling?.UploadedAdFileSettings == UploadedAdFileSettings.AutomaticDeletion)
                         {
                             DeleteFileNoThrow(destinationPath);
                         }

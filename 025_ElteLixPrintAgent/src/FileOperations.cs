@@ -3,7 +3,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using ElteLix.SecurePullPrint.Core;
+using ElteLix.PrintAgent.Logging;
+using static ElteLix.PrintAgent.Communication.Channels;
 
 namespace ElteLix.PrintAgent
 {
@@ -18,28 +19,25 @@ namespace ElteLix.PrintAgent
             OperationFailed = 2,
         }
 
+        /// <summary>
+        /// Deletes the file; failures are logged, not thrown (the print tracker's spool clean-up calls it).
+        /// </summary>
+        public static bool DeleteFileNoThrow(string path) => ElteLix.Library.FileOperations.DeleteFileNoThrow(path);
+
         public static Status UploadFile(string path)
         {
             Status result = Status.OperationFailed;
-            var credentials = Agent.Settings.Users[0];
             try
             {
-                using(BeaconHelper beaconHelper = new BeaconHelper(credentials.Username, credentials.Password))
                 {
-                    IBeaconService beaconService = beaconHelper.BeaconService;
+                    IBeaconService beaconService = BeaconService;
                     String filename = Path.GetFileName(path);
                     byte[] data = File.ReadAllBytes(path);
 
                     Stream stream = new MemoryStream(data);
-                    var details = new UploadRequestDetails
-                    {
-                        HostMachineName = Agent.Hostname,
-                        Encoding = Encoding.UTF8.WebName,
-                        Filename = filename,
-                        MimeType = null
-                    };
-
-                    result = beaconService.UploadFile(details, stream) == PostStatus.Ok ? Status.Succeeded : Status.RejectedByServer;
+                    // the agent's signed channel names the host; the server imports the users of the file
+                    beaconService.ImportUsers(filename, stream);
+                    result = Status.Succeeded;
 
                     Logger.Log("Automatic AD upload file '{0}' - {1}.", Path.GetFileName(path), result == Status.Succeeded ? "uploaded successfully" : "rejected by server");
                 }

@@ -97,7 +97,10 @@ namespace ElteLix.PrintAgent
 
             BaseInstallPath = SettingsCacheHelper.Read("BaseInstallPath") ?? AppDomain.CurrentDomain.BaseDirectory;
 
-            ApplicationDataPath = SettingsCacheHelper.Read(Constants.RegValueNameApplicationDataPath)
+            string installedDataPath = SettingsCacheHelper.Read(Constants.RegValueNameApplicationDataPath);
+            // the installer (or the agent's first start) writes the data path: the agent is installed
+            IsPrintAgentInstalled = !string.IsNullOrEmpty(installedDataPath);
+            ApplicationDataPath = installedDataPath
                 ?? Utilities.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.ElteLix, Constants.GarnoDor);
 
             #endregion

@@ -40,7 +40,22 @@ namespace ElteLix.PrintAgent
 
         private void ReadSettings()
         {
+            // the port correction tool runs as a daily Windows scheduled task while the settings ask for it
+            try
+            {
+                var settings = SettingsManager.Instance.Settings.PortCorrectionTool;
+                if (settings != null && settings.AutoSchedule)
+                    scheduledTask.Schedule(Contracts.AgentSettings.ScheduleFrequency.Daily, 0, TimeSpan.Zero, TimeSpan.Zero);
+                else
+                    scheduledTask.UnSchedule();
+            }
+            catch (Exception ex)
+            {
+                Log.ReportError("[PortCorrectionTool] Scheduling failed: {0}", ex.Message);
+            }
         }
+
+        private readonly TaskScheduler.PortCorrectionToolScheduledTask scheduledTask = new TaskScheduler.PortCorrectionToolScheduledTask();
 
         private static PortCorrectionTool _instance;
     }

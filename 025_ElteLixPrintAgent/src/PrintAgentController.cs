@@ -42,19 +42,22 @@ namespace ElteLix.PrintAgent
             SettingsManager.Instance.InvalidateSettings(true);
 
             // The secure-pull-print service and the port tool are Windows services/queues (SCM, WMI).
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            if (!Utilities.MacOS)
             {
                 SecurePullPrintManager.Instance.Start();
                 PortCorrectionTool.Start();
             }
 
             StartHealthReportingTask();
+            StartAgentUpdateTask();
+            StartOfflinePostingTask();
+            StartAutomaticFileUploadTask();
         }
 
         public static void Stop()
         {
             SettingsManager.Instance.SettingsChanged -= OnSettingsChanged;
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            if (!Utilities.MacOS)
             {
                 SecurePullPrintManager.Instance.Stop();
             }

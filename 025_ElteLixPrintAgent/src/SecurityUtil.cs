@@ -422,7 +422,7 @@ namespace ElteLix.PrintAgent
         static byte[] fixedAesKey = Encoding.UTF8.GetBytes("REPLACE_WITH_32_CHAR_AES_KEY____");
         static byte[] fixedIv = Encoding.UTF8.GetBytes("REPLACE_16B_IV__");
         static string CustomerSecretV1HeaderMagicStr { get { return "{PDv1}"; } }
-        static byte[] CustomerSecretV1HeaderMagic { get { return Encoding.UTF8.GetBytes(CustomerSecretV1HeaderMagicStr); } }
+        internal static byte[] CustomerSecretV1HeaderMagic { get { return Encoding.UTF8.GetBytes(CustomerSecretV1HeaderMagicStr); } }
 
     }
 }

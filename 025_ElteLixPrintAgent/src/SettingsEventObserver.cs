@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using ElteLix.Library.Diagnostics;
+using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent
 {
@@ -11,14 +11,14 @@ namespace ElteLix.PrintAgent
             try
             {
                 waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset,
-                    Const.EventNames.SettingsInvalidationEventName);
+                    Constants.InvalidateSettingsEventName);
 
                 WaitOrTimerCallback waitOrTimerCallback = delegate(object state, bool timedOut)
                 {
                     if (timedOut)
                         return;
 
-                    Logger.Instance.LogDebug("Handling settings cache invalidation signal from Agent Control");
+                    Logger.LogVerbose("Handling settings cache invalidation signal from Agent Control");
                     SettingsManager.Instance.RefreshSettingsIfNeeded(DateTime.Now, synchronous: true);
                 };
 
@@ -31,7 +31,7 @@ namespace ElteLix.PrintAgent
             }
             catch (Exception ex)
             {
-                Logger.Instance.LogExceptionWarning(ex, "Failed to register wait for SettingsInvalidationEventName! - !{0}!");
+                Logger.LogWarning("Failed to register wait for SettingsInvalidationEventName! - !{0}!", ex.Message);
             }
         }
 
@@ -43,7 +43,7 @@ namespace ElteLix.PrintAgent
             }
             catch (Exception ex)
             {
-                Logger.Instance.LogExceptionWarning(ex, "Failed to unregister wait for SettingsInvalidationEventName! - !{0}!");
+                Logger.LogWarning("Failed to unregister wait for SettingsInvalidationEventName! - !{0}!", ex.Message);
             }
         }
 

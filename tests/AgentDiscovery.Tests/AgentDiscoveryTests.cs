@@ -42,7 +42,8 @@ namespace AgentDiscovery.Tests
             File.Delete(file);
             settings.RepopulateSnmpCommunities(new[] { SnmpAgentFixture.Community });
             settings.SnmpPort = agent.Port;
-            settings.TimeoutInMilliseconds = 500;
+            // The window's default time-out: Mono's thread pool can hold a reply back for a while.
+            settings.TimeoutInMilliseconds = 2000;
             settings.Retries = 1;
             settings.IncludeStatus = false;
             Assert.Equal(3, settings.GetAddressCount());
@@ -64,8 +65,11 @@ namespace AgentDiscovery.Tests
                 // The event bus delivers asynchronously: the last device may follow the completion.
                 for (int wait = 0; wait < 100 && devices.Count == 0; wait++) Thread.Sleep(100);
                 // A finished scan starts again only after FinishSnmpScan.
+                int stateCount = states.Count;
                 scanner.StartSnmpScan(settings);
+                Assert.Equal(stateCount, states.Count);
                 scanner.FinishSnmpScan();
+                Assert.Equal(OperationState.Ready, states.Last());
             }
 
             Assert.Contains(OperationState.RanToCompletion, states);

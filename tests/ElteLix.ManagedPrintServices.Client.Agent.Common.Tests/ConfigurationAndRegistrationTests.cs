@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ElteLix.AssetManagement.Library.Security;
+using ElteLix.PrintAgent;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration;
@@ -63,20 +63,16 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Tests
         [Fact]
         public void CustomerSecretIsDecryptedInTheV1AndLegacyFormats()
         {
-            byte[] salt = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
-            byte[] v1 = Encoding.ASCII.GetBytes("MPSCSv1:").Concat(salt)
-                .Concat(AesCryptor.Encrypt(SecretJson, new KeyGenerator("site-encryption-key", Convert.ToBase64String(salt)))).ToArray();
-            byte[] legacy = AesCryptor.Encrypt(SecretJson, KeyGenerator.SharedKeyGenerator());
+            // Files made as the print agent's code makes them: V1 with the site encryption key, legacy without a header.
+            byte[] v1 = SecurityUtil.EncryptCustomerSecretV1(Encoding.UTF8.GetBytes(SecretJson), "site-encryption-key");
+            byte[] legacy = SaltedProtectData.Protect("<LEGACY_CUSTOMER_SECRET_PASSWORD>", Encoding.UTF8.GetBytes(SecretJson));
 
             Assert.True(AgentRegistration.IsCustomerSecretV1Encrypted(v1));
             Assert.False(AgentRegistration.IsCustomerSecretV1Encrypted(legacy));
             Assert.Equal(SecretJson, Encoding.UTF8.GetString(AgentRegistration.DecryptMPSCustomerSecretV1("site-encryption-key", v1)));
             Assert.Equal(SecretJson, Encoding.UTF8.GetString(AgentRegistration.DecryptLegacyMPSCustomerSecret(legacy)));
 
-            byte[] withWrongPassword = null;
-            var error = Record.Exception(() => withWrongPassword = AgentRegistration.DecryptMPSCustomerSecretV1("wrong", v1));
-            Assert.True(error is CryptographicException || Encoding.UTF8.GetString(withWrongPassword) != SecretJson);
-            Assert.Throws<InvalidDataException>(() => AgentRegistration.DecryptMPSCustomerSecretV1("site-encryption-key", legacy));
+            Assert.Throws<CryptographicException>(() => AgentRegistration.DecryptMPSCustomerSecretV1("wrong", v1));
         }
 
         [Fact]

@@ -91,6 +91,13 @@ namespace JobProcessor.Tests
         /// </summary>
         public static Settings PutSettings(Action<Settings> change)
         {
+            PutSettingsOnServerOnly(change);
+            SettingsManager.Instance.InvalidateSettings(true);
+            return SettingsManager.Instance.Settings;
+        }
+
+        public static void PutSettingsOnServerOnly(Action<Settings> change)
+        {
             var settings = SettingsManager.Instance.DefaultSettings;
             settings.DesiredAgentState = DesiredAgentState.Enabled;
             settings.DateSettingsUpdated = DateTime.UtcNow.AddSeconds(-1);
@@ -100,8 +107,6 @@ namespace JobProcessor.Tests
                 new DataContractJsonSerializer(typeof(Settings)).WriteObject(ms, settings);
                 Admin("PUT", "customers/" + Customer.Id + "/settings", ms.ToArray());
             }
-            SettingsManager.Instance.InvalidateSettings(true);
-            return SettingsManager.Instance.Settings;
         }
 
         public static string Admin(string method, string path, byte[] body)

@@ -55,6 +55,59 @@ namespace WinSpoolerService.Tests
         }
 
         [Fact]
+        public void ConsoleStart_ServesTheHttpApiAndTheIppQueue_UntilEnter()
+        {
+            // "WinSpoolerService.exe /d": the data folder is the Print Agent's ApplicationDataPath.
+            var folder = Path.Combine(Path.GetTempPath(), "spp-win-exe-" + Guid.NewGuid().ToString("N"));
+            using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+            using (var key = baseKey.CreateSubKey(@"SOFTWARE\ElteLix\PrintAgent"))
+            {
+                key.SetValue("ApplicationDataPath", folder);
+                key.Flush();
+            }
+
+            var exe = typeof(Program).Assembly.Location;
+            var mono = Type.GetType("Mono.Runtime") != null;
+            var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "/d")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            using (var process = Process.Start(psi))
+            {
+                try
+                {
+                    var prompt = process.StandardOutput.ReadLineAsync();
+                    Assert.True(prompt.Wait(60000), "the service did not start");
+                    Assert.Equal("Press [enter] key to exit...", prompt.Result);
+
+                    var port = (int)JObject.Parse(File.ReadAllText(Path.Combine(folder, "SpoolerService", "SpoolerService.config")))["LocalServicePort"];
+                    Assert.Equal("\"Device\"", new WebClient().UploadString($"http://127.0.0.1:{port}/SecurePrintService/RegisterUser/CORP/bob", ""));
+
+                    var log = Path.Combine(folder, "SpoolerService", "Logs", "SecurePrintService.log");
+                    var ippUrl = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(log), @"Secure queue printer at (\S+)").Groups[1].Value;
+                    new IppClient(new Uri(ippUrl.Replace("http://", "ipp://"))).ReleaseJob(new IppClientPrintJob
+                    {
+                        JobName = "from-exe", RequestingUserName = "bob", DocumentFormat = "application/pdf",
+                        JobDataWriter = (stream, request) => stream.Write(new byte[] { 37, 80, 68, 70 }, 0, 4),
+                    }, waitForCompletion: false);
+                    var jobs = Path.Combine(folder, "SpoolerService", "Jobs");
+                    for (var i = 0; i < 100 && !(Directory.Exists(jobs) && Directory.GetFiles(jobs, "job.dat", SearchOption.AllDirectories).Any()); i++) Thread.Sleep(100);
+                    Assert.Equal("%PDF", File.ReadAllText(Directory.GetFiles(jobs, "job.dat", SearchOption.AllDirectories).Single()));
+
+                    process.StandardInput.WriteLine();
+                    Assert.True(process.WaitForExit(30000), "Enter did not stop the service");
+                    Assert.Equal(0, process.ExitCode);
+                }
+                finally
+                {
+                    if (!process.HasExited) process.Kill();
+                    try { Directory.Delete(folder, true); } catch { }
+                }
+            }
+        }
+
+        [Fact]
         public void SessionLocale_IsReadFromTheClientUiStartedInTheSession()
         {
             var session = new LocalSession();

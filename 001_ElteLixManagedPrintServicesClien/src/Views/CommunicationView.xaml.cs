@@ -33,6 +33,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.Views
             InitializeComponent();
         }
 
+        /// <summary>
+        /// Tells the view model which tab is shown (it loads the next configuration poll for the
+        /// Configuration tab). Selection changes of controls inside the tabs bubble up here too.
+        /// </summary>
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == tabCtl)
+            {
+                (DataContext as ViewModels.CommunicationViewModel)?.OnTabItemChanged(tabCtl.SelectedIndex);
+            }
+        }
+
 
     }
 }

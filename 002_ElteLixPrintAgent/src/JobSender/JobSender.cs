@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using AppKit;
 using Foundation;
 using ElteLix.PrintAgent.AgentStatus;
-using ElteLix.PrintAgent.AgentStatus.System;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Logging;
@@ -23,7 +22,7 @@ namespace ElteLix.PrintAgent.JobSender
 		public static void SendHealthReport()
 		{
 			// Reports health first, then tries to send queued offline jobs.
-			AgentStatus.AgentStatus.ReportAgent(null, null, postOfflineJobs: true, reprintOfflineJobsOnMobileDevice: true);
+			AgentStatus.AgentStatus.ReportAgent(null, null);
 			bool postedAllOfflineJobs = JobPosting.PostOfflineJobs();
 			Logger.LogVerbose($"[JobSender.SendHealthReport] offline jobs depleted: {postedAllOfflineJobs}");
 		}
@@ -47,7 +46,7 @@ namespace ElteLix.PrintAgent.JobSender
 			DocumentNameMappings? documentNameMappings = settings.ApplicationTracking?.DocumentNameMappings;
 
 			// Checked before reading the files, so a disabled agent never parses the job.
-			if (settings.DesiredAgentState != Contracts.AgentSettings.DesiredAgentState.ENABLED)
+			if (settings.DesiredAgentState != Contracts.AgentSettings.DesiredAgentState.Enabled)
 			{
 				Logger.Log($"[JobSender.PostJob] Agent is not enabled, job will not post to server.");
 				return;
@@ -63,7 +62,7 @@ namespace ElteLix.PrintAgent.JobSender
 			Job job = JobParser.CreateJob(jobXml, printerXml, documentNameMappings, includeDiagnosticDetail);
 			job.OpenIdLoginEmail = JobPosting.GetOpenIdLoginEmailNoThrow(job.User);
 
-			if (job.Printer.Destination.Type == DestinationType.IGNORE)
+			if (job.Printer.Destination.Type == DestinationType.Ignore)
 			{
 				Logger.Log($"[JobSender.PostJob] Job '{job.Identifier}' is marked as 'Ignore', will not post to server.");
 				return;
@@ -99,7 +98,7 @@ namespace ElteLix.PrintAgent.JobSender
 			}
 
 			Logger.Log("[JobSender.PostJob] Getting information protection for tracked job '{0}'.", job.Identifier);
-			InformationProtection? informationProtection = InformationProtectionManager.Instance.ResolveInformationProtection(job.User);
+			InformationProtection? informationProtection = InformationProtectionManager.Instance.ResolveInformationProtection(job.User, false);
 
 			// The OpenID email is applied before trimming so information protection rules see it.
 			JobParser.ApplyOpenIdEmail(job);
@@ -156,20 +155,20 @@ namespace ElteLix.PrintAgent.JobSender
 
 			if (remoteDiagnosticsControl.ServiceLoggingLevel.HasValue)
 			{
-				// Any level other than ENHANCED or DEBUG maps to INFO; only VERBOSE turns on
+				// Any level other than Verbose or Debug maps to Info; only Debug turns on
 				// verbose logging here.
-				var newLogLevel = ElteLix.Library.LogLevel.INFO;
+				var newLogLevel = ElteLix.Library.LogLevel.Info;
 				switch (remoteDiagnosticsControl.ServiceLoggingLevel.Value)
 				{
-					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.ENHANCED:
-						newLogLevel = ElteLix.Library.LogLevel.WARNING;
+					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Verbose:
+						newLogLevel = ElteLix.Library.LogLevel.Warning;
 						break;
-					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.DEBUG:
-						newLogLevel = ElteLix.Library.LogLevel.VERBOSE;
+					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Debug:
+						newLogLevel = ElteLix.Library.LogLevel.Debug;
 						break;
 				}
 
-				Logger.IncludeVerbose = newLogLevel == ElteLix.Library.LogLevel.VERBOSE;
+				Logger.IncludeVerbose = newLogLevel == ElteLix.Library.LogLevel.Debug;
 
 				if (postNotification)
 				{
@@ -270,9 +269,9 @@ namespace ElteLix.PrintAgent.JobSender
 		{
 			var settingTypes = new SettingsManager.SettingType[]
 			{
-				SettingsManager.SettingType.DEVICESANDUSERS,
-				SettingsManager.SettingType.RULES,
-				SettingsManager.SettingType.ALERTCONDITIONS
+				SettingsManager.SettingType.BaseSettings,
+				SettingsManager.SettingType.NormalizerSettings,
+				SettingsManager.SettingType.PolicySettings
 			};
 
 			string filename = Path.Combine(LocalConfig.Current.ApplicationDataPath, "settings.xml");

@@ -6,7 +6,6 @@ using AppKit;
 using Foundation;
 using ElteLix.Library;
 using ElteLix.PrintAgent.AgentStatus;
-using ElteLix.PrintAgent.AgentStatus.System;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Interop;

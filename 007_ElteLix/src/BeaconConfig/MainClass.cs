@@ -7,6 +7,7 @@ using ElteLix.Library;
 using ElteLix.PrintAgent;
 using ElteLix.PrintAgent.Logging;
 using ElteLix.PrintAgent.Registration;
+using PrintAgentConfiguration = ElteLix.PrintAgent.PrintAgentConfiguration;
 
 namespace BeaconConfig
 {

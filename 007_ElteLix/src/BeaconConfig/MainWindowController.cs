@@ -14,6 +14,7 @@ using ElteLix.PrintAgent.Logging;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent;
 using ElteLix.PrintAgent.PrintAgentConfiguration;
+using PrintAgentConfiguration = ElteLix.PrintAgent.PrintAgentConfiguration;
 
 namespace BeaconConfig
 {
@@ -333,7 +334,8 @@ namespace BeaconConfig
 			// reads it after the task finishes.
 			ErrorMessage errorMessage = null;
 			Action asyncAction = () => {
-				agentRegistration.CheckRegistration (out errorMessage);
+				// CheckRegistration hands out an error object on success too; only a failed check shows it.
+				if (agentRegistration.CheckRegistration (out errorMessage)) errorMessage = null;
 			};
 	
 			Action uiContinuation = () => {

@@ -19,3 +19,5 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyPoweredByLabel(ElteLix.PrintAgent.Branding.PoweredByLabel)]
 [assembly: ComVisible(false)]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("JobProcessor.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ElteLix.ManagedPrintServices.Client.Agent.Common")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ElteLix.ManagedPrintServices.Client.Agent.Common.Tests")]

@@ -1,4 +1,5 @@
 using System;
+using ElteLix.PrintAgent.Logging;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -195,7 +196,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                               }
                               else {
                                  // printing occurred; set job monitoring state
-                                 Log.ReportVerbose("[{0}] - Printing; count={1}, lifeCount={2}, initialLifeCount={3}, finalLifeCount={4}",
+                                 Logger.LogVerbose("[{0}] - Printing; count={1}, lifeCount={2}, initialLifeCount={3}, finalLifeCount={4}",
                                                    device.PrinterName, printerLifeCount, device.LastLifeCount, job.InitialLifeCount, job.FinalLifeCount);
 
                                  job.JobState = JobState.Printing;
@@ -221,7 +222,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                               device.LastIdleLifeCount = printerLifeCount;
                               break;
                         }
-                        Log.ReportMonitor("[{0}] - Printing; count={1}, lifeCount={2}, finalLifeCount={3}, jobguid={4}, jobState={5}, jobMonitoringState={6}, monitorResult={7}.",
+                        Logger.Log("[{0}] - Printing; count={1}, lifeCount={2}, finalLifeCount={3}, jobguid={4}, jobState={5}, jobMonitoringState={6}, monitorResult={7}.",
                                           device.PrinterName, printerLifeCount, device.LastLifeCount, job.FinalLifeCount, job.JobGuid, job.JobState, jobState, job.MonitorResult);
                      }
                   }
@@ -264,7 +265,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                               job.MonitorResult = MonitorResult.Failed;
                               device.JobMonitoring = null;
 
-                              Log.ReportMonitor("[{0}] - Printing; count={1}, lifeCount={2}, finalLifeCount={3}, jobguid={4}, jobState={5}, jobMonitoringState={6}, monitorResult={7}.",
+                              Logger.Log("[{0}] - Printing; count={1}, lifeCount={2}, finalLifeCount={3}, jobguid={4}, jobState={5}, jobMonitoringState={6}, monitorResult={7}.",
                                                 device.PrinterName, printerLifeCount, device.LastLifeCount, job.FinalLifeCount, job.JobGuid, job.JobState, jobState, job.MonitorResult);
                               break;
                         }
@@ -273,9 +274,9 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                   // Pages printed since the last idle reading count as unprompted maintenance
                   // pages, e.g. 1250 after 1240 adds 10.
                   if ((device.LastIdleLifeCount > -1) && (printerLifeCount > device.LastIdleLifeCount)) {
-                     Log.ReportMonitor("[{0}] - Idle; count={1}, lifeCount={2}, lastIdleLifeCount-1={3}.",
+                     Logger.Log("[{0}] - Idle; count={1}, lifeCount={2}, lastIdleLifeCount-1={3}.",
                                 device.PrinterName, printerLifeCount, device.LastLifeCount, device.LastIdleLifeCount);
-                     Log.ReportVerbose("[{0}] - Idle; count={1}, lifeCount={2}.", device.PrinterName, printerLifeCount, device.LastLifeCount);
+                     Logger.LogVerbose("[{0}] - Idle; count={1}, lifeCount={2}.", device.PrinterName, printerLifeCount, device.LastLifeCount);
 
                      // Update maintenance page count
                      DeviceMonitorCollector.Instance.IncrementPageCountSinceLastMaintenance(NonGuid.Unprompted, (int)(printerLifeCount - device.LastIdleLifeCount));
@@ -287,7 +288,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                   else if (device.LastLifeCount != -1) {
                      // check if device changed while suspended
                      if (printerLifeCount != device.LastLifeCount) {
-                        Log.ReportVerbose("[{0}] - Idle; count={1}, lifeCount={2}.", device.PrinterName, printerLifeCount, device.LastLifeCount);
+                        Logger.LogVerbose("[{0}] - Idle; count={1}, lifeCount={2}.", device.PrinterName, printerLifeCount, device.LastLifeCount);
 
                         // Update maintenance page count
                         DeviceMonitorCollector.Instance.IncrementPageCountSinceLastMaintenance(NonGuid.Unprompted, 1);
@@ -310,7 +311,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                            if (device.JobMonitoring != null) {
                               if (device.JobMonitoring.SpoolTime.Add(configuration.MaxEstimatedPrintTime) < DateTime.Now) {
                                  // remove the jobs that have never finished printing on home installs
-                                 Log.ReportMonitor(string.Format("Device {2} - removing stale job for printer {0}, job {1}", device.PrinterName, device.JobMonitoring.JobGuid, device.IpAddress));
+                                 Logger.Log(string.Format("Device {2} - removing stale job for printer {0}, job {1}", device.PrinterName, device.JobMonitoring.JobGuid, device.IpAddress));
 
                                  // The job is dropped from the map as well, so later result
                                  // queries for this GUID report Unknown.
@@ -374,7 +375,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
             // One Device per IP; a different queue name on the same IP drops that device's current
             // job.
             if (!devices.ContainsKey(ipAddr)) {
-               Log.ReportMonitor("[DeviceMonitoringManager] Adding Printer " + printerName + ", device " + ipAddr);
+               Logger.Log("[DeviceMonitoringManager] Adding Printer " + printerName + ", device " + ipAddr);
 
                device = new Device(printerName, ipAddr);
                devices[ipAddr] = device;
@@ -405,7 +406,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                var ipAddr = queueStatus.Item2.IpRedirect.DevicePath;
 
                if (!devices.ContainsKey(ipAddr)) {
-                  Log.ReportMonitor("[DeviceMonitoringManager] Adding Printer " + printerName + ", device " + ipAddr);
+                  Logger.Log("[DeviceMonitoringManager] Adding Printer " + printerName + ", device " + ipAddr);
 
                   device = new Device(printerName, ipAddr);
                   devices[ipAddr] = device;
@@ -445,7 +446,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                }
             }
 
-            Log.ReportMonitor("[DeviceMonitoringManager] Start monitoring job " + jobGuid + ", ip " + device.IpAddress);
+            Logger.Log("[DeviceMonitoringManager] Start monitoring job " + jobGuid + ", ip " + device.IpAddress);
 
             var job = new Job(jobGuid, device);
             jobs[jobGuid] = job;
@@ -454,7 +455,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
       }
 
       public void AssignPageCounterCount(string jobGuid, int count) {
-         Log.ReportMonitor("[DeviceMonitoringManager] Assigning page count of " + count + " for job " + jobGuid);
+         Logger.Log("[DeviceMonitoringManager] Assigning page count of " + count + " for job " + jobGuid);
 
          lock (devicesLock) {
             if (jobs.ContainsKey(jobGuid)) {
@@ -483,13 +484,13 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
 
                var inMaintenance = DeviceMonitorCollector.Instance.IsPrinterInMaintenance(job.Device.PrinterName);
 
-               Log.ReportMonitor("[DeviceMonitoringManager] Job " + jobGuid + " printer " + job.Device.PrinterName + " started monitoring - count " + job.PageCounterCount + ", initial print " + count + ", maintenance=" + inMaintenance);
+               Logger.Log("[DeviceMonitoringManager] Job " + jobGuid + " printer " + job.Device.PrinterName + " started monitoring - count " + job.PageCounterCount + ", initial print " + count + ", maintenance=" + inMaintenance);
 
                // Wakes the polling loop at once instead of waiting out the query interval.
                monitorDevicesEvent.Set();
             }
             else {
-               Log.ReportMonitor("[DeviceMonitoringManager] Couldn't find job " + jobGuid + " to assign page count " + count);
+               Logger.Log("[DeviceMonitoringManager] Couldn't find job " + jobGuid + " to assign page count " + count);
             }
          }
       }

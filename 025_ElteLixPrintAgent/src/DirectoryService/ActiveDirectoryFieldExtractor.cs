@@ -106,6 +106,11 @@ namespace ElteLix.PrintAgent.DirectoryService
             if (propertyValueObject == null) return string.Empty;
 
             var searchResultArray = propertyValueObject as object[];
+            if (searchResultArray == null && propertyValueObject is System.Collections.ReadOnlyCollectionBase)
+            {
+                // a search result's ResultPropertyValueCollection holds the values the same way
+                searchResultArray = ((System.Collections.ICollection)propertyValueObject).Cast<object>().ToArray();
+            }
             if (searchResultArray != null) // if array, take first value
             {
                 propertyValueObject = searchResultArray.Length == 0

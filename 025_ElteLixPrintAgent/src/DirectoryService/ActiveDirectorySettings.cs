@@ -208,7 +208,7 @@ namespace ElteLix.PrintAgent.DirectoryService
     }
 
     [XmlRoot("ActiveDirectorySettings", Namespace = "http://www.vendor.example/Beacon", IsNullable = false)]
-    public class ActiveDirectorySettings
+    public partial class ActiveDirectorySettings
     {
         private string[] propertyList;
         private List<string> outputFields;
@@ -473,7 +473,7 @@ namespace ElteLix.PrintAgent.DirectoryService
             // Lists each distinct non-empty mapped property once, lower-cased, starting
             // unprotected before types are assigned.
             var mappings = Fields.Select(s1 => s1.Mappings).ToArray();
-            var profile = new ProtectionProfile()
+            var profile = new InformationProtection()
             {
                 Fields = mappings
                     .SelectMany(x => x.SelectMany(y => y.GetMappingProperties().Where(s => !string.IsNullOrEmpty(s))))
@@ -482,7 +482,7 @@ namespace ElteLix.PrintAgent.DirectoryService
                     .Select(s => new ProtectionField
                     {
                         Field = s,
-                        ProtectionType = ProtectionType.None
+                        Type = ProtectionType.None
                     })
                     .ToArray()
             };
@@ -494,7 +494,7 @@ namespace ElteLix.PrintAgent.DirectoryService
 
             // Throws if agent settings are not loaded, after the protection profile has been
             // built.
-            var settings = SettingsManager.Settings;
+            var settings = SettingsManager.Instance.Settings;
             if (settings == null)
             {
                 var errorMessage = "Official Third-Party AD Sync unable to load agent settings";
@@ -502,7 +502,7 @@ namespace ElteLix.PrintAgent.DirectoryService
                 throw new InvalidOperationException(errorMessage);
             }
 
-            settings.InformationProtectionProfile = profile;
+            settings.InformationProtection = profile;
 
             SettingsManager.WriteSettings();
 

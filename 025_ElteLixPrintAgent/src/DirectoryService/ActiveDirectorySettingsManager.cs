@@ -45,7 +45,7 @@ namespace ElteLix.PrintAgent.DirectoryService
         {
             if (SettingsManager.Instance.IsHRIntegrationEnabled())
             {          
-                if (SettingsManager.Settings.HrIntegrationSettings is ActiveDirectorySettings)
+                if (SettingsManager.Instance.HrIntegrationSettings is ActiveDirectorySettings)
                 {
                     _instance = new ActiveDirectorySettingsManager();
                 }
@@ -97,9 +97,9 @@ namespace ElteLix.PrintAgent.DirectoryService
             {
                 if ((SettingsManager.Instance.SettingsLoaded))
                 {
-                    if (SettingsManager.Settings.HrIntegrationSettings != null)
+                    if (SettingsManager.Instance.HrIntegrationSettings != null)
                     {
-                        if (SettingsManager.Settings.HrIntegrationSettings is ActiveDirectorySettings)
+                        if (SettingsManager.Instance.HrIntegrationSettings is ActiveDirectorySettings)
                         {
                             ReadSettings();
                         }
@@ -117,20 +117,34 @@ namespace ElteLix.PrintAgent.DirectoryService
             // Clone returns a new object and the class does not override !=, so this comparison is
             // always true and settings are always reloaded.
             var loadSettings = settings == null ||
-                                (settings.Clone() != (SettingsManager.Settings.HrIntegrationSettings as ActiveDirectorySettings).Clone());
+                                (settings.Clone() != (SettingsManager.Instance.HrIntegrationSettings as ActiveDirectorySettings).Clone());
 
             if (!loadSettings)  return;
             
             // Takes the shared instance, not a copy, so later changes to it are seen here.
-            settings = SettingsManager.Settings.HrIntegrationSettings as ActiveDirectorySettings;
+            settings = SettingsManager.Instance.HrIntegrationSettings as ActiveDirectorySettings;
+
+            // the HR export runs as a Windows scheduled task on the settings' schedule
+            try
+            {
+                var scheduling = SettingsManager.Instance.Settings.ActiveDirectoryScheduling;
+                if (scheduling != null && scheduling.Enabled)
+                    hrExportScheduledTask.Schedule(scheduling.Frequency, scheduling.Day, scheduling.StartTimeOfDay, scheduling.EndTimeOfDay);
+                else
+                    hrExportScheduledTask.UnSchedule();
+            }
+            catch (Exception ex)
+            {
+                Log.ReportError("[ActiveDirectorySettingsManager] HR export scheduling failed: {0}", ex.Message);
+            }
      
             // Checking to see if people are using this section
             if (settings.LdapConfiguration.BasicLdapServer)
             {
-                Log.ReportWarn(4, "[* Evritro-ADSync-Official] --------------------------------------------------------------------------------------------");
-                Log.ReportWarn(4, "[* Evritro-ADSync-Official] Using Ad Sync for pulling data from a non Domain Sync capable LDAP server is a Depreciated Feature. ");
-                Log.ReportWarn(4, "[* Evritro-ADSync-Official] Please Dismau emailed us of this use currently, and we will help you with your migration Off of AD-Sync. ");
-                Log.ReportWarn(4, "[* Evritro-ADSync-Official] -------------------------------------------------------------------------------------------");
+                Log.ReportWarning(4, "[* Evritro-ADSync-Official] --------------------------------------------------------------------------------------------");
+                Log.ReportWarning(4, "[* Evritro-ADSync-Official] Using Ad Sync for pulling data from a non Domain Sync capable LDAP server is a Depreciated Feature. ");
+                Log.ReportWarning(4, "[* Evritro-ADSync-Official] Please Dismau emailed us of this use currently, and we will help you with your migration Off of AD-Sync. ");
+                Log.ReportWarning(4, "[* Evritro-ADSync-Official] -------------------------------------------------------------------------------------------");
             }
         }
     }

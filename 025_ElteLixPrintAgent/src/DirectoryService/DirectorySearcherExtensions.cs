@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.DirectoryServices;
-using ElteLix.ActiveDirectory;
-using ElteLix.UnifiedPrintManagement.Contracts;
 
 namespace ElteLix.PrintAgent.DirectoryService
 {

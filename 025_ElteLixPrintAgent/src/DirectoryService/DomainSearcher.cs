@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices;
 using System.Linq;
-using ElteLix.PrintAgent.Utility;
+using System.Windows.Forms;
 
 namespace ElteLix.PrintAgent.DirectoryService
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
-using ElteLix.PrintAgent.Utility;
+using System.Windows.Forms;
 
 /*
  * Used to find all forests associated to the mapped domains

@@ -1,9 +1,6 @@
 using System;
 using System.DirectoryServices;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Utility;
-using ElteLix.UnifiedPrintManagement.Contracts;
-using ElteLix.UpmServices.SpecificImplementations.ActiveDirectory;
 
 namespace ElteLix.PrintAgent.DirectoryService
 {

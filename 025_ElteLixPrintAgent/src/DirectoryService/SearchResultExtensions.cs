@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.UnifiedPrintManagement.Contracts;
 
 namespace ElteLix.PrintAgent.DirectoryService
 {

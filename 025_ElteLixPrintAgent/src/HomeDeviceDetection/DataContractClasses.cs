@@ -12,7 +12,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection {
  //  Network Configuration classes that are localised to HDD.
 
     [DataContract(Namespace = "http://www.printvendor.example/Beacon/PrintAgent")]
-    public class NetworkAdapter {
+    public partial class NetworkAdapter {
         /// <summary>
         /// All members marked IsRequired must be present when deserializing; a payload missing any
         /// of them is rejected by the DataContractSerializer rather than defaulted.
@@ -74,7 +74,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection {
     /// printer.
     /// </summary>
     [DataContract(Namespace = "http://www.printvendor.example/Beacon/PrintAgent")]
-    public class LogicalPrinterJob {
+    public partial class LogicalPrinterJob {
         [DataMember(IsRequired = true)]
         public int JobCountOfficeHours { get; set; }
 
@@ -108,7 +108,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection {
     /// serialized.
     /// </summary>
     [DataContract(Namespace = "http://www.printvendor.example/Beacon/PrintAgent")]
-    public class NetworkConfiguration {
+    public partial class NetworkConfiguration {
         [DataMember(IsRequired = true)]
         public UInt32 NetworkHash { get; set; }
 

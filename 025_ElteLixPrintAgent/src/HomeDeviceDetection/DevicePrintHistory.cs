@@ -1,7 +1,5 @@
-using ElteLix.PrintAgent.Utility.FileSystem;
-using ElteLix.PrintAgent.Utility.Logging;
-using ElteLix.PrintAgent.Utility.Serializer;
 using System;
+using ElteLix.PrintAgent.Logging;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
@@ -28,6 +26,8 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             // Only new instances get "1.0". DataContractSerializer does not run this constructor
             // when reading, so a loaded value comes from the file.
             SchemaVersion = "1.0";
+            NetworkConfigurations = new List<NetworkConfiguration>();
+            LogicalPrinterJobs = new List<LogicalPrinterJob>();
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             catch (Exception ex)
             {
                 // Any failure, malformed XML included, ends as null after a warning.
-                Log.Warn("Unable to load device print history - {0}", ex.Message);
+                Logger.LogWarning("Unable to load device print history - {0}", ex.Message);
                 return null;
             }
         }
@@ -119,7 +119,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             }
             catch (Exception ex)
             {
-                Log.Warn("Unable to save device print history - {0}", ex.Message);
+                Logger.LogWarning("Unable to save device print history - {0}", ex.Message);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using ElteLix.PrintAgent.Logging;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -7,12 +8,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 
 using ElteLix.PrintAgent.Contracts;
-using ElteLix.PrintAgent.Utility.Serializer;
-using ElteLix.PrintAgent.Utility.Xml;
-using ElteLix.PrintAgent.Utility.XmlSchema;
 using ElteLix.Library;
-using ElteLix.PrintAgent.Utility.RestResource;
-using ElteLix.PrintAgent.Utility.Logging;
 
 namespace ElteLix.PrintAgent.HomeDeviceDetection
 {
@@ -61,7 +57,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
 
         public void SaveDevicePrintHistory( )
         {
-            Log.Debug("Invoking SaveDevicePrintHistory");   
+            Logger.LogVerbose("Invoking SaveDevicePrintHistory");   
             devicePrintHistoryLoader.SaveDevicePrintHistoryToFileNoThrow(this.devices);
         }
 
@@ -81,7 +77,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
 
         public void ProcessJob(Job job, string jobXml, string printerXml)
         {
-			Log.Debug("Processing job");
+			Logger.LogVerbose("Processing job");
         }
 
         public void ProcessSystemStart()
@@ -144,7 +140,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
 
             if (includeDiagnosticDetail)
             {
-                Log.Debug("Processed job for printer {0} - heuristic {1}, confidence {2}", logicalPrinterGuid, heuristic, confidence);
+                Logger.LogVerbose("Processed job for printer {0} - heuristic {1}, confidence {2}", logicalPrinterGuid, heuristic, confidence);
             }
 
             SaveDevicePrintHistory();
@@ -186,7 +182,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
                     DeviceId = deviceId,
                     ConfigurationHash = configHash,
                     NetworkHash = networkHash,
-                    NetworkAdapters = nics,
+                    NetworkAdapters = nics.ToArray(),
                     DnsDomain = IPGlobalProperties.GetIPGlobalProperties().DomainName,
                     DomainName = domainName
                 };

@@ -1,4 +1,5 @@
 using System;
+using ElteLix.PrintAgent.Logging;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -6,7 +7,6 @@ using System.Management;
 using System.Net;
 using System.Net.NetworkInformation;
 
-using ElteLix.PrintAgent.Utility.Logging;
 
 namespace ElteLix.PrintAgent.HomeDeviceDetection
 {
@@ -36,7 +36,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
                     string guidstring = i.Id.TrimStart("{".ToCharArray()).TrimEnd("}".ToCharArray());
                     if (!Guid.TryParse(guidstring, out Guid guid))
                     {
-                        Log.Debug("Skipping problematic NIC: [{0}] - unable to parse GUID '{1}'", i.Name, guidstring);
+                        Logger.LogVerbose("Skipping problematic NIC: [{0}] - unable to parse GUID '{1}'", i.Name, guidstring);
                         return null;
                     }
 

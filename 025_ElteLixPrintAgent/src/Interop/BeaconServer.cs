@@ -20,8 +20,14 @@ namespace ElteLix.PrintAgent.Interop
 
         private static bool settingsRequested;
 
+        /// <summary>
+        /// Static, so every new BeaconServer replaces the detector used by all instances.
+        /// </summary>
+        private static HomeDeviceDetection.HomeDeviceDetection homeDeviceDetection;
+
         public BeaconServer()
         {
+            homeDeviceDetection = new HomeDeviceDetection.HomeDeviceDetection();
         }
 
         public void Ping()
@@ -49,6 +55,12 @@ namespace ElteLix.PrintAgent.Interop
                 {
                     Logger.Log("[BeaconServer.PostJob] Job '{0}' is marked as 'Ignore', will not post to server.", job.Identifier);
                     return;
+                }
+
+                if (homeDeviceDetection != null)
+                {
+                    // The tracker's XML carries no logical printer id: passed as Guid.Empty.
+                    homeDeviceDetection.ProcessJob(job, job.User?.Domain, Guid.Empty);
                 }
 
                 if (job.IsSecurePrint)

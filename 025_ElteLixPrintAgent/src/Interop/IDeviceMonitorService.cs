@@ -9,15 +9,9 @@ using Newtonsoft.Json;
 
 using Ionic.Zip;
 using ElteLix.Library;
-using ElteLix.Library.IO;
-using ElteLix.Library.Security;
 
-using ElteLix.PrintAgent.Security;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
-using ElteLix.PrintAgent.PrintJob;
-using ElteLix.PrintAgent.PrintAgent;
-using ElteLix.PrintAgent.Normalization;
 
 using SparseArrayList = System.Collections.ArrayList;
 

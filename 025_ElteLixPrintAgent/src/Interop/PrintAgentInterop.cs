@@ -49,6 +49,10 @@ namespace ElteLix.PrintAgent.Interop
             JobUploadProcessing.Start();
             SnmpConfigurationsManager.Instance.RefreshSettings();
             Logging.LoggingManager.Start();
+            DirectoryService.ActiveDirectorySettingsManager.Start();
+            SettingsEventObserver.StartWaitingForInvalidateEvent();
+            PolicyService.PolicyServiceHostFactory.InitializeInstance(null);
+            PolicyService.PolicyServiceHostFactory.Instance.Start();
             PrintAgentController.LifetimeEvents.RaiseServiceStarting();
         }
 
@@ -57,6 +61,11 @@ namespace ElteLix.PrintAgent.Interop
             PrintAgentController.LifetimeEvents.RaiseServiceStopping();
             PrintAgentController.Stop();
             JobUploadProcessing.Stop();
+            SettingsEventObserver.StopWaitingForInvalidateEvent();
+            if (PolicyService.PolicyServiceHostFactory.IsInitialized)
+            {
+                PolicyService.PolicyServiceHostFactory.Instance.Stop();
+            }
         }
 
         public IBeaconServer BeaconServer
@@ -66,7 +75,7 @@ namespace ElteLix.PrintAgent.Interop
 
         public IPolicyNotificationService NotificationService
         {
-            get { return null; }
+            get { return PolicyNotificationService.PolicyNotificationService.Instance; }
         }
 
         public IAssetManagement AssetManagement

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using ElteLix.Library.Shared.Logging;
 using ElteLix.PrintAgent.Logging;
 using SecurePullPrint.Service;
 using Newtonsoft.Json.Linq;
@@ -102,9 +101,9 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
         static PolicyNotificationService()
         {
             // initialize the static logger implementation
-            Electron.Library.Windows.Logger.LogAction = (f, a) => Log.ReportVerbose(f, a ?? new object[0]);
-            Electron.Library.Windows.Logger.LogErrorAction = (f, a) => Log.ReportError(f, a ?? new object[0]);
-            Electron.Library.Windows.Logger.LogExceptionAction = (ex, f, a) => Log.ReportException(ex, f, a ?? new object[0]);
+            Electron.Library.Windows.Logger.LogAction = (f, a) => Logger.LogVerbose(f, a ?? new object[0]);
+            Electron.Library.Windows.Logger.LogErrorAction = (f, a) => Logger.LogError(f, a ?? new object[0]);
+            Electron.Library.Windows.Logger.LogExceptionAction = (ex, f, a) => Logger.LogError(ex, f, a ?? new object[0]);
         }
 
         public PolicyNotificationService()
@@ -121,8 +120,8 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
         public void SendPolicyNotification(String user, String domain, String jobId, String notificationXml, out Boolean cancel)
         {
             // Logging formatter Verbose = time in milliseconds since last entry
-            Log.ReportVerbose("Send Policy Notification");
-            Log.ReportVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}'");
+            Logger.LogVerbose("Send Policy Notification");
+            Logger.LogVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}'");
 
             bool temp = false;
 
@@ -130,7 +129,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
             {
                 temp = jn.Cancelled;
 
-                Log.ReportVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - cancel: '{temp}'");
+                Logger.LogVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - cancel: '{temp}'");
             },
                 // policy notifications timeout by default
                 true);
@@ -142,8 +141,8 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
         public void SendAuthenticationNotification(String user, String domain, String jobId, String notificationXml, out String userSuppliedId, out String password)
         {
             // Logging formatter Verbose = time in milliseconds since last entry
-            Log.ReportVerbose("SendPolicyAuthenticationNotification");
-            Log.ReportVerbose($"SendAuthenticationNotification for user '{user}', domain '{domain}', jobId '{jobId}'");
+            Logger.LogVerbose("SendPolicyAuthenticationNotification");
+            Logger.LogVerbose($"SendAuthenticationNotification for user '{user}', domain '{domain}', jobId '{jobId}'");
 
             // returned from the js client
             String tempUserId = null;
@@ -158,7 +157,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                         tempUserId = jn.UserSuppliedId;
                         tempPassword = jn.Password;
                     }
-                    Log.ReportVerbose($"SendPolicyAuthenticationNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - {(String.IsNullOrEmpty(jn.UserSuppliedId) ? "cancelled" : "completed")}");
+                    Logger.LogVerbose($"SendPolicyAuthenticationNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - {(String.IsNullOrEmpty(jn.UserSuppliedId) ? "cancelled" : "completed")}");
                 },
                 false);
                 userSuppliedId = tempUserId;
@@ -173,7 +172,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                     userSuppliedId = tempUserId;
                     password = tempPassword;
 
-                    Log.ReportException(exception, $"An error was caught sending the notification, the error from ee was '{userSuppliedId}'");
+                    Logger.LogError(exception, $"An error was caught sending the notification, the error from ee was '{userSuppliedId}'");
                 } else {
                     throw exception;
                 }
@@ -191,7 +190,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                 var jobKey = new Jobkey(jobId, user, domain);
                 var jn = new JobNotification(policyNotification, completionStatus, false);
                 var removed = notifications.TryRemove(jobKey, out JobNotification oldJN);
-                Log.ReportVerbose($"Response send attempt start for removed = {removed}");
+                Logger.LogVerbose($"Response send attempt start for removed = {removed}");
                 if (removed)
                     oldJN.Cancel();
 
@@ -211,12 +210,12 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                         if (purgeMillisecs == -1)
                         {
                             completionStatus.WaitOne();
-                            Log.ReportVerbose($"Response received for WaitOne");
+                            Logger.LogVerbose($"Response received for WaitOne");
                         }
                         else
                         {
                             var response = completionStatus.WaitOne(purgeMillisecs);
-                            Log.ReportVerbose($"Response received for WaitOne, response = {response}");
+                            Logger.LogVerbose($"Response received for WaitOne, response = {response}");
 
                             if (!response)
                             {
@@ -230,13 +229,13 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                                   false
                                 );
                                 timeoutAutoResetEvent.WaitOne();
-                                Log.ReportVerbose($"Timeout received for WaitOne");
+                                Logger.LogVerbose($"Timeout received for WaitOne");
                             }
                         }
 
                         if (notifications.TryRemove(jobKey, out JobNotification removedJN))
                         {
-                            Log.ReportVerbose($"Response received but was Cancelled before processing");
+                            Logger.LogVerbose($"Response received but was Cancelled before processing");
                         }
                         else
                         {
@@ -251,7 +250,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                         {
                             temp.Cancel();
                         }
-                        Log.ReportError($"Couldn't launch notification exe for the above reason - bailing out", LogSource.KPrintAgent);
+                        Logger.LogError($"Couldn't launch notification exe for the above reason - bailing out");
                         throw new Exception("Couldn't launch notification exe for unknown reason - see print agent logs - job will be cancelled");
                     }
                 }
@@ -270,21 +269,21 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
 
         private JObject GetNotificationImpl(String jobId, String user, String domain)
         {
-            Log.ReportVerbose($"GetNotification jobId={jobId}, user={user}, domain={domain}");
+            Logger.LogVerbose($"GetNotification jobId={jobId}, user={user}, domain={domain}");
 
             var jobKey = new Jobkey(jobId, user, domain);
             if (notifications.TryGetValue(jobKey, out JobNotification jobNotification))
-                Log.ReportVerbose("Returning notification:\r\n" + jobNotification.NotificationJson);
-            return jobNotification.Notification;
+                Logger.LogVerbose("Returning notification:\r\n" + jobNotification.NotificationJson);
+            return jobNotification?.Notification;
         }
 
         public void SetNotificationResponse(String jobId, String user, String domain, bool cancel)
         {
-            Log.ReportVerbose($"SetNotificationResponse jobId={jobId}, user={user}, domain={domain}");
+            Logger.LogVerbose($"SetNotificationResponse jobId={jobId}, user={user}, domain={domain}");
 
             var jobKey = new Jobkey(jobId, user, domain);
             var removed = notifications.TryRemove(jobKey, out JobNotification jobNotification);
-            Log.ReportVerbose($"Response received start to verify removed = {removed}");
+            Logger.LogVerbose($"Response received start to verify removed = {removed}");
             if (removed)
             {
                 if (cancel)
@@ -298,7 +297,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
 
         public void SetAuthenticationResponse(String jobId, String user, String domain, String userSuppliedId, String password)
         {
-            Log.ReportVerbose($"SetAuthenticationResponse jobId={jobId}, user={user}, domain={domain}");
+            Logger.LogVerbose($"SetAuthenticationResponse jobId={jobId}, user={user}, domain={domain}");
 
             var jobKey = new Jobkey(jobId, user, domain);
             //add field to cached response to be completed when ee app completes
@@ -314,7 +313,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
 
         private bool LaunchNotification(Jobkey jobkey, String electronAppName)
         {
-            Log.ReportVerbose($"LaunchNotification jobkey.ExeArgs={jobkey.ExeArgs}, electronApp={electronAppName}");
+            Logger.LogVerbose($"LaunchNotification jobkey.ExeArgs={jobkey.ExeArgs}, electronApp={electronAppName}");
 
             return users.LaunchElectronForUserSession(electronAppName, jobkey.ExeArgs);
         }
@@ -349,7 +348,7 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
             if (String.IsNullOrEmpty(timeOutStr)) return 1000 * 60;
             if (!Int32.TryParse(timeOutStr, out Int32 seconds))
             {
-                Log.ReportInfo("httpTimeout xml element value could not be resolved to an integer - '{0}'", timeOutStr);
+                Logger.Log("httpTimeout xml element value could not be resolved to an integer - '{0}'", timeOutStr);
                 return 1000 * 60;
             }
             return 1000 * (seconds + 30); // changed this to be 30 seconds longer than what we're passed a value of

@@ -5,7 +5,10 @@ using System.ServiceModel.Web;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Dispatcher;
 
-using AgentSettingsPrint = ElteLix.PrintAgent.Contracts.AgentSettings.Print;
+// the agent hosts this contract with its own WebServiceHostSlim, which reads its own attributes
+using ServiceContractAttribute = ElteLix.PrintAgent.WebHostSlim.ServiceContractAttribute;
+using WebInvokeAttribute = ElteLix.PrintAgent.WebHostSlim.WebInvokeAttribute;
+using WebMessageFormat = ElteLix.PrintAgent.WebHostSlim.WebMessageFormat;
 
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using ElteLix.Library.Shared.Logging;
 using ElteLix.PrintAgent.Logging;
 using Newtonsoft.Json.Linq;
 using ElteLix.PrintAgent.Interop;
@@ -10,6 +9,7 @@ using System.Security.Principal;
 using ElteLix.PrintAgent;
 using System.Collections.Specialized;
 using ElteLix.SecurePullPrint.Service;
+using ElteLix.PrintAgent.WebHostSlim;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 using System.DirectoryServices.AccountManagement;
@@ -31,7 +31,7 @@ namespace ElteLix.PrintAgent.PolicyService
 
         public JObject GetPolicyNotification(string jobId, string userName, string domain)
         {
-            Log.ReportVerbose("GetPolicyNotification - jobId = '{0}', user = '{1}', domain = '{2} - SPP Fields are currently fetched from SPP Server'", jobId, userName, domain);
+            Logger.LogVerbose("GetPolicyNotification - jobId = '{0}', user = '{1}', domain = '{2} - SPP Fields are currently fetched from SPP Server'", jobId, userName, domain);
             ValidateRemoteUser(userName, domain);
             JObject policy = PolicyNotificationStore.GetNotificationDetails(jobId, userName, domain);
 
@@ -40,7 +40,7 @@ namespace ElteLix.PrintAgent.PolicyService
 
         public void SendUserPolicyResponse(string jobId, string userName, string domain, SendPolicyResponseRequest response)
         {
-            Log.ReportVerbose("SendUserPolicyResponse - jobId = '{0}', user = '{1}', domain = '{2}', Cancel = '{3}'", jobId, userName, domain, response.Cancel);
+            Logger.LogVerbose("SendUserPolicyResponse - jobId = '{0}', user = '{1}', domain = '{2}', Cancel = '{3}'", jobId, userName, domain, response.Cancel);
             ValidateRemoteUser(userName, domain);
 
             PolicyNotificationStore.SetNotificationResponse(jobId, userName, domain, response.Cancel);
@@ -49,7 +49,7 @@ namespace ElteLix.PrintAgent.PolicyService
 
         public JObject GetAuthentication(string jobId, string userName, string domain)
         {
-            Log.ReportVerbose("GetPolicyAuthentication - jobId = '{0}', user = '{1}', domain = '{2} - SPP Fields are currently fetched from SPP Server'", jobId, userName, domain);
+            Logger.LogVerbose("GetPolicyAuthentication - jobId = '{0}', user = '{1}', domain = '{2} - SPP Fields are currently fetched from SPP Server'", jobId, userName, domain);
             ValidateRemoteUser(userName, domain);
             JObject authentication = PolicyNotificationStore.GetAuthenticationDetails(jobId, userName, domain);
 
@@ -58,7 +58,7 @@ namespace ElteLix.PrintAgent.PolicyService
 
         public void SendAuthenticationResponse(string jobId, string userName, string domain, SendAuthenticationResponseRequest response)
         {
-            Log.ReportVerbose("SendAuthentication Response - jobId = '{0}', user = '{1}'", jobId, userName);
+            Logger.LogVerbose("SendAuthentication Response - jobId = '{0}', user = '{1}'", jobId, userName);
             ValidateRemoteUser(userName, domain);
 
             PolicyNotificationStore.SetAuthenticationResponse(jobId, userName, domain, response.userSuppliedId, response.password);
@@ -66,12 +66,12 @@ namespace ElteLix.PrintAgent.PolicyService
 
         private void ValidateRemoteUser(string username, string domain)
         {
-            Log.Report(ELogLevel.KLogVerbose, "ValidateRemoteUser: '{0}', '{1}'", username, domain);
+            Logger.LogVerbose("ValidateRemoteUser: '{0}', '{1}'", username, domain);
             //The principal policy will be determined by the servive authentication/autorization manager.
-            Log.Report(ELogLevel.KLogVerbose, "ValidateRemoteUser: userpolicy = " + System.Threading.Thread.CurrentPrincipal.GetType().FullName);
-            if (username.CompareTo((OperationContext.Current.ServiceSecurityContext.PrimaryIdentity as WindowsIdentity).Name) != 0)
+            Logger.LogVerbose("ValidateRemoteUser: userpolicy = " + System.Threading.Thread.CurrentPrincipal.GetType().FullName);
+            if (string.Compare(username, WebServiceHostSlim.OperationContext.Current.RemoteUser.Identity.Name, StringComparison.OrdinalIgnoreCase) != 0)
             {
-                Log.Report(ELogLevel.KLogError, "Username did not match expected");
+                Logger.LogError("Username did not match expected");
                 throw new FaultException("Username did not match expected");
             }
         }
@@ -97,7 +97,7 @@ namespace ElteLix.PrintAgent.PolicyService
                 return null;
             }
             var username = authHeaderDec[0].ToUpper();
-            var password = authHeaderDec[1].ToUpper();
+            var password = authHeaderDec[1];
             var usernameDecoded = username.Split(new char[] { '\\' });
             if (usernameDecoded.Length < 2)
             {

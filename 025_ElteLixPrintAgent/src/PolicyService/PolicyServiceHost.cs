@@ -1,6 +1,6 @@
-using ElteLix.Library.Shared.Logging;
+using ElteLix.PrintAgent.Logging;
 using ElteLix.SecurePullPrint.Service;
-using ElteLix.SecurePullPrint.Service.Contract;
+using ElteLix.PrintAgent.WebHostSlim;
 using System;
 using System.Security.Principal;
 using System.ServiceModel;
@@ -23,11 +23,12 @@ namespace ElteLix.PrintAgent.PolicyService
 
         public void Start()
         {
-            Log.Report(ELogLevel.KLogVerbose, "PolicyServiceHost: Creating webhost for base URL '{0}'", BaseUrI);
+            Logger.LogVerbose("PolicyServiceHost: Creating webhost for base URL '{0}'", BaseUrI);
 
-            serviceHost = new WebServiceHostSlim(PolicyService, this, BaseUrI);
+            serviceHost = new WebServiceHostSlim(PolicyService, BaseUrI);
             
             serviceHost.Open();
+            namedPipeChannel.Start();
         }
 
         public void Stop()
@@ -37,6 +38,7 @@ namespace ElteLix.PrintAgent.PolicyService
                 serviceHost.Close();
                 serviceHost = null;
             }
+            namedPipeChannel.Stop();
         }
 
         public void Dispose()

@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Win32.TaskScheduler;
-using ElteLix.PrintAgent.Logging;
+using ElteLix.Library;
 
 namespace ElteLix.PrintAgent.TaskScheduler
 {
@@ -21,12 +21,12 @@ namespace ElteLix.PrintAgent.TaskScheduler
             TimeSpan startTime, 
             TimeSpan endTime)
         {
-            var fullExeFilePath = Utilities.PathCombine(Globals.ApplicationDirectory, ExeFile);
+            var fullExeFilePath = Utilities.PathCombine(LocalConfig.Current.BaseInstallPath, ExeFile);
 
             using (TaskService ts = new TaskService())
             {
                 TaskDefinition td = ts.NewTask();
-                td.RegistrationInfo.Version = new Version(Globals.PackageVersion);
+                td.RegistrationInfo.Version = LocalConfig.Current.CurrentVersion;
                 td.RegistrationInfo.Author = "ElteLix";
                 td.RegistrationInfo.Description = this.Description;
 

@@ -49,7 +49,7 @@ namespace ElteLix.PrintAgent
             }
         }
 
-        public string ReadString(string key, string defaultValue)
+        public string ReadString(string key, string defaultValue = null)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
 
@@ -73,6 +73,7 @@ namespace ElteLix.PrintAgent
 
             lock (settings)
             {
+                settings.Remove(key);
                 settings.Add(key, value);
                 Save(settings, path);
             }
@@ -86,7 +87,8 @@ namespace ElteLix.PrintAgent
             var tmpPath = settingsPath + ".tmp";
 
             PropertyListParser.SaveAsXml(settings, new FileInfo(tmpPath));
-            File.Move(tmpPath, settingsPath, true);
+            // File.Move has no overwrite on .NET Framework/Mono: Replace swaps an existing file in.
+            if (File.Exists(settingsPath)) File.Replace(tmpPath, settingsPath, null); else File.Move(tmpPath, settingsPath);
         }
 
         private static NSDictionary Load(string settingFilename)

@@ -68,6 +68,12 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
         public bool MonitorDirectoryForAutomaticUpload { get; set; }
 
         /// <summary>
+        /// What becomes of an HR file once the automatic upload has sent it.
+        /// </summary>
+        [DataMember(EmitDefaultValue = false)]
+        public UploadedAdFileSettings UploadedAdFileSettings { get; set; }
+
+        /// <summary>
         /// Shows the raw stored strings, so an unparsable frequency or time appears as stored
         /// instead of throwing.
         /// </summary>
@@ -82,5 +88,11 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
                 endTimeOfDay,
                 MonitorDirectoryForAutomaticUpload);
         }
+    }
+
+    public enum UploadedAdFileSettings
+    {
+        Keep = 0,
+        AutomaticDeletion = 1
     }
 }

@@ -242,6 +242,15 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
             // "ProtectedFields:[A=x],[B=y]".
             return result.ToString().TrimEnd(',');
         }
+
+        /// <summary>
+        /// Orders the fields by name.
+        /// </summary>
+        public void Sort()
+        {
+            if (Fields != null)
+                Array.Sort(Fields, (a, b) => string.Compare(a.Field, b.Field, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
     [DataContract(Namespace = "http://www.evritro.com/Beacon")]

@@ -18,6 +18,8 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
 		/// <summary>
 		/// On a day of the month
 		/// </summary>
-        Monthly
+        Monthly,
+
+        Hourly
     }
 }

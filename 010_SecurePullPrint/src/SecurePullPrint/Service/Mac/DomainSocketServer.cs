@@ -42,7 +42,7 @@ namespace SecurePullPrint.Service.Mac
 
             File.Delete(_serverSocketPath);
 
-            socket.Bind(new UnixDomainSocketEndPoint(_serverSocketPath));
+            socket.Bind(new Mono.Unix.UnixEndPoint(_serverSocketPath));
 
             // set permissions so any user's GarnoDor.exe can access this
             Mono.Unix.Native.Syscall.chmod(_serverSocketPath, Mono.Unix.Native.FilePermissions.S_IRUSR | Mono.Unix.Native.FilePermissions.S_IWUSR | Mono.Unix.Native.FilePermissions.S_IRGRP | Mono.Unix.Native.FilePermissions.S_IWGRP | Mono.Unix.Native.FilePermissions.S_IROTH | Mono.Unix.Native.FilePermissions.S_IWOTH);
@@ -100,6 +100,27 @@ namespace SecurePullPrint.Service.Mac
         [DllImport("MonoPosixHelper", EntryPoint = "getpeereid")]
         public static extern int getpeereid(int socketFd, out int uid, out int gid);
 
+        /// <summary>
+        /// getpeereid is BSD/macOS only; where the C library has none (Linux), Mono.Posix reads the
+        /// caller's ids from SO_PEERCRED (struct ucred: pid, uid, gid).
+        /// </summary>
+        private static int GetPeerId(Socket client, out int uid, out int gid)
+        {
+            try
+            {
+                return getpeereid(client.Handle.ToInt32(), out uid, out gid);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                var credentials = new byte[12];
+                long length = credentials.Length;
+                var result = Mono.Unix.Native.Syscall.getsockopt(client.Handle.ToInt32(), Mono.Unix.Native.UnixSocketProtocol.SOL_SOCKET, Mono.Unix.Native.UnixSocketOptionName.SO_PEERCRED, credentials, ref length);
+                uid = BitConverter.ToInt32(credentials, 4);
+                gid = BitConverter.ToInt32(credentials, 8);
+                return result;
+            }
+        }
+
         private async void HandleRequestAsync(Socket client)
         {
             try
@@ -107,7 +128,7 @@ namespace SecurePullPrint.Service.Mac
                 await System.Threading.Tasks.Task.Yield();
 
                 int uid, gid;
-                if (getpeereid(client.Handle.ToInt32(), out uid, out gid) != 0)
+                if (GetPeerId(client, out uid, out gid) != 0)
                     throw new Exception("getpeereid failed.");
 
                 var caller = Mono.Unix.Native.Syscall.getpwuid((uint)uid);

@@ -36,7 +36,7 @@ namespace SecurePullPrint.Service.Mac
             var isRemoveQueuesSwitch = args.Any(x => x == "-removequeues");
             var logFilename = "SecurePrintService" + (isRemoveQueuesSwitch ? "-removequeues" : "");
 
-            ElteLix.SecurePullPrint.Service.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
+            ElteLix.PrintAgent.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
             LocalConfigImpl.KeyValueStorageFactory = () => new KeyValueStorage();
             ElteLix.PrintAgent.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
 

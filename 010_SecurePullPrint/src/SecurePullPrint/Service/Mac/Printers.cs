@@ -1,4 +1,3 @@
-using JobProcessor.Code;
 using Newtonsoft.Json;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using ElteLix.PrintAgent;
@@ -64,7 +63,8 @@ namespace SecurePullPrint.Service.Mac
 					Logger.Log("[Printers.CreateQueue] Printer already exists");
 					return;
 				}
-				(string sanitizedName, string displayName) = SanitizeQueueName(LocalConfig.Current.SecurePrinterName ?? MacBranding.SecurePrinterName);
+				// LocalConfig.Save stores an unset name as "": that too means the default name.
+				(string sanitizedName, string displayName) = SanitizeQueueName(string.IsNullOrEmpty(LocalConfig.Current.SecurePrinterName) ? MacBranding.SecurePrinterName : LocalConfig.Current.SecurePrinterName);
 				bool cloudIppQueue = IsCloudIppQueueCreationEnabled();
 				string queueUrl = GetDeviceUri();
 				CreateOrUpdateQueue(sanitizedName, displayName, queueUrl, cloudIppQueue);

@@ -25,8 +25,10 @@ namespace SecurePullPrint.Service.Mac
         static TemplateManager() 
         { 
             // Registers code-page encodings with the runtime, which .NET 5 does not provide by
-            // default. Done once per type.
+            // default. Done once per type. .NET Framework and Mono carry them already.
+#if NETCOREAPP
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+#endif
         }
 
         public TemplateManager(string templateOverrideFolder)

@@ -201,6 +201,14 @@ namespace SecurePullPrint.Service.Mac
             throw new NotImplementedException("Not implemented in MacOS");
         }
 
+        /// <summary>
+        /// On macOS the Electron apps are the one garnodor-ui app, which the args tell what to show.
+        /// </summary>
+        public void StartElectronApp(int userSessionId, string appName, string args = "")
+        {
+            StartGarnoDorUi(userSessionId, args);
+        }
+
         public void StartGarnoDorUi(int userSessionId, string args = "")
         {
             Logger.Log($"[Users.StartNotificationApp] Notifying session {userSessionId} to run garnodor-ui with args {args}");

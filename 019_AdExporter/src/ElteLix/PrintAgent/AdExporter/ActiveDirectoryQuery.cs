@@ -176,7 +176,7 @@ namespace ElteLix.PrintAgent.AdExporter
                 Log.ReportInfo("Uploading '{0}'...", filename);
 
                 // Stops at the first failed upload, leaving the remaining files unsent.
-                if (FileOperations.UploadFile(filename) != FileOperations.Status.Success)
+                if (FileOperations.UploadFile(filename) != FileOperations.Status.Succeeded)
                 {
                     Log.ReportError("Upload of '{0}' failed, aborting.", filename);
                     break;
@@ -203,7 +203,7 @@ namespace ElteLix.PrintAgent.AdExporter
                 using (DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry))
                 {
                     directorySearcher.Filter = Settings.LdapConfiguration.ListUsersFilter;
-                    directorySearcher.SearchScope = SearchScope.Subtree;
+                    directorySearcher.SearchScope = System.DirectoryServices.SearchScope.Subtree;
 
                     // A negative TimeSpan here sets these three searcher limits to unlimited.
                     directorySearcher.ClientTimeout = new TimeSpan(0, 0, -1);
@@ -241,10 +241,9 @@ namespace ElteLix.PrintAgent.AdExporter
                                 }
                                 else
                                 {
-                                    // The lookup uses the lowercased field name, so AssembleOutput
-                                    // must key by lowercase; a missing key throws and skips the
-                                    // directory.
-                                    csvWriter.Write(outputList[outputField.ToLower()]);
+                                    // AssembleOutput keys by the field name as configured; a
+                                    // missing key throws and skips the directory.
+                                    csvWriter.Write(outputList[outputField]);
                                 }
                             }
 

@@ -56,7 +56,7 @@ namespace ElteLix.SecurePullPrint.Service
                         PipeName,
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,
-                        PipeTransmissionMode.Message,
+                        PipeTransmissionMode.Byte,
                         PipeOptions.WriteThrough
                         );
 

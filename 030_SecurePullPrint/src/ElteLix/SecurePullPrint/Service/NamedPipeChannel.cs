@@ -53,10 +53,11 @@ namespace ElteLix.SecurePullPrint.Service
 
             // Allow the current owner full control over the pipe. In the event the code
             // is running under localsystem this adds localsystem permission so it can still connect
-            // to its own pipe
-            pipeSecurity.AddAccessRule(
-                new PipeAccessRule(WindowsIdentity.GetCurrent().Owner,
-                    PipeAccessRights.FullControl, AccessControlType.Allow));
+            // to its own pipe (Windows only: Mono has no WindowsIdentity.Owner).
+            if (!ElteLix.PrintAgent.Utilities.MacOS)
+                pipeSecurity.AddAccessRule(
+                    new PipeAccessRule(WindowsIdentity.GetCurrent().Owner,
+                        PipeAccessRights.FullControl, AccessControlType.Allow));
         }
 
         public NamedPipeChannel(ISecurePrintService securePrintService)

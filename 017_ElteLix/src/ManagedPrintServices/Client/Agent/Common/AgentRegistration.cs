@@ -5,10 +5,10 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
-using ElteLix.AssetManagement.Library.Security;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Logging;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts;
+using ElteLix.PrintAgent;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Common
 {
@@ -22,12 +22,6 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common
     public sealed class AgentRegistration
     {
         public const string RegisteredEventName = "Global\\8B1CC0B3-8C37-4D6F-AE16-755EA7CE1956-RegisteredEvent";
-
-        /// <summary>
-        /// First bytes of a customer secret file in the V1 (password) format; the legacy format has no header.
-        /// </summary>
-        private static readonly byte[] CustomerSecretV1Header = Encoding.ASCII.GetBytes("MPSCSv1:");
-        private const int CustomerSecretSaltLength = 16;
 
         private RegistrationData data = new RegistrationData();
 
@@ -165,36 +159,29 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common
         }
 
         /// <summary>
-        /// True when a customer secret file is in the V1 format, which needs the site encryption key (password).
+        /// True when a customer secret file is in the V1 format (the print agent's customer-secret
+        /// header), which needs the site encryption key (password).
         /// </summary>
         public static bool IsCustomerSecretV1Encrypted(byte[] content)
         {
-            return content != null && content.Length > CustomerSecretV1Header.Length + CustomerSecretSaltLength
-                && content.Take(CustomerSecretV1Header.Length).SequenceEqual(CustomerSecretV1Header);
+            byte[] magic = SecurityUtil.CustomerSecretV1HeaderMagic;
+            return content != null && content.Length > magic.Length && content.Take(magic.Length).SequenceEqual(magic);
         }
 
         /// <summary>
-        /// Decrypts a legacy customer secret file (no header, encrypted with the product's shared key).
+        /// Decrypts a legacy customer secret file (no header, the product's legacy key), with the print agent's code.
         /// </summary>
         public static byte[] DecryptLegacyMPSCustomerSecret(byte[] content)
         {
-            return AesCryptor.Decrypt(content, KeyGenerator.SharedKeyGenerator());
+            return SecurityUtil.LegacyDecryptMPSCustomerSecret(content);
         }
 
         /// <summary>
-        /// Decrypts a V1 customer secret file: header, 16 bytes of salt, then the content
-        /// AES-encrypted with a key derived from the site encryption key and the salt.
+        /// Decrypts a V1 customer secret file with the site encryption key, with the print agent's code.
         /// </summary>
         public static byte[] DecryptMPSCustomerSecretV1(string password, byte[] content)
         {
-            if (!IsCustomerSecretV1Encrypted(content))
-            {
-                throw new InvalidDataException("Not a V1 customer secret.");
-            }
-
-            byte[] salt = content.Skip(CustomerSecretV1Header.Length).Take(CustomerSecretSaltLength).ToArray();
-            byte[] cipher = content.Skip(CustomerSecretV1Header.Length + CustomerSecretSaltLength).ToArray();
-            return AesCryptor.Decrypt(cipher, new KeyGenerator(password, Convert.ToBase64String(salt)));
+            return SecurityUtil.DecryptCustomerSecretV1(content, password);
         }
 
         private bool TryLoadCustomerKeys()
