@@ -48,6 +48,7 @@ namespace AdExporter.Tests
             // What the installed agent did at its first start: register with the server.
             Assert.True(ElteLix.PrintAgent.Registration.AgentRegistration.GetDefaultAgentRegistration().IsRegistered);
             // The agent's AppData holds the settings (SettingsCache\ActiveDirectorySettings.xml, a Windows path).
+            Directory.CreateDirectory(Path.Combine(dataPath, "SettingsCache")); // the folder the path maps to under MONO_IOMAP=all
             File.WriteAllText(Path.Combine(dataPath, "SettingsCache\\ActiveDirectorySettings.xml"),
                 "<ActiveDirectorySettings xmlns=\"http://www.vendor.example/Beacon\"><LdapConfiguration><ListUsersFilter>(uid=bob)</ListUsersFilter>" +
                 "<SearchPaths><Path>" + slapd.LdapPath() + "</Path></SearchPaths></LdapConfiguration>" +

@@ -150,9 +150,9 @@ namespace AgentConfiguration.Tests
         {
             var keys = environment.Server.CustomerKeys;
             string json = JsonConvert.SerializeObject(new { CustomerName = "Acme", RegistrationCode = environment.Server.RegistrationCode, keys.SiteKey, RsaKey = keys.PrivateKey, SitePassword = sitePassword });
-            byte[] salt = Guid.NewGuid().ToByteArray();
-            byte[] secret = Encoding.ASCII.GetBytes("MPSCSv1:").Concat(salt)
-                .Concat(AesCryptor.Encrypt(json, new KeyGenerator(sitePassword, Convert.ToBase64String(salt)))).ToArray();
+            // The print agent's V1 writer (internal to JobProcessor), as the installer's secret is made.
+            byte[] secret = (byte[])typeof(ElteLix.PrintAgent.SecurityUtil).GetMethod("EncryptCustomerSecretV1", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { Encoding.UTF8.GetBytes(json), sitePassword });
 
             string registrationPath = AgentConfig.Instance.Product.RegistrationPath;
             string source = Path.Combine(environment.ApplicationDataPath, "setup");

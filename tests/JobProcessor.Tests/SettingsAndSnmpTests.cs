@@ -9,6 +9,8 @@ using System.Text;
 using System.Threading;
 using ElteLix.PrintAgent;
 using ElteLix.PrintAgent.Contracts;
+using ElteLix.PrintAgent.DeviceMonitoring;
+using ElteLix.PrintAgent.Interop;
 using ElteLix.PrintAgent.Registration;
 using Xunit;
 
@@ -78,18 +80,65 @@ namespace JobProcessor.Tests
             Assert.Equal("privpass123", v3.PrivacyPassword);
         }
 
-        [Fact]
-        public void QueriesAPrinterBySnmpThroughAssetManagement()
+        private static Process StartSnmpd(out int port)
         {
             var directory = Path.Combine(TestAgent.DataPath, "snmpd");
             Directory.CreateDirectory(directory);
-            var port = 17161 + Process.GetCurrentProcess().Id % 1000;
+            port = 17161 + Process.GetCurrentProcess().Id % 1000;
             var config = Path.Combine(directory, "snmpd.conf");
             File.WriteAllText(config, File.ReadAllText(Path.Combine(TestAgent.TestDataDirectory, "snmpd.conf")).Replace("{PORT}", port.ToString()));
             var start = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + config) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = directory;
             start.EnvironmentVariables["MIBS"] = "";
-            using (var snmpd = Process.Start(start))
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void MonitorsThePrinterLifeCountWhileAJobPrints()
+        {
+            using (var snmpd = StartSnmpd(out var port))
+            {
+                try
+                {
+                    // the device monitor's registry settings; the first community is not served
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ElteLix\PrintAgent\DeviceMonitor"))
+                    {
+                        key.SetValue("SnmpPort", port);
+                        key.SetValue("SnmpCommunities", "private;public");
+                        key.SetValue("SnmpRequestTimeout", 300);
+                        key.SetValue("RunMode", 2);
+                    }
+                    IPrintAgentInterop agent = new PrintAgentInterop();
+                    var monitor = agent.DeviceMonitor;
+                    var jobGuid = Guid.NewGuid().ToString();
+                    monitor.MonitorPrinter("Office", "127.0.0.1");
+                    monitor.StartMonitoringJob("Office", jobGuid);
+                    monitor.IsMonitoringJob(jobGuid, out var monitoring);
+                    Assert.True(monitoring);
+                    monitor.AssignPageCounterCount(jobGuid, 2);
+
+                    var job = DeviceMonitoringManager.Instance.Jobs.Single(j => j.JobGuid == jobGuid);
+                    for (int i = 0; i < 50 && job.FinalLifeCount != 12345; i++)
+                        Thread.Sleep(200);
+                    Assert.Equal(12345, job.FinalLifeCount);
+                    Assert.Equal(12345, job.Device.LastLifeCount);
+                    Assert.Equal(DeviceState.Busy, job.Device.DeviceState);
+                    Assert.Equal(JobState.Printing, job.JobState);
+                    Assert.Equal(2, job.PageCounterCount);
+                }
+                finally
+                {
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ElteLix\PrintAgent\DeviceMonitor", false);
+                    snmpd.Kill();
+                    snmpd.WaitForExit(5000);
+                }
+            }
+        }
+
+        [Fact]
+        public void QueriesAPrinterBySnmpThroughAssetManagement()
+        {
+            using (var snmpd = StartSnmpd(out var port))
             {
                 try
                 {

@@ -2,9 +2,11 @@ using Lextm.SharpSnmpLib;
 using ElteLix.AssetManagement.Collectors;
 using ElteLix.AssetManagement.Library;
 using ElteLix.AssetManagement.Library.Snmp;
+using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
+using System.Net.Sockets;
 using ElteLix.AssetManagement.Library.Logging;
 
 namespace ElteLix.AssetManagement.Snmp
@@ -18,6 +20,20 @@ namespace ElteLix.AssetManagement.Snmp
             LifeCount = lifeCount;
             Status = status;
         }
+
+        /// <summary>
+        /// No reading (yet): life count -1, status Unknown.
+        /// </summary>
+        public PrinterLifeCountStatus() : this(-1, AssetDataEnums.PrinterStatus.Unknown)
+        {
+        }
+
+        /// <summary>
+        /// Why the last query failed (null after an answer); SocketErrorCode is its SocketError (TimedOut on a time-out).
+        /// </summary>
+        public Exception Exception { get; private set; }
+
+        public int SocketErrorCode { get; private set; }
 
         public long LifeCount
         {
@@ -59,6 +75,27 @@ namespace ElteLix.AssetManagement.Snmp
             }
             // The cast does not check that status is a defined PrinterStatus member.
             return new PrinterLifeCountStatus(lifeCount, (AssetDataEnums.PrinterStatus) status);
+        }
+
+        /// <summary>
+        /// Tries the communities in turn; the first that answers gives the status, else the last failure is kept.
+        /// </summary>
+        public static PrinterLifeCountStatus GetStatus(IPEndPoint target, IEnumerable<string> communities, int timeoutInMilliSeconds)
+        {
+            var failed = new PrinterLifeCountStatus();
+            foreach (var community in communities)
+            {
+                try
+                {
+                    return GetStatus(target, community, timeoutInMilliSeconds);
+                }
+                catch (Exception e)
+                {
+                    failed.Exception = e;
+                    failed.SocketErrorCode = (int)(e is TimeoutException ? SocketError.TimedOut : (e as SocketException)?.SocketErrorCode ?? SocketError.SocketError);
+                }
+            }
+            return failed;
         }
     }
 }

@@ -77,6 +77,11 @@ namespace ElteLix.PrintAgent.Contracts
         /// </summary>
         [DataMember(EmitDefaultValue = false, Order = 12)]
         public HomeDeviceDetection HomeDeviceDetection { set; get; }
+
+        /// <summary>
+        /// The tracker's job GUID (DeviceMonitoringManager.UpdateJobContent); not sent.
+        /// </summary>
+        public string JobGuid { get; set; }
     }
 
     [DataContract(Namespace = PrintAgentDataContract.Namespace)]

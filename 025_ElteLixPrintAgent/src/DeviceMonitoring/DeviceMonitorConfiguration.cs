@@ -18,41 +18,41 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
       }
 
       private void ReadSettings() {
-         enabled = (EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "Enabled", 0) == 1);
+         enabled = ((int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "Enabled", 0) == 1);
 
          // Default 1 maps to Passive; Disabled and any unknown value leave both modes false.
-         RunMode runMode = (RunMode)EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "RunMode", 1);
+         RunMode runMode = (RunMode)(int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "RunMode", 1);
 
          activeMode = (runMode == RunMode.Active);
          passiveMode = (runMode == RunMode.Passive);
 
          // Entries are split on semicolons and trimmed; empty segments are kept as empty strings.
-         commnities = Array.ConvertAll(EvritroRegistryKey.GetStringValue(RegKeyNameDeviceMonitor, "SnmpCommunities", "public;EvritroPrint1;EvritroPrint2;EvritroPrint3").Split(';'), a => a.Trim());
+         commnities = Array.ConvertAll(((string)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "SnmpCommunities", "public;EvritroPrint1;EvritroPrint2;EvritroPrint3")).Split(';'), a => a.Trim());
 
-         port = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "SnmpPort", 161);
-         requestTimeout = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "SnmpRequestTimeout", 5000);
-         overrideDeviceIpAddress = EvritroRegistryKey.GetStringValue(RegKeyNameDeviceMonitor, "OverrideDeviceIpAddress", null);
-         minSnmpQueryRate = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "MinSnmpQueryRate", DefaultMinSnmpQueryRate);
-         snmpQueryRate = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "SnmpQueryRate", DefaultSnmpQueryRate);
+         port = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "SnmpPort", 161);
+         requestTimeout = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "SnmpRequestTimeout", 5000);
+         overrideDeviceIpAddress = (string)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "OverrideDeviceIpAddress", null);
+         minSnmpQueryRate = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "MinSnmpQueryRate", DefaultMinSnmpQueryRate);
+         snmpQueryRate = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "SnmpQueryRate", DefaultSnmpQueryRate);
          // The floor uses the minimum just read, so the configured rate can never be below it;
          // default 1000 ms, minimum 100 ms.
          if (snmpQueryRate < MinSnmpQueryRate) {
             snmpQueryRate = MinSnmpQueryRate;
          }
 
-         replacePageCountLowerThreshold = EvritroRegistryKey.GetDwordValue(RegKeyNamePageCounter, "ReplacePageCountLowerThreshold", DefaultReplacePageCountLowerThreshold);
+         replacePageCountLowerThreshold = (int)RegistryOperations.ReadRegistryValue(RegKeyNamePageCounter, "ReplacePageCountLowerThreshold", DefaultReplacePageCountLowerThreshold);
          // Times are stored in seconds and turned into TimeSpan values, e.g. 600 becomes ten
          // minutes.
-         defaultEstimatedPrintTime = TimeSpan.FromSeconds(EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "DefaultEstimatedPrintTime", DefaultDefaultEstimatedPrintTime));
-         maxEstimatedPrintTime = TimeSpan.FromSeconds(EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "MaxEstimatedPrintTime", DefaultMaxEstimatedPrintTime));
-         minEstimatedPrintTime = TimeSpan.FromSeconds(EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "MinEstimatedPrintTime", DefaultMinEstimatedPrintTime));
+         defaultEstimatedPrintTime = TimeSpan.FromSeconds((int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "DefaultEstimatedPrintTime", DefaultDefaultEstimatedPrintTime));
+         maxEstimatedPrintTime = TimeSpan.FromSeconds((int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "MaxEstimatedPrintTime", DefaultMaxEstimatedPrintTime));
+         minEstimatedPrintTime = TimeSpan.FromSeconds((int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "MinEstimatedPrintTime", DefaultMinEstimatedPrintTime));
          // The default print time is raised to at least the minimum; the maximum is not checked
          // against either.
          if (defaultEstimatedPrintTime < minEstimatedPrintTime) {
             defaultEstimatedPrintTime = minEstimatedPrintTime;
          }
-         defaultPpm = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "DefaultPagesPerMinute", DefaultDefaultPpm);
-         consecutiveIdlesBeforeFinishedPrinting = EvritroRegistryKey.GetDwordValue(RegKeyNameDeviceMonitor, "ConsecutiveIdlesBeforeFinishedPrinting", DefaultConsecutiveIdlesBeforeFinishedPrinting);
+         defaultPpm = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "DefaultPagesPerMinute", DefaultDefaultPpm);
+         consecutiveIdlesBeforeFinishedPrinting = (int)RegistryOperations.ReadRegistryValue(RegKeyNameDeviceMonitor, "ConsecutiveIdlesBeforeFinishedPrinting", DefaultConsecutiveIdlesBeforeFinishedPrinting);
       }
 
       /// <summary>

@@ -33,6 +33,26 @@ namespace ElteLix.PrintAgent.DeviceMonitoring
 		/// <summary>
 		/// remote count should be used instead of local count.
 		/// </summary>
-        ReplaceCount
+        ReplaceCount,
+
+		/// <summary>
+		/// the application reported no pages
+		/// </summary>
+        PassedNoPagesPrinted,
+
+		/// <summary>
+		/// printing took longer than estimated
+		/// </summary>
+        ExceedsEstimatedPrintTime,
+
+		/// <summary>
+		/// no printing was seen at the device
+		/// </summary>
+        CouldntDetectPrinting,
+
+		/// <summary>
+		/// the job did not finish printing
+		/// </summary>
+        DidntFinish
     }
 }

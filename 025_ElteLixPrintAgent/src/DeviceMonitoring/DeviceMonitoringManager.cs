@@ -2,6 +2,7 @@ using System;
 using ElteLix.PrintAgent.Logging;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading;
 
 using ElteLix.AssetManagement;
@@ -102,7 +103,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
          var lifeCountStatus = GetLifeCount(device);
 
          if (lifeCountStatus.LifeCount != -1) {
-            printerStatus = SnmpMonitoringReport.GetStatus(lifeCountStatus.DeviceStatus);
+            printerStatus = lifeCountStatus.Status;
          }
 
          if (lifeCountStatus.Exception != null) {
@@ -117,7 +118,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
          device.SnmpFailureCount = 0;
          device.SnmpAvailable = true;
 
-         return ProcessJobState(device, lifeCountStatus.LifeCount, printerStatus);
+         return ProcessJobState(device, (int)lifeCountStatus.LifeCount, printerStatus);
       }
 
       /// <summary>
@@ -134,18 +135,15 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                device.IpAddress = configuration.OverrideDeviceIpAddress;
             }
 
-            var queryStr = SnmpMonitoringReport.PrintStatusQueryString(device.IpAddress, configuration.Port);
+            var target = new IPEndPoint(IPAddress.Parse(device.IpAddress), configuration.Port);
 
-            queryStr += SnmpMonitoringReport.PrinterLifeCountQueryString(device.IpAddress, configuration.Port);
-            lifeCountStatus = SnmpMonitoringReport.PollPrinterLifeCountStatus(queryStr, configuration.RequestTimeout, configuration.Commnities);
+            lifeCountStatus = PrinterLifeCountStatus.GetStatus(target, configuration.Commnities, configuration.RequestTimeout);
 
             if (lifeCountStatus.Exception != null) {
                // Only a timeout gets one retry, with one extra second: 5000 ms default becomes
                // 6000 ms.
                if (lifeCountStatus.SocketErrorCode == (int)System.Net.Sockets.SocketError.TimedOut) {
-                  queryStr = SnmpMonitoringReport.PrintStatusQueryString(device.IpAddress, configuration.Port);
-                  queryStr += SnmpMonitoringReport.PrinterLifeCountQueryString(device.IpAddress, configuration.Port);
-                  lifeCountStatus = SnmpMonitoringReport.PollPrinterLifeCountStatus(queryStr, configuration.RequestTimeout + 1000, configuration.Commnities);
+                  lifeCountStatus = PrinterLifeCountStatus.GetStatus(target, configuration.Commnities, configuration.RequestTimeout + 1000);
                }
             }
             return lifeCountStatus;
@@ -167,7 +165,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
 
          switch (printerStatus) {
             case AssetDataEnums.PrinterStatus.Printing:
-               device.DeviceState = DeviceState.Printing;
+               device.DeviceState = DeviceState.Busy;
                device.ConsecutiveIdlesCount = 0;
 
                if (device.JobMonitoring != null) {
@@ -205,7 +203,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                               }
                               break;
 
-                           case JobState.Finished:
+                           case JobState.Printed:
                               // Update maintenance page count
                               DeviceMonitorCollector.Instance.IncrementPageCountSinceLastMaintenance(job.JobGuid, job.MonitoredCount);
 
@@ -214,7 +212,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
 
                               // Passes only when the monitored pages exactly equal the count the
                               // application reported.
-                              job.MonitorResult = (job.MonitoredCount == job.PageCounterCount) ? MonitorResult.Passed :
+                              job.MonitorResult = (job.MonitoredCount == job.PageCounterCount) ? MonitorResult.CountsAgree :
                                                                                                  MonitorResult.Failed;
 
                               device.JobMonitoring = null;
@@ -236,7 +234,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                break;
 
             case AssetDataEnums.PrinterStatus.Warmup:
-               device.DeviceState = DeviceState.Printing;
+               device.DeviceState = DeviceState.Busy;
                device.ConsecutiveIdlesCount = 0;
                device.LastLifeCount = printerLifeCount;
                device.LastIdleLifeCount = -1;
@@ -398,12 +396,10 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
 
       public void StartMonitoringJob(string printerName, string jobGuid) {
          lock (devicesLock) {
-            // The device IP comes from the redirect path, not from the queue's configured port.
-            var queueStatus = Collector.Client.GetPrinterDevices(printerName, jobGuid);
+            // The device IP is the one MonitorPrinter recorded for the queue.
             Device device;
 
-            if (queueStatus.Item1 == PrintAgentEnums.GetPrinterDevicesResult.Success) {
-               var ipAddr = queueStatus.Item2.IpRedirect.DevicePath;
+            if (queueToDeviceIp.TryGetValue(printerName, out var ipAddr)) {
 
                if (!devices.ContainsKey(ipAddr)) {
                   Logger.Log("[DeviceMonitoringManager] Adding Printer " + printerName + ", device " + ipAddr);
@@ -435,7 +431,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
             // abort.
             if (device.IsMonitoringJob()) {
                // change Finished state to Idle of the current job
-               if (device.JobMonitoring.JobState == JobState.Finished) {
+               if (device.JobMonitoring.JobState == JobState.Printed) {
                   device.JobMonitoring.JobState = JobState.Idle;
                }
 
@@ -523,33 +519,33 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
             var job = jobs.ContainsKey(jobGuid) ? jobs[jobGuid] : null;
 
             if (job == null || job.MonitorResult == MonitorResult.Unknown) {
-               return DeviceMonitorResults.Unknown;
+               return DeviceMonitorResult.Unknown;
             }
 
             if (job.MonitorResult == MonitorResult.PassedNoPagesPrinted) {
-               return DeviceMonitorResults.PassedNoPagesPrinted;
+               return DeviceMonitorResult.PassedNoPagesPrinted;
             }
 
             if (job.MonitorResult == MonitorResult.ExceedsEstimatedPrintTime) {
-               return DeviceMonitorResults.ExceedsEstimatedPrintTime;
+               return DeviceMonitorResult.ExceedsEstimatedPrintTime;
             }
 
             // ended up with 0 page count; this can happen if it times out waiting for page count from app
             if (job.MonitoredCount == 0) {
                job.MonitorResult = MonitorResult.Failed;
 
-               return DeviceMonitorResults.CouldntDetectPrinting;
+               return DeviceMonitorResult.CouldntDetectPrinting;
             }
 
             if (job.MonitorResult == MonitorResult.Failed) {
-               return DeviceMonitorResults.DidntFinish;
+               return DeviceMonitorResult.DidntFinish;
             }
 
             if (job.MonitoredCount == job.PageCounterCount) {
-               return DeviceMonitorResults.Passed;
+               return DeviceMonitorResult.CountsAgree;
             }
          }
-         return DeviceMonitorResults.Unknown;
+         return DeviceMonitorResult.Unknown;
       }
 
       public int GetMonitorCount(string jobGuid) {
@@ -574,7 +570,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
       private List<Device> GetDevicesPrinting() {
          return devices.Values.Where(d => (d.JobMonitoring != null &&
                                            d.JobMonitoring.JobState == JobState.Printing) ||
-                                          d.DeviceState == DeviceState.Printing).ToList();
+                                          d.DeviceState == DeviceState.Busy).ToList();
       }
 
       /// <summary>

@@ -43,7 +43,21 @@ namespace ElteLix.PrintAgent.DeviceMonitoring
 		/// <summary>
 		/// monitoring has completed for job.
 		/// </summary>
-        Complete
+        Complete,
 
+		/// <summary>
+		/// Monitoring of the job has ended (counted, cancelled or lost).
+		/// </summary>
+        Idle,
+
+		/// <summary>
+		/// Waiting for the job's page count from the application.
+		/// </summary>
+        Verify,
+
+		/// <summary>
+		/// Printing took longer than estimated; monitoring stopped.
+		/// </summary>
+        StoppedMonitoringAsLess
     }
 }

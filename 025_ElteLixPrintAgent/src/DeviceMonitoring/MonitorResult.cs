@@ -83,6 +83,21 @@ namespace ElteLix.PrintAgent.DeviceMonitoring
 		/// <summary>
 		/// Job page count replaces counted pages.
 		/// </summary>
-        ReplacePageCount
+        ReplacePageCount,
+
+		/// <summary>
+		/// Monitored pages and job page count differ, or the job did not finish.
+		/// </summary>
+        Failed,
+
+		/// <summary>
+		/// The application reported no pages.
+		/// </summary>
+        PassedNoPagesPrinted,
+
+		/// <summary>
+		/// Printing took longer than estimated.
+		/// </summary>
+        ExceedsEstimatedPrintTime
     }
 }

@@ -1,9 +1,10 @@
 using ElteLix.PrintAgent.Contracts;
+using ElteLix.PrintAgent.DeviceMonitoring;
 
 namespace ElteLix.PrintAgent.Interop
 {
     /// <summary>
-    /// Forwards each call to SettingsManager. Results go back through out parameters in the shape
+    /// Forwards each call to DeviceMonitoringManager. Results go back through out parameters in the shape
     /// IDeviceMonitor declares.
     /// </summary>
     class DeviceMonitor : IDeviceMonitor
@@ -14,39 +15,39 @@ namespace ElteLix.PrintAgent.Interop
 
         public void MonitorPrinter(string printerName, string ipAddr)
         {
-            SettingsManager.Instance.MonitorPrinter(printerName, ipAddr);
+            DeviceMonitoringManager.Instance.MonitorPrinter(printerName, ipAddr);
         }
 
         public void StartMonitoringJob(string printerName, string jobGuid)
         {
-            SettingsManager.Instance.StartMonitoringJob(printerName, jobGuid);
+            DeviceMonitoringManager.Instance.StartMonitoringJob(printerName, jobGuid);
         }
 
         public void AssignPageCounterCount(string jobGuid, int count)
         {
-            SettingsManager.Instance.AssignPageCounterCount(jobGuid, count);
+            DeviceMonitoringManager.Instance.AssignPageCounterCount(jobGuid, count);
         }
 
         public void IsMonitoringEnabled(out bool isMonitoring)
         {
-            isMonitoring = SettingsManager.Instance.IsMonitoringEnabled();
+            isMonitoring = DeviceMonitoringManager.Instance.IsMonitoringEnabled();
         }
 
         public void IsActiveMode(out bool isActiveMode)
         {
-            isActiveMode = SettingsManager.Instance.IsActiveMode();
+            isActiveMode = DeviceMonitoringManager.Instance.IsActiveMode();
         }
 
         public void IsMonitoringJob(string jobGuid, out bool isMonitoring)
         {
-            isMonitoring = SettingsManager.Instance.IsMonitoringJob(jobGuid);
+            isMonitoring = DeviceMonitoringManager.Instance.IsMonitoringJob(jobGuid);
         }
 
         public void GetMonitoredCount(string jobGuid, out int monitorCountResult, out int count)
         {
-            // Calls a static SettingsManager member rather than Instance. It returns the result
-            // code and writes the count through the out parameter.
-            monitorCountResult = SettingsManager.GetMonitoredCount(jobGuid, out count);
+            // The result code is the job's DeviceMonitorResult; the count its monitored pages.
+            count = DeviceMonitoringManager.Instance.GetMonitorCount(jobGuid);
+            monitorCountResult = (int)DeviceMonitoringManager.Instance.GetDeviceMonitorResult(jobGuid);
         }
     }
 }

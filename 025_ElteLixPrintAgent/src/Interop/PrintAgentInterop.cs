@@ -85,10 +85,11 @@ namespace ElteLix.PrintAgent.Interop
 
         public IDeviceMonitor DeviceMonitor
         {
-            get { return null; }
+            get { return deviceMonitor ?? (deviceMonitor = new DeviceMonitor()); }
         }
 
         private IBeaconServer beaconServer;
+        private IDeviceMonitor deviceMonitor;
         private IAssetManagement assetManagement;
 
         #endregion

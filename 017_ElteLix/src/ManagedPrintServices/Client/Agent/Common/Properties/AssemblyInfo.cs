@@ -14,8 +14,8 @@ using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 // The agent's branding. BrandingHelper reads these from the entry program and falls back to this
 // assembly when there is none (a process started without a managed entry point, e.g. a test host).
 [assembly: AssemblyServiceName("EvritroMpsAgent")]
-[assembly: AssemblyProductShort("MPS Agent")]
-[assembly: AssemblyProductFolder("MPS Agent")]
-[assembly: AssemblyCompanyFolder("Evritro")]
-[assembly: AssemblyProductBrand(Brands.Evritro)]
-[assembly: AssemblyPoweredByLabel("Powered by Evritro")]
+[assembly: ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes.AssemblyProductShort("MPS Agent")]
+[assembly: ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes.AssemblyProductFolder("MPS Agent")]
+[assembly: ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes.AssemblyCompanyFolder("Evritro")]
+[assembly: ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes.AssemblyProductBrand(Brands.Evritro)]
+[assembly: ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes.AssemblyPoweredByLabel("Powered by Evritro")]

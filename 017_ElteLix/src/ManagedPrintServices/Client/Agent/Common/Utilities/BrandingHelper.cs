@@ -4,10 +4,12 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities
 {
+    // Inside the namespace: JobProcessor's internal global-namespace attributes of the same names must not win.
+    using ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes;
+
     /// <summary>
     /// Branding helper.
     /// </summary>
