@@ -66,9 +66,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             Assert.Equal(new[] { "127.0.0.1" }, Utility.LoadFromFile<Tasks.Tasks>(cache, false).Discovery.Configuration.ScanRanges);
         }
 
-        private const string MonoStreamBodies = "Mono's WCF web client cannot carry the Stream bodies of IMetersAndAlertsService (Contracts request open)";
-
-        [Fact(Skip = MonoStreamBodies)]
+        [Fact]
         public void ConfigurationPolling_SavesTheServersNewerCollectorRules()
         {
             Directory.CreateDirectory(this.Server.CollectorRulesFolder);
@@ -142,7 +140,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             Assert.Empty(Directory.GetFiles(AgentConfiguration.Instance.Product.OfflineDataPath));
         }
 
-        [Fact(Skip = MonoStreamBodies)]
+        [Fact]
         public void RemoteDeviceWalkAndLogTransfer_UploadTheirFiles()
         {
             TaskActionExecutionFactory.Handler("RemoteDeviceWalk").Execute(new RemoteDeviceWalkConfiguration { NetworkAddresses = new[] { "127.0.0.1" }, Correlation = new[] { "walk-1" }, Snmp = new BaseSnmpSettings { DefaultPort = this.agent.SnmpPort }, Web = new BaseWebCrawlerSettings { Port = 9, Timeout = 1000 } }, new CancellationTokenSource());
