@@ -1,3 +1,4 @@
+// Stand-in of the MPS server: its assembly title and version.
 using System.Reflection;
 
 [assembly: AssemblyTitle("ElteLix.ManagedPrintServices.Server")]

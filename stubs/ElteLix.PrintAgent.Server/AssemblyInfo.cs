@@ -1,3 +1,4 @@
+// Stand-in of the Print Agent's cloud server: its assembly title and version.
 using System.Reflection;
 
 [assembly: AssemblyTitle("ElteLix.PrintAgent.Server")]
