@@ -40,14 +40,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             this.SnmpPort = 17161 + Process.GetCurrentProcess().Id % 1000;
             string config = Path.Combine(this.Folder, "snmpd.conf");
             File.WriteAllText(config, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "snmpd.conf")).Replace("{PORT}", this.SnmpPort.ToString()));
-            var start = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + config) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // snmpd logs to a file: Mono's async output readers crash the test host when it unloads.
+            var start = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lf " + Path.Combine(this.Folder, "snmpd.log") + " -C -c " + config) { UseShellExecute = false };
             start.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = this.Folder;
             start.EnvironmentVariables["MIBS"] = "";
             this.snmpd = Process.Start(start);
-            this.snmpd.OutputDataReceived += (s, e) => { };
-            this.snmpd.ErrorDataReceived += (s, e) => { };
-            this.snmpd.BeginOutputReadLine();
-            this.snmpd.BeginErrorReadLine();
 
             int wsPort = FreePort();
             this.Server = new MpsServerStub($"http://127.0.0.1:{FreePort()}/mps", Path.Combine(this.Folder, "Server"), $"ws://127.0.0.1:{wsPort}/cloudconnector");

@@ -9,6 +9,11 @@ using Xunit;
 
 namespace ElteLix.AssetManagement.Tests
 {
+    // Run alone: the DNS lookup waits on the thread pool, which the parallel SNMP tests keep busy.
+    [CollectionDefinition("network", DisableParallelization = true)]
+    public class NetworkCollection { }
+
+    [Collection("network")]
     public class NetworkAndEventTests
     {
         [Fact]
