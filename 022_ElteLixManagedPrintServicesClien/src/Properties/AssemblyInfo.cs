@@ -1,22 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Attributes;
-using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 
 [assembly: AssemblyTitle("AgentService")]
 [assembly: AssemblyDescription("The MPS agent service.")]
-[assembly: AssemblyCompany("Evritro")]
-[assembly: AssemblyProduct("Evritro MPS Agent")]
-[assembly: ComVisible(false)]
-[assembly: AssemblyVersion("1.0.0.0")]
-[assembly: AssemblyFileVersion("1.0.0.0")]
 [assembly: InternalsVisibleTo("AgentService.Tests")]
-
-// The agent's branding, read by BrandingHelper from this program (same values as the Common library).
-[assembly: AssemblyServiceName("EvritroMpsAgent")]
-[assembly: AssemblyProductShort("MPS Agent")]
-[assembly: AssemblyProductFolder("MPS Agent")]
-[assembly: AssemblyCompanyFolder("Evritro")]
-[assembly: AssemblyProductBrand(Brands.Evritro)]
-[assembly: AssemblyPoweredByLabel("Powered by Evritro")]
