@@ -38,19 +38,25 @@ namespace AgentConfiguration.Tests
             Assert.False(MPSConfigureAgent.ConfigAndRegister(Arguments("SERVER_URL=http://mps.example"), out string error));
             Assert.Equal("Invalid server url address", error);
 
-            // No SERVER_URL keeps the stored server; the agent registers with the code in the file.
-            Assert.True(MPSConfigureAgent.ConfigAndRegister(Arguments("VALIDATE_SSL=No"), out error), error);
+            // No SERVER_URL keeps the stored server. The settings are saved, then the agent service is
+            // restarted before registering: Mono's ServiceController cannot, so setup stops there.
+            Assert.False(MPSConfigureAgent.ConfigAndRegister(Arguments("VALIDATE_SSL=No"), out error));
+            Assert.Equal(new NotImplementedException().Message, error);
+            Assert.False(new AgentRegistration().TryLoadRegistration());
+            AgentConfig.Instance.LoadConfiguration();
+            Assert.False(AgentConfig.Instance.Communication.EnforceCertificateValidation);
+
+            // The registration step after the restart registers with the code in the file.
+            Assert.True(RegisterAgent(out error), error);
             var registration = new AgentRegistration();
             Assert.True(registration.TryLoadRegistration());
             Assert.Equal(environment.Server.CustomerName, registration.CustomerName);
             Assert.Equal("site-password", registration.CustomerKeys.SitePassword);
             Assert.False(File.Exists(secretFile));
-            AgentConfig.Instance.LoadConfiguration();
-            Assert.False(AgentConfig.Instance.Communication.EnforceCertificateValidation);
-
-            // A registered agent only takes the new settings.
-            Assert.False(MPSConfigureAgent.ConfigAndRegister(Arguments("PROXY_TYPE=Http", "PROXY_SERVER=proxy.example", "PROXY_PORT=3128", "PROXY_USERNAME=user"), out error));
+            Assert.False(RegisterAgent(out error));
             Assert.Equal("Agent is already registered", error);
+
+            MPSConfigureAgent.ConfigAndRegister(Arguments("PROXY_TYPE=Http", "PROXY_SERVER=proxy.example", "PROXY_PORT=3128", "PROXY_USERNAME=user"), out error);
             AgentConfig.Instance.LoadConfiguration();
             var proxy = new ProxySetting(AgentConfig.Instance);
             Assert.Equal(new object[] { true, "proxy.example", 3128, true, "user" }, new object[] { proxy.HasProxy, proxy.ProxyServer, proxy.ProxyPort, proxy.HasProxyAuthentication, proxy.ProxyUsername });
@@ -135,6 +141,14 @@ namespace AgentConfiguration.Tests
         private static void RunFirstTimeSetup(InitialSetupViewModel wizard)
         {
             typeof(InitialSetupViewModel).GetMethod("FirstTimeSetup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, null);
+        }
+
+        private static bool RegisterAgent(out string error)
+        {
+            var arguments = new object[] { null };
+            bool registered = (bool)typeof(MPSConfigureAgent).GetMethod("RegisterAgent", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+            error = (string)arguments[0];
+            return registered;
         }
 
         private static Dictionary<string, string> Arguments(params string[] arguments)

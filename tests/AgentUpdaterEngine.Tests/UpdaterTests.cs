@@ -99,6 +99,24 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Tests
         }
 
         [Fact]
+        public void AServiceThatCannotBeStoppedFailsTheStopStep()
+        {
+            Helper.InitializeLogging("UpdaterTests", diagnostics);
+            var updater = NewUpdater();
+            typeof(Updater).GetProperty("ExistingAgentServiceName", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(updater, "ElteLixNoSuchService");
+
+            Call(updater, "EnableAgentService", false);
+
+            string log = Path.Combine(diagnostics, "UpdaterTests.log");
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                string text = reader.ReadToEnd();
+                Assert.Contains("[Updater](StopAgentService) Failed to stop Agent service", text);
+                Assert.DoesNotContain("Agent service successfully stopped", text);
+            }
+        }
+
+        [Fact]
         public void ThreeFailedUpdatesOfAVersionBlockTheNext()
         {
             var updater = NewUpdater();

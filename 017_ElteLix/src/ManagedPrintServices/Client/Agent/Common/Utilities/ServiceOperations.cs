@@ -15,19 +15,19 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities
     {
         /// <summary>
         /// Starts a service, trying up to <paramref name="tries"/> times and waiting up to
-        /// <paramref name="waitTime"/> each time for it to run; true when it runs.
+        /// <paramref name="waitTime"/> each time for it to run; throws the last error when it does not.
         /// </summary>
-        public static bool RobustStart(string serviceName, int tries, TimeSpan waitTime)
+        public static void RobustStart(string serviceName, int tries, TimeSpan waitTime)
         {
-            return Robust(serviceName, tries, waitTime, ServiceControllerStatus.Running, controller => controller.Start());
+            Robust(serviceName, tries, waitTime, ServiceControllerStatus.Running, controller => controller.Start());
         }
 
         /// <summary>
-        /// Stops a service, trying up to <paramref name="tries"/> times; true when it is stopped.
+        /// Stops a service, trying up to <paramref name="tries"/> times; throws the last error when it does not stop.
         /// </summary>
-        public static bool RobustStop(string serviceName, int tries, TimeSpan waitTime)
+        public static void RobustStop(string serviceName, int tries, TimeSpan waitTime)
         {
-            return Robust(serviceName, tries, waitTime, ServiceControllerStatus.Stopped, controller => controller.Stop());
+            Robust(serviceName, tries, waitTime, ServiceControllerStatus.Stopped, controller => controller.Stop());
         }
 
         public static ServiceControllerStatus GetServiceStatus(string serviceName)
@@ -97,7 +97,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities
             }
         }
 
-        private static bool Robust(string serviceName, int tries, TimeSpan waitTime, ServiceControllerStatus wanted, Action<ServiceController> command)
+        private static void Robust(string serviceName, int tries, TimeSpan waitTime, ServiceControllerStatus wanted, Action<ServiceController> command)
         {
             for (int attempt = 1; attempt <= tries; attempt++)
             {
@@ -115,16 +115,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities
                             controller.WaitForStatus(wanted, waitTime);
                         }
 
-                        return true;
+                        return;
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.LogError("[ServiceOperations] Attempt {0}/{1} to bring '{2}' to {3} failed. {4}", attempt, tries, serviceName, wanted, ex.Message);
+                    if (attempt == tries)
+                    {
+                        throw;
+                    }
                 }
             }
-
-            return false;
         }
     }
 }
