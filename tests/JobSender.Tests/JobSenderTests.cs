@@ -75,6 +75,7 @@ namespace JobSender.Tests
             Assert.True(health.ExitCode == 0, health.Output);
             var agent = Assert.Single(MacHost.Customer.Agents.Values);
             Assert.DoesNotContain("Uninstalled", agent);
+            Assert.Contains("\"AgentType\":\"Mac\"", agent);
 
             Assert.Equal(0, MacHost.Run("JobSender.exe", "-sendUninstalledStatus -sendHealthReport").ExitCode);
             Assert.Contains("\"Uninstalled\"", Assert.Single(MacHost.Customer.Agents.Values));

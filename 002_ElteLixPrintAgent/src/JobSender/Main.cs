@@ -85,6 +85,7 @@ namespace ElteLix.PrintAgent.JobSender
         private static void Initialize()
         {
             LocalConfigImpl.KeyValueStorageFactory = () => new KeyValueStorage();
+            LocalConfig.Current.PrintAgentType = PrintAgentType.Mac;
             SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
             Interop.AssetManagement.InitializeSettings();
             PCInfo.OSPlatFormStringRetriver = MacHelper.GetOSPlatformString;

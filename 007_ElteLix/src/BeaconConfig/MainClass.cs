@@ -107,6 +107,7 @@ namespace BeaconConfig
 		{
 			// Used to store values in UserDefaults
 			LocalConfigImpl.KeyValueStorageFactory = () => new KeyValueStorage();
+			LocalConfig.Current.PrintAgentType = ElteLix.PrintAgent.Contracts.PrintAgentType.Mac;
 
 			SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
 

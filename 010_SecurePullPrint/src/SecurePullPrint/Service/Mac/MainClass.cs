@@ -38,6 +38,7 @@ namespace SecurePullPrint.Service.Mac
 
             ElteLix.PrintAgent.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
             LocalConfigImpl.KeyValueStorageFactory = () => new KeyValueStorage();
+            LocalConfig.Current.PrintAgentType = ElteLix.PrintAgent.Contracts.PrintAgentType.Mac;
             ElteLix.PrintAgent.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreateGarnoDorMachinePassword;
 
             // register services that differ on a per operating system basis
