@@ -36,7 +36,7 @@ namespace AgentDiscovery.Tests
         {
             // Ranges are read from a .txt file as the range window and InitialScanRange.txt are.
             string file = Path.GetTempFileName();
-            File.WriteAllLines(file, new[] { "127.0.0.1", "", "127.0.0.3-127.0.0.2" });
+            File.WriteAllLines(file, new[] { "127.0.0.1-127.0.0.3", "", "(127.0.0.2)" });
             var settings = new DiscoverySettings();
             settings.RepopulateDiscoveryRange(File.ReadAllLines(file).Where(line => !string.IsNullOrWhiteSpace(line)).Select(line => new AddressRange(line, false)));
             File.Delete(file);
@@ -46,14 +46,16 @@ namespace AgentDiscovery.Tests
             settings.TimeoutInMilliseconds = 2000;
             settings.Retries = 1;
             settings.IncludeStatus = false;
-            Assert.Equal(3, settings.GetAddressCount());
+            Assert.Equal(2, settings.GetAddressCount());
 
             var devices = new List<Device>();
+            var totals = new List<int>();
             var states = new List<OperationState>();
             using (var done = new ManualResetEventSlim())
             using (ISnmpAgent scanner = SnmpAgentFactory.CreateSnmpAgent())
             {
                 scanner.SnmpDeviceDiscovered += (sender, e) => { lock (devices) devices.Add(e.Device); };
+                scanner.OperationProgress += (sender, e) => { lock (totals) totals.Add(e.Total); };
                 scanner.OperationStateChanged += (sender, e) =>
                 {
                     lock (states) states.Add(e.State);
@@ -63,7 +65,7 @@ namespace AgentDiscovery.Tests
                 scanner.StartSnmpScan(settings);
                 Assert.True(done.Wait(60000), "scan did not finish: " + string.Join(",", states));
                 // The event bus delivers asynchronously: the last device may follow the completion.
-                for (int wait = 0; wait < 100 && devices.Count == 0; wait++) Thread.Sleep(100);
+                for (int wait = 0; wait < 100 && (devices.Count == 0 || totals.Count == 0); wait++) Thread.Sleep(100);
                 // A finished scan starts again only after FinishSnmpScan.
                 int stateCount = states.Count;
                 scanner.StartSnmpScan(settings);
@@ -73,10 +75,33 @@ namespace AgentDiscovery.Tests
             }
 
             Assert.Contains(OperationState.RanToCompletion, states);
+            // 127.0.0.1 and 127.0.0.3 are scanned: the excluded 127.0.0.2 is not.
+            Assert.Equal(new[] { 2 }, totals.Distinct());
             var printer = Assert.Single(devices);
             Assert.Equal("127.0.0.1", printer.IPAddress);
             Assert.Equal("testprinter", printer.SystemName);
             Assert.Equal(SnmpAgentFixture.Community, printer.SnmpSettings.Community);
+        }
+
+        [Fact]
+        public void ScanOfAnUnreadableRangeEndsWithAnError()
+        {
+            var settings = new DiscoverySettings();
+            settings.RepopulateDiscoveryRange(new[] { new AddressRange("10.0.0.300", false) });
+            var states = new List<OperationState>();
+            OperationErrorEventArgs error = null;
+            using (var done = new ManualResetEventSlim())
+            using (ISnmpAgent scanner = SnmpAgentFactory.CreateSnmpAgent())
+            {
+                scanner.OperationStateChanged += (sender, e) => { lock (states) states.Add(e.State); };
+                scanner.OperationError += (sender, e) => { error = e; done.Set(); };
+
+                scanner.StartSnmpScan(settings);
+                Assert.True(done.Wait(30000), "scan did not end: " + string.Join(",", states));
+            }
+
+            Assert.IsType<FormatException>(error.Exception);
+            Assert.Contains(OperationState.Faulted, states);
         }
 
         [Fact]

@@ -40,6 +40,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             var updates = this.agent.Server.OperationUpdates.ToList().Where(u => u.OperationGuid == operation).ToList();
             Assert.All(updates, u => Assert.Equal("device-scan", u.OperationType));
             Assert.Contains(updates, u => u.Status == "InProgress" && u.ProgressMessage == "Scanning for Print Devices");
+
+            // A range the agent cannot read ends the operation with a failed status update.
+            var failed = Guid.NewGuid();
+            Assert.Null(session.Invoke("ScanDevices", new Dictionary<string, object> { { "deviceScanRequest", new Dictionary<string, object> { { "OperationId", failed }, { "ScanRanges", new[] { "bogus-range" } } } } }, TimeSpan.FromSeconds(30)).Error);
+            Assert.True(AgentFixture.WaitFor(() => this.agent.Server.OperationUpdates.ToList().Any(u => u.OperationGuid == failed && u.Status == "Error"), 60));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using ElteLix.AssetManagement.Asset;
 using ElteLix.AssetManagement.Configuration;
@@ -89,8 +88,20 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.TaskActions
             discovery.OperationCancelled += (sender, e) => this.Publish("OperationCancelled", e, correlation);
             discovery.OperationError += (sender, e) => this.Publish("OperationError", e, correlation);
 
+            List<IAsset> assets;
+            try
+            {
+                assets = GetAssets(taskConfiguration.ScanRanges, snmp);
+            }
+            catch (Exception e)
+            {
+                Logger.LogError(e, "[{0}] (Execute) Cannot read the scan ranges.", this.Name);
+                this.Publish("OperationError", new OperationErrorEventArgs(discovery, @"SnmpAssetDiscovery", e), correlation);
+                return;
+            }
+
             Logger.Log("[{0}] (Execute) Scanning {1} with profile '{2}'.", this.Name, string.Join(", ", taskConfiguration.ScanRanges ?? new string[0]), profile.Name);
-            discovery.Discover(new AssetProvider(GetAssets(taskConfiguration.ScanRanges, snmp)));
+            discovery.Discover(new AssetProvider(assets));
         }
 
         private void Publish(string eventName, EventArgs eventArgs, string correlation)
@@ -125,15 +136,25 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Common.TaskActions
         }
 
         /// <summary>
-        /// One asset a address of the ranges ("a", "a-b" or "a/n"), without repeats.
+        /// One asset a address of the included ranges ("a", "a-b" or "a/n") less the excluded
+        /// ones ("(a-b)"), without repeats.
         /// </summary>
-        private static IEnumerable<IAsset> GetAssets(IEnumerable<string> scanRanges, DiscoverySnmpSettings snmp)
+        private static List<IAsset> GetAssets(IEnumerable<string> scanRanges, DiscoverySnmpSettings snmp)
         {
             var ranges = (scanRanges ?? Enumerable.Empty<string>())
                 .Where(range => !string.IsNullOrWhiteSpace(range))
-                .SelectMany(range => range.Contains("/") ? (IEnumerable<IPAddress>)new IPv4CidrCollection(range.Trim()) : new IPv4AddressRange(range.Trim()));
-            return ranges.Distinct().Select(address => (IAsset)new Asset(new SnmpAssetAddress(address, snmp.DefaultPort, snmp.DefaultCommunity))).ToList();
+                .Select(range => range.Trim())
+                .ToList();
+            var excluded = ranges.Where(IsExcluded).Select(range => ToAddressRange(range.Substring(1, range.Length - 2)));
+            return IPv4AddressRange.Consolidate(ranges.Where(range => !IsExcluded(range)).Select(ToAddressRange), excluded)
+                .SelectMany(range => range)
+                .Select(address => (IAsset)new Asset(new SnmpAssetAddress(address, snmp.DefaultPort, snmp.DefaultCommunity)))
+                .ToList();
         }
+
+        private static bool IsExcluded(string range) => range.StartsWith("(") && range.EndsWith(")");
+
+        private static IPv4AddressRange ToAddressRange(string range) => range.Contains("/") ? new IPv4CidrCollection(range).ToIPv4AddressRange() : new IPv4AddressRange(range);
     }
 
     /// <summary>
