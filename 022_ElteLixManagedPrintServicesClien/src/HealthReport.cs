@@ -72,10 +72,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
         /// <returns></returns>
         internal AgentState GetAgentState()
         {
-            // Starts as Error. Only a readable timestamp in the diagnostics file that is under 24
-            // hours old makes it Healthy. A missing file, unparseable text or any exception leaves
-            // Error. Warning is never returned here.
-            var state = AgentState.Error;
+            // Starts as Healthy. The diagnostics file is a "needs attention" mark: only a readable
+            // timestamp in it that is under 24 hours old makes it Error. A missing file, unparseable
+            // text or any exception leaves Healthy. Warning is never returned here.
+            var state = AgentState.Healthy;
 
             try
             {
@@ -83,11 +83,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
 
                 if (File.Exists(fileName) && DateTime.TryParse(File.ReadAllText(fileName), out DateTime dt1))
                 {
-                    // For example, a timestamp written 23 hours ago gives Healthy, and one written
-                    // 25 hours ago gives Error.
+                    // For example, a timestamp written 23 hours ago gives Error, and one written
+                    // 25 hours ago gives Healthy.
                     if (DateTime.UtcNow.Subtract(dt1) < TimeSpan.FromHours(24))
                     {
-                        state = AgentState.Healthy;
+                        state = AgentState.Error;
                     }
                 }
             }

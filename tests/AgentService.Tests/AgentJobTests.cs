@@ -99,6 +99,27 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
         }
 
         [Fact]
+        public void HealthReport_IsHealthyUnlessTheAgentWasMarkedForAttentionWithinADay()
+        {
+            // The mark as the updater's failure path and AgentMonitor's force start write it.
+            string mark = Path.Combine(AgentConfiguration.Instance.Product.DiagnosticsPath, "AgentServiceFC.log");
+            File.Delete(mark);
+            TaskActionExecutionFactory.Handler("HealthReport").Execute(null, null);
+            Assert.Equal("Healthy", this.Server.AgentReports.Last().Item2.AgentState);
+
+            File.WriteAllText(mark, DateTime.UtcNow.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+            try
+            {
+                TaskActionExecutionFactory.Handler("HealthReport").Execute(null, null);
+                Assert.Equal("Error", this.Server.AgentReports.Last().Item2.AgentState);
+            }
+            finally
+            {
+                File.Delete(mark);
+            }
+        }
+
+        [Fact]
         public void Discovery_CollectsFromSnmpdAndPostsTheDevice()
         {
             int batches = this.Server.PostedDevices.Count;
