@@ -183,17 +183,29 @@ namespace JobProcessor.Tests
         [Fact]
         public void HomeDeviceDetectionRecordsTheJobsNetworkAndPrinterRouteInTheHistoryFile()
         {
-            var printer = Guid.NewGuid();
-            var detection = new HomeDeviceDetection();
+            // The machine's one history file (also written by the jobs other tests post): the test
+            // starts without it and puts back what was there.
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrintAgent", "DevicePrintHistory.xml");
+            byte[] kept = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            if (kept != null) File.Delete(file);
+            try
+            {
+                var printer = Guid.NewGuid();
+                var detection = new HomeDeviceDetection();
 
-            detection.ProcessJob(new ElteLix.PrintAgent.Contracts.Job(), "CORP", printer);
+                detection.ProcessJob(new ElteLix.PrintAgent.Contracts.Job(), "CORP", printer);
 
-            var history = new DevicePrintHistoryLoader().LoadDevicePrintHistoryFromFileNoThrow();
-            var route = Assert.Single(history.LogicalPrinterJobs, l => l.LogicalPrinterGuid == printer);
-            var network = history.NetworkConfigurations[route.NetworkIndex];
-            Assert.Equal(route.NetworkHash, network.NetworkHash);
-            Assert.Equal("CORP", network.DomainName);
-            Assert.NotEqual(route.BecameEligibleAfterHours, route.BecameEligibleDuringOfficeHours);
+                var history = new DevicePrintHistoryLoader().LoadDevicePrintHistoryFromFileNoThrow();
+                var route = Assert.Single(history.LogicalPrinterJobs, l => l.LogicalPrinterGuid == printer);
+                var network = history.NetworkConfigurations[route.NetworkIndex];
+                Assert.Equal(route.NetworkHash, network.NetworkHash);
+                Assert.Equal("CORP", network.DomainName);
+                Assert.NotEqual(route.BecameEligibleAfterHours, route.BecameEligibleDuringOfficeHours);
+            }
+            finally
+            {
+                if (kept != null) File.WriteAllBytes(file, kept); else File.Delete(file);
+            }
         }
 
         [Fact]
