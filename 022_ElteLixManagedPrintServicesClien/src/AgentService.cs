@@ -59,6 +59,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
         private StatusTransitionFilter deviceStatusFilter;
         private ServiceHost agentStatusServiceHost;
         private AgentStatusService agentStatusService;
+        private ICloudConnector cloudConnector;
 
         private volatile int initialized = 0;
 
@@ -156,6 +157,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
 
             this.agentStatusService.IfNotNull(statusService => statusService.IsStopped = true);
             this.externalSchedule.IfNotNull(this.taskSchedules.Remove);
+            this.cloudConnector?.Stop();
 
             Logger.Log("Service stopped.");
         }
@@ -366,10 +368,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
                 return;
             }
 
-            var cloudConnector = Factory.CreateCloudConnector(this.registration.CustomerId, this.rsaCryptoProvider, 
+            this.cloudConnector = Factory.CreateCloudConnector(this.registration.CustomerId, this.rsaCryptoProvider, 
                 this.registration.AgentGuid,api, clientSiteServiceClient);
 
-            cloudConnector.Start();
+            this.cloudConnector.Start();
         }
 
         private void InitializeStatusService()

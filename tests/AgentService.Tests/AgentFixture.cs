@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceModel;
 using System.Threading;
 using ElteLix.ManagedPrintServices.Client.Agent.Common;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.AgentConfiguration;
@@ -56,6 +60,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             configuration.AgentService.ProcessCollectedDataInterval = TimeSpan.Zero;
             configuration.SaveConfiguration();
             Logger.InitializeDefaultLoggingWithAssetManagement("AgentService");
+
+            // Mono closes its netlink socket by bare fd when the cloud connector's Stop removes the last
+            // NetworkAddressChanged handler, and the receive left pending on it can kill the test host: one is kept.
+            NetworkChange.NetworkAddressChanged += delegate { };
 
             // Started before the agent is registered: it waits for the RegisteredEvent.
             this.Service = new AgentService();
@@ -112,6 +120,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
         public void Dispose()
         {
             this.Service.Stop();
+            // Mono's net.pipe listener: the Abort in Dispose races the listener's own loop thread, and even after a
+            // Close its accept stays blocked on a pool thread, which kills the test host when the domain unloads.
+            // So the status host is closed first, then one connection ends that accept.
+            ((ServiceHost)typeof(AgentService).GetField("agentStatusServiceHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.Service)).Close();
+            using (var pipe = new NamedPipeClientStream(".", @"ElteLix\Agent\Service\AgentStatus"))
+                pipe.Connect(5000);
             this.Service.Dispose();
             this.CloudConnector.Dispose();
             this.Server.Dispose();

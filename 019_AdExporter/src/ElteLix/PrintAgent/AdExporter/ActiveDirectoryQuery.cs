@@ -99,6 +99,7 @@ namespace ElteLix.PrintAgent.AdExporter
                         }
 
                         SearchDirectoryEntry(directoryEntry, csvWriter);
+                        directoryEntry.Dispose();
 
                         // A MaxEntriesToExport of zero or less means no overall limit; the inner
                         // search returns early but this check stops further paths.
@@ -145,6 +146,7 @@ namespace ElteLix.PrintAgent.AdExporter
 
                         DirectoryEntry directoryEntry = domain.GetDirectoryEntry();
                         SearchDirectoryEntry(directoryEntry, csvWriter);
+                        directoryEntry.Dispose();
 
                         if (numEntriesExported >= Settings.ExportSettings.MaxEntriesToExport && Settings.ExportSettings.MaxEntriesToExport > 0)
                         {
