@@ -253,7 +253,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration
             // Each segment needs an '=' and splits at the first one. The name is upper-cased and
             // the value is kept as typed, so "silentmode=a=b" gives SILENTMODE with value "a=b".
             // Segments without '=' are skipped, and a repeated name keeps its last value.
-            foreach (var line in Environment.CommandLine.Split('\n'))
+            foreach (var line in Environment.GetCommandLineArgs())
             {
                 int i = line.IndexOf('=');
                 if (i >= 0)
