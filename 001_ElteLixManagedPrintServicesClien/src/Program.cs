@@ -68,6 +68,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration
                 {
                     MessageBox.Show("Unable to export site encryption key:\r\n" + exception.Message, "Export Site Encryption Key", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
+
+                return;
             }
 
 
