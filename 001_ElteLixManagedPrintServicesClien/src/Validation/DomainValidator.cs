@@ -15,7 +15,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.Validation
         /// case-sensitive, so uppercase fails.
         /// </summary>
         public DomainValidator() :
-            base(@"^[a-z]+([a-z0-9+-]+)*\\[a-z]+(\.[a-z0-9+-]+)*$")
+            base(@"^[a-z][a-z0-9+-]*\\[a-z]+(\.[a-z0-9+-]+)*$")
         { }
 
         public bool ValidateWhileDisabled { get; set; }
