@@ -309,6 +309,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
 
             // Reuses an existing registration if one was set, otherwise starts a fresh one.
             MPSRegistration mpsRegistration = MpsRegistration ?? new MPSRegistration();
+            MpsRegistration = mpsRegistration;
 
             mpsRegistration.PrepareForRegistration();
 
