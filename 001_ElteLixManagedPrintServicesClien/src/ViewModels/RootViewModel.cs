@@ -348,7 +348,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         }
 
         // Runs in the background, so a slow or failing push does not hold up showing the main
-        // view. Any exception is caught here and not reported.
+        // view. Any exception is caught and logged here.
         Task.Factory.StartNew(() =>
         {
           try
@@ -358,8 +358,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
               AgentConfiguration.Instance.Communication,
               out var edm50InventoryRunning);
           }
-          catch
-          { }
+          catch (Exception ex)
+          {
+            Logger.LogError("[RootViewModel.PushToMfpServiceIfNeeded] Push to Mfp service failed: {0}", ex.Message);
+          }
         });
       }
     }
