@@ -45,6 +45,7 @@ namespace ElteLix.PrintAgent.JobSender
                 {
                     // An uninstall report ends the run; no other requested action is carried out.
                     JobSender.SendUninstalledStatus();
+                    sink?.Dispose();
                     return 0;
                 }
 
