@@ -49,8 +49,7 @@ namespace ElteLix.PrintAgent
 		}
 
 		/// <summary>
-		/// Output is read only after exit, so a child filling the pipe buffer can block until the
-		/// timeout.
+		/// Output is read while the child runs, so a child filling the pipe buffer does not block.
 		/// </summary>
 		public static ExecuteCmdResult ExecuteCmd(string exe, string arguments, int timeoutMs = -1, bool dontThrow = false, bool waitForExit = true)
 		{
@@ -83,6 +82,9 @@ namespace ElteLix.PrintAgent
 						return new ExecuteCmdResult(false, 0, null, null, null);
 					}
 
+					var stdOutTask = process.StandardOutput.ReadToEndAsync();
+					var stdErrTask = process.StandardError.ReadToEndAsync();
+
 					// On timeout the process is killed and ExitCode stays -1.
 					if (!process.WaitForExit(timeoutMs))
 					{
@@ -92,8 +94,8 @@ namespace ElteLix.PrintAgent
 					else
 					{
 						exitCode = process.ExitCode;
-						stdOut = process.StandardOutput.ReadToEnd();
-						stdErr = process.StandardError.ReadToEnd();
+						stdOut = stdOutTask.Result;
+						stdErr = stdErrTask.Result;
 					}
 				}
 			}
