@@ -15,6 +15,7 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
         private UInt32 _ipAddressEnumeration;
 
         private bool _isDisposed = false;
+        private bool _isFinished = false;
 
         public IPv4AddressEnumerator(UInt32 startHostAddress, UInt32 endHostAddress)
         {
@@ -45,9 +46,10 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
         public bool MoveNext()
         {
             // The check is made before the increment, so the end address itself is still yielded.
-            // If the end is UInt32.MaxValue, the counter wraps to zero and the check passes again.
-            if (_ipAddressEnumeration <= _endHostAddress)
+            // Once the end address has been yielded, enumeration stops even if the counter wraps to zero.
+            if (!_isFinished && _ipAddressEnumeration <= _endHostAddress)
             {
+                _isFinished = _ipAddressEnumeration == _endHostAddress;
                 _ipAddressEnumeration++;
                 return true;
             }
@@ -60,6 +62,7 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
             // Reset restores the state before the first MoveNext, so Current is only meaningful
             // after MoveNext returns true.
             _ipAddressEnumeration = _startHostAddress;
+            _isFinished = false;
         }
 
         void Dispose(bool disposing)
