@@ -25,11 +25,11 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
                     // that can be masked numerically.
                     uint ip = BitConverter.ToUInt32(unicast.Address.GetAddressBytes().Reverse().ToArray(), 0);
                     uint mask = BitConverter.ToUInt32(unicast.IPv4Mask.GetAddressBytes().Reverse().ToArray(), 0);
-                    uint startIp = (uint)((ip & mask) + 1);
+                    uint startIp = (~mask <= 1) ? (ip & mask) : (uint)((ip & mask) + 1);
                     // The XOR flips the host bits of start, which has only its lowest bit set; /24
                     // gives 1 ^ 0xFF = 0xFE, so the broadcast address is left out and the end is
                     // .254.
-                    uint endIp = startIp ^ ~mask;
+                    uint endIp = (~mask <= 1) ? (ip | ~mask) : startIp ^ ~mask;
 
                     var ipStart = new IPAddress(BitConverter.GetBytes(startIp).Reverse().ToArray());
                     var ipEnd = new IPAddress(BitConverter.GetBytes(endIp).Reverse().ToArray());
