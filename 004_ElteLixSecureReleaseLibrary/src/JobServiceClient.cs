@@ -63,9 +63,10 @@ namespace ElteLix.SecureRelease.Library
         {
             // Without this check, raising the event with no subscribers would throw a
             // NullReferenceException.
-            if (PrintJobReleaseStarting != null)
+            EventHandler<PrintJobReleaseStatusEventArgs> handler = PrintJobReleaseStarting;
+            if (handler != null)
             {
-                PrintJobReleaseStarting.Invoke(this, e);
+                handler.Invoke(this, e);
             }
         }
 
@@ -154,10 +155,14 @@ namespace ElteLix.SecureRelease.Library
                 {
                     iChannel.Close();
                 }
-                catch (CommunicationObjectFaultedException)
+                catch (CommunicationException)
                 {
-                    // A faulted channel cannot be closed cleanly, so it is aborted to release its
+                    // A channel that cannot be closed cleanly is aborted to release its
                     // resources.
+                    iChannel.Abort();
+                }
+                catch (TimeoutException)
+                {
                     iChannel.Abort();
                 }
 
