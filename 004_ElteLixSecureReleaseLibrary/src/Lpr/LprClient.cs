@@ -522,7 +522,15 @@ namespace ElteLix.SecureRelease.Library.Lpr
             var receiveJobsCommand = new ReceiveJobsCommand(QueueName);
             // Opens the job on the connection and keeps it open for the control-file and data-file
             // sub-commands.
-            SendLprCommand(receiveJobsCommand, true, false);
+            try
+            {
+                SendLprCommand(receiveJobsCommand, true, false);
+            }
+            catch
+            {
+                CloseConnection();
+                throw;
+            }
 
             try
             {
