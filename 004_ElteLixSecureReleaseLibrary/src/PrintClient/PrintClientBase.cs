@@ -230,6 +230,7 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                             if (!handle.AsyncWaitHandle.WaitOne(this.connectTimeout, false))
                             {
                                 connectionInfo.TimedOut = true;
+                                this.CloseConnection();
 
                                 LogTracer.TraceErrorEntry(this.LogComponent, "[Connect] Connection attempt timed out.");
                                 throw (Exception)Activator.CreateInstance(
@@ -305,11 +306,15 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                         if (connectionInfo != null && connectionInfo.TimedOut)
                         {
                             // Ignore connection.
-                            connectionInfo.TcpClient.EndConnect(asyncResult);
+                            connectionInfo.TcpClient.Client?.EndConnect(asyncResult);
                         }
                     }
                 }
                 catch (SocketException e)
+                {
+                    LogTracer.TraceErrorEntry(this.LogComponent, e, "[ConnectCallback] Asynchronous connection failed: {0}", e.Message);
+                }
+                catch (ObjectDisposedException e)
                 {
                     LogTracer.TraceErrorEntry(this.LogComponent, e, "[ConnectCallback] Asynchronous connection failed: {0}", e.Message);
                 }
