@@ -81,7 +81,8 @@ namespace ElteLix.SecureRelease.Library.Raw
                 LogTracer.TraceErrorEntry(LogComponents.RawClient, "[SendPrintJob] Sending failed: {0}", ex.Message);
                 // Reading Position and Length needs a seekable stream; the values show how far the
                 // send got before failing.
-                LogTracer.TraceEntry(LogComponents.RawClient, "Sent {0} bytes out of total {1} bytes for current print job.", printJobData.Position, printJobData.Length);
+                if (printJobData.CanSeek)
+                    LogTracer.TraceEntry(LogComponents.RawClient, "Sent {0} bytes out of total {1} bytes for current print job.", printJobData.Position, printJobData.Length);
                 throw;
             }
             finally
