@@ -99,7 +99,8 @@ namespace ElteLix.SecureRelease.Library
                                     }
                                     catch (Exception)
                                     {
-                                        ourServer = false;
+                                        // Leave the state undefined so a later call retries the lookup.
+                                        return false;
                                     }
                                 }
                             }
