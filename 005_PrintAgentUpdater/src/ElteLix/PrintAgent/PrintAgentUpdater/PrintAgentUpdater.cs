@@ -306,19 +306,22 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
                 // CTskMstr service will be updated (removed and registered again) during SecurePrint update if the '-service' parameter is passed from SecurePrint to reginstru.exe.
                 if (rollbackMode || string.Compare(RunningServiceName, ServiceName, StringComparison.OrdinalIgnoreCase) != 0)
                 {
-                    var registrationApp = Process.Start(new ProcessStartInfo(Path.Combine(AppInfo.InstallPath, "CTskMstr.exe"), " -service")
+                    using (var registrationApp = Process.Start(new ProcessStartInfo(Path.Combine(AppInfo.InstallPath, "CTskMstr.exe"), " -service")
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true,
-                    });
-                    // Waits up to 10 seconds for the registration to finish.
-                    if (!registrationApp.WaitForExit(10000))
+                    }))
                     {
-                        throw new TimeoutException("Timed out in calling CTskMstr service installation");
-                    }
-                    else if (registrationApp.ExitCode != 0)
-                    {
-                        throw new ApplicationException("Error returned from calling CTskMstr service installation : " + registrationApp.ExitCode);
+                        // Waits up to 10 seconds for the registration to finish.
+                        if (!registrationApp.WaitForExit(10000))
+                        {
+                            KillProcess(registrationApp);
+                            throw new TimeoutException("Timed out in calling CTskMstr service installation");
+                        }
+                        else if (registrationApp.ExitCode != 0)
+                        {
+                            throw new ApplicationException("Error returned from calling CTskMstr service installation : " + registrationApp.ExitCode);
+                        }
                     }
                 }
                 else
@@ -343,6 +346,10 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
             if (ShouldRestartSpooler)
             {
                 EnablePrintSpoolerService(true, SpoolerDenpendantServices);
+            }
+            if (Helper.IsServiceInstalled(Constants.SecurePrintServiceName))
+            {
+                StartService(Constants.SecurePrintServiceName, SecurePrintDenpendantServices);
             }
             base.StartServices(rollbackMode);
         }
@@ -426,12 +433,14 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
                 const string jpComObjectId = "{CCCC7FCC-EBFA-474D-B7B3-DDEBD36BFE7A}";
                 // DeleteSubKeyTree throws when the key is absent. That case lands in the catch and
                 // is logged as an error, and registration still goes ahead.
-                RegistryKey clsidRegistryKey = Registry.ClassesRoot.OpenSubKey("CLSID", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                if (clsidRegistryKey == null)
+                using (RegistryKey clsidRegistryKey = Registry.ClassesRoot.OpenSubKey("CLSID", RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    throw new Exception("Cannot open CLSID for writing.");
+                    if (clsidRegistryKey == null)
+                    {
+                        throw new Exception("Cannot open CLSID for writing.");
+                    }
+                    clsidRegistryKey.DeleteSubKeyTree(jpComObjectId);
                 }
-                clsidRegistryKey.DeleteSubKeyTree(jpComObjectId);
             }
             catch (Exception exc)
             {
@@ -441,18 +450,21 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
             // Regasm is taken from the running runtime's directory. /codebase records the DLL path
             // and /s suppresses output. A timeout past 10 seconds or a non-zero exit is only
             // logged.
-            var registrationApp = Process.Start(new ProcessStartInfo(Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "Regasm.exe"), string.Format(" /codebase /s \"{0}\"", jobProcessorDllPath))
+            using (var registrationApp = Process.Start(new ProcessStartInfo(Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "Regasm.exe"), string.Format(" /codebase /s \"{0}\"", jobProcessorDllPath))
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-            });
-            if (registrationApp.WaitForExit(10000) && registrationApp.ExitCode == 0)
+            }))
             {
-                Logger.Log("[PrintAgentUpdater.RegisterManagedCom] Successfully re-register JobProcessor.dll managed COM.");
-            }
-            else
-            {
-                Logger.LogError("[PrintAgentUpdater.RegisterManagedCom] Failed to regasm '{0}'.", jobProcessorDllPath);
+                if (registrationApp.WaitForExit(10000) && registrationApp.ExitCode == 0)
+                {
+                    Logger.Log("[PrintAgentUpdater.RegisterManagedCom] Successfully re-register JobProcessor.dll managed COM.");
+                }
+                else
+                {
+                    KillProcess(registrationApp);
+                    Logger.LogError("[PrintAgentUpdater.RegisterManagedCom] Failed to regasm '{0}'.", jobProcessorDllPath);
+                }
             }
         }
 
@@ -513,6 +525,21 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
             }
 
             return succeed;
+        }
+
+        private static void KillProcess(Process process)
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.LogError("[PrintAgentUpdater.KillProcess] Failed to end process: {0}", exception.Message);
+            }
         }
     }
 }
