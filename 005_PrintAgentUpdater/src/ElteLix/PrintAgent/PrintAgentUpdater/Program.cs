@@ -67,7 +67,7 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
 
                     if (!Common.IsSupportedDotNet(DotNetVersion.Net40))
                     {
-                        Helper.ShowErrorWhenInteractive(Strings.UnsupportedDotNet);
+                        Helper.ShowErrorWhenInteractive(Strings.UnsupportedDotNet, "4.0");
                         return -1;
                     }
 
