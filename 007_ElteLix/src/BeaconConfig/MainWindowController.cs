@@ -580,7 +580,7 @@ namespace BeaconConfig
 				// Each value is escaped and then wrapped in double quotes, so paths with spaces
 				// reach bash as one argument each. For example a"b becomes "a\"b".
 				string args = String.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\"", EscapeArgument(script), EscapeArgument(deployment), EscapeArgument(version), EscapeArgument(dmg));
-				var p = new Process();
+				using (var p = new Process()) {
 				p.StartInfo = new ProcessStartInfo("/bin/bash", args);
 				p.StartInfo.UseShellExecute = false;
 				// Only standard error is redirected. It is read to the end before WaitForExit so
@@ -597,14 +597,15 @@ namespace BeaconConfig
 				}
 					
 				scriptResult = p.ExitCode;
+				}
 			}, () => {
 				creatingDeploymentFile = false;
 				ActivityMessage.StringValue = "";
 				ActivityProgress.StopAnimation (this);
 
 				// We are interested in the last error, not warning.
-				if (scriptError.Contains(":")) {
-					scriptError = scriptError.Substring(scriptError.IndexOf(":") + 1);
+				if (scriptResult != 0 && scriptError.Contains(":")) {
+					scriptError = scriptError.Substring(scriptError.LastIndexOf(":") + 1);
 					scriptResult = 1;
 				}
 			
