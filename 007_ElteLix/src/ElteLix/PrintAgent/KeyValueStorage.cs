@@ -34,6 +34,11 @@ namespace ElteLix.PrintAgent
         /// </summary>
         NSMutableDictionary volatileSettings;
 
+        /// <summary>
+        /// Serialises replacing mainSettings in Reload with writes of the main store
+        /// </summary>
+        private readonly object mainSettingsSwapLock = new object();
+
         public KeyValueStorage()
         {
             // A missing or unreadable plist yields an empty dictionary rather than an error, so a
@@ -51,7 +56,10 @@ namespace ElteLix.PrintAgent
             Logging.Logger.Log("[KeyValueStore.Reload]");
             // Replaces both dictionaries wholesale, so any unsaved in-memory change is lost; used
             // after a plist has been copied over on disk.
-            mainSettings = Load(MainSettingsFile);
+            lock (mainSettingsSwapLock)
+            {
+                mainSettings = Load(MainSettingsFile);
+            }
             volatileSettings = Load(VolatileSettingsFile);
         }
 
@@ -108,11 +116,14 @@ namespace ElteLix.PrintAgent
                 return;
             }
 
-                var mainSettings = this.mainSettings;
-            lock (mainSettings)
+            lock (mainSettingsSwapLock)
             {
-                mainSettings.Add((NSString)key, (NSString)value);
-                mainSettings.WriteToFile(MainSettingsFile, true);
+                var mainSettings = this.mainSettings;
+                lock (mainSettings)
+                {
+                    mainSettings.Add((NSString)key, (NSString)value);
+                    mainSettings.WriteToFile(MainSettingsFile, true);
+                }
             }
             // Only main-store writes are logged; the volatile branch returns before reaching this.
             Logging.Logger.Log($"[KeyValueStore.WriteString] {storageType} settings '{key}' saved");
