@@ -146,6 +146,9 @@ namespace ElteLix.PrintAgent
                         return new ExecuteCmdResult(false, 0, null, null, null);
                     }
 
+                    var stdOutTask = process.StandardOutput.ReadToEndAsync();
+                    var stdErrTask = process.StandardError.ReadToEndAsync();
+
                     // A timeoutMs of -1 waits indefinitely; on timeout the process is killed and
                     // its output is not read.
                     if (!process.WaitForExit(timeoutMs))
@@ -156,10 +159,10 @@ namespace ElteLix.PrintAgent
                     else
                     {
                         exitCode = process.ExitCode;
-                        // Streams are read only after exit, so a child writing more than the pipe
-                        // buffer holds can block until the timeout.
-                        stdOut = process.StandardOutput.ReadToEnd();
-                        stdErr = process.StandardError.ReadToEnd();
+                        // Streams are drained while the process runs, so a large output cannot
+                        // fill the pipe buffer and block the child.
+                        stdOut = stdOutTask.Result;
+                        stdErr = stdErrTask.Result;
                     }
                 }
             }
