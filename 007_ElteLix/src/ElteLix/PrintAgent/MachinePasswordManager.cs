@@ -134,10 +134,15 @@ namespace ElteLix.PrintAgent
         /// </summary>
         private static void WritePasswordFile(byte[] bytes)
         {
+            // The file is created and restricted to owner read/write before any content is
+            // written.
+            var fd = Syscall.open(EncryptedPasswordFile, OpenFlags.O_WRONLY | OpenFlags.O_CREAT | OpenFlags.O_TRUNC, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR);
+            if (fd < 0)
+                throw new IOException($"Cannot create {EncryptedPasswordFile}: {Stdlib.GetLastError()}");
+            Syscall.close(fd);
+            if (Mono.Unix.Native.Syscall.chmod(EncryptedPasswordFile, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR) != 0) // chmod 600
+                throw new IOException($"Cannot restrict permissions of {EncryptedPasswordFile}: {Stdlib.GetLastError()}");
             File.WriteAllBytes(EncryptedPasswordFile, bytes);
-            // The file is written first with default permissions and restricted to owner
-            // read/write afterwards.
-            Mono.Unix.Native.Syscall.chmod(EncryptedPasswordFile, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR); // chmod 600
         }
 
         /// <summary>
