@@ -45,8 +45,11 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 
             foreach (var proc in procs)
             {
-                Logger.Log($"[MainWindowController.RestartComponents] Restarting {name} (pid:{proc.Id})...");
-                proc.Kill();
+                using (proc)
+                {
+                    Logger.Log($"[MainWindowController.RestartComponents] Restarting {name} (pid:{proc.Id})...");
+                    proc.Kill();
+                }
             }
         }
     }
