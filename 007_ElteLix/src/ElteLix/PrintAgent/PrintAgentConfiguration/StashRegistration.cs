@@ -222,7 +222,11 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 				}
 
 				// Clear any leftover files that don't get overwritten by the stashed files
-				ClearRegistration();
+				if (!ClearRegistration())
+				{
+					Logger.LogError($"Cannot switch to region {regionName} as the current registration could not be cleared");
+					return false;
+				}
 
 				foreach (var fileInfo in AppDataFiles)
 				{
