@@ -171,7 +171,7 @@ namespace ElteLix.IppCore
             try
             {
                 var value = this;
-                return (T)GetSingleValue(ref value);
+                return (T)GetSingleValue(typeof(T), ref value);
             }
             catch
             {
