@@ -376,8 +376,11 @@ namespace ElteLix.IppCore
 
         internal void HandelRequest(IppMessage request, IppMessage response, CallContext callContext)
         {
-            TimeAtProcessing = GetSecondsElapsed();
-            DateTimeAtProcessing = DateTimeOffset.Now;
+            if (TimeAtProcessing == null)
+            {
+                TimeAtProcessing = GetSecondsElapsed();
+                DateTimeAtProcessing = DateTimeOffset.Now;
+            }
 
             RequiredByIpp ippVersionRequirement = _printer.SupportAirPrint 
                 ? RequiredByIpp.AirPrint 
@@ -411,6 +414,12 @@ namespace ElteLix.IppCore
 
                         if (request.JobDataLength > 0)
                         {
+                            if (NumberOfDocuments >= 1 && !_printer.MultipleDocumentJobsSupported)
+                            {
+                                response.StatusCode = IppStatusCode.ServerErrorMultipleDocumentJobsNotSupported;
+                                return;
+                            }
+
                             NumberOfDocuments += 1;
 
                             // Update job info with new document data!
@@ -465,6 +474,15 @@ namespace ElteLix.IppCore
 
                 case IppOperation.HoldJob: // Section 3.3.5 Hold-Job Operation (v 2.0)
                     {
+                        switch (JobState)
+                        {
+                            case JobState.Canceled:
+                            case JobState.Completed:
+                            case JobState.Aborted:
+                                response.StatusCode = IppStatusCode.ClientErrorNotPossible;
+                                return;
+                        }
+
                         JobState = JobState.PendingHeld;
                         JobStateReasons = new[] { JobStateReasonsKeyword.JobHoldUntilSpecified };
                     }
