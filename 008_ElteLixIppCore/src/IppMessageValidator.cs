@@ -154,10 +154,15 @@ namespace ElteLix.IppCore
 
             var optionalAttributes = new[]
             {
-                "limit",
-                "requested-attributes",
-                "which-jobs",
-                "my-jobs",
+                "Operation.job-name",
+                "Operation.ipp-attribute-fidelity",
+                "Operation.document-name",
+                "Operation.document-format",
+                "Operation.document-natural-language",
+                "Operation.compression",
+                "Operation.job-k-octets",
+                "Operation.job-impressions",
+                "Operation.job-media-sheets",
             };
             CheckRequired(requiredAttributes);
         }
@@ -175,8 +180,8 @@ namespace ElteLix.IppCore
             // the server whether more documents will follow.
             var requiredAttributes = new[]
             {
-                "Operatoin.requesting-user-name",
-                "Operatoin.last-document",
+                "Operation.requesting-user-name",
+                "Operation.last-document",
             };
 
             var optionalAttributes = new[]
@@ -200,12 +205,12 @@ namespace ElteLix.IppCore
         {
             var requiredAttributes = new[]
             {
-                "Operatoin.requesting-user-name",
+                "Operation.requesting-user-name",
             };
 
             var optionalAttributes = new[]
             {
-                "Operatoin.message",
+                "Operation.message",
             };
             CheckRequired(requiredAttributes);
         }
@@ -218,12 +223,12 @@ namespace ElteLix.IppCore
         {
             var requiredAttributes = new[]
             {
-                "Operatoin.requesting-user-name",
+                "Operation.requesting-user-name",
             };
 
             var optionalAttributes = new[]
             {
-                "Operatoin.requested-attributes",
+                "Operation.requested-attributes",
             };
             CheckRequired(requiredAttributes);
         }
