@@ -2185,7 +2185,7 @@ namespace ElteLix.IppCore {
                 foreach (var j in tobeRemoved) {
                     Jobs.Remove(j);
                 }
-                QueuedJobCount = Jobs.Count;
+                QueuedJobCount = Jobs.Count(x => x.JobState <= JobState.ProcessingStopped);
             }
         }
 
@@ -2547,6 +2547,7 @@ namespace ElteLix.IppCore {
 
                 case IppOperation.PausePrinter:
                 case IppOperation.ResumePrinter:
+                    AuthenticateUser(callContext);
                     Paused = request.OperationId == IppOperation.PausePrinter;
                     break;
 
