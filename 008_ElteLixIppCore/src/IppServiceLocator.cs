@@ -41,9 +41,9 @@ namespace ElteLix.IppCore {
 		public static T GetService<T>() {
 			object service;
 			if (Services.TryGetValue(typeof (T), out service)) {
-				// A stored delegate is treated as the factory and invoked on every call, so each
+				// A stored Func<T> is treated as the factory and invoked on every call, so each
 				// lookup gets a fresh instance unless the factory caches one.
-				return service is Delegate ? ((Func<T>) service).Invoke() : (T) service;
+				return service is Func<T> factory ? factory.Invoke() : (T) service;
 			}
 			// Unregistered types throw instead of returning default.
 			throw new KeyNotFoundException("the requested service is not registered.");
