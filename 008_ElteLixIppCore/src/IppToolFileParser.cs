@@ -215,9 +215,10 @@ namespace ElteLix.IppCore {
 						_escaping = true;
 					else if (c == '"') {
 						_quoted = false;
-						// An empty quoted string yields no token, so "" is dropped.
-						if (_chars.Count > 0)
-							return YieldToken();
+						// A quoted string always yields a token, so "" becomes an empty value.
+						var quotedToken = new string(_chars.ToArray());
+						_chars.Clear();
+						return quotedToken;
 					} else
 						_chars.Add(c);
 				} else if (_commenting) {
