@@ -172,7 +172,7 @@ namespace ElteLix.IppCore.Net
 			if (!context.Request.HasEntityBody) {
 				context.Request.InputStream = Stream.Null;
 			} else if (context.Request.ContentLength64 > 0) {
-				context.Request.InputStream = new RequestStream(stream, (int)context.Request.ContentLength64);
+				context.Request.InputStream = new RequestStream(stream, context.Request.ContentLength64);
 			} else if (context.Request.IsChunked) {
 				context.Request.InputStream = new RequestStreamChunked(stream);
 			}
@@ -348,10 +348,10 @@ namespace ElteLix.IppCore.Net
 				// Shutting down the send side first lets queued response bytes go out before the
 				// socket closes.
 				sock.Shutdown (SocketShutdown.Send);
-				sock.Close ();
 			} catch {
 				
 			} finally {
+				sock.Close ();
 				// With sock null, IsClosed turns true and later calls return at once.
 				sock = null;
 			}

@@ -8,9 +8,9 @@ namespace ElteLix.IppCore.Net
 	/// </summary>
 	sealed class RequestStream : ReadonlyStream
 	{
-		int remaining;
+		long remaining;
 
-		public RequestStream(Stream stream, int contentLength)
+		public RequestStream(Stream stream, long contentLength)
 			: base(stream)
 		{
 			remaining = contentLength;
@@ -19,7 +19,7 @@ namespace ElteLix.IppCore.Net
 		protected override int ReadBody(byte[] buffer, int offset, int count)
 		{
 			if (remaining <= 0) return 0;
-			int n = InnerStream.Read(buffer, offset, Math.Min(count, remaining));
+			int n = InnerStream.Read(buffer, offset, (int)Math.Min(count, remaining));
 			if (n <= 0) {
 				// The connection ended before Content-Length bytes arrived.
 				HasError = true;
