@@ -24,6 +24,8 @@ namespace ElteLix.IppCore.Net
 		
 		private BlockingCollection<HttpListenerContext> contextsReady;
 		
+		private readonly object startStopLock = new object();
+		
 		#region Win32 Error List
 		const int RROR_SHARING_VIOLATION = 32;
 		const int ERROR_UNEXP_NET_ERR = 59;
@@ -133,6 +135,7 @@ namespace ElteLix.IppCore.Net
 		/// </summary>
 		public void Start()
 		{
+			lock (startStopLock)
 			if (Interlocked.CompareExchange(ref isListening, 1, 0) == 0) {
 				try {
 					contextsReady = new BlockingCollection<HttpListenerContext>();
@@ -166,6 +169,7 @@ namespace ElteLix.IppCore.Net
 		/// </summary>
 		public void Stop()
 		{
+			lock (startStopLock)
 			if (Interlocked.CompareExchange(ref isListening, 0, 1) == 1) {
 				foreach (var p in endpointListeners.Values) {
 					p.Close();
