@@ -120,6 +120,7 @@ namespace ElteLix.IppCore.Server
                     }
                     // The failure is logged line by line and rethrown, so the caller still sees
                     // it.
+                    _httpListener = null;
                     throw;
                 }
 
@@ -164,6 +165,8 @@ namespace ElteLix.IppCore.Server
                 // loop.
                 _httpListener.Close();
                 _httpListener = null;
+                _purgerTimer?.Dispose();
+                _purgerTimer = null;
             }
         }
 
@@ -457,11 +460,18 @@ namespace ElteLix.IppCore.Server
                 uriPrefix = uriPrefix.Replace("*", hostname).Replace("+", hostname);
                 hostname = new Uri(uriPrefix).Host;
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadOnly);
-                // The first LocalMachine personal-store certificate with a private key whose
-                // subject ends with the host name wins. Any failure returns null.
-                return store.Certificates.OfType<X509Certificate2>().Where(x => x.HasPrivateKey)
-                                         .FirstOrDefault(x => x.Subject.EndsWith(hostname, StringComparison.OrdinalIgnoreCase));
+                try
+                {
+                    store.Open(OpenFlags.ReadOnly);
+                    // The first LocalMachine personal-store certificate with a private key whose
+                    // subject ends with the host name wins. Any failure returns null.
+                    return store.Certificates.OfType<X509Certificate2>().Where(x => x.HasPrivateKey)
+                                             .FirstOrDefault(x => x.Subject.EndsWith(hostname, StringComparison.OrdinalIgnoreCase));
+                }
+                finally
+                {
+                    store.Close();
+                }
             }
             catch
             {
