@@ -88,10 +88,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Notification
         {
             if (MemoryMappingIsReady())
             {
-                Synchronise(() =>
+                while (!Synchronise(() =>
                 {
                     notification.WriteTo(memoryMappedFile);
-                });
+                }))
+                {
+                    Logger.Log("[NotificationChannel](WriteNotification) Mutex not acquired, retrying");
+                }
             }
             else
             {
