@@ -5,12 +5,17 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
 {
     internal static class UpdaterShared
     {
         private static readonly Lazy<Version> LazyUpdaterVersion = new Lazy<Version>(() => new Version(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion));
+
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private static extern bool StrongNameSignatureVerificationEx(string wszFilePath, [MarshalAs(UnmanagedType.U1)] bool fForceVerification, [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
 
         public static bool IsAssemblyTrusted(string fullPath)
         {
@@ -24,7 +29,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
             {
                 var fileAssemblyName = AssemblyName.GetAssemblyName(fullPath);
                 byte[] publicKeyToken = fileAssemblyName.GetPublicKeyToken();
-                return trustedPublicKeyTokens.Any(t => t != null && t.SequenceEqual(publicKeyToken));
+                bool wasVerified = false;
+                return publicKeyToken != null && publicKeyToken.Length > 0
+                    && trustedPublicKeyTokens.Any(t => t != null && t.Length > 0 && t.SequenceEqual(publicKeyToken))
+                    && StrongNameSignatureVerificationEx(fullPath, true, ref wasVerified);
             }
             catch (Exception)
             {
