@@ -33,7 +33,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
         public UpdateException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            this.Reason = (UpdateResults)info.GetValue(ReasonPropertyName, typeof(UpdateResults));
+            this.Reason = (UpdateResults)info.GetInt32(ReasonPropertyName);
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
