@@ -157,11 +157,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
 
         private void ShowInBalloon(string detail, int style = 0)
         {
-            // The bits are tested in the order 0x40, 0x30, 0x10. 0x30 also matches a style that
-            // has only 0x10 or only 0x20 set, so 0x10 alone shows Warning and the Error branch is
-            // never reached.
+            // The bits are tested in the order 0x40, 0x30, 0x10. 0x30 needs both of its bits set,
+            // so 0x10 alone shows Error and 0x20 alone shows no icon.
             ToolTipIcon icon = (style & 0x40) != 0 ? ToolTipIcon.Info
-                : (style & 0x30) != 0 ? ToolTipIcon.Warning
+                : (style & 0x30) == 0x30 ? ToolTipIcon.Warning
                 : (style & 0x10) != 0 ? ToolTipIcon.Error
                 : ToolTipIcon.None;
             notifyIcon.ShowBalloonTip(10000, Text, detail, icon);
