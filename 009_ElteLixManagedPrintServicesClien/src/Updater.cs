@@ -304,6 +304,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                         }
                         else
                         {
+                            Helper.EnableTaskSchedule(this.MonitorTaskName, true);
                             throw new UpdateException(UpdateResults.CanNotStopServices);
                         }
                     }
@@ -345,9 +346,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
 
                 CheckOtherUsersRunningApplications();
 
-                Helper.EnableTaskSchedule(this.MonitorTaskName, false);
-
                 QuitExistingRunningUIApps();
+
+                Helper.EnableTaskSchedule(this.MonitorTaskName, false);
 
                 if (EnableAgentService(false))
                 {
@@ -371,6 +372,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 }
                 else
                 {
+                    Helper.EnableTaskSchedule(this.MonitorTaskName, true);
                     throw new UpdateException(UpdateResults.CanNotStopServices);
                 }
             }
@@ -746,9 +748,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
         {
             Helper.NotifyProgress("Starting Agent service...");
 
-            // The service is restarted by the branded name, while it was stopped by whichever
-            // installed name was found at startup.
-            Helper.RobustStartService(BrandingHelper.AgentServiceName);
+            // The service is restarted by the same installed name that was found at startup and
+            // used to stop it.
+            Helper.RobustStartService(ExistingAgentServiceName);
         }
 
         private void StopAgentService()
