@@ -97,11 +97,14 @@ namespace ElteLix.PrintAgent
                     if (!waitForExit)
                         return new ExecuteCmdResult(false, 0, null, null, null);
 
+                    var stdOutTask = p.StandardOutput.ReadToEndAsync();
+                    var stdErrTask = p.StandardError.ReadToEndAsync();
+
                     if (p.WaitForExit(timeoutMs))
                     {
                         exitCode = p.ExitCode;
-                        stdOutResult = p.StandardOutput.ReadToEnd();
-                        stdErrResult = p.StandardError.ReadToEnd();
+                        stdOutResult = stdOutTask.Result;
+                        stdErrResult = stdErrTask.Result;
                     }
                     else
                     {
