@@ -151,7 +151,9 @@ namespace SecurePullPrint.Service.Mac
                             // user: the user to generate the token for
                             // force: bool - force the token to be generated even if the current token is valid
                             args = ParseArguments(reader);
-                            response = await HandlerGetUserTokenAsync(userName, args["user"], args["force"] == "true");
+                            response = uid != 0 && !string.Equals(userName, args["user"], StringComparison.Ordinal)
+                                ? "error access denied\n"
+                                : await HandlerGetUserTokenAsync(userName, args["user"], args["force"] == "true");
                             break;
 
                         case "NotifyJobStatus:":
@@ -199,10 +201,13 @@ namespace SecurePullPrint.Service.Mac
             try
             {
                 client.Shutdown(SocketShutdown.Send);
-                client.Dispose();
             }
             catch
             {
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
