@@ -158,7 +158,8 @@ namespace SecurePullPrint.Service.Mac
 			(string sanitizedName, string displayName) = SanitizeQueueName(printer.QueueName);
 			// The sanitized name is written back into the printer before serializing, so the tag
 			// stored in the URI holds the real CUPS queue name.
-			printer.DisplayName = (printer.QueueName = sanitizedName);
+			printer.QueueName = sanitizedName;
+			printer.DisplayName = displayName;
 			string queueUrl = GetDirectPrintDeviceUri(printer);
 			return CreateQueue(printer.QueueName, displayName, queueUrl, false);
 		}
