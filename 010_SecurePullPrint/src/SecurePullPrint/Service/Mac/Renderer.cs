@@ -38,10 +38,11 @@ namespace SecurePullPrint.Service.Mac
                 string localFilePath = null;
                 try
                 {
-                    // If the download throws after the temp file was created, localFilePath is
-                    // still null, so that file stays on disk.
+                    // If the download throws, DownloadImage removes its own temp file before
+                    // rethrowing.
                     localFilePath = this.DownloadImage(data.Template);
-                    SendFileToPrinter(localFilePath, sppQueueName, documentName);
+                    if (!SendFileToPrinter(localFilePath, sppQueueName, documentName))
+                        throw new InvalidOperationException("Sending image to SPP Queue '" + sppQueueName + "' failed.");
                     Logger.Log("[Renderer.PrintToSppQueue] Image downloaded and sent to printer.");
                 }
                 finally
@@ -187,9 +188,17 @@ namespace SecurePullPrint.Service.Mac
         {
             string localFilePath = Path.GetTempFileName();
 
-            using (var client = new WebClient())
+            try
             {
-                client.DownloadFile(url, localFilePath);
+                using (var client = new WebClient())
+                {
+                    client.DownloadFile(url, localFilePath);
+                }
+            }
+            catch
+            {
+                DeleteFileNoThrow(localFilePath);
+                throw;
             }
 
             return localFilePath;
