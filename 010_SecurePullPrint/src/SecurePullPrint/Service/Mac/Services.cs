@@ -32,9 +32,9 @@ namespace SecurePullPrint.Service.Mac
                 int port = defaultPort;
                 bool foundAvailablePort = false;
 
-                // Tries defaultPort, then +1000, +2000 and so on, stopping before 100000. Any lsof
+                // Tries defaultPort, then +1000, +2000 and so on, stopping after 65535. Any lsof
                 // output means the port is treated as taken.
-                while (port < 100000 && !foundAvailablePort)
+                while (port <= 65535 && !foundAvailablePort)
                 {
                     foundAvailablePort = true;
                     if (!string.IsNullOrEmpty(MacHelper.ExecuteCmd("/usr/sbin/lsof", $@"-w -i tcp:{port}", -1, true).StdOut))
