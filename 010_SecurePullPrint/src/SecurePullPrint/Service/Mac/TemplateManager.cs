@@ -64,7 +64,7 @@ namespace SecurePullPrint.Service.Mac
                 return true;
             }
 
-            return this.embeddedResourceNames.Any(x => x.EndsWith(template, StringComparison.OrdinalIgnoreCase));
+            return GetFullResourceName(template) != null;
         }
 
         /// <summary>
