@@ -63,16 +63,31 @@ namespace SecurePullPrint.Service.Mac
             // user's uid and gid.
             var pw = Syscall.getpwnam(userName);
 
+            // Links below the home folder are not followed, so the write stays inside it.
+            if (HasSymlink(pw.pw_dir, targetFile))
+            {
+                throw new IOException($"'{targetFile}' passes through a symbolic link.");
+            }
+
             if (!Directory.Exists(dir))
             {
+                var created = new Stack<string>();
+                for (var d = dir; !Directory.Exists(d); d = Path.GetDirectoryName(d))
+                {
+                    created.Push(d);
+                }
+
                 Directory.CreateDirectory(dir);
 
-                // Only the folder created by this call is chowned; a folder that already exists
+                // Only the folders created by this call are chowned; a folder that already exists
                 // keeps its owner. A failed chown is logged and the write still goes ahead.
-                if (Syscall.chown(dir, pw.pw_uid, pw.pw_gid) != 0)
+                foreach (var d in created)
                 {
-                    Errno errno = Stdlib.GetLastError();
-                    Logger.Log($"[UserScopeStorage.Write] Failed to chown {dir}: {errno}");
+                    if (Syscall.lchown(d, pw.pw_uid, pw.pw_gid) != 0)
+                    {
+                        Errno errno = Stdlib.GetLastError();
+                        Logger.Log($"[UserScopeStorage.Write] Failed to chown {d}: {errno}");
+                    }
                 }
             }
 
@@ -80,7 +95,7 @@ namespace SecurePullPrint.Service.Mac
 
             // Runs on every write, so an existing file is handed to the user again. A failure is
             // logged, not thrown, and the data stays written.
-            if (Syscall.chown(targetFile, pw.pw_uid, pw.pw_gid) != 0)
+            if (Syscall.lchown(targetFile, pw.pw_uid, pw.pw_gid) != 0)
             {
                 Errno errno = Stdlib.GetLastError();
                 Logger.Log($"[UserScopeStorage.Write] Failed to chown {targetFile}: {errno}");
@@ -128,6 +143,18 @@ namespace SecurePullPrint.Service.Mac
                 PathPrefix,
                 path
             );
+        }
+
+        private static bool HasSymlink(string root, string target)
+        {
+            for (var p = target; p != null && p.Length > root.Length; p = Path.GetDirectoryName(p))
+            {
+                if (Syscall.lstat(p, out Stat st) == 0 && (st.st_mode & FilePermissions.S_IFMT) == FilePermissions.S_IFLNK)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private string GetUserAppDataFolder(string userName, string domainName)
