@@ -201,10 +201,16 @@ namespace ElteLix.AssetManagement.Asset
         private ICollection<IAssetAddress> SerializedAssetAddresses
         {
             get { return assetAddresses.Values; }
-            // When deserialising, the key is the concrete type rather than the interface, so
-            // GetAddress by interface will not find these entries. Two addresses of the same type
-            // would throw.
-            set { assetAddresses = value.ToDictionary(item => item.GetType(), item => item); }
+            // When deserialising, each address is stored again through SetAddress, so entries are
+            // keyed by interface and an address of a kind already held replaces it.
+            set
+            {
+                assetAddresses = new Dictionary<Type, IAssetAddress>();
+                foreach (IAssetAddress item in value)
+                {
+                    ((IAssetAddressing)this).SetAddress(item);
+                }
+            }
         }
         #endregion
         #region Private Types and Constants
