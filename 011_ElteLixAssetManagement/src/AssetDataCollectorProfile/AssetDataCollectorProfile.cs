@@ -185,14 +185,14 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
                     }
                 } else {
                     LoadAndCreateInstanceType();
-                    typeObject.As<Asset.IAssetDataCollectorProfile>().IfNotNull(assetDataCollectorProfile => {
+                    return typeObject.As<Asset.IAssetDataCollectorProfile>().IfNotNull(assetDataCollectorProfile => {
                         void assetDataCollected(object sender, Asset.AssetDataCollectedEventArgs e) => this.AssetDataCollected.TryInvoke(this, e);
                         void operationStarted(object sender, Library.OperationStartedEventArgs e) => OperationStarted.TryInvoke(this, e);
                         void operationError(object sender, Library.OperationErrorEventArgs e) => OperationError.TryInvoke(this, e);
                         void operationCompleted(object sender, Library.OperationCompletedEventArgs e) => OperationCompleted.TryInvoke(this, e);
                         void operationProgress(object sender, Library.OperationProgressEventArgs e) => OperationProgress.TryInvoke(this, e);
                         void opeartionCancelled(object sender, Library.OperationCancelledEventArgs e) => OperationCancelled.TryInvoke(this, e);
-                        Asset.IMutableAssetData returnAssetData = Asset.AssetData.Empty;
+                        Asset.IMutableAssetData returnAssetData = new Asset.AssetData();
                         try {
                             assetDataCollectorProfile.AssetDataCollected += assetDataCollected;
                             assetDataCollectorProfile.OperationStarted += operationStarted;
@@ -216,7 +216,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
                             assetDataCollectorProfile.OperationCancelled -= opeartionCancelled;
                         }
                         return returnAssetData;
-                    });
+                    }) ?? Asset.AssetData.Empty;
                 }
                 return Asset.AssetData.Empty;
             } finally {
