@@ -41,7 +41,9 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
 
         public static IEnumerable<AssetDataCollectorProfile> LoadDefaultProfiles(bool allowFileOverrides = true)
         {
-            return LoadFromZipStream<AssetDataCollectorProfile>(GetDefaultProfilesStream(), allowFileOverrides);
+            using (Stream stream = GetDefaultProfilesStream()) {
+                return LoadFromZipStream<AssetDataCollectorProfile>(stream, allowFileOverrides);
+            }
         }
 
         private struct ZipProfileEntry
