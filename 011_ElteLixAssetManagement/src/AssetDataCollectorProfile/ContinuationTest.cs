@@ -76,7 +76,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
         {
             get 
             { 
-                return Text.FirstOrDefault();
+                return Text == null ? null : Text.FirstOrDefault();
             }
         }
 
@@ -125,6 +125,14 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
         public ContinuationCompleteException(string message)
             : base(message)
         {
+        }
+
+        protected ContinuationCompleteException(System.Runtime.Serialization.SerializationInfo info,
+                                                System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+            this.Asset = (IAsset)info.GetValue("Asset", typeof(IAsset));
+            this.AssetData = (IAssetData)info.GetValue("AssetData", typeof(IAssetData));
         }
 
         #region ISerializable Members
