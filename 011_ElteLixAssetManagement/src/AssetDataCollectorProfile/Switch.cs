@@ -70,7 +70,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile
                 if (combinedAssetData.HasValueFor(value))
                 {                    
                     string testValue = (combinedAssetData[value] ?? "").ToString();                    
-                    Case.FirstOrDefault(test => testValue.Like(test.match))
+                    (Case ?? new Case[0]).FirstOrDefault(test => testValue.Like(test.match))
                         .IfNull(() => Default != null ? new Case() { value = Default.value } : null)
                         .IfNotNull(test =>
                         {
