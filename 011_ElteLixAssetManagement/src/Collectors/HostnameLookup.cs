@@ -36,7 +36,7 @@ namespace ElteLix.AssetManagement.Collectors
 
             // Skips assets with the none address and assets that already have a hostname, so an
             // existing value is never overwritten.
-            if (asset.IPAddress != IPAddress.None && !assetData.HasValueFor("Asset.Hostname"))
+            if (!IPAddress.None.Equals(asset.IPAddress) && !assetData.HasValueFor("Asset.Hostname"))
             {
                 if (!collectionSettings.DisableHostnameLookup)
                 {
