@@ -99,11 +99,10 @@ namespace ElteLix.AssetManagement.Library.Collections
 
         public override int GetHashCode()
         {
-            // A null Value falls back to reference hashing, but every null-valued node is equal,
-            // so hash-based collections can miss them.
+            // Every null-valued node is equal, so all of them share one hash code.
             if (this.Value == null)
             {
-                return base.GetHashCode();
+                return 0;
             }
             return this.Value.GetHashCode();
         }
