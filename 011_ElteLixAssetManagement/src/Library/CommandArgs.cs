@@ -92,7 +92,7 @@ namespace ElteLix.AssetManagement.Library
 		                {
 		                    if (property.PropertyType != typeof (bool))
 		                    {
-		                        throw new FormatException(string.Format(CultureInfo.InvariantCulture, property.Name, property.PropertyType.ToString()));
+		                        throw new FormatException(string.Format(CultureInfo.InvariantCulture, "The switch property {0} must be of type System.Boolean but is of type {1}.", property.Name, property.PropertyType.ToString()));
 		                    }
 
 		                    // The help flag only affects compulsory checks on properties handled
