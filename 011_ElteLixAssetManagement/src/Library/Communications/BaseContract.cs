@@ -127,7 +127,7 @@ namespace ElteLix.AssetManagement.Library.Communications
                 // Some WCF services require type hint information for proper deserialization
                 if (!jsonString.IsNullOrWhiteSpace() 
                     && emitTypeInformation 
-                    && !new Regex(JsonTypeHintPattern).Match(jsonString).Success)
+                    && !new Regex("\\A" + JsonTypeHintPattern).Match(jsonString).Success)
                 {
                     // The hint defaults to the CLR name and "#" plus the CLR namespace, the form
                     // Deserialize maps back to the default contract namespace.
@@ -149,16 +149,20 @@ namespace ElteLix.AssetManagement.Library.Communications
                         }
                     }
 
-                    // The trailing comma assumes the object has at least one member; for "{}" the
-                    // result would end in ",}".
+                    // The trailing comma is dropped below when the object has no members.
                     string type_hint = string.Format("\"__type\":\"{0}:{1}\",", name, @namespace);
 
                     //Insert type hint information into JSON string
-                    var startingIndex = jsonString.IndexOf('{');
+                    var startingIndex = jsonString.TrimStart().StartsWith("{") ? jsonString.IndexOf('{') : -1;
                     // A JSON array or scalar has no leading "{" before its content is reached, so
                     // nothing is inserted when none is found.
                     if (startingIndex >= 0)
                     {
+                        if (jsonString.Substring(startingIndex + 1).TrimStart().StartsWith("}"))
+                        {
+                            type_hint = type_hint.TrimEnd(',');
+                        }
+
                         jsonString = jsonString.Insert(startingIndex + 1, type_hint);
                     }
                 }
