@@ -76,7 +76,7 @@ namespace ElteLix.AssetManagement.Library.Communications
                 string typeNameSpace = (dataContractAttribute != null ? dataContractAttribute.Namespace.IfNullOrEmptyThen(DefaultClrNamespaceBase) : DefaultClrNamespaceBase) + type.Namespace;
                 string typeName = dataContractAttribute != null ? dataContractAttribute.Name.IfNullOrEmptyThen(type.Name) : type.Name;
 
-                return ((type.Namespace == type.Namespace) || (typeNameSpace.Equals(nameSpace.IfNullOrEmptyThen(DefaultClrNamespaceBase + type.Namespace)))) && (name == typeName);
+                return (((dataContractAttribute != null) && (nameSpace == dataContractAttribute.Namespace)) || (typeNameSpace.Equals(nameSpace.IfNullOrEmptyThen(DefaultClrNamespaceBase + type.Namespace)))) && (name == typeName);
             };
 
             Type query = null;
@@ -91,6 +91,8 @@ namespace ElteLix.AssetManagement.Library.Communications
             // each time.
             if (query == null)
             {
+                lock (_knownTypes)
+                {
                 // Open generic types are skipped because they cannot be instantiated as a contract
                 // type.
                 foreach (Type type in AppDomain.CurrentDomain.GetAssemblies()
@@ -103,6 +105,7 @@ namespace ElteLix.AssetManagement.Library.Communications
                 }
 
                 query = _attributeBasedKnownTypes.SingleOrDefault(type => isType(type));
+                }
             }
 
             return query;
@@ -177,9 +180,9 @@ namespace ElteLix.AssetManagement.Library.Communications
                         xmlReader.DtdProcessing = DtdProcessing.Prohibit;
                         xmlReader.XmlResolver = null;
 
-                        // Read moves to the first node, which must be the root element; a leading
-                        // XML declaration would give its name instead.
-                        if (xmlReader.Read())
+                        // MoveToContent skips any XML declaration, whitespace or comments and stops
+                        // on the root element.
+                        if (xmlReader.MoveToContent() == XmlNodeType.Element)
                         {
                             Type query = DataContractResolver(xmlReader.Name, xmlReader.NamespaceURI);
 
