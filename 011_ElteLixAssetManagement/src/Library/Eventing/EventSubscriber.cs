@@ -214,6 +214,7 @@ namespace ElteLix.AssetManagement.Library.Eventing
                 if (!this.IsDisposed)
                 {
                     this.OperationStarted = null;
+                    this.OperationError = null;
                     this.OperationCompleted = null;
                     this.OperationProgress = null;
                     this.OperationCancelled = null;
