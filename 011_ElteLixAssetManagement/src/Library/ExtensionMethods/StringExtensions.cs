@@ -33,9 +33,10 @@ namespace ElteLix.AssetManagement.Library.ExtensionMethods
             if (pattern.Contains("*") || pattern.Contains("?"))
             {
                 var options = ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None;
-                // Dots are escaped before '*' is expanded, so the dot added by ".*" is not escaped
-                // again. For example, "*.log" becomes ".*\.log".
-                var regex = pattern.Replace(".", @"\.").Replace("*", ".*").Replace("?", "(.{1,1})");
+                // The pattern is escaped before '*' and '?' are expanded, so the dot added by ".*" is
+                // not escaped again, and the result must match the whole string. For example,
+                // "*.log" becomes "\A.*\.log\z".
+                var regex = @"\A" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", "(.{1,1})") + @"\z";
                 return Regex.IsMatch(value, regex, options);
             }
             return string.Compare(value, pattern, ignoreCase) == 0;
