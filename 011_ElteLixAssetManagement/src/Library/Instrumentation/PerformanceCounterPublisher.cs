@@ -268,6 +268,9 @@ namespace ElteLix.AssetManagement.Library.Instrumentation
                             catch (NotImplementedException)
                             {
                             }
+                            catch (InvalidOperationException)
+                            {
+                            }
 
                             counter.Dispose();
                         }
