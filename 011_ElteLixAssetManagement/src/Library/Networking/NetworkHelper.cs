@@ -105,7 +105,7 @@ namespace ElteLix.AssetManagement.Library.Networking
                     ThrowFailedToResolveHostnameToIPAddressException(hostname, "timed out");
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is InvalidOperationException))
             {
                 // Task.Wait wraps lookup failures in AggregateException, so the inner message is
                 // used when there is one.
