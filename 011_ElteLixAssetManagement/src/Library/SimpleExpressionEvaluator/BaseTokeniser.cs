@@ -53,11 +53,11 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         {
                             if ((word[0] == '"'))
                             {
-                                word = word.Replace("\"\"", "\"");
+                                word = word[0] + word.Substring(1).Replace("\"\"", "\"");
                             }
                             else
                             {
-                                word = word.Replace("''", "'");
+                                word = word[0] + word.Substring(1).Replace("''", "'");
                             }
                         }
                     }
@@ -317,9 +317,9 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                     else
                     {
                         double val;
-                        // Parses with the current culture, so the decimal and thousands separators
-                        // depend on the machine. A word that fails to parse keeps its type.
-                        if (Double.TryParse(word, out val))
+                        // Parses with the invariant culture, so '.' is the decimal separator on
+                        // every machine. A word that fails to parse keeps its type.
+                        if (Double.TryParse(word, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                         {
                             token.ConstValue = val;
                             token.ElementType = ElementType.Constant;
@@ -330,13 +330,13 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                 if (token.ElementType == ElementType.Identifier)
                 {
                     // Splits at the last dot: tbl.col gives qualifier tbl and name col. The
-                    // qualifier is kept only when the dot is at index 2 or later.
+                    // qualifier is kept only when the dot is at index 1 or later.
                     int pos = word.LastIndexOf('.');
                     if (pos >= 0)
                     {
                         token.IsQualified = true;
                         token.Qualifier = "";
-                        if (pos > 1)
+                        if (pos > 0)
                         {
                             token.Qualifier = word.Substring(0, pos);
                             token.StrValue = word.Substring(pos + 1);
@@ -370,7 +370,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                 add = 4;
             }
 
-            l = hexChar.Length / add;
+            l = (hexChar.Length + add - 1) / add;
             evalpos = 0;
             if ((l * add) != hexChar.Length)
             {
