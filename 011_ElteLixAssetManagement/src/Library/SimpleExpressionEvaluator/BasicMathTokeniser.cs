@@ -43,9 +43,9 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
 								// handle number
 								if (rhs.IsNumeric)
 								{
-									// A number counts as true only when it rounds to exactly 1, so
-									// !1 gives false, while !2 and !0 both give true.
-									return new Operand(!(Convert.ToInt64(rhs.NumValue) == 1));
+									// A number counts as true when it is non-zero, so !0 gives
+									// true, while !1 and !2 both give false.
+									return new Operand(!(rhs.NumValue != 0));
 								}
 
 								// handle null
