@@ -12,7 +12,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                 if (rhs.IsBoolean)
                     return new Operand(!rhs.BoolValue);
                 else if (rhs.IsNumeric)
-                    return new Operand(!(Convert.ToInt64(rhs.NumValue) == 1));
+                    return new Operand(rhs.NumValue == 0);
                 else
                     throw new InvalidOperationException("right-side: is an invalid type"); }
             });
