@@ -28,7 +28,9 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
         {
             if (!token.IsNull)
             {
-                if ((token.ElementType == ElementType.Literal) || (token.ElementType == ElementType.HexLiteral))
+                if (token.ElementType == ElementType.Literal)
+                    _value = token.StrValue;
+                else if (token.ElementType == ElementType.HexLiteral)
                     SetValue(token.StrValue);
                 else if (token.ElementType == ElementType.Constant)
                     SetValue(token.ConstValue);
