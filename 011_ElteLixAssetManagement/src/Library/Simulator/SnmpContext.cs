@@ -120,13 +120,7 @@ namespace ElteLix.AssetManagement.Library.Simulator
         {
             // Echoes the request's variables back unchanged, with the given error status and error
             // index.
-            Response = new Lextm.SharpSnmpLib.Messaging.ResponseMessage(
-                    Request.RequestId(),
-                    Request.Version,
-                    Request.Parameters.UserName,
-                    status,
-                    index,
-                    Request.Pdu().Variables);
+            Response = CreateErrorResponse(status, index);
             // An oversized reply is replaced by a tooBig error. That reply still echoes the
             // request variables, so it is smaller than a filled-in response, but its size is not
             // checked again.
@@ -143,7 +137,31 @@ namespace ElteLix.AssetManagement.Library.Simulator
         {
             // Error index is 0 because tooBig refers to the whole message rather than to one
             // variable.
-            Response = new Lextm.SharpSnmpLib.Messaging.ResponseMessage(Request.RequestId(), Request.Version, Request.Parameters.UserName, Lextm.SharpSnmpLib.ErrorCode.TooBig, 0, Request.Pdu().Variables);
+            Response = CreateErrorResponse(Lextm.SharpSnmpLib.ErrorCode.TooBig, 0);
+        }
+
+        private Lextm.SharpSnmpLib.Messaging.ResponseMessage CreateErrorResponse(Lextm.SharpSnmpLib.ErrorCode status, int index)
+        {
+            if (Request.Version == Lextm.SharpSnmpLib.VersionCode.V3)
+            {
+                return new Lextm.SharpSnmpLib.Messaging.ResponseMessage(
+                        Request.Version,
+                        Request.Header,
+                        Request.Parameters,
+                        new Lextm.SharpSnmpLib.Scope(
+                                Request.Scope.ContextEngineId,
+                                Request.Scope.ContextName,
+                                new Lextm.SharpSnmpLib.ResponsePdu(
+                                        Request.RequestId(),
+                                        status,
+                                        index,
+                                        Request.Pdu().Variables)),
+                        Request.Privacy,
+                        false,
+                        null);
+            }
+
+            return new Lextm.SharpSnmpLib.Messaging.ResponseMessage(Request.RequestId(), Request.Version, Request.Parameters.UserName, status, index, Request.Pdu().Variables);
         }
 
         /// <summary>
@@ -177,6 +195,11 @@ namespace ElteLix.AssetManagement.Library.Simulator
                     && Request.Parameters.EngineId == Lextm.SharpSnmpLib.OctetString.Empty
                     && Request.Variables().Count == 0)
                 {
+                    if (EngineId == null)
+                    {
+                        return;
+                    }
+
                     try
                     {
                         // The first entry is used as engine boots and the second as engine time.
