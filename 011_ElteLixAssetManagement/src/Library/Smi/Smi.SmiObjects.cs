@@ -20,6 +20,12 @@ namespace ElteLix.AssetManagement.Library.Smi
 
         void IXmlDeserializedCallback.OnXmlDeserialized()
         {
+            var inlineTypedef = (this.Syntax != null ? this.Syntax.Item : null) as IXmlDeserializedCallback;
+            if (inlineTypedef != null)
+            {
+                inlineTypedef.OnXmlDeserialized();
+            }
+
             if (!string.IsNullOrEmpty(Format))
             {
                 if (System.Text.RegularExpressions.Regex.IsMatch(Format, @"^[box]|^d(-\d+)?$", System.Text.RegularExpressions.RegexOptions.Multiline))
