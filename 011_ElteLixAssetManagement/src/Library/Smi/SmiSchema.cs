@@ -152,7 +152,7 @@ namespace ElteLix.AssetManagement.Library.Smi {
     [System.Diagnostics.DebuggerDisplay("Option: {Module}::{Name}")]
     public class Option {
 
-        [System.Xml.Serialization.XmlElementAttribute("descritpion", Order = 0)]
+        [System.Xml.Serialization.XmlElementAttribute("description", Order = 0)]
         public string Description { get; set; }
 
         [System.Xml.Serialization.XmlAttributeAttribute("module")]
