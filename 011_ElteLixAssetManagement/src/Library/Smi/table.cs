@@ -362,7 +362,7 @@ namespace ElteLix.AssetManagement.Library.Smi {
     public class Option
     {
         /// <remarks/>
-        [System.Xml.Serialization.XmlElementAttribute("descritpion", Order=0)]
+        [System.Xml.Serialization.XmlElementAttribute("description", Order=0)]
         public string Description
         {
             get;
