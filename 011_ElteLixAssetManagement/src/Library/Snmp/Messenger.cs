@@ -262,6 +262,11 @@ namespace ElteLix.AssetManagement.Library.Snmp
                 UdpSocketPool.CloseSocketNoThrow(socket);
                 throw new System.TimeoutException(string.Format("Could not retrieve SNMP V3 discovery data from endpoint: '{0}'", endpoint.ToString()), ex);
             }
+            catch
+            {
+                UdpSocketPool.CloseSocketNoThrow(socket);
+                throw;
+            }
         }
 
         public static void TraceRequestDetails(IPEndPoint endpoint, Socket socket, ISnmpMessage request, IInstrumentation instrumentation, bool logAsVerbose = true)
@@ -446,7 +451,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
                 }
                 // Only values whose id is exactly column prefix plus this row's suffix are kept,
                 // so each added row is consistent across columns.
-                resultVariables.AddRange(validResponse.Where(item => columnMasks.Count(cm => item.Id.ToString().StartsWith($"{cm}{rowIdentifier}", StringComparison.Ordinal)) == 1));
+                resultVariables.AddRange(validResponse.Where(item => columnMasks.Count(cm => string.Equals(item.Id.ToString(), $"{cm}{rowIdentifier}", StringComparison.Ordinal)) == 1));
 
                 // The next GetNext starts from every column at the current row, so the agent
                 // returns the following row for each column.
