@@ -284,6 +284,11 @@ namespace ElteLix.AssetManagement.Library.Snmp
                 {
                     // construct a new message and try to decode again
                     MessagePrivacyDetails details = this.GetFromMessageMap(args.Response.MessageId());
+                    if (details == null)
+                    {
+                        Logger.LogError("[SnmpMessageReceiver.WaitAndDecodeResponse] No request found for response from {0}. Response ignored.", endpoint);
+                        return null;
+                    }
                     UserRegistry users = new UserRegistry();
                     users.Add(details.User, details.PrivacyProvider);
                     response = MessageFactory.ParseMessages(state.Buffer, 0, bytesReceived, users)[0];
