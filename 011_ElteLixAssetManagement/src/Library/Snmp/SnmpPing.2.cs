@@ -123,6 +123,8 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
                 });//resendTask
 
+                try
+                {
                 foreach (var asset in assetProvider)
                 {
                     if (CancellationTokenSource.IsCancellationRequested)
@@ -152,8 +154,11 @@ namespace ElteLix.AssetManagement.Library.Snmp
                     }                    
                 
                 }  // Send all ping messages
-
-                Interlocked.Exchange(ref firstRoundSent, 1);
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref firstRoundSent, 1);
+                }
                 Logger.LogVerbose("[SnmpPing] (SendPingToAgents) First round of ping messages sent");
                 resendTask.Wait();
                 Logger.LogVerbose("[SnmpPing] (SendPingToAgents) Resend task finished");
