@@ -34,9 +34,12 @@ namespace ElteLix.AssetManagement.Library.Snmp
         /// <returns></returns>
         static String Encrypt(byte[] clearText)
         {
-            var encryptor = MakeAes().CreateEncryptor();
-            var transformFinalBlock = encryptor.TransformFinalBlock(clearText, 0, clearText.Length);
-            return Convert.ToBase64String(transformFinalBlock);
+            using (var aes = MakeAes())
+            using (var encryptor = aes.CreateEncryptor())
+            {
+                var transformFinalBlock = encryptor.TransformFinalBlock(clearText, 0, clearText.Length);
+                return Convert.ToBase64String(transformFinalBlock);
+            }
         }
 
         /// <summary>
@@ -47,15 +50,18 @@ namespace ElteLix.AssetManagement.Library.Snmp
         static byte[] Decrypt(String cypherText)
         {
             byte[] base64EncryptedText = Convert.FromBase64String(cypherText);
-            var decryptor = MakeAes().CreateDecryptor();
-            return decryptor.TransformFinalBlock(base64EncryptedText, 0, base64EncryptedText.Length);
+            using (var aes = MakeAes())
+            using (var decryptor = aes.CreateDecryptor())
+            {
+                return decryptor.TransformFinalBlock(base64EncryptedText, 0, base64EncryptedText.Length);
+            }
         }
 
         #region Extensions
 
         public static string ToString(this IList<ISnmpProtocolConfiguration> configurations)
         {
-            return configurations.Aggregate(string.Empty, (c1, c2) => c1.ToString() + Environment.NewLine + c2.ToString());
+            return string.Join(Environment.NewLine, configurations.Select(c => c.ToString()));
         }
 
         public static OctetString StringToOctetString(this XElement element, string attributeName)
