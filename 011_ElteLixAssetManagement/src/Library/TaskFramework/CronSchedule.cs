@@ -99,8 +99,12 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             }
 
             // Hour and minute stepping never checks day or month, and a local time skipped by a
-            // daylight-saving change cannot be converted, so any of these falls back to a
-            // day-by-day search.
+            // daylight-saving change cannot be converted. A skipped time on an allowed day moves
+            // on to the next slot of that day; otherwise the search falls back to a day-by-day
+            // search.
+            if (TimeZoneInfo.IsInvalidTime(result) && ContainsDay(result) && ContainsMonth(result))
+                return NextUtcTimeForActionLocal(result);
+
             if (TimeZoneInfo.IsInvalidTime(result) || !ContainsDay(result) || !ContainsMonth(result))
             {
                 // This second attempt failed - brute force is worthy
