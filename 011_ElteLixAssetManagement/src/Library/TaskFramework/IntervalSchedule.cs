@@ -106,7 +106,10 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             // This adds the rest of the current interval, so a time already on a boundary moves on
             // to the next one. For example, with a start of 10:00, 15 minutes and 10:45, the next
             // run is 11:00.
-            return TimeZoneInfo.ConvertTimeToUtc(localStartTime.AddMinutes(deltaMinutes + Interval.TotalMinutes - deltaMinutes % (Int32)Interval.TotalMinutes), TimeZoneInfo);
+            DateTime nextLocalTime = localStartTime.AddMinutes(deltaMinutes + Interval.TotalMinutes - deltaMinutes % (Int32)Interval.TotalMinutes);
+            while (TimeZoneInfo.IsInvalidTime(nextLocalTime))
+                nextLocalTime = nextLocalTime.AddMinutes(Interval.TotalMinutes);
+            return TimeZoneInfo.ConvertTimeToUtc(nextLocalTime, TimeZoneInfo);
         }
 
         private void Validate()                                                                 // NU0004
