@@ -31,9 +31,9 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <param name="other">The <see cref="T:System.Object"/> to compare with the current object. </param>
         public override bool Equals( object other )
         {
-            // This calls the base Equals with the converted value instead of the typed
-            // Equals(TaskAction) overload, so it does not compare by Identifier.
-            return base.Equals( other.As<TaskAction>() );
+            // This calls the typed Equals(TaskAction) overload with the converted value, so it
+            // compares by Identifier.
+            return Equals( other.As<TaskAction>() );
         }
 
         /// <summary>
