@@ -43,7 +43,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <inheritdoc/>
         public override bool Equals(object other)
         {
-            return base.Equals(other.As<TaskAction>());
+            return Equals(other.As<TaskAction>());
         }
 
         /// <inheritdoc/>
