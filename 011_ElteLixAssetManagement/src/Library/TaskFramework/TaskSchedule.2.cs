@@ -47,7 +47,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// </returns>
         public override int GetHashCode()
         {
-            return Identifier.GetHashCode();
+            return Identifier == null ? 0 : Identifier.GetHashCode();
         }
 
         /// <summary>
@@ -271,9 +271,8 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <returns>The task</returns>
         public Task Task( string taskIdentifier )
         {
-            // A task whose Identifier is null makes this call throw NullReferenceException, and a
-            // match must be exact in case.
-            return this.FirstOrDefault( task => task.Identifier.Equals( taskIdentifier ) );
+            // A match must be exact in case.
+            return this.FirstOrDefault( task => String.Equals( task.Identifier, taskIdentifier ) );
         }
 
         #endregion
