@@ -32,7 +32,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <summary>
         /// A locker to support synchronization on the class
         /// </summary>
-        private readonly object _tasksExecutionHistoryLock = new object();
+        private object _tasksExecutionHistoryLock = new object();
 
         /// <summary>
         /// The backing field for the <see cref="Schedules"/> property
@@ -284,6 +284,10 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 // The whole file is read and rewritten for every event, unfiltered here because
                 // SaveTaskExecutionHistory trims by age before writing.
                 Dictionary<string, Queue<TaskExecutionHistory>> taskExecutionHistory = LoadTaskExecutionHistory(filterHistory: false);
+                if (taskExecutionHistory == null)
+                {
+                    return;
+                }
 
                 Queue<TaskExecutionHistory> taskHistoryQueue;
                 if (!taskExecutionHistory.TryGetValue(taskHistory.TaskName, out taskHistoryQueue))
@@ -366,8 +370,8 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         {
             var taskExecutionHistory = new Dictionary<string, Queue<TaskExecutionHistory>>();
 
-            // Any read or parse failure is logged and gives an empty history, so the next update
-            // writes a file holding only the new event.
+            // Any read or parse failure is logged; an unfiltered load then gives null so the update
+            // writes nothing, while a filtered load gives an empty history.
             try
             {
                 if (File.Exists(TaskExecutionHistoryFilePath))
@@ -389,6 +393,10 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             catch (Exception ex)
             {
                 Logger.LogError("[TaskSchedules](LoadTaskExecutionHistory) Failed to load task execution history from the file '{0}'. {1}", TaskExecutionHistoryFilePath, ex.Message);
+                if (!filterHistory)
+                {
+                    return null;
+                }
             }
 
             return taskExecutionHistory;
@@ -427,7 +435,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             {
                 // Only the lookup is locked; the run starts outside the lock. Null is returned
                 // when the schedule has no executioner.
-                taskScheduleExecutioner = _taskScheduleExecutioners
+                taskScheduleExecutioner = (_taskScheduleExecutioners ?? new List<ExecuteTaskSchedule>())
                     .FirstOrDefault(item => item.TaskSchedule == taskSchedule);
             }
 
@@ -454,7 +462,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             ExecuteTaskSchedule schd = null;
             lock (_locker)
             {
-                schd = _taskScheduleExecutioners
+                schd = (_taskScheduleExecutioners ?? new List<ExecuteTaskSchedule>())
                     .FirstOrDefault(item => item.TaskSchedule == taskSchedule);
             }
 
@@ -515,9 +523,12 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 {
                     SuspendPropertyEvents();
 
-                    // Removing an absent identifier throws, so this setter only replaces existing
-                    // schedules and cannot add new ones.
-                    Remove(taskScheduelIdentifier);
+                    // An existing schedule with this identifier is replaced; otherwise the value
+                    // is added.
+                    if (TaskSchedule(taskScheduelIdentifier) != null)
+                    {
+                        Remove(taskScheduelIdentifier);
+                    }
 
                     if (value != null)
                     {
@@ -572,13 +583,14 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         [OnDeserializing]
         void OnDeserializing(StreamingContext streamingContext)
         {
+            _taskExecutionHistoryAgeLimit = TimeSpan.FromDays(31);
+            _tasksExecutionHistoryLock = new object();
             LastModifiedTimeUtc = DateTime.UtcNow;
         }
 
         /// <summary>
-        /// Executioners created here get no OnTaskExecutionOperated handler, so runs of loaded
-        /// schedules never reach the execution history; only schedules added through Add record
-        /// history.
+        /// Executioners created here get the same OnTaskExecutionOperated handler as those
+        /// created in Add, so runs of loaded schedules reach the execution history.
         /// </summary>
         [OnDeserialized]
         void OnDeserialized(StreamingContext streamingContext)
@@ -593,6 +605,23 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             foreach (TaskSchedule schedule in Schedules)
             {
                 ExecuteTaskSchedule taskScheduleExecutioner = new ExecuteTaskSchedule(schedule);
+                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
+                {
+                    CancelableTask task = e.Context as CancelableTask;
+
+                    if (task != null &&
+                        System.Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
+                    {
+                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)System.Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
+
+                        UpdateTaskExecutionHistory(
+                             new TaskExecutionHistory(
+                                task.Task.Identifier.ToString(),
+                                task.UniqueID,
+                                task.CreatedUTCTime,
+                                status));
+                    }
+                };
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
                 taskScheduleExecutioner.Start();
             }
