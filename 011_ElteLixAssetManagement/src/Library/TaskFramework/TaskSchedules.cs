@@ -316,7 +316,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// Guards the read-modify-write of the history file, separately from _locker, which guards
         /// the schedule list.
         /// </summary>
-        private readonly object _tasksExecutionHistoryLock = new object();
+        private object _tasksExecutionHistoryLock = new object();
 
         /// <summary>
         /// Not readonly because OnDeserialized must create it: DataContractSerializer does not run
@@ -588,7 +588,11 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                     // ResumePropertyEvents returns true.
                     SuspendPropertyEvents();
 
-                    this.Remove(taskScheduelIdentifier);
+                    var existingTaskSchedule = this.TaskSchedule(taskScheduelIdentifier);
+                    if (existingTaskSchedule != null)
+                    {
+                        this.Remove(existingTaskSchedule);
+                    }
 
                     if (value != null)
                     {
@@ -647,11 +651,31 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 _taskScheduleExecutioners = new List<ExecuteTaskSchedule>();
             }
 
+            if (_tasksExecutionHistoryLock == null)
+            {
+                _tasksExecutionHistoryLock = new object();
+                _taskExecutionHistoryAgeLimit = TimeSpan.FromDays(31 /* days */);
+            }
+
             // Every loaded schedule gets an executioner that starts at once, so loading XML begins
             // running its tasks.
             foreach (var taskSchedule in Schedules)
             {
                 ExecuteTaskSchedule taskScheduleExecutioner = new ExecuteTaskSchedule(taskSchedule);
+                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
+                {
+                    CancelableTask cancelableTask = e.Context as CancelableTask;
+
+                    if (cancelableTask != null && Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
+                    {
+                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
+                        UpdateTaskExecutionHistory(new TaskExecutionHistory(cancelableTask.Task.Identifier.ToString()
+                            , cancelableTask.UniqueID
+                            , cancelableTask.CreatedUTCTime
+                            , status
+                            ));
+                    }
+                };
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
 
                 taskScheduleExecutioner.Start();
