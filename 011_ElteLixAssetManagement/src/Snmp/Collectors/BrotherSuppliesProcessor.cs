@@ -34,7 +34,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 			}
 			try
 			{
-				byte[] maintenanceBytes = Encoding.UTF8.GetBytes(rawMaintenance);
+				byte[] maintenanceBytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(rawMaintenance);
 				int offset = 0;
 				while (offset + 2 < maintenanceBytes.Length)
 				{
