@@ -142,6 +142,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 				{
 					Logger.Log($"[IppCapability.DoPost] Web Exception. Status Code = '{errorResponse.StatusDescription}'");
 				}
+				e.Response?.Close();
 			}
 			catch (Exception e)
 			{
