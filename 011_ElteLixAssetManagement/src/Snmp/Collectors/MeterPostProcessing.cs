@@ -123,7 +123,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                         }
                     }
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
                 {
                     Logger.LogError(
                     "[MeterPostProcessing] (EnforceMeterTypeAndConstraints) "
