@@ -126,7 +126,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                 { 2057, "IBM880" },
                 { 2058, "IBM891" },
                 { 2059, "IBM903" },
-                { 2060, "IBBM904" },
+                { 2060, "IBM904" },
                 { 2061, "IBM905" },
                 { 2062, "IBM918" },
                 { 2063, "IBM1026" },
