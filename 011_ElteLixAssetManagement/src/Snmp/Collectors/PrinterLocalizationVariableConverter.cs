@@ -80,9 +80,9 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 
             if (variable.Data.TypeCode != SnmpType.OctetString)
             {
-                // Values that are not octet strings are returned as the variable's string form,
+                // Values that are not octet strings are returned as the data's string form,
                 // without any decoding.
-                return variable.ToString();
+                return variable.Data.ToString();
             }
             else
             {
