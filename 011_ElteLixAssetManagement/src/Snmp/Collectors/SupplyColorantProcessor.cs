@@ -53,8 +53,11 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                 }
 
                 // The index column is dropped even when no lookup happened. If the column does not
-                // exist, this call throws.
-                supplyMarkerTable.Columns.Remove("ColorantIndex");
+                // exist, nothing is removed.
+                if (supplyMarkerTable.Columns.Contains("ColorantIndex"))
+                {
+                    supplyMarkerTable.Columns.Remove("ColorantIndex");
+                }
             }
 
             if (SnmpAssetDataCollectorSettings.IsProfileDebugging)
