@@ -59,7 +59,7 @@ namespace ElteLix.AssetManagement.Snmp
             if (parts.Length < 3 && Uri.TryCreate("snmp://" + parts[0], UriKind.Absolute, out result) && result.Port > 0)
             {
 
-                string community2 = parts.Length > 1 ? parts[1] : AssetManagementConfiguration.DefaultSnmpCommunity;
+                string community2 = parts.Length > 1 ? ExtractNamedValue<string>("Community", parts[1], AssetManagementConfiguration.DefaultSnmpCommunity) : AssetManagementConfiguration.DefaultSnmpCommunity;
                 if (result.HostNameType == UriHostNameType.Dns)
                 {
                     return new SnmpAssetAddress(result.DnsSafeHost, result.Port, community2);
