@@ -207,7 +207,7 @@ namespace ElteLix.AssetManagement.Snmp
         {
             var select = protocolConfigurations
                     .OrderedConfigurations(address.DefaultSnmpProtocolConfiguration, address.SuccessfulSnmpProtocolConfiguration)
-                    .Select(spc => new { Result = HandleQueryResult(address, () => Query(spc).ToList()), Spc = spc })
+                    .Select(spc => new { Result = HandleQueryResult(address, () => Query(spc)?.ToList()), Spc = spc })
                     .FirstOrDefault(selectResult => selectResult.Result.ConfigurationSucessful);
 
             if (select != null && select.Result != null && select.Result.Data != null)
