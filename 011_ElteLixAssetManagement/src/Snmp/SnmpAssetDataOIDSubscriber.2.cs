@@ -35,6 +35,7 @@ namespace ElteLix.AssetManagement.Snmp
 				AssetSnmpGetTableStarted = null;
 				AssetSnmpOnValueResponseReceived = null;
 				AssetSnmpOnTableResponseReceived = null;
+				InstructionProcessed = null;
 			}
 
 			base.Dispose(disposing);
