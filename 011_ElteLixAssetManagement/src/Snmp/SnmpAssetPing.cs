@@ -312,10 +312,10 @@ namespace ElteLix.AssetManagement.Snmp
 
             Logger.Log("[SnmpAssetPing] (ProcessAssetCollectionQueue) Wait for all collectors to finish...");
             stallWarningTime = Environment.TickCount;
-            // All slots are back only when every collection task has released its own. When the
-            // limit is below one, the check compares against the raw limit rather than the
-            // semaphore size. Stalls are logged every 300000 ms, which is 5 minutes.
-            while (concurrencyQueueControl.CurrentCount < concurrencyLimit)
+            // All slots are back only when every collection task has released its own. The check
+            // compares against the semaphore size, which is at least one. Stalls are logged every
+            // 300000 ms, which is 5 minutes.
+            while (concurrencyQueueControl.CurrentCount < Math.Max(1, concurrencyLimit))
             {
                 // Wait for async tasks in ExecuteCollectionFor to release "slots"
                 if ((Environment.TickCount - stallWarningTime) > 300000) // Warn every 5 minutes
