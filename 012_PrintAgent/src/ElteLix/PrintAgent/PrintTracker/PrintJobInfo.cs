@@ -140,7 +140,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             xmlWriter.WriteStartElement("WindowsPrintInfo");
             // documentation says pages printed should be 0 unless specifically requested.
             // So we'll use total pages unless pages printed is > 0 or if no total pages reported.
-            xmlWriter.WriteElementString("JobInfoPages", XmlConvert.ToString(Math.Max(jobInfo.PagesPrinted, jobInfo.TotalPages)));
+            xmlWriter.WriteElementString("JobInfoPages", XmlConvert.ToString((jobInfo.PagesPrinted > 0 || jobInfo.TotalPages == 0) ? jobInfo.PagesPrinted : jobInfo.TotalPages));
 
             DevMode dm = this.jobInfo.DevMode;
             // With no fields set, only "0" is written and every DevMode element is left out.
