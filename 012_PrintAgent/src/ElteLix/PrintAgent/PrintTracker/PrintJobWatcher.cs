@@ -317,7 +317,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                     // quietly, and printed jobs collected so far are still reported.
                     if (GetQueueInfoLock(queueName, out queueInfoLock) == false)
                     {
-                        return;
+                        break;
                     }
 
                     lock (queueInfoLock)
@@ -365,7 +365,7 @@ namespace ElteLix.PrintAgent.PrintTracker
 
                             // LastStatusCount counts consecutive polls that returned the same
                             // status and is capped at StalledJobCheckInterval. Once it reaches the
-                            // interval, it is snapshotted and then reset to 1. With an interval of
+                            // interval, it is snapshotted and then reset to 0. With an interval of
                             // 3, an unchanged status reads 1, 2, 3, 1, 2, 3, and the stall check
                             // runs on each 3.
                             if (state.LastStatus != jobInfo.Status)
@@ -384,14 +384,14 @@ namespace ElteLix.PrintAgent.PrintTracker
 
                             if (state.LastStatusCount >= this.StalledJobCheckInterval)
                             {
-                                state.LastStatusCount = 1;
+                                state.LastStatusCount = 0;
                             }
                         }
 
                         if (CheckJobPrintedStatus(jobInfo.Status, deleted))
                         {
                             // A printed job is reported when its state is new, when its status
-                            // count has just been reset to 1, or when processing has failed
+                            // count has just started again at 1, or when processing has failed
                             // before. A job that stays printed is therefore reported again every
                             // StalledJobCheckInterval polls until it is deleted.
                             if (statusAdded || (statusCount == 1) || (failureCount > 0))
