@@ -62,22 +62,31 @@ namespace ElteLix.PrintAgent.PrintTracker
 
             // When the source is missing, the entry is written only to the agent log, without an
             // exception.
-            if (CheckSourceExists())
+            try
             {
-                try
+                if (CheckSourceExists())
                 {
                     // write the event
                     EventLog.WriteEntry(logSourceName, message, type);
                 }
-                catch (Win32Exception exception)
-                {
-                    // log this as well
-                    Log.ReportError(
-                        "[ProfilerEventLog.WriteEntry] A Windows error occurred while attempting to log to the profiler event log: {0}", 
-                        exception.Message);
+            }
+            catch (Win32Exception exception)
+            {
+                // log this as well
+                Log.ReportError(
+                    "[ProfilerEventLog.WriteEntry] A Windows error occurred while attempting to log to the profiler event log: {0}", 
+                    exception.Message);
 
-                    Log.ReportException(exception);
-                }
+                Log.ReportException(exception);
+            }
+            catch (Exception exception)
+            {
+                // log this as well
+                Log.ReportError(
+                    "[ProfilerEventLog.WriteEntry] An error occurred while attempting to log to the profiler event log: {0}", 
+                    exception.Message);
+
+                Log.ReportException(exception);
             }
         }
     }
