@@ -70,8 +70,8 @@ namespace ElteLix.PrintAgent.PrintTracker
         static SettingsFields fieldsRequiringRefresh = SettingsFields.All;
         static object refreshLock = new object();
         /// <summary>
-        /// Refresh clears and refills this dictionary in place, so callers holding the returned
-        /// reference see it change, without locking.
+        /// Refresh replaces this dictionary with a newly filled one, so a reference already
+        /// returned to a caller does not change.
         /// </summary>
         static IDictionary<string, ElteLix.Library.PrintJobStatus> stalledJobPurgeStates = new Dictionary<string, ElteLix.Library.PrintJobStatus>();
 
@@ -81,12 +81,12 @@ namespace ElteLix.PrintAgent.PrintTracker
         static int maxPrintJobProcessingFailures;
         static int maxTemporaryFileCount;
         static int minDiskSpaceLimit;
-        static TimeSpan missedJobPollPeriod;
+        static TimeSpan missedJobPollPeriod = DefaultMissedJobPollPeriod;
         static bool profilerEnabled;
         static bool profilerFaulted;
         static bool queryJobAttributes;
-        static TimeSpan queueMonitorPollPeriod;
-        static TimeSpan spoolerMonitorPollPeriod;
+        static TimeSpan queueMonitorPollPeriod = DefaultQueueMonitorPollPeriod;
+        static TimeSpan spoolerMonitorPollPeriod = DefaultSpoolerMonitorPollPeriod;
         static int stalledJobCheckInterval;
         static string trackerSpoolDirectory;
         static bool zeroImpactMode;
@@ -198,16 +198,16 @@ namespace ElteLix.PrintAgent.PrintTracker
 
                         if ((uint)SettingsFields.StalledJobPurgeStates == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.StalledJobPurgeStates))
                         {
-                            // Cleared first, so if the key cannot be read the dictionary stays
+                            // Filled into a new dictionary, so if the key cannot be read it stays
                             // empty, or partly filled if a value fails to convert.
-                            stalledJobPurgeStates.Clear();
+                            Dictionary<string, ElteLix.Library.PrintJobStatus> purgeStates = new Dictionary<string, ElteLix.Library.PrintJobStatus>();
                             try
                             {
                                 foreach (string valueName in ElteLix.Library.RegistryOperations.ReadRegistryValueNames(profilerStalledJobPurgeStatesKey))
                                 {
                                     // Each value name maps to a number that is cast to
                                     // PrintJobStatus without a range check.
-                                    stalledJobPurgeStates[valueName] = (ElteLix.Library.PrintJobStatus)Convert.ToInt32(ElteLix.Library.RegistryOperations.ReadRegistryValue(profilerStalledJobPurgeStatesKey, valueName), CultureInfo.InvariantCulture);
+                                    purgeStates[valueName] = (ElteLix.Library.PrintJobStatus)Convert.ToInt32(ElteLix.Library.RegistryOperations.ReadRegistryValue(profilerStalledJobPurgeStatesKey, valueName), CultureInfo.InvariantCulture);
                                 }
 
                             }
@@ -216,6 +216,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                                 ElteLix.Library.Log.ReportError("[Settings.Refresh] An error occurred while attempting to read the stalled job purge states from the Registry.  Will use defaults.  Error: {0}", e.Message);
                                 ElteLix.Library.Log.ReportException(e);
                             }
+                            stalledJobPurgeStates = purgeStates;
                         }
 
                         if ((uint)SettingsFields.QueryJobAttributes == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.QueryJobAttributes))
