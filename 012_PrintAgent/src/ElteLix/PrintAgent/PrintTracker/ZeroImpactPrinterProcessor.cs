@@ -39,9 +39,18 @@ namespace ElteLix.PrintAgent.PrintTracker
 
         void OnTimer(object stateInfo)
         {
-            // An exception thrown on this timer thread is not caught here and reaches the
-            // AppDomain's unhandled-exception handler.
-            ScanAndRecordPrinters();
+            // An I/O or access error while writing a batch file has already been logged and ends
+            // only this scan; any other exception reaches the AppDomain's unhandled-exception handler.
+            try
+            {
+                ScanAndRecordPrinters();
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
         }
 
         void ScanAndRecordPrinters()
