@@ -12,6 +12,24 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
         /// </summary>
         public static string UpdaterExecutable = "PrintAgentUpdater_net4.exe";
 
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+                return arg;
+            var sb = new System.Text.StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\') { backslashes++; continue; }
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2);
+            sb.Append('"');
+            return sb.ToString();
+        }
+
         static void Main(string[] args)
         {
             try
@@ -21,8 +39,8 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
                 // When the file is absent, the launcher exits without starting anything.
                 if (File.Exists(newUpdaterFile))
                 {                    
-                    // Arguments are joined with single spaces and no added quoting.
-                    string parameters = string.Join(" ", args);
+                    // Arguments are quoted as needed and joined with single spaces.
+                    string parameters = string.Join(" ", Array.ConvertAll(args, QuoteArgument));
                     // The started process is not awaited, so this launcher exits at once.
                     Process.Start(newUpdaterFile, parameters);
                 }
