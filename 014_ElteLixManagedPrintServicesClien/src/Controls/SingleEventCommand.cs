@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
@@ -31,6 +32,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery.Controls
             typeof(SingleEventCommand),
             new FrameworkPropertyMetadata(string.Empty, OnRoutedEventNameChanged));
 
+        private static readonly DependencyProperty HookedEventProperty =
+            DependencyProperty.RegisterAttached(
+            "HookedEvent", typeof(Tuple<EventInfo, Delegate>), typeof(SingleEventCommand));
+
         public static string GetRoutedEventName(DependencyObject d)
         {
             return (string)d.GetValue(RoutedEventNameProperty);
@@ -57,8 +62,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery.Controls
             var eventInfo = d.GetType().GetEvent(eventName, BindingFlags.Public | BindingFlags.Instance);
             if (eventInfo != null)
             {
-                eventInfo.RemoveEventHandler(d, eventHooker.GetNewEventHandlerToRunCommand(eventInfo));
-                eventInfo.AddEventHandler(d, eventHooker.GetNewEventHandlerToRunCommand(eventInfo));
+                var previous = d.GetValue(HookedEventProperty) as Tuple<EventInfo, Delegate>;
+                if (previous != null)
+                {
+                    previous.Item1.RemoveEventHandler(d, previous.Item2);
+                }
+                Delegate handler = eventHooker.GetNewEventHandlerToRunCommand(eventInfo);
+                eventInfo.AddEventHandler(d, handler);
+                d.SetValue(HookedEventProperty, new Tuple<EventInfo, Delegate>(eventInfo, handler));
             }
         }
     }
