@@ -23,6 +23,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private AssetCollectedEventSubscriber discoveryEventSubscriber = null;
         private System.Threading.CancellationTokenSource cancellationTokenSource = null;
         private TaskActionExecution<AssetCollectedEventSubscriber, DeviceDiscoveryTaskAction> taskActionExecution = null;
+        private readonly object syncRoot = new object();
+        private bool stopRequested = false;
         /// <summary>
         /// This is static, so publishing happens at most once per process across all instances. The
         /// check-then-set is not locked, so two Starts on pool threads at the same moment can
@@ -82,6 +84,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         public void Start(DiscoveryConfiguration discoveryConfiguration)
             {
             State = OperationState.Starting;
+            lock (this.syncRoot)
+                {
+                this.stopRequested = false;
+                }
 
             // Start returns right after setting Starting; creating the subscriber and running the
             // task action happen on a thread-pool thread, so Running, Failed and the other states
@@ -93,7 +99,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                 // GetDiscoverySubscriber replaces taskActionExecution and cancellationTokenSource,
                 // so the IfNotNull below sees the new execution and Execute gets the new token
                 // source. Reordering these lines would run a stale or null execution.
-                discoveryEventSubscriber = GetDiscoverySubscriber(discoveryConfiguration);
+                lock (this.syncRoot)
+                    {
+                    discoveryEventSubscriber = GetDiscoverySubscriber(discoveryConfiguration);
+                    if (this.stopRequested)
+                        {
+                        this.cancellationTokenSource.Cancel();
+                        }
+                    }
 
                 this.taskActionExecution.IfNotNull(taskAction => 
                     {
@@ -108,15 +121,19 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// </summary>
         public void Stop()
             {
-            // Stopping is published even when no run has been started. Cancel is requested only if
-            // a token source exists, and the Cancelled state comes later through the subscriber's
-            // cancelled event.
+            // Stopping is published even when no run has been started. Cancel is requested if a
+            // token source exists, and a run whose token source is not made yet is cancelled once
+            // it is; the Cancelled state comes later through the subscriber's cancelled event.
             State = OperationState.Stopping;
 
-            this.cancellationTokenSource.IfNotNull(_ =>
+            lock (this.syncRoot)
                 {
-                this.cancellationTokenSource.Cancel();
-                });
+                this.stopRequested = true;
+                this.cancellationTokenSource.IfNotNull(_ =>
+                    {
+                    this.cancellationTokenSource.Cancel();
+                    });
+                }
             }
 
 
@@ -186,6 +203,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                 this.EventUnsubscribe(eventSubscriber);
                 });
             this.discoveryEventSubscriber = null;
+            this.taskActionExecution.IfNotNull(tae =>
+                {
+                tae.Dispose();
+                });
             this.taskActionExecution = null;
             }
 
@@ -275,15 +296,22 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// <returns>A discovery subscriber.</returns>
         private AssetCollectedEventSubscriber GetDiscoverySubscriber(DiscoveryConfiguration c)
             {
-            // The previous run's execution and token source are disposed before new ones are made,
-            // so a repeated Start does not leak them. Whatever still holds the old token source
-            // then holds a disposed object.
+            // The previous run's subscriber is detached and its token source cancelled, then its
+            // execution and token source are disposed before new ones are made, so a repeated
+            // Start does not leak them. Whatever still holds the old token source then holds a
+            // disposed object.
+            this.discoveryEventSubscriber.IfNotNull(eventSubscriber =>
+                {
+                this.EventUnsubscribe(eventSubscriber);
+                });
+            this.discoveryEventSubscriber = null;
             this.taskActionExecution.IfNotNull(tae =>
                 {
                 tae.Dispose();
                 });
             this.cancellationTokenSource.IfNotNull(cts =>
                 {
+                cts.Cancel();
                 cts.Dispose();
                 });
 
