@@ -51,7 +51,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 		/// new array on each call.
 		/// </summary>
 		public override object ProvideValue(IServiceProvider serviceProvider) {
-			return Enum.GetValues(EnumType).Cast<object>().Select(enumValue => new EnumerationMember {
+			return Enum.GetValues(Nullable.GetUnderlyingType(EnumType) ?? EnumType).Cast<object>().Select(enumValue => new EnumerationMember {
 				Value = enumValue,
 				Description = GetDescription(enumValue)
 			})
@@ -62,7 +62,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 		/// Falls back to the value's own name when its field has no LocalizedDescriptionAttribute.
 		/// </summary>
 		private string GetDescription(object enumValue) {
-			FieldInfo structuredField = EnumType.GetField(enumValue.ToString());
+			FieldInfo structuredField = enumValue.GetType().GetField(enumValue.ToString());
 			object attr = structuredField.GetCustomAttributes(typeof(LocalizedDescriptionAttribute), false).FirstOrDefault();
 
 			if(!(attr is LocalizedDescriptionAttribute descAttr)) {
