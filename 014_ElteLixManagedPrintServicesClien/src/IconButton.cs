@@ -13,7 +13,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 			typeof(ImageSource), typeof(IconButton), new UIPropertyMetadata(null));
 
 		public static readonly DependencyProperty TextMarginProperty = DependencyProperty.Register("TextMargin",
-			typeof(Thickness), typeof(IconButton), new UIPropertyMetadata(null));
+			typeof(Thickness), typeof(IconButton), new UIPropertyMetadata(new Thickness()));
 
 		/// <summary>
 		/// Points the default style key at IconButton so WPF looks up a theme style for this type
