@@ -111,7 +111,7 @@ namespace AgentDiscovery.Tests
             Assert.True(reversed.Verified);
             Assert.True(reversed.Start < reversed.End);
             Assert.False(new AddressRange("0.0.0.0").Verified);
-            Assert.False(new AddressRange("10.0.0.0/24").Verified);
+            Assert.True(new AddressRange("10.0.0.0/24").Verified);
             Assert.False(new AddressRange("printer.local").Verified);
             var excluded = AddressRange.CreateFrom("10.0.0.5", "10.0.0.6", true);
             Assert.Equal("(10.0.0.5-10.0.0.6)", excluded.Range);

@@ -202,7 +202,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models
 
         private void VerifyRange()
         {
-            Verified = Start <= End && Start != 0 && End != uint.MaxValue && (this.range ?? "").Contains('/') == false;
+            Verified = Start <= End && Start != 0 && End != uint.MaxValue;
         }
 
         #region IComparable<AddressRange> Members
