@@ -7,8 +7,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 	using System.Windows.Threading;
 
 	/// <summary>
-	/// Image that draws a radar sweep and turns it while the control exists. The timer is started
-	/// here and never stopped in this class.
+	/// Image that draws a radar sweep and turns it while the control is loaded. The timer is started
+	/// here, stopped when the control is unloaded and started again when it is loaded.
 	/// </summary>
 	public class ScanImage : Image {
 		private readonly DispatcherTimer animationTimer = new DispatcherTimer();
@@ -60,6 +60,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 			};
 
 			this.animationTimer.Start();
+			this.Loaded += (s, e) => this.animationTimer.Start();
+			this.Unloaded += (s, e) => this.animationTimer.Stop();
 		}
 	}
 }
