@@ -22,7 +22,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// instance's settings carry over between uses.
         /// </summary>
         private SaveFileDialog dialog;
-        private string snmpAssetIPPatten = @"(?<ip>(?:(?:[0-9]{0,3})\.){3}(?:[0-9]{0,3}))";
+        private string snmpAssetIPPatten = @"^(?<ip>(?:(?:[0-9]{0,3})\.){3}(?:[0-9]{0,3}))$";
         private string snnpAssetHostnamePattern = @"^(?<hostname>(?:[a-zA-z0-9\-]*\.?)+)";
 
         public WalkDialog() : base()
