@@ -129,7 +129,7 @@ namespace ElteLix.SecurePullPrint.Localization
 						var value = line.Substring(j + 1);
 						// Only one pair of outer quotes is removed; the value isn't trimmed, so
 						// spaces after '=' stay.
-						if (value.StartsWith("\"") && value.EndsWith("\""))
+						if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
 						{
 							value = value.Substring(1, value.Length - 2);
 						}
