@@ -69,7 +69,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.Controls
             var imageSource = Utility.ShieldIconImageSource;
             // The default value is the system shield image, so ShieldIcon normally needs no
             // setting.
-            ShieldIconProperty = DependencyProperty.Register("ShieldIcon", typeof(ImageSource), typeof(Button),
+            ShieldIconProperty = DependencyProperty.Register("ShieldIcon", typeof(ImageSource), typeof(UACShieldMenuItem),
                 new FrameworkPropertyMetadata(imageSource, FrameworkPropertyMetadataOptions.AffectsRender, OnShieldIconChanged));
             uacsb_needs_shield_display = !Utility.IsUserAnAdmin;
         }
