@@ -29,7 +29,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.Converters
 			if (!String.IsNullOrEmpty(s) && s.StartsWith("External", StringComparison.OrdinalIgnoreCase))
 			{
 				// Case keys are all lower case, so matching ignores the case of the incoming name.
-				switch (s.Trim().ToLower())
+				switch (s.Trim().ToLowerInvariant())
 				{
 					case "externalconfigurationpolling":
 						s = Strings.UILabelConfigPollingText;
