@@ -236,32 +236,34 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.Models
         /// </summary>
         public void UpdateMPSServiceStatus()
         {
-            if (!IsReadingMPSServiceStatus)
+            if (Interlocked.CompareExchange(ref readingMPSServiceStatus, 1, 0) == 0)
             {
-                Interlocked.Increment(ref readingMPSServiceStatus);
                 var status = ServiceControllerStatus.Stopped;
                 try
                 {
-                    // Get in-memory service controller status
-                    status = monitorService.GetServiceControllerStatus(serviceName);
-                    HasError = false;
-                }
-                catch (Exception ex)
-                {
-                    HasError = true;
-                    ErrorMessage = ex.Message;
-                    Logger.LogError(ex, "[MPSService](UpdateMPSServiceStatus) Encountered an error while getting service controller status.");
+                    try
+                    {
+                        // Get in-memory service controller status
+                        status = monitorService.GetServiceControllerStatus(serviceName);
+                        HasError = false;
+                    }
+                    catch (Exception ex)
+                    {
+                        HasError = true;
+                        ErrorMessage = ex.Message;
+                        Logger.LogError(ex, "[MPSService](UpdateMPSServiceStatus) Encountered an error while getting service controller status.");
+                    }
+
+                    // The event fires only when the state actually changes, not on every tick.
+                    if (ServiceStatus != status)
+                    {
+                        ServiceStatus = status;
+                        OnServiceControllerStatusChanged();
+                    }
                 }
                 finally
                 {
                     Interlocked.Decrement(ref readingMPSServiceStatus);
-                }
-
-                // The event fires only when the state actually changes, not on every tick.
-                if (ServiceStatus != status)
-                {
-                    ServiceStatus = status;
-                    OnServiceControllerStatusChanged();
                 }
             }
         }
