@@ -105,9 +105,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.Models
 
         public void UpdateAgentStatus()
         {
-            if (!IsReadingServiceStatus)
+            if (!IsReadingServiceStatus && Interlocked.CompareExchange(ref readingServiceStatus, 1, 0) == 0)
             {
-                Interlocked.Increment(ref readingServiceStatus);
 
                 try
                 {
