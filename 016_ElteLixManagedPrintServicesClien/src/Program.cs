@@ -110,6 +110,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor
                 {
                     MessageBox.Show(exception.Message, Default.ApplicationErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
+                else
+                {
+                    Logger.LogError(exception, "[{0}](InitializeConfiguration) Failed to load the agent configuration.", "Program");
+                }
             }
         }
 
