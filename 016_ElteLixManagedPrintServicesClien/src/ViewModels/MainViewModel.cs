@@ -347,12 +347,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
             get
             {
                 // Restart is offered only when the service state is known and steady, Running or
-                // Stopped, and no restart is already under way. MPSStatus must hold the enum name
-                // for this check to pass.
+                // Stopped, and no restart is already under way. The service state is read directly,
+                // because MPSStatus holds display text.
                 if (this.mpsService.HasError == false 
                     && this.IsRestartingMPSService == false
-                    && ( this.MPSStatus.Equals(ServiceControllerStatus.Running.ToString())
-                        || this.MPSStatus.Equals(ServiceControllerStatus.Stopped.ToString())))
+                    && ( this.mpsService.ServiceStatus.Equals(ServiceControllerStatus.Running)
+                        || this.mpsService.ServiceStatus.Equals(ServiceControllerStatus.Stopped)))
                 {
                     return true;
                 }
@@ -440,10 +440,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
             {
                 if (this.agentStatus != null)
                 {
-                    // Refresh only on the first fill, when the list was empty before. A later
-                    // refill reuses the view without refreshing it, and the Refresh button in the
-                    // view forces one.
-                    bool refresh = _histories.Count == 0;
+                    // Refresh on every refill once the view exists, because the list is changed
+                    // in place and the view does not see those changes by itself.
+                    bool refresh = _view != null;
              
                     // The list is cleared and refilled on every get, because the getter is re-run
                     // whenever the binding re-reads.
@@ -456,6 +455,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
                     }
 
                     if (refresh && _view != null)
+                    {
+                        _view.Refresh();
+                    }
+                }
+                else
+                {
+                    _histories.Clear();
+                    if (_view != null)
                     {
                         _view.Refresh();
                     }
@@ -483,7 +490,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
                 {
                     // The indexer throws if this key is missing from the dictionary; only the null
                     // case of agentStatus is guarded.
-                    return this.agentStatus.TaskExecutionHistories["ExternalConfigPolling"];
+                    return this.agentStatus.TaskExecutionHistories["ExternalConfigurationPolling"];
                 }
                 
                 return new TaskExecutionHistory[] { };
