@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using Microsoft.Win32;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 using ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared;
@@ -41,12 +42,38 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 return -1;
             }
 
-            // Arguments are joined with single spaces, so an argument that itself holds spaces
-            // reaches the engine split unless the caller quoted it.
-            var process = Process.Start(enginePath, string.Join(" ", args));
+            // Arguments are quoted where needed and joined with single spaces, so an argument that
+            // itself holds spaces reaches the engine whole.
+            var process = Process.Start(enginePath, string.Join(" ", Array.ConvertAll(args, QuoteArgument)));
             process.WaitForExit();
             // The engine's exit code is passed straight back as this launcher's own exit code.
             return process.ExitCode;
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            {
+                return arg;
+            }
+
+            var builder = new StringBuilder("\"");
+            var backslashes = 0;
+            foreach (var c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+
+                builder.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                builder.Append(c);
+                backslashes = 0;
+            }
+
+            builder.Append('\\', backslashes * 2).Append('"');
+            return builder.ToString();
         }
 
         /// <summary>
