@@ -4,12 +4,20 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using ElteLix.ManagedPrintServices.Client.Agent.Common.Utilities;
 
 namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
 {
     internal static class UpdaterShared
     {
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private static extern bool StrongNameSignatureVerificationEx(
+            string wszFilePath,
+            [MarshalAs(UnmanagedType.U1)] bool fForceVerification,
+            [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
+
         public static bool IsAssemblyTrusted(string fullPath)
         {
             // List of trusted tokens, including our own.
@@ -24,6 +32,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
                 // or non-.NET file throws and is caught below.
                 var updaterAssemblyName = AssemblyName.GetAssemblyName(fullPath);
                 var publicKeyToken = updaterAssemblyName.GetPublicKeyToken();
+                // An unsigned file has no signature to verify; its empty token matches only an
+                // unsigned updater.
+                var wasVerified = false;
+                if (publicKeyToken.Length > 0 && !StrongNameSignatureVerificationEx(fullPath, true, ref wasVerified))
+                {
+                    return false;
+                }
                 // Null tokens are skipped, so when there is no entry assembly nothing can match
                 // and the result is false.
                 return trustedTokens.Any(t => t != null && t.SequenceEqual(publicKeyToken));
