@@ -56,7 +56,7 @@ namespace ElteLix.PrintAgent.Updater
             : base(info,context)
         {
             // base constructor takes care of base Exception class properties so we just add the ones specific to us
-            Reason = (UpdateResults)info.GetValue(ReasonPropertyName,typeof(UpdateResults));
+            Reason = (UpdateResults)info.GetInt32(ReasonPropertyName);
         }
 
         /// <summary>
