@@ -149,7 +149,7 @@ namespace ElteLix.PrintAgent.Updater
         {
             // The style is a Win32 message box style, and only its icon bits choose the balloon
             // icon. The balloon is asked to stay 10 s.
-            var toolTipIcon = ((style & 0x00000010) != 0) ? ToolTipIcon.Error : ((style & 0x00000030) != 0) ? ToolTipIcon.Warning : ToolTipIcon.Info;
+            var toolTipIcon = ((style & 0x00000030) == 0x00000010) ? ToolTipIcon.Error : ((style & 0x00000030) != 0) ? ToolTipIcon.Warning : ToolTipIcon.Info;
             notifyIcon.ShowBalloonTip(10000, Text, detail, toolTipIcon);
         }
 
