@@ -131,7 +131,7 @@ namespace ElteLix.PrintAgent.Updater
                 // Runs even when a step threw, so every attempt that got past validation leaves a
                 // history line and an event log entry. A validation failure throws before the try
                 // and records nothing, so it never counts toward the retry limit.
-                UpdateHistory(succeeded, !rollbackMode, AppInfo.ApplicationVersion, UpdaterVersion);
+                UpdateHistory(succeeded, !rollbackMode, AppInfo.ApplicationVersion, targetVersion);
 
                 Helper.NotifyProgress("Starting services...");
                 // Services are restarted on both success and failure, so a failed update still
