@@ -89,7 +89,7 @@ namespace ElteLix.PrintAgent.Updater
 
 				// Quotes are removed only when the value both starts and ends with one: "\"a b\""
 				// becomes "a b".
-				if (value.StartsWith("\"") && value.EndsWith("\""))
+				if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
 					value = value.Substring(1, value.Length - 2);
 
 				options[option.ToUpper()] = value;
