@@ -312,7 +312,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             Logger.Log($"[AgentStatus.GetComponents] hasSppSecureKeys = {hasSppSecureKeys}");
 
             // Verify 'SitePassword'
-            var hasSitePassword = AgentIdentity.Current.HasSitePassword;
+            var hasSitePassword = AgentIdentity.Current?.HasSitePassword == true;
             if (hasSitePassword)
             {
                 result.Add(new Component
