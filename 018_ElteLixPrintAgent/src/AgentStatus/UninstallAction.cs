@@ -27,7 +27,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             }
 
             Logger.LogError("[UninstallAction] (Execute) Uninstallation not supported for '{0}'", LocalConfig.Current.PrintAgentType);
-            return true;
+            return false;
         }
 
         private bool UninstallPrintAgent(object arg)
@@ -48,6 +48,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             catch (Exception exc)
             {
                 Logger.LogError("[UninstallAction] (UninstallPrintAgent) Failed to start the uninstaller - '{0}'", exc.Message);
+                return false;
             }
             return true;
         }
@@ -71,6 +72,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             catch (Exception exc)
             {
                 Logger.LogError("[UninstallAction] (UninstallJalvitorPrintAgent) Failed to start the msiexec.exe - '{0}'", exc.Message);
+                return false;
             }
             return true;
         }
