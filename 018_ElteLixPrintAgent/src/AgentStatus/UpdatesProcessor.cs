@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Ionic.Zip;
 
@@ -207,6 +208,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             using (WebClient client = new WebClient() { Proxy = LocalConfig.Current.WebProxy })
             {
                 int completed = 0;
+                Exception downloadError = null;
                 Action<object, AsyncCompletedEventArgs> waitCompleted = (sender, args) =>
                 {
                     try
@@ -218,6 +220,7 @@ namespace ElteLix.PrintAgent.AgentStatus
                                 Logger.LogError("[UpdatesProcessor] (DownloadUpdater) DownloadFileCompleted with error - {0}", args.Error.Message);
                             }
                             Utilities.DeleteFileNoThrow(saveFilename);
+                            downloadError = args.Error ?? new OperationCanceledException();
                         }
                     }
                     catch (Exception exc)
@@ -248,6 +251,10 @@ namespace ElteLix.PrintAgent.AgentStatus
                         Logger.Log("[UpdatesProcessor] (DownloadUpdater) Updater download canceled by service");
                         client.CancelAsync();
                     }
+                }
+                if (downloadError != null)
+                {
+                    throw downloadError;
                 }
             }
 
@@ -341,6 +348,11 @@ namespace ElteLix.PrintAgent.AgentStatus
             {
                 AssemblyName an = AssemblyName.GetAssemblyName(fullPath);
                 byte[] publickeytoken = an.GetPublicKeyToken();
+                bool wasVerified = false;
+                if (publickeytoken == null || publickeytoken.Length == 0 || !StrongNameSignatureVerificationEx(fullPath, true, ref wasVerified) || !wasVerified)
+                {
+                    return false;
+                }
                 return knownPublicKeyTokens.Any(t => t.SequenceEqual(publickeytoken));
             }
             catch (Exception exc)
@@ -349,6 +361,10 @@ namespace ElteLix.PrintAgent.AgentStatus
                 return false;
             }
         }
+
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private static extern bool StrongNameSignatureVerificationEx(string wszFilePath, [MarshalAs(UnmanagedType.U1)] bool fForceVerification, [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
 
         private static string GetSaveFileName(AgentDownload downloadDefinition)
         {
