@@ -148,7 +148,11 @@ namespace ElteLix.PrintAgent.Communication
                             ChannelBatchingContext.Current.AddRequest(request, content);
                             return null;
                         }
-                        else if (content.Length > 0)
+
+                        // Uses the ChannelOperationContext to perform custom operations before sending the request to the server to fetch.
+                        OnBeforeSendingRequest(request);
+
+                        if (content.Length > 0)
                         {
                             using (var buffer = request.GetRequestStream())
                             {
@@ -162,8 +166,6 @@ namespace ElteLix.PrintAgent.Communication
                         }
                     }
 
-                    // Uses the ChannelOperationContext to perform custom operations before sending the request to the server to fetch.
-                    OnBeforeSendingRequest(request);
                     try
                     {
 
