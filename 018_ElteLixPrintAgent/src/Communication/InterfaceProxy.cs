@@ -86,14 +86,14 @@ namespace ElteLix.PrintAgent.Communication
 
         static void LoadParameter_parameters(ILGenerator il, ParameterInfo[] parameters)
         {
-            il.Emit(OpCodes.Ldc_I4_S, parameters.Length);
+            il.Emit(OpCodes.Ldc_I4, parameters.Length);
             il.Emit(OpCodes.Newarr, typeof(object));
             for (int i = 0; i < parameters.Length; i++)
             {
                 var type = parameters[i].ParameterType;
                 il.Emit(OpCodes.Dup);
-                il.Emit(OpCodes.Ldc_I4_S, i);
-                il.Emit(OpCodes.Ldarg_S, i + 1);
+                il.Emit(OpCodes.Ldc_I4, i);
+                il.Emit(OpCodes.Ldarg, (short)(i + 1));
                 if (type.IsValueType)
                 {
                     il.Emit(OpCodes.Box, type);
