@@ -37,8 +37,9 @@ namespace ElteLix.PrintAgent.Contracts.AgentSettings
         public string[] Exclusions { get; set; }
 
         /// <summary>
-        /// Not a DataMember, so it is never serialized and is null after deserialization.
+        /// Optional DataMember; null after deserialization when the sender omits it.
         /// </summary>
+        [DataMember(IsRequired = false)]
         public string[] Inclusions { get; set; }
 
         /// <summary>
