@@ -20,23 +20,27 @@ namespace ElteLix.PrintAgent
         public const string DeploymentType_PrintServer = "PrintServer";
 
         private static LocalConfig current;
+        private static readonly object initLock = new object();
         public static LocalConfig Current
         {
             get
             {
-                // Only the thread that wins the CompareExchange runs Initialise. Other threads can
-                // get the instance back before it has finished initialising, and an initialisation
+                // Only the thread that wins the CompareExchange runs Initialise. Other threads wait
+                // on the lock until it has finished initialising, and an initialisation
                 // failure is logged while the partly set up instance is kept.
-                if (current == null && Interlocked.CompareExchange(ref current, new LocalConfigImpl(), null) == null)
+                lock (initLock)
                 {
-                    try
+                    if (current == null && Interlocked.CompareExchange(ref current, new LocalConfigImpl(), null) == null)
                     {
-                        current.Initialise();
-                        Logger.Log("[LocalConfig.Current] Initialized.");
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.LogError(ex, "[LocalConfig.Current] Initialization failed, continuing");
+                        try
+                        {
+                            current.Initialise();
+                            Logger.Log("[LocalConfig.Current] Initialized.");
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.LogError(ex, "[LocalConfig.Current] Initialization failed, continuing");
+                        }
                     }
                 }
                 return current;
@@ -240,12 +244,12 @@ namespace ElteLix.PrintAgent
 
         internal static IList<Api> ParsePublicApis(string[] publicApis)
         {
-            // Entries without "=" are skipped, and only the text before the first "=" and between
-            // the first and second "=" is kept. For example, "a=b=c" gives Name "a" and Endpoint
-            // "b". A null input gives an empty list.
+            // Entries without "=" are skipped, the text before the first "=" is the Name and the
+            // rest is the Endpoint. For example, "a=b=c" gives Name "a" and Endpoint
+            // "b=c". A null input gives an empty list.
             return publicApis?.Where(api => api.Contains('=')).Select(api =>
             {
-                var values = api.Split('=');
+                var values = api.Split(new[] { '=' }, 2);
                 return new Api()
                 {
                     Name = values[0],
