@@ -85,6 +85,7 @@ namespace ElteLix.PrintAgent.Logging
             lock (archiveLockObj)
             {
                 var info = new DirectoryInfo(LogArchiveFolder);
+                if (!info.Exists) return Enumerable.Empty<string>();
                 return info.GetFileSystemInfos(sourceFile + "*.*").OfType<FileInfo>()
                     .OrderByDescending(f => f.LastWriteTimeUtc).Select(fi => fi.FullName).Take(maxCount);
             }
@@ -104,6 +105,7 @@ namespace ElteLix.PrintAgent.Logging
             {
                 lock (lockObj)
                 {
+                    if (fileStream == null) return;
                     RotateLogFile(archivedEvent);
                 }
                 archivedEvent.WaitOne(10000, false);
@@ -199,13 +201,16 @@ namespace ElteLix.PrintAgent.Logging
             var filename = Path.GetFileNameWithoutExtension(LogFilename);
 
             // Sortable local time with ':' replaced, giving e.g.
-            // "Agent_<yyyy-MM-ddTHH-mm-ss>.log". Two rotations in one second produce the same
-            // name, and the Delete below makes the later one replace the earlier.
+            // "Agent_<yyyy-MM-ddTHH-mm-ss>.log". Further rotations in the same second get a
+            // numeric suffix so earlier archives are kept.
             var date = DateTime.Now.ToString("s").Replace(":", "-");
             var filename2 = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}.log", filename, date));
+            for (var n = 1; File.Exists(filename2); n++)
+                filename2 = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}_{2}.log", filename, date, n));
 
             // The stream must be closed before the file can be moved.
             fileStream.Close();
+            var moved = false;
             try
             {
                 if (!Directory.Exists(LogArchiveFolder))
@@ -215,6 +220,7 @@ namespace ElteLix.PrintAgent.Logging
 
                 File.Delete(filename2);
                 File.Move(LogFilename, filename2);
+                moved = true;
 
                 // Pruning runs on a pool thread, so rotation returns before old archives are
                 // removed.
@@ -224,9 +230,8 @@ namespace ElteLix.PrintAgent.Logging
             {
                 LogLogError("Failed to rotate log file to {0} with errors: {1}", filename2, ex.Message);
             }
-            // Runs even if the move failed; FileMode.Create then truncates the log that was not
-            // moved.
-            PrepareLogStream(false);
+            // Runs even if the move failed; the log that was not moved is then appended to.
+            PrepareLogStream(!moved);
         }
 
         private void TidyArchiveFolder(EventWaitHandle archivedEvent)
