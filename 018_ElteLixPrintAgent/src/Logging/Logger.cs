@@ -77,16 +77,21 @@ namespace ElteLix.PrintAgent.Logging
                 throw new ArgumentNullException(nameof(logger));
             }
 
-            // Copy-on-write without the lock, so two concurrent adds can race and one of them be
-            // lost.
-            loggers = new List<ILogger>(loggers) { logger };
+            // Copy-on-write under the lock, so concurrent changes to the list are serialized.
+            lock (lockObj)
+            {
+                loggers = new List<ILogger>(loggers) { logger };
+            }
         }
 
         public static void RemoveLogger(ILogger logger)
         {
             // Matches by reference equality, which removes every occurrence of that logger and
             // does nothing if it is absent.
-            loggers = loggers.Where(x => x != logger).ToList();
+            lock (lockObj)
+            {
+                loggers = loggers.Where(x => x != logger).ToList();
+            }
         }
         
         public static void LogError(string messageFormat, params object[] args)
