@@ -37,7 +37,7 @@ namespace ElteLix.PrintAgent
                     while ((jobs = GetLastBatch()).Length > 0)
                     {
                         var jobsRejected = false;
-                        // Batches the server rejects with an HTTP error are deleted as well, so
+                        // Batches the server rejects with an HTTP error below 500 are deleted as well, so
                         // one bad batch cannot block the queue forever.
                         if (PostOfflineJobs(jobs, ref jobsRejected) || jobsRejected)
                         {
@@ -161,7 +161,8 @@ namespace ElteLix.PrintAgent
                 Logger.Log("[OfflinePosting.PostOfflineJobs] Successfully post {0} jobs to the server", jobs.Length);
                 return true;
             }
-            catch (WebException e) when (e.Status == WebExceptionStatus.ProtocolError)
+            catch (WebException e) when (e.Status == WebExceptionStatus.ProtocolError
+                && (int)((e.Response as HttpWebResponse)?.StatusCode ?? 0) < 500)
             {
                 Logger.LogError("[OfflinePosting.PostOfflineJobs] Server rejected the batch ({0} jobs): {1}", jobs.Length, e.Message);
                 jobsRejected = true;
