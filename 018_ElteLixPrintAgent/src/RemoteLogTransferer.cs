@@ -66,11 +66,12 @@ namespace ElteLix.PrintAgent
         private void CancelTransfer(object sender, EventArgs e)
         {
             Logger.Log("[RemoteLogTransferer.CancelTransfer] Service stopping, cancelling log transfer.");
-            if (this.cancellationTokenSource != null)
+            var source = this.cancellationTokenSource;
+            if (source != null)
             {
                 // Locking the source object itself and checking it again inside keeps Cancel from
                 // running on a source that Dispose has just released.
-                lock (this.cancellationTokenSource)
+                lock (source)
                 {
                     if (this.cancellationTokenSource != null)
                         this.cancellationTokenSource.Cancel();
@@ -107,11 +108,11 @@ namespace ElteLix.PrintAgent
             ICollection<string> files = new List<string>();
             foreach (var logFile in result)
             {
-                var filename = Path.GetFileNameWithoutExtension(logFile);
+                var filename = Path.GetFileName(logFile);
                 var sha256 = new SHA256CryptoServiceProvider();
                 // File names are replaced by a URL-safe base64 SHA-256 of the name, so the
-                // original name is not uploaded; two files with the same name but different
-                // extensions map to the same copy name.
+                // original name is not uploaded; the extension is part of the hashed name, so
+                // files that differ only by extension get distinct copy names.
                 var hashedName = Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(filename))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
                 var updatedLogFilePath = Path.Combine(uploadedFilesDirectory, $"{appName}-{ hashedName }.log");
 
@@ -250,6 +251,7 @@ namespace ElteLix.PrintAgent
                     var zipPath = ZipLogFile(logFile);
                     // Cancellation is checked after zipping and after each upload, so a service
                     // stop aborts between files, not during an upload.
+                    if (cancellationTokenSource.Token.IsCancellationRequested && !string.IsNullOrEmpty(zipPath)) Utilities.DeleteFileNoThrow(zipPath);
                     cancellationTokenSource.Token.ThrowIfCancellationRequested();
                     if (!string.IsNullOrEmpty(zipPath))
                     {
