@@ -439,7 +439,7 @@ namespace ElteLix.PrintAgent
                         // The serverless check is read once and reused, both for the branch below
                         // and for its inner test.
                         bool isBlueprintServerlessOperatingMode = LocalConfig.Current.IsBlueprintServerlessOperatingMode();
-                        if (LocalConfig.Current.IsBlueprintOperatingMode() && !isBlueprintServerlessOperatingMode)
+                        if (LocalConfig.Current.IsBlueprintOperatingMode() || isBlueprintServerlessOperatingMode)
                         {
                             settings = new Settings();
                             settings.SchemaVersion = "1.0";
