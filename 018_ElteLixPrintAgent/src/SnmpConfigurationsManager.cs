@@ -145,10 +145,12 @@ namespace ElteLix.PrintAgent
                         Logger.Log("[SnmpConfigurationsManager.GetLatest] Server says Not-Found. Use the empty configurations.");
                         // Not-Found replaces the cache with an empty set, so all previous
                         // configurations are cleared.
-                        return new TimeStampedSnmpV3Configurations
+                        var emptyCache = new TimeStampedSnmpV3Configurations
                         {
                             LastModifiedTimeUtc = DateTime.UtcNow,
                         };
+                        SaveConfigurationsToFileNoThrow(emptyCache);
+                        return emptyCache;
                     }
                     else
                     {
