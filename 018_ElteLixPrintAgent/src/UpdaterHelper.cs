@@ -18,6 +18,11 @@ namespace ElteLix.PrintAgent
                     return true;
                 }      
             }
+            catch (System.UnauthorizedAccessException)
+            {
+                // Mutex exists but is held under other access rights.
+                return true;
+            }
             catch
             {
                 // Mutex does not exist. Nothing to do.
