@@ -249,6 +249,7 @@ namespace ElteLix.PrintAgent
 
                 try
                 {
+                    file.Position = 0;
                     // Provide a file_name with which 7.24 wrote the encrypted file
                     string file_name = Path.GetFileName(fullpath);
                     SecurityUtil.Decrypt(file, file_name, (s) => ret = (T)serializer.ReadObject(s));
