@@ -94,6 +94,7 @@ namespace ElteLix.PrintAgent.WebHostSlim
             try
             {
                 isteningListener.Start();
+                listener = isteningListener;
                 isteningListener.BeginGetContext(GetContextCallback, isteningListener);
             }
             catch (HttpListenerException httpListenerException) when (httpListenerException.ErrorCode == 32)
@@ -140,8 +141,8 @@ namespace ElteLix.PrintAgent.WebHostSlim
                 // Each request runs on the thread pool, so a slow operation does not hold up
                 // accepting the next request.
                 ThreadPool.QueueUserWorkItem(DispatchWebRequest, context);
-                // Re-arming follows the hand-off; if EndGetContext throws, the listener stops
-                // accepting until Open is called again.
+                // Re-arming follows the hand-off; if EndGetContext throws, the catch block re-arms
+                // while the listener is still listening.
                 isteningListener.BeginGetContext(GetContextCallback, isteningListener);
             }
             catch (Exception ex)
@@ -151,6 +152,17 @@ namespace ElteLix.PrintAgent.WebHostSlim
 
                 if (listener == null)
                     Logger.Log("HttpListener stopped.");
+                else if (isteningListener.IsListening)
+                {
+                    try
+                    {
+                        isteningListener.BeginGetContext(GetContextCallback, isteningListener);
+                    }
+                    catch (Exception rearmEx)
+                    {
+                        Logger.LogError("[WebServiceHostSlim.GetContextCallback] Exception occured: " + rearmEx.Message);
+                    }
+                }
             }
 
         }
