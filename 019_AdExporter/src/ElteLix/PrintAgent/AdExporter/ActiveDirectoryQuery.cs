@@ -98,8 +98,10 @@ namespace ElteLix.PrintAgent.AdExporter
                                                                             Settings.LdapConfiguration.Authentication.AuthenticationTypeAsEnum);
                         }
 
-                        SearchDirectoryEntry(directoryEntry, csvWriter);
-                        directoryEntry.Dispose();
+                        using (directoryEntry)
+                        {
+                            SearchDirectoryEntry(directoryEntry, csvWriter);
+                        }
 
                         // A MaxEntriesToExport of zero or less means no overall limit; the inner
                         // search returns early but this check stops further paths.
@@ -144,9 +146,10 @@ namespace ElteLix.PrintAgent.AdExporter
                     {
                         Log.ReportInfo("Searching Domain:{0}", domain.Name);
 
-                        DirectoryEntry directoryEntry = domain.GetDirectoryEntry();
-                        SearchDirectoryEntry(directoryEntry, csvWriter);
-                        directoryEntry.Dispose();
+                        using (DirectoryEntry directoryEntry = domain.GetDirectoryEntry())
+                        {
+                            SearchDirectoryEntry(directoryEntry, csvWriter);
+                        }
 
                         if (numEntriesExported >= Settings.ExportSettings.MaxEntriesToExport && Settings.ExportSettings.MaxEntriesToExport > 0)
                         {
