@@ -82,7 +82,7 @@ namespace SecurePullPrint.TemplatePrint
             }
 
             this.EnsureSTAThread();
-            var grid = XamlReader.Parse(GetXaml(templatePrintData)) as Grid;
+            var grid = XamlReader.Parse(GetXaml(templatePrintData)) as Grid ?? throw new InvalidOperationException("Template root element must be a Grid.");
             grid.DataContext = new BindableTemplatePrintData(templatePrintData, this);
             return grid;
         }
@@ -349,7 +349,10 @@ namespace SecurePullPrint.TemplatePrint
         {
             string resourceName = GetResourceName(name);
             if (!string.IsNullOrEmpty(resourceName)) {
-                 return new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)).ReadToEnd();
+                 using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)))
+                 {
+                     return reader.ReadToEnd();
+                 }
             }
             else
             {
