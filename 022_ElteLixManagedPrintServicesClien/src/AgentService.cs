@@ -96,6 +96,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
             }
 
             this.serviceStoppingEvent.Dispose();
+            this.serviceInitializedEvent.Dispose();
 
             if (this.agentStatusService != null)
             {
@@ -328,7 +329,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
                 return;
             }
 
-            this.rsaCryptoProvider.FromXmlString(this.registration.CustomerKeys.PrivateKey);
+            var customerPrivateKey = this.registration.CustomerKeys?.PrivateKey;
+            if (customerPrivateKey != null)
+            {
+                this.rsaCryptoProvider.FromXmlString(customerPrivateKey);
+            }
 
             this.CreateChannelManager();
 
