@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 
@@ -38,7 +39,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
 
                 // Tokens must match byte for byte. A null token from the file makes SequenceEqual
                 // throw, which is caught below and returns false.
-                return trustedTokens.Any(t => t != null && t.SequenceEqual(token));
+                if (!trustedTokens.Any(t => t != null && t.Length > 0 && t.SequenceEqual(token)))
+                {
+                    return false;
+                }
+
+                // The token alone is only metadata; the strong-name signature must also verify.
+                bool wasVerified = false;
+                return StrongNameSignatureVerificationEx(fullPath, true, ref wasVerified);
             }
             catch (Exception)
             {
@@ -47,6 +55,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Shared
                 return false;
             }
         }
+
+        [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        private static extern bool StrongNameSignatureVerificationEx(string wszFilePath, [MarshalAs(UnmanagedType.U1)] bool fForceVerification, [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
 
         // Helper function to write to event log
         [SuppressMessage("Evritro", "APILog003:APICallForbidden", Justification = "Original legacy code.")]
