@@ -741,7 +741,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
                 {
                     try
                     {
-                        File.WriteAllLines(this.HistoryFile, lines.Skip(PurgeToLength).ToArray());
+                        File.WriteAllLines(this.HistoryFile, lines.Skip(lines.Length - PurgeToLength).ToArray());
                     }
                     catch
                     {
