@@ -548,6 +548,12 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
                 {
                     this.searchRange = value;
                     FirePropertyChanged("SearchRange");
+                    FirePropertyChanged("IsSearchRangeSpecifyPathMode");
+                    FirePropertyChanged("IsSearchRangeSpecifyDomainMode");
+                    FirePropertyChanged("IsSearchRangeCurrentDomainMode");
+                    FirePropertyChanged("IsSearchRangeDiscoverMode");
+                    FirePropertyChanged("SearchPaths");
+                    FirePropertyChanged("SearchDomains");
                 }
             }
         }
