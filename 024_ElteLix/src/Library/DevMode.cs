@@ -113,7 +113,7 @@ namespace ElteLix.Library
 
 			if (structSize > 0)
 			{
-				result = SafeLocalAllocHandle.Allocate(structSize);
+				result = SafeLocalAllocHandle.Allocate(Math.Max(structSize, Marshal.SizeOf(typeof(DevMode))));
 
 				try
 				{
