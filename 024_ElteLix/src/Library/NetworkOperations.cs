@@ -16,7 +16,7 @@ namespace ElteLix.Library
 		/// <returns>The dotted IP address, or null if none could be found.</returns>
 		public static String DottedIPAddressFromString(String ipAddress)
 		{
-			Regex dottedIPRegex = new Regex(@"(25[0-5]|2[0-4]\d|[0-1]?\d?\d)(\.(25[0-5]|2[0-4]\d|[0-1]?\d?\d)){3}");
+			Regex dottedIPRegex = new Regex(@"(?<!\d)(25[0-5]|2[0-4]\d|[0-1]?\d?\d)(\.(25[0-5]|2[0-4]\d|[0-1]?\d?\d)){3}(?!\d)");
 			Match mtch = dottedIPRegex.Match(ipAddress);
 			if (mtch.Success == false)
 				return null;
