@@ -45,7 +45,8 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 		{
 			// Normalises any number of leading or trailing backslashes to \\server\, or to no
 			// prefix for the local machine.
-			server = server == null ? "" : @"\\" + server.Trim('\\') + @"\";
+			server = server == null ? "" : server.Trim('\\');
+			server = server.Length == 0 ? "" : @"\\" + server + @"\";
 			var printerName = string.Format("{0},XcvPort {1}", server, PortName);
 			PortData = new NativeMethods.PORT_DATA_1();
 
