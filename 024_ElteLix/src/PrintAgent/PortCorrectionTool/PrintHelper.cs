@@ -199,7 +199,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 				int outputSize;
 				// AddPort takes the port's PORT_DATA_1 as input; its sztPortName must already hold
 				// the new name.
-				if (!NativeMethods.XcvData(spool,"AddPort",ref port.PortData,Marshal.SizeOf(port.PortData),null,0,out returnCode,out outputSize))
+				if (!NativeMethods.XcvData(spool,"AddPort",ref port.PortData,Marshal.SizeOf(port.PortData),null,0,out returnCode,out outputSize) || outputSize != 0)
 				{
 					throw new Exception(string.Format("Could not correct Tcp port for {0} ) - {1}", outputSize,Marshal.GetLastWin32Error()));
 				}
@@ -224,7 +224,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 			{
 				int returnCode;
 				int outputSize;
-				if (!NativeMethods.XcvData(spool, "DeletePort", ref deleteInfo, Marshal.SizeOf(typeof(NativeMethods.DELETE_PORT_DATA_1)), null, 0, out returnCode, out outputSize))
+				if (!NativeMethods.XcvData(spool, "DeletePort", ref deleteInfo, Marshal.SizeOf(typeof(NativeMethods.DELETE_PORT_DATA_1)), null, 0, out returnCode, out outputSize) || outputSize != 0)
 				{
 					throw new Exception(string.Format("Could not delete the port (status code {0})", outputSize));
 				}
