@@ -138,7 +138,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 			get
 			{
 				// Throws when PortName is null; the check ignores case.
-				return PortName.ToUpper().StartsWith("IP_");
+				return PortName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase);
 			}
 		}
 	}
