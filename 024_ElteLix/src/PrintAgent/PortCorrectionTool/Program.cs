@@ -113,7 +113,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 
 					// The delete is to avoid the error "A task is already running with the specified name!" OR "The system cannot find the file specified."
 					//this first time it runs there is no existing task
-					Process.Start("SchTasks.exe","/delete /tn \"Printer Port Correction\" /F");
+					Process.Start("SchTasks.exe","/delete /tn \"Printer Port Correction\" /F").WaitForExit();
 						
 					//The command to create the daily task running as SYSTEM
 					var scheduleCommand = string.Format("/create /SC Daily /TN \"Printer Port Correction\" /TR \"\\\"{0}\\\"\" /ST {1} /RU \"SYSTEM\"", executable, scheduleTime); 
