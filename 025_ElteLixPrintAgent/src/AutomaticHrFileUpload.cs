@@ -59,7 +59,7 @@ namespace ElteLix.PrintAgent
                     int fileNameExtPt = destinationPath.LastIndexOf(".", destinationPath.Length);
                     string CopyExtension = "[{0:d4}-{1:d2}-{2:d2}-{3:d2}{4:d2}{5:d2}]";
                     destinationPath = destinationPath.Insert(fileNameExtPt, string.Format(CopyExtension,
-                        DateTime.Now.Year, DateTime.Now.Day, DateTime.Now.Month, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second));
+                        DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second));
 
                     if(MoveFileNoThrow(fullPath, destinationPath))
                     {
@@ -98,6 +98,7 @@ namespace ElteLix.PrintAgent
                         catch(Exception ex)
                         {
                             Logger.LogError(ex, "Automatic AD upload failed uploading file, '{0}'", destinationPath);
+                            continue;
                         }
 
                         if(SettingsManager.Instance.Settings.ActiveDirectoryScheduling?.UploadedAdFileSettings == UploadedAdFileSettings.AutomaticDeletion)
