@@ -92,8 +92,6 @@ namespace ElteLix.PrintAgent.Communication
 			WriteString(request.Method);
 			WriteString(" ");
 			WriteString(request.RequestUri.ToString());
-			WriteString(" ");
-			WriteString(request.Address.AbsolutePath);
 			WriteString(" " + "HTTP/" + request.ProtocolVersion + "\r\n");
 
 			// Header lines are copied as stored, with no escaping, so a CR or LF inside a value
@@ -145,9 +143,9 @@ namespace ElteLix.PrintAgent.Communication
 			foreach(var line in body.Split(new[] {"\r\n"}, StringSplitOptions.None))
 			{
 				string trimmedLine = line.Trim();
-				// Blank lines are skipped here, so they never reach GetResponseMessage and the
-				// blank line between headers and body is lost.
-				if(string.IsNullOrWhiteSpace(trimmedLine))
+				// Blank lines are skipped only before a part's first line, so the blank line
+				// between headers and body still reaches GetResponseMessage.
+				if(string.IsNullOrWhiteSpace(trimmedLine) && (responseLines == null || responseLines.Count == 0))
 					continue;
 
 				if(string.Equals(trimmedLine, "--" + Dilimiter))
