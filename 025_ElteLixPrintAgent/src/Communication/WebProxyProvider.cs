@@ -37,11 +37,13 @@ namespace ElteLix.PrintAgent.Communication
                 //check to see if the proxy is reachable first
                 if (DateTime.Now.Subtract(_lastCheck) >= CacheTimeout)
                 {
-                    // When the proxy bypasses WebRequestProxy.Address, that host is probed, but
-                    // still on the proxy's port.
-                    var host = _webProxy.IsBypassed(WebRequestProxy.Address) ? WebRequestProxy.Address.Host : _webProxy.Address.Host;
+                    // When the proxy bypasses WebRequestProxy.Address, that host is probed on
+                    // its own port.
+                    var bypassed = _webProxy.IsBypassed(WebRequestProxy.Address);
+                    var host = bypassed ? WebRequestProxy.Address.Host : _webProxy.Address.Host;
+                    var port = bypassed ? WebRequestProxy.Address.Port : _webProxy.Address.Port;
 
-                    _proxyReachable = IsHostReachable(host, _webProxy.Address.Port);
+                    _proxyReachable = IsHostReachable(host, port);
                     _lastCheck = DateTime.Now;
                 }
 
@@ -61,10 +63,11 @@ namespace ElteLix.PrintAgent.Communication
 
             try
             {
-                var client = new TcpClient();
+                using (var client = new TcpClient())
+                {
                 var connectResult = client.BeginConnect(host, port, null, null);
                 // Waits at most the timeout; a connect still pending after that counts as
-                // unreachable, and the client is left open.
+                // unreachable, and the client is closed.
                 if (connectResult != null && connectResult.AsyncWaitHandle.WaitOne(millisecondsTimeout, false))
                 {
                     client.EndConnect(connectResult);
@@ -73,6 +76,7 @@ namespace ElteLix.PrintAgent.Communication
                         reachable = true;
 
                     client.Close();
+                }
                 }
             }
             catch
