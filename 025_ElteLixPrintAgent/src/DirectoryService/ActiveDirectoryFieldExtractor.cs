@@ -180,12 +180,12 @@ namespace ElteLix.PrintAgent.DirectoryService
                     }
                     if (!string.IsNullOrEmpty(trimCharacter.Start))
                     {
-                        // Removes one character per pass while the prefix matches, so a
-                        // multi-character Start such as "ab" on "abab" leaves "ab" after two
-                        // passes, then "b".
+                        // Removes the whole prefix per pass while it matches, so a
+                        // multi-character Start such as "ab" on "abab" leaves "ab" after one
+                        // pass, then an empty string.
                         while (result.StartsWith(trimCharacter.Start))
                         {
-                            result = result.Substring(1);
+                            result = result.Substring(trimCharacter.Start.Length);
                         }
                     }
 
@@ -193,7 +193,7 @@ namespace ElteLix.PrintAgent.DirectoryService
                     {
                         while (result.EndsWith(trimCharacter.End))
                         {
-                            result = result.Substring(0, result.Length - 1);
+                            result = result.Substring(0, result.Length - trimCharacter.End.Length);
                         }
                     }
                 }
