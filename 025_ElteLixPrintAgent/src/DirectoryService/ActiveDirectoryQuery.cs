@@ -48,18 +48,19 @@ namespace ElteLix.PrintAgent.DirectoryService
 
                         // Entries still allowed overall, narrowed below by the per-directory limit
                         // when that is smaller.
-                        numEntriesToExport = Settings.ExportSettings.MaxEntriesToExport - numEntriesToExport;
+                        numEntriesToExport = Settings.ExportSettings.MaxEntriesToExport - numEntriesExported;
                         var currentNumEntriesBeforeNextDirectory = numEntriesExported;
                         
                         if (Settings.ExportSettings.MaxEntriesPerDirectory > 0)
                         {
-                            if (Settings.ExportSettings.MaxEntriesPerDirectory < Settings.ExportSettings.MaxEntriesToExport)
+                            if (Settings.ExportSettings.MaxEntriesPerDirectory < numEntriesToExport)
                             {
                                 numEntriesToExport = Settings.ExportSettings.MaxEntriesPerDirectory;
                             }
                         }
 
                         foreach (DirectoryEntry childEntry in de.Children)
+                        using (childEntry)
                         {
                             // Only container-like children are searched; user and other leaf
                             // objects are skipped here.
@@ -207,6 +208,11 @@ namespace ElteLix.PrintAgent.DirectoryService
                 var forestRootDomainTrusts = forest.GetAllTrustRelationships();
                 foreach (TrustRelationshipInformation relationship in forestRootDomainTrusts)
                 {
+                    if(relationship.TrustDirection != TrustDirection.Inbound)
+                    {
+                        continue;
+                    }
+
                     var domain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, relationship.TargetName));
                     // Skips outbound trusts, and parent-child, cross-link or tree-root trusts
                     // whose domain cannot be reached or is already listed.
