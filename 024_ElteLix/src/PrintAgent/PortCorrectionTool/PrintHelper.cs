@@ -190,7 +190,8 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 			Log.ReportInfo("Creating new port '{0}'",port.PortName);
 			// Builds the \\server\ prefix for the Xcv name, or an empty prefix for the local
 			// machine, so the monitor is addressed as ",XcvMonitor Standard TCP/IP Port".
-			server = server == null ? "" : @"\\" + server.Trim('\\') + @"\";
+			server = server == null ? "" : server.Trim('\\');
+			server = server.Length == 0 ? "" : @"\\" + server + @"\";
 			var printerName = string.Format("{0},XcvMonitor {1}", server,  "Standard TCP/IP Port");
 
 			using (SafePrinterHandle spool = OpenPrinter(printerName,NativeMethods.OpenPrinterAccessMask.SERVER_ACCESS_ADMINISTER))
@@ -211,7 +212,8 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 			Log.ReportInfo("Deleting '{0}'",portName);
 			var monitorName = "Standard TCP/IP Port";
 
-			server = server == null ? "" : @"\\" + server.Trim('\\') + @"\";
+			server = server == null ? "" : server.Trim('\\');
+			server = server.Length == 0 ? "" : @"\\" + server + @"\";
 			var printerName = string.Format("{0},XcvMonitor {1}", server, monitorName);
 
 			var deleteInfo = new NativeMethods.DELETE_PORT_DATA_1()
