@@ -22,7 +22,7 @@ namespace ElteLix.Library
         /// <returns></returns>
         public static string DottedIPAddressFromString(string ipAddress)
         {
-            var re = new Regex(@"(25[0-5]|2[0-4]\d|[0-1]?\d?\d)(\.(25[0-5]|2[0-4]\d|[0-1]?\d?\d)){3}");
+            var re = new Regex(@"(?<!\d)(25[0-5]|2[0-4]\d|[0-1]?\d?\d)(\.(25[0-5]|2[0-4]\d|[0-1]?\d?\d)){3}(?!\d)");
             var m = re.Match(ipAddress);
 
             if (!m.Success)
