@@ -150,6 +150,22 @@ namespace JobProcessor.Tests
         }
 
         [Fact]
+        public void HrFileMovedToUploadedIsStampedYearMonthDay()
+        {
+            string upload = Path.Combine(LocalConfig.Current.AutomaticHrFileUploadPath, "upload");
+            Directory.CreateDirectory(upload);
+            while (TestAgent.Customer.UserImports.TryDequeue(out _)) { }
+            File.WriteAllText(Path.Combine(upload, "HrExport_2.csv"), "EmployeeId,Email\r\n8,bob@corp.example\r\n");
+
+            new AutomaticFileUploadTask().Run();
+
+            Assert.True(TestAgent.WaitFor(() => TestAgent.Customer.UserImports.Count == 1));
+            string name = Assert.Single(TestAgent.Customer.UserImports).Key;
+            foreach (var f in Directory.GetFiles(Path.Combine(LocalConfig.Current.AutomaticHrFileUploadPath, "uploaded"), "HrExport_2*")) File.Delete(f);
+            Assert.StartsWith("HrExport_2[" + DateTime.Now.ToString("yyyy-MM-dd") + "-", name);
+        }
+
+        [Fact]
         public void InvalidationEventAndHrSettingsFromTheServerAreTakenUp()
         {
             TestAgent.PutSettings(s => s.ActiveDirectorySettings = null);
