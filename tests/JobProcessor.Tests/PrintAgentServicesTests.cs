@@ -245,5 +245,19 @@ namespace JobProcessor.Tests
                 Assert.Empty(searcher.FindAll("(uid={0})", new object[] { "*" }, settings.PropertyList, 10));
             }
         }
+
+        [Fact]
+        public void ExportTrimsAWholeMultiCharacterSuffix()
+        {
+            var settings = ActiveDirectorySettings.LoadSettings(AdSettingsXml.Replace(
+                @"<Mapping Property=""mail"" />", @"<Mapping Property=""mail""><TrimCharacters><Trim End=""@corp.example"" /></TrimCharacters></Mapping>"));
+            using (var root = new DirectoryEntry(slapd.LdapPath()))
+            using (var searcher = new DirectorySearcher(root))
+            {
+                var row = Assert.Single(searcher.FindAll("(&(objectClass=inetOrgPerson)(uid={0}))", new object[] { "ann" }, settings.PropertyList, 10)
+                    .Select(r => settings.FieldExtractor.AssembleOutput(r.Properties)));
+                Assert.Equal("ann.lee", row["Email"]);
+            }
+        }
     }
 }
