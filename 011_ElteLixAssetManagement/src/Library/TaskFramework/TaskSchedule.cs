@@ -54,7 +54,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            return Identifier.GetHashCode();
+            return Identifier == null ? 0 : Identifier.GetHashCode();
         }
 
         /// <inheritdoc/>
@@ -243,9 +243,8 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// <returns>The matching task, or null if none is found.</returns>
         public Task Task(string taskIdentifier)
         {
-            // Searches a snapshot. A task with a null identifier, possible through Repopulate,
-            // makes this throw.
-            return this.FirstOrDefault(task => task.Identifier.Equals(taskIdentifier));
+            // Searches a snapshot.
+            return this.FirstOrDefault(task => string.Equals(task.Identifier, taskIdentifier));
         }
 
         /// <summary>
