@@ -345,6 +345,11 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 // writing. History is grouped into one queue per TaskName, created on the first
                 // event for that name.
                 var taskExecutionHistory = LoadTaskExecutionHistory(false);
+                if (taskExecutionHistory == null)
+                {
+                    return;
+                }
+
                 Queue<TaskExecutionHistory> tasks;
 
                 if (!taskExecutionHistory.TryGetValue(taskHistory.TaskName, out tasks))
@@ -428,8 +433,8 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         private Dictionary<string, Queue<TaskExecutionHistory>> LoadTaskExecutionHistory(bool filterHistory)
         {   
             // Starts empty, so a missing file gives an empty history. On a read failure the error
-            // is logged and this empty dictionary is returned, and the next save then writes only
-            // the records added to it.
+            // is logged; an unfiltered load then gives null so the update writes nothing, while a
+            // filtered load gives this empty dictionary.
             Dictionary<string, Queue<TaskExecutionHistory>> taskExecutionHistory = new Dictionary<string, Queue<TaskExecutionHistory>>();
 
             try
@@ -450,6 +455,10 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             catch (Exception ex)
             {
                 Logger.LogError("[TaskSchedules](LoadTaskExecutionHistory) Failed to load task execution history from the file '{0}'. {1}", this.TaskExecutionHistoryFilePath, ex.Message);
+                if (!filterHistory)
+                {
+                    return null;
+                }
             }
 
             return taskExecutionHistory;
@@ -494,7 +503,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             {
                 // The executioner is found under _locker but started outside it, so the list lock
                 // is not held while Start runs. Returns null when the schedule has no executioner.
-                taskScheduleExecutioner = _taskScheduleExecutioners.FirstOrDefault(item => item.TaskSchedule == taskSchedule);
+                taskScheduleExecutioner = (_taskScheduleExecutioners ?? new List<ExecuteTaskSchedule>()).FirstOrDefault(item => item.TaskSchedule == taskSchedule);
             }
 
             if (taskScheduleExecutioner != null)
@@ -518,7 +527,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             ExecuteTaskSchedule taskScheduleExecutioner = null;
             lock (_locker)
             {
-                taskScheduleExecutioner = _taskScheduleExecutioners.FirstOrDefault(item => item.TaskSchedule == taskSchedule);
+                taskScheduleExecutioner = (_taskScheduleExecutioners ?? new List<ExecuteTaskSchedule>()).FirstOrDefault(item => item.TaskSchedule == taskSchedule);
             }
 
             if (taskScheduleExecutioner != null)
