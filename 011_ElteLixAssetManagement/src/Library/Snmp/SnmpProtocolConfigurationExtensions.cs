@@ -18,7 +18,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
         public static string ToString(this IList<ISnmpProtocolConfiguration> configurations)
         {
-            string output = configurations.Aggregate(string.Empty, (c1, c2) => c1.ToString() + Environment.NewLine + c2.ToString());
+            string output = string.Join(Environment.NewLine, configurations.Select(c => c.ToString()));
             return output;
         }
 
@@ -45,25 +45,27 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
         private static string Encrypt(byte[] clearText)
         {
-            Aes aes = MakeAes();
-            ICryptoTransform transform = aes.CreateEncryptor();
+            using (Aes aes = MakeAes())
+            using (ICryptoTransform transform = aes.CreateEncryptor())
+            {
+                byte[] encrypted = transform.TransformFinalBlock(clearText, 0, clearText.Length);
+                string encoded = Convert.ToBase64String(encrypted);
 
-            byte[] encrypted = transform.TransformFinalBlock(clearText, 0, clearText.Length);
-            string encoded = Convert.ToBase64String(encrypted);
-
-            return encoded;
+                return encoded;
+            }
         }
 
         private static byte[] Decrypt(string cypherText)
         {
             byte[] buffer = Convert.FromBase64String(cypherText);
 
-            Aes aes = MakeAes();
-            ICryptoTransform decryptor = aes.CreateDecryptor();
+            using (Aes aes = MakeAes())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor())
+            {
+                byte[] result = decryptor.TransformFinalBlock(buffer, 0, buffer.Length);
 
-            byte[] result = decryptor.TransformFinalBlock(buffer, 0, buffer.Length);
-
-            return result;
+                return result;
+            }
         }
 
         #endregion Cryptographic Helper methods
