@@ -69,8 +69,8 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
         private static int? DecodeTonerPercentage(string maintenanceInfo)
         {
             int? tonerValue = null;
-            // Offsets count UTF-8 bytes, so any character above 0x7F takes more than one position.
-            var maintenanceInfoBytes = Encoding.UTF8.GetBytes(maintenanceInfo);
+            // Each character is one byte, so offsets match the raw record layout.
+            var maintenanceInfoBytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(maintenanceInfo);
             // loop until there is enough room for 2 bytes record_id and length, followed by any value
             int position = 0;
             // A record needs at least its id and length bytes. If no record with id 111 is found,
