@@ -298,6 +298,11 @@ namespace ElteLix.AssetManagement.Library.Snmp
                 if (eventArgs.Response is MalformedMessage)
                 {
                     var messageDetails = GetFromMessageMap(eventArgs.Response.MessageId());
+                    if (messageDetails == null)
+                    {
+                        Logger.LogError("[SnmpMessageReceiver.WaitAndDecodeResponse] No request found for response from {0}. Response ignored.", endPoint);
+                        return null;
+                    }
 
                     // Add the previously known UserRegistry to decode...
                     var userRegistry = new UserRegistry();
