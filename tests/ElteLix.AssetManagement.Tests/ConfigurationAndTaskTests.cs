@@ -79,6 +79,36 @@ namespace ElteLix.AssetManagement.Tests
             }
         }
 
+        [Fact]
+        public void IndexerAddsAScheduleWithANewIdentifier()
+        {
+            var schedules = new TaskSchedules();
+            try
+            {
+                schedules["NEW"] = new TaskSchedule { Name = "Added" };
+
+                Assert.Equal("Added", schedules.TaskSchedule("NEW").Name);
+            }
+            finally
+            {
+                schedules.Remove("NEW");
+            }
+        }
+
+        [Fact]
+        public void IntervalScheduleSkipsTheHourLostToDaylightSaving()
+        {
+            // UTC+0 in winter, one hour ahead from 01:00 on the last Sunday of March (01:00-02:00 does not exist).
+            var rule = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(DateTime.MinValue.Date, DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 1, 0, 0), 3, 5, DayOfWeek.Sunday),
+                TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 10, 5, DayOfWeek.Sunday));
+            var zone = TimeZoneInfo.CreateCustomTimeZone("Test/Dst", TimeSpan.Zero, "Test", "Test", "Test DST", new[] { rule });
+            var schedule = new IntervalSchedule(TimeSpan.FromHours(1), new DateTime(2024, 3, 31, 0, 30, 0, DateTimeKind.Utc)) { TimeZoneInfo = zone };
+
+            // After 00:45 local the next slot would be 01:30, which the clock skips; 02:30 local (01:30 UTC) follows.
+            Assert.Equal(new DateTime(2024, 3, 31, 1, 30, 0), schedule.NextUtcTimeForAction(new DateTime(2024, 3, 31, 0, 45, 0, DateTimeKind.Utc)));
+        }
+
         private static bool Completed(TaskSchedules schedules)
             => schedules.GetTaskExecutionHistory().TryGetValue("T1", out var runs)
                && runs.Any(run => run.Status == TaskExecuteOperationStatus.OperationCompleted && run.EndUtcTime.HasValue);
