@@ -99,6 +99,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Tests
         }
 
         [Fact]
+        public void AnUpdateExceptionKeepsItsReasonThroughSerialization()
+        {
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            using (var stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, new UpdateException(UpdateResults.CanNotStopServices));
+                stream.Position = 0;
+                Assert.Equal(UpdateResults.CanNotStopServices, ((UpdateException)formatter.Deserialize(stream)).Reason);
+            }
+        }
+
+        [Fact]
         public void AServiceThatCannotBeStoppedFailsTheStopStep()
         {
             Helper.InitializeLogging("UpdaterTests", diagnostics);

@@ -125,6 +125,16 @@ namespace ElteLix.IppCore.Tests
         }
 
         [Fact]
+        public void IppToolFileParser_EmptyQuotedValue_DoesNotShiftTheNextLine()
+        {
+            var attrs = new IppToolFileParser().Parse(new StringReader("ATTR text job-name \"\"\nATTR keyword sides one-sided")).ToList();
+
+            Assert.Equal(new[] { "job-name", "sides" }, attrs.Select(a => a.Name));
+            Assert.Equal("", attrs[0].GetValue<string>());
+            Assert.Equal("one-sided", attrs[1].GetValue<string>());
+        }
+
+        [Fact]
         public void Validator_RejectsRequestMissingRequiredAttribute()
         {
             var ok = new IppMessage(IppOperation.PrintJob);
