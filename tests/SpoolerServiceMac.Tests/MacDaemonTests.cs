@@ -244,4 +244,14 @@ namespace SpoolerServiceMac.Tests
             Assert.DoesNotContain(password, Encoding.UTF8.GetString(stored));
         }
     }
+
+    public class MacHelperTests
+    {
+        [Fact]
+        public void ExecuteCmd_ReturnsOutputLargerThanThePipeBuffer()
+        {
+            var result = MacHelper.ExecuteCmd("/bin/sh", "-c \"head -c 200000 /dev/zero\"", 20000);
+            Assert.Equal(200000, result.StdOut.Length);
+        }
+    }
 }
