@@ -89,10 +89,10 @@ namespace SecurePullPrint.Service.Windows
             int port = defaultPort;
             bool available = false;
 
-            // The search stops at 100000, above the highest TCP port 65535; if every candidate is
+            // The search stops after 65535, the highest TCP port; if every candidate is
             // busy the method logs an error and falls back to defaultPort even though it is in
             // use.
-            while (port < 100000 && !available)
+            while (port <= 65535 && !available)
             {
                 available = true;
                 foreach (IPEndPoint endPoint in usedPorts)
