@@ -134,5 +134,28 @@ namespace ElteLix.PrintAgent.PrintTracker.Tests
             Assert.Null(info.Element(Pj + "DevModePaperSize"));
             Assert.Null(info.Element(Pj + "AttributeInfoPagesPerSide"));
         }
+
+        [Fact]
+        public void PartlyPrintedJobReportsThePagesPrinted()
+        {
+            var job = TestSupport.Job(@"\\print01\Laser 5", new NativeMethods.JOB_INFO_2
+            {
+                JobId = 43,
+                pPrinterName = "Laser 5",
+                Status = (uint)PrintJobStatus.Printed,
+                TotalPages = 4,
+                PagesPrinted = 2,
+                Submitted = new NativeMethods.SYSTEMTIME { wYear = 2026, wMonth = 12, wDay = 18 }
+            }, null);
+
+            var text = new StringBuilder();
+            using (var writer = XmlWriter.Create(text))
+            {
+                new PrintJobInfo(job, "/spool/job.spl", Guid.NewGuid()).WriteXml(writer);
+            }
+
+            var info = XElement.Parse(text.ToString()).Element(Pj + "WindowsPrintInfo");
+            Assert.Equal("2", (string)info.Element(Pj + "JobInfoPages"));
+        }
     }
 }
