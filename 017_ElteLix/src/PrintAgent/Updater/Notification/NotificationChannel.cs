@@ -87,10 +87,13 @@ namespace ElteLix.PrintAgent.Updater.Notification
         {
             if (MemoryMappingIsReady())
             {
-                Synchronise(() =>
+                while (!Synchronise(() =>
                 {
                     notification.WriteTo(memoryMappedFile);
-                });
+                }))
+                {
+                    Logger.Log("[NotificationChannel](WriteNotification) Mutex not acquired, retrying");
+                }
             }
             else
             {
