@@ -84,8 +84,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 // "/Rollback" gives key and value "/Rollback".
                 var value = arg.Substring(sep + 1);
                 // Surrounding quotes are stripped, e.g. "\"5\"" becomes "5". A lone quote
-                // character counts as both start and end, and the stripping then throws.
-                if (value.StartsWith("\"") && value.EndsWith("\""))
+                // character is kept as it is.
+                if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
                 {
                     value = value.Substring(1, value.Length - 2);
                 }
