@@ -33,6 +33,9 @@ namespace ElteLix.AssetManagement.Library.Smi
 
         void IXmlDeserializedCallback.OnXmlDeserialized()
         {
+            // An inline typedef in the syntax gets its callback here, so its convention is set.
+            (this.Syntax != null ? this.Syntax.Item : null).As<IXmlDeserializedCallback>().IfNotNull(xmlObj => xmlObj.OnXmlDeserialized());
+
             if (!String.IsNullOrEmpty(this.Format))
             {
                 if (Regex.IsMatch(this.Format, @"^[box]|^d(-\d+)?$", RegexOptions.Multiline))
