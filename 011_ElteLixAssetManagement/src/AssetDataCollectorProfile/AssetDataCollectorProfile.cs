@@ -348,7 +348,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
         }
 
         private static void AssignIPAddressIfRequired(Asset.IAsset asset, Asset.IMutableAssetData assetData) {
-            if (!assetData.HasValueFor("Asset.IPAddress") && asset.IPAddress != System.Net.IPAddress.None && asset.IPAddress != null) {
+            if (!assetData.HasValueFor("Asset.IPAddress") && !System.Net.IPAddress.None.Equals(asset.IPAddress) && asset.IPAddress != null) {
                 assetData["Asset.IPAddress"] = asset.IPAddress.WithoutScopeId();
             }
         }
