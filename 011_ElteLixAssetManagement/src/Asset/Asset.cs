@@ -152,7 +152,7 @@ namespace ElteLix.AssetManagement.Asset
             {
                 // Returns the first address with an IP other than None. Dictionary order decides
                 // which one that is, and None is returned if there is none.
-                IAssetAddress assetAddress = assetAddresses.Values.FirstOrDefault(ad => ad.IPAddress != System.Net.IPAddress.None);
+                IAssetAddress assetAddress = assetAddresses.Values.FirstOrDefault(ad => !System.Net.IPAddress.None.Equals(ad.IPAddress));
 
                 return assetAddress != null ? assetAddress.IPAddress : System.Net.IPAddress.None;
             }
