@@ -94,7 +94,7 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile
             get 
             {
                 var elements = new XElement("Elements");
-                Case.ForEach(test => elements.XmlDocumentationAdd(XmlDocumentationExtensions.XmlDocumentationElement("Case").XmlDocumentationAdd(new XElement("Key", test.GetHashCode().ToString()))
+                (Case ?? new Case[0]).ForEach(test => elements.XmlDocumentationAdd(XmlDocumentationExtensions.XmlDocumentationElement("Case").XmlDocumentationAdd(new XElement("Key", test.GetHashCode().ToString()))
                     .XmlDocumentationAdd(new XElement("Description", string.Format("'{0}' Then '{1}'", test.match, test.value)))));
                 Default.IfNotNull(test => elements.XmlDocumentationAdd(new XElement("Item", string.Format("Default '{0}'", test.value))));
                 
