@@ -1,9 +1,13 @@
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using ElteLix.AssetManagement.Asset;
 using ElteLix.AssetManagement.AssetDataCollectorProfile;
+using ElteLix.AssetManagement.Configuration;
+using ElteLix.AssetManagement.Library.SimpleExpressionEvaluator;
 using ElteLix.AssetManagement.Snmp;
 using Xunit;
 
@@ -36,6 +40,41 @@ namespace ElteLix.AssetManagement.Tests
             Assert.Equal("HP", data["Asset.Make"]);
             Assert.Equal("LaserJet 400 M401", data["Asset.Model"]);
             Assert.Equal("Test", data["ProfileName"]);
+        }
+
+        public class FixedDataProfile : AssetDataCollectorProfile.AssetDataCollectorProfile, IAssetDataCollectorProfile
+        {
+            IAssetData IAssetDataCollectorProfile.Collect(IAssetProvider assetProvider, IAssetManagementConfiguration configuration, CancellationTokenSource cancellationTokenSource)
+            {
+                return new AssetData().AddValue("Custom", "collected");
+            }
+        }
+
+        [Fact]
+        public void CustomProfileTypeReturnsTheDataItCollected()
+        {
+            IAssetDataCollectorProfile profile = CollectorProfileLoader.LoadFromXml<AssetDataCollectorProfile.AssetDataCollectorProfile>(
+                "<AssetDataCollectorProfile name=\"Custom\" version=\"1.0\" typename=\"" + typeof(FixedDataProfile).AssemblyQualifiedName + "\" />");
+
+            var data = profile.Collect(new Asset.Asset(new SnmpAssetAddress(IPAddress.Loopback, agent.Port, "public")), DiscoveryTests.Configuration(agent.Port));
+
+            Assert.Equal("collected", data["Custom"]);
+        }
+
+        [Fact]
+        public void EvaluateReadsADecimalPointInACommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                IVariableProperty data = new AssetData().AddValue("LifeCount", 10);
+                Assert.Equal(15d, System.Convert.ToDouble(ExpressionEvaluator.Evaluate("LifeCount * 1.5", data, new ExpressionParser(), new ExtendedTokeniser())));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
