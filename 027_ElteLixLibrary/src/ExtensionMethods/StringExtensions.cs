@@ -39,10 +39,9 @@ namespace ElteLix.Library.ExtensionMethods
             if (pattern.Contains("*") || pattern.Contains("?"))
             {
                 RegexOptions regexOptions = RegexOptions.Compiled | (ignoreCase ? RegexOptions.IgnoreCase : 0);
-                // Only '.' is escaped, so other regex characters in the pattern keep their regex
-                // meaning. The match is not anchored, so "a*" matches any value containing "a",
-                // for example "bab".
-                Regex regex = new Regex(pattern.Replace(".", "\\.").Replace("*", ".*").Replace("?", "(.{1,1})"), regexOptions);
+                // The pattern is escaped before '*' and '?' are expanded, and the match must cover
+                // the whole value, so "a*" matches "abc" but not "bab".
+                Regex regex = new Regex(@"\A" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", "(.{1,1})") + @"\z", regexOptions);
                 return regex.IsMatch(value);
             }
             else
