@@ -108,9 +108,8 @@ namespace ElteLix.Library.Collections
 
         public override int GetHashCode()
         {
-            // A null value falls back to the reference hash, while Equals treats all null-valued
-            // nodes as equal.
-            if (Value == null) { return base.GetHashCode(); }
+            // Equals treats all null-valued nodes as equal, so all of them share one hash code.
+            if (Value == null) { return 0; }
 
             return Value.GetHashCode();
         }
