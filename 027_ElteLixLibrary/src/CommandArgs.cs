@@ -103,7 +103,7 @@ namespace ElteLix.Library {
 							if (property.PropertyType != typeof(bool)) {
 								// A switch bound to a non-bool property is a declaration error and
 								// throws as soon as the switch appears.
-								throw new FormatException(string.Format(CultureInfo.InvariantCulture, property.Name, property.PropertyType.ToString()));
+								throw new FormatException(string.Format(CultureInfo.InvariantCulture, "The switch property {0} must be of type System.Boolean but is of type {1}.", property.Name, property.PropertyType.ToString()));
 							}
 							
 							// Have we entered what could be the help parameter?
