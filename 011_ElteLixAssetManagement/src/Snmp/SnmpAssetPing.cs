@@ -217,7 +217,7 @@ namespace ElteLix.AssetManagement.Snmp
 
             // Both None and null are excluded, so no placeholder address is written into the asset
             // data.
-            if (!assetData.HasValueFor("Asset.IPAddress") && asset.IPAddress != IPAddress.None && asset.IPAddress != null)
+            if (!assetData.HasValueFor("Asset.IPAddress") && !IPAddress.None.Equals(asset.IPAddress) && asset.IPAddress != null)
             {
                 assetData["Asset.IPAddress"] = asset.IPAddress.WithoutScopeId();
             }
