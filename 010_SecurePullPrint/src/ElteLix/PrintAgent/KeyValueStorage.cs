@@ -20,6 +20,11 @@ namespace ElteLix.PrintAgent
         private NSDictionary mainSettings;
         private NSDictionary volatileSettings;
 
+        /// <summary>
+        /// Serialises replacing the dictionaries in Reload with writes of the stores
+        /// </summary>
+        private readonly object settingsSwapLock = new object();
+
         public KeyValueStorage(string overrideBasePath = null)
         {
             if (overrideBasePath != null)
@@ -36,8 +41,11 @@ namespace ElteLix.PrintAgent
         {
             Logger.Log("[KeyValueStore.Reload]");
 
-            mainSettings = Load(MainSettingsFile);
-            volatileSettings = Load(VolatileSettingsFile);
+            lock (settingsSwapLock)
+            {
+                mainSettings = Load(MainSettingsFile);
+                volatileSettings = Load(VolatileSettingsFile);
+            }
         }
 
         public string ReadString(StorageType storageType, string key, bool throwOnError = false)
@@ -68,14 +76,17 @@ namespace ElteLix.PrintAgent
             if (value == null)
                 value = "";
 
-            var settings = storageType == StorageType.Main ? mainSettings : volatileSettings;
-            var path = storageType == StorageType.Main ? MainSettingsFile : VolatileSettingsFile;
-
-            lock (settings)
+            lock (settingsSwapLock)
             {
-                settings.Remove(key);
-                settings.Add(key, value);
-                Save(settings, path);
+                var settings = storageType == StorageType.Main ? mainSettings : volatileSettings;
+                var path = storageType == StorageType.Main ? MainSettingsFile : VolatileSettingsFile;
+
+                lock (settings)
+                {
+                    settings.Remove(key);
+                    settings.Add(key, value);
+                    Save(settings, path);
+                }
             }
 
             if (storageType == StorageType.Main)
