@@ -20,6 +20,11 @@ namespace ElteLix.PrintAgent
 		private NSMutableDictionary volatileSettings;
 
 		/// <summary>
+		/// Serialises replacing mainSettings in Reload with writes of the main store
+		/// </summary>
+		private readonly object mainSettingsSwapLock = new object();
+
+		/// <summary>
 		/// Paths are derived from MacBranding once; Instance is built last so its constructor loads
 		/// the plist files from the finished paths.
 		/// </summary>
@@ -44,7 +49,10 @@ namespace ElteLix.PrintAgent
 		{
 			Logger.Log("[KeyValueStore.Reload]");
 
-			mainSettings = Load(MainSettingsFile);
+			lock (mainSettingsSwapLock)
+			{
+				mainSettings = Load(MainSettingsFile);
+			}
 			volatileSettings = Load(VolatileSettingsFile);
 		}
 
@@ -91,6 +99,7 @@ namespace ElteLix.PrintAgent
 			}
 			else
 			{
+				lock (mainSettingsSwapLock)
 				lock (mainSettings)
 				{
 					mainSettings.Add((NSString)key, (NSString)value);
