@@ -96,6 +96,58 @@ namespace ElteLix.SecureRelease.Library.Tests
         }
 
         [Fact]
+        public void RawClient_ConnectsAgainAfterAConnectTimeout()
+        {
+            // A backlog of one that is never accepted holds further connects pending.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(1);
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var queued = new List<TcpClient>();
+            try
+            {
+                while (queued.Count < 5)
+                {
+                    var filler = new TcpClient();
+                    queued.Add(filler);
+                    if (!filler.ConnectAsync(IPAddress.Loopback, port).Wait(500))
+                        break;
+                }
+
+                using (var client = new RawClient("127.0.0.1", port) { ConnectTimeout = 300 })
+                {
+                    var timedOut = Assert.Throws<RawException>(() => client.SendPrintJob(new MemoryStream(new byte[1])));
+                    Assert.Equal(ErrorCode.CannotConnectToServer, timedOut.ErrorCode);
+
+                    queued.ForEach(c => c.Close());
+                    Task<byte[]> received = Task.Run(() =>
+                    {
+                        while (true)
+                        {
+                            using (TcpClient device = listener.AcceptTcpClient())
+                            using (var copy = new MemoryStream())
+                            {
+                                device.GetStream().CopyTo(copy);
+                                if (copy.Length > 0)
+                                    return copy.ToArray();
+                            }
+                        }
+                    });
+
+                    client.ConnectTimeout = 5000;
+                    client.SendPrintJob(new MemoryStream(new byte[] { 1, 2, 3 }));
+
+                    Assert.True(received.Wait(10000));
+                    Assert.Equal(new byte[] { 1, 2, 3 }, received.Result);
+                }
+            }
+            finally
+            {
+                queued.ForEach(c => c.Close());
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void RawClient_SendsTheJobStream()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
