@@ -61,7 +61,7 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
 
                     if (!Common.IsSupportedOsSp())
                     {
-                        Helper.ShowErrorWhenInteractive(Strings.UnsupportedOsSp);
+                        Helper.ShowErrorWhenInteractive(Strings.UnsupportedOsSp, "1");
                         return -1;
                     }
 
