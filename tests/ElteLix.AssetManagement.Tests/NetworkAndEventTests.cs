@@ -35,6 +35,13 @@ namespace ElteLix.AssetManagement.Tests
         }
 
         [Fact]
+        public void RangeEndingAtTheHighestAddressStops()
+        {
+            var range = new IPv4AddressRange("255.255.255.254-255.255.255.255");
+            Assert.Equal(new[] { "255.255.255.254", "255.255.255.255" }, range.Take(3).Select(a => a.ToString()));
+        }
+
+        [Fact]
         public void LocalAdaptorsAndNameLookups()
         {
             // Loopback adaptors are not scanned; every range found is IPv4.
