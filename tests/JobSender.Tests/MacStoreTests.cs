@@ -28,6 +28,15 @@ namespace JobSender.Tests
         }
 
         [Fact]
+        public void CommandWithMoreOutputThanThePipeHoldsCompletes()
+        {
+            var result = MacHelper.ExecuteCmd("/bin/sh", "-c \"yes | head -c 200000\"", 5000);
+
+            Assert.False(result.TimedOut);
+            Assert.Equal(200000, result.StdOut.Length);
+        }
+
+        [Fact]
         public void PlistStoreKeepsMainAndVolatileValues()
         {
             Assert.NotNull(MacHost.Server);
