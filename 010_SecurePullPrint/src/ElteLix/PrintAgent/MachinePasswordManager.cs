@@ -103,8 +103,15 @@ namespace ElteLix.PrintAgent
 
         private static void WritePasswordFile(byte[] bytes)
         {
+            // Owner read/write only; the file is created and restricted before any content is
+            // written.
+            int fd = Syscall.open(EncryptedPasswordFile, OpenFlags.O_WRONLY | OpenFlags.O_CREAT | OpenFlags.O_TRUNC, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR);
+            if (fd < 0)
+                throw new IOException($"Cannot create {EncryptedPasswordFile}: {Stdlib.GetLastError()}");
+            Syscall.close(fd);
+            if (Syscall.chmod(EncryptedPasswordFile, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR) != 0)
+                throw new IOException($"Cannot restrict permissions of {EncryptedPasswordFile}: {Stdlib.GetLastError()}");
             File.WriteAllBytes(EncryptedPasswordFile, bytes);
-            Syscall.chmod(EncryptedPasswordFile, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR);
         }
 
         private static byte[] ReadPasswordFile()
