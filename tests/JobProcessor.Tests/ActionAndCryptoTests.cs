@@ -81,6 +81,23 @@ namespace JobProcessor.Tests
         }
 
         [Fact]
+        public void TwoLogRotationsWithinOneSecondKeepBothArchives()
+        {
+            using (var logger = new ElteLix.PrintAgent.Logging.FileLogger("Rotate", Path.Combine(TestAgent.DataPath, "rotation"), false, true, 1 << 20))
+            {
+                logger.Log("first");
+                logger.RotateNow();
+                logger.Log("second");
+                logger.RotateNow();
+
+                var archived = logger.GetArchivedFiles(10).Select(File.ReadAllText).ToList();
+                Assert.Equal(2, archived.Count);
+                Assert.Contains(archived, text => text.Contains("first"));
+                Assert.Contains(archived, text => text.Contains("second"));
+            }
+        }
+
+        [Fact]
         public void EncryptionHelpersRoundTripAndDetectTampering()
         {
             Assert.Equal("secret", SecurityUtil.Decrypt(SecurityUtil.Encrypt("secret", () => "pw"), () => "pw"));
