@@ -162,6 +162,26 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
         }
 
         [Fact]
+        public void UpdateHistory_PurgeKeepsTheLatestEntriesSoAFailedVersionStaysBlocked()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "history-" + Guid.NewGuid().ToString("N") + ".txt");
+            var lines = Enumerable.Repeat("Success|Update|1.0|2000-01-01T00:00:00|", 132).ToArray();
+            lines[20] = lines[21] = lines[22] = "Failure|MfpInstall|2.0|2000-01-01T00:00:00|";
+            File.WriteAllLines(file, lines);
+            try
+            {
+                var history = new UpdateHistory(file);
+                Assert.True(history.ReachMaxRetryLimit(new Version(2, 0)));
+                Assert.Equal(120, File.ReadAllLines(file).Length);
+                Assert.True(history.ReachMaxRetryLimit(new Version(2, 0)));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void RemoteDeviceWalkAndLogTransfer_UploadTheirFiles()
         {
             TaskActionExecutionFactory.Handler("RemoteDeviceWalk").Execute(new RemoteDeviceWalkConfiguration { NetworkAddresses = new[] { "127.0.0.1" }, Correlation = new[] { "walk-1" }, Snmp = new BaseSnmpSettings { DefaultPort = this.agent.SnmpPort }, Web = new BaseWebCrawlerSettings { Port = 9, Timeout = 1000 } }, new CancellationTokenSource());
