@@ -125,6 +125,7 @@ namespace ElteLix.PrintAgent
 
                 try
                 {
+                    fs.Position = 0;
                     string filename = Path.GetFileName(fullpath);
                     SecurityUtil.Decrypt(fs, filename, s => { result = (T)serializer.ReadObject(s); });
                     return result;
