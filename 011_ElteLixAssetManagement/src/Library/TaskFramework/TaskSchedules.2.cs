@@ -132,25 +132,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 }
 
                 ExecuteTaskSchedule taskScheduleExecutioner = new ExecuteTaskSchedule(taskSchedule);
-                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
-                {
-                    CancelableTask task = e.Context as CancelableTask;
-
-                    // Only operations with a defined TaskExecuteOperationStatus value and a
-                    // CancelableTask context are recorded; all others are ignored.
-                    if (task != null &&
-                        System.Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
-                    {
-                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)System.Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
-
-                        UpdateTaskExecutionHistory(
-                             new TaskExecutionHistory(
-                                task.Task.Identifier.ToString(),
-                                task.UniqueID,
-                                task.CreatedUTCTime,
-                                status));
-                    }
-                };
+                taskScheduleExecutioner.OnTaskExecutionOperated += RecordTaskExecutionOperation;
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
                 // The executioner starts while the lock is held, so a schedule is never in the
                 // list without its runner.
@@ -263,6 +245,29 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             get
             {
                 return Path.Combine(AssetManagementConfiguration.ApplicationDataDirectory, "TaskExecutionHistory.txt");
+            }
+        }
+
+        /// <summary>
+        /// Records a run operation of an executioner in the task execution history.
+        /// </summary>
+        private void RecordTaskExecutionOperation(object sender, OperationEventArgs e)
+        {
+            CancelableTask task = e.Context as CancelableTask;
+
+            // Only operations with a defined TaskExecuteOperationStatus value and a
+            // CancelableTask context are recorded; all others are ignored.
+            if (task != null &&
+                System.Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
+            {
+                TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)System.Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
+
+                UpdateTaskExecutionHistory(
+                     new TaskExecutionHistory(
+                        task.Task.Identifier.ToString(),
+                        task.UniqueID,
+                        task.CreatedUTCTime,
+                        status));
             }
         }
 
@@ -605,23 +610,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             foreach (TaskSchedule schedule in Schedules)
             {
                 ExecuteTaskSchedule taskScheduleExecutioner = new ExecuteTaskSchedule(schedule);
-                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
-                {
-                    CancelableTask task = e.Context as CancelableTask;
-
-                    if (task != null &&
-                        System.Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
-                    {
-                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)System.Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
-
-                        UpdateTaskExecutionHistory(
-                             new TaskExecutionHistory(
-                                task.Task.Identifier.ToString(),
-                                task.UniqueID,
-                                task.CreatedUTCTime,
-                                status));
-                    }
-                };
+                taskScheduleExecutioner.OnTaskExecutionOperated += RecordTaskExecutionOperation;
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
                 taskScheduleExecutioner.Start();
             }

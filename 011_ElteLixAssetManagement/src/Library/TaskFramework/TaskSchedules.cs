@@ -132,20 +132,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
                 // context is not a CancelableTask are ignored. Only operations whose value
                 // TaskExecuteOperationStatus defines are recorded, converted to the enum by name
                 // with Enum.Parse.
-                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
-                {
-                    CancelableTask cancelableTask = e.Context as CancelableTask;
-
-                    if (cancelableTask != null && Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
-                    {
-                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
-                        UpdateTaskExecutionHistory(new TaskExecutionHistory(cancelableTask.Task.Identifier.ToString()
-                            , cancelableTask.UniqueID
-                            , cancelableTask.CreatedUTCTime
-                            , status
-                            ));
-                    }
-                };
+                taskScheduleExecutioner.OnTaskExecutionOperated += RecordTaskExecutionOperation;
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
 
                 // Started while _locker is still held, so StartTask and StopTask, which search the
@@ -323,6 +310,24 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         /// field initializers, so after loading this field would otherwise be null.
         /// </summary>
         private object _locker = new object();
+
+        /// <summary>
+        /// Records a run operation of an executioner in the task execution history.
+        /// </summary>
+        private void RecordTaskExecutionOperation(object sender, OperationEventArgs e)
+        {
+            CancelableTask cancelableTask = e.Context as CancelableTask;
+
+            if (cancelableTask != null && Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
+            {
+                TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
+                UpdateTaskExecutionHistory(new TaskExecutionHistory(cancelableTask.Task.Identifier.ToString()
+                    , cancelableTask.UniqueID
+                    , cancelableTask.CreatedUTCTime
+                    , status
+                    ));
+            }
+        }
 
         /// <summary>
         /// Update the Task Execution History record.
@@ -671,20 +676,7 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
             foreach (var taskSchedule in Schedules)
             {
                 ExecuteTaskSchedule taskScheduleExecutioner = new ExecuteTaskSchedule(taskSchedule);
-                taskScheduleExecutioner.OnTaskExecutionOperated += (obj, e) =>
-                {
-                    CancelableTask cancelableTask = e.Context as CancelableTask;
-
-                    if (cancelableTask != null && Enum.IsDefined(typeof(TaskExecuteOperationStatus), e.Operation))
-                    {
-                        TaskExecuteOperationStatus status = (TaskExecuteOperationStatus)Enum.Parse(typeof(TaskExecuteOperationStatus), e.Operation.ToString());
-                        UpdateTaskExecutionHistory(new TaskExecutionHistory(cancelableTask.Task.Identifier.ToString()
-                            , cancelableTask.UniqueID
-                            , cancelableTask.CreatedUTCTime
-                            , status
-                            ));
-                    }
-                };
+                taskScheduleExecutioner.OnTaskExecutionOperated += RecordTaskExecutionOperation;
                 _taskScheduleExecutioners.Add(taskScheduleExecutioner);
 
                 taskScheduleExecutioner.Start();
