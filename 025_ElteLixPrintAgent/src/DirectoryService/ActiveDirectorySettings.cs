@@ -333,8 +333,8 @@ namespace ElteLix.PrintAgent.DirectoryService
                 // DTDs and external resolution are turned off for the settings XML.
                 var settings = (ActiveDirectorySettings)serializer.Deserialize(XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
 
-                // Username and EmployeeId are always appended after the configured fields, so a
-                // config without Fields throws here and is wrapped below.
+                // Username and EmployeeId are appended after the configured fields unless already
+                // present, so a config without Fields throws here and is wrapped below.
                 settings.Fields = settings.Fields.Concat(new[]
                                                              {
                                                                  new Field
@@ -347,7 +347,7 @@ namespace ElteLix.PrintAgent.DirectoryService
                                                                          Name = "EmployeeId",
                                                                          Mappings = new[] {new Mapping {Property = "employeeId"}}
                                                                      },
-                                                             }).ToArray();
+                                                             }.Where(f => settings.Fields.All(e => e.Name != f.Name))).ToArray();
                 
                 // Must run after the appended fields so derived lists and the extractor include
                 // them.
