@@ -61,11 +61,22 @@ namespace ElteLix.PrintAgent.DirectoryService
                 searcher.PropertiesToLoad.AddRange(Settings.PropertyList);
 
                 //run the search
-                SearchResultCollection searchResult = searcher.FindAll();
-                // Handlers run synchronously here, before the searcher is disposed on the next
-                // line.
-                FireFoundEvent(searchResult);
-                searcher.Dispose();
+                SearchResultCollection searchResult = null;
+                try
+                {
+                    searchResult = searcher.FindAll();
+                    // Handlers run synchronously here, before the results and the searcher are
+                    // disposed below.
+                    FireFoundEvent(searchResult);
+                }
+                finally
+                {
+                    if (searchResult != null)
+                    {
+                        searchResult.Dispose();
+                    }
+                    searcher.Dispose();
+                }
             }
         }
         #endregion    
