@@ -124,6 +124,7 @@ namespace ElteLix.PrintAgent.DirectoryService
                     }
                     catch  (Exception ex)
                     {
+                        FireFoundDomainErrorEvent(domain.Name, ex.Message);
                     }
                 }
             }
