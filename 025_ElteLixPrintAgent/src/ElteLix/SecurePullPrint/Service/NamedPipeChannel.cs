@@ -10,6 +10,7 @@ namespace ElteLix.SecurePullPrint.Service
     internal sealed class NamedPipeChannel : IDisposable
     {
         NamedPipeServerStream serverStream;
+        volatile Thread listenerThread;
         public static string PipeName = DefaultPipeName;
 
         private const string DefaultPipeName = "SppSessionTicketGrantingPipe";
@@ -20,25 +21,27 @@ namespace ElteLix.SecurePullPrint.Service
 
         public void Start()
         {
-            if (serverStream != null)
+            if (listenerThread != null)
             {
                 return;
             }
 
             var thread = new Thread(ListenerThread) { IsBackground = true };
+            listenerThread = thread;
             thread.Start();
         }
 
         public void Stop()
         {
-            if (serverStream is null)
+            listenerThread = null;
+            var stream = Interlocked.Exchange(ref serverStream, null);
+            if (stream is null)
             {
                 return;
             }
 
-            serverStream.Close();
-            serverStream.Dispose();
-            serverStream = null;
+            stream.Close();
+            stream.Dispose();
         }
 
         public void Dispose()
@@ -48,24 +51,30 @@ namespace ElteLix.SecurePullPrint.Service
 
         private void ListenerThread()
         {
-            for (;;)
+            while (listenerThread == Thread.CurrentThread)
             {
+                NamedPipeServerStream stream = null;
                 try
                 {
-                    serverStream = new NamedPipeServerStream(
+                    stream = new NamedPipeServerStream(
                         PipeName,
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,
                         PipeTransmissionMode.Byte,
                         PipeOptions.WriteThrough
                         );
+                    serverStream = stream;
+                    if (listenerThread != Thread.CurrentThread)
+                    {
+                        break;
+                    }
 
                     byte[] buffer = new byte[1024];
                     for (;;)
                     {
-                        serverStream.WaitForConnection();
+                        stream.WaitForConnection();
 
-                        int bytesRead = serverStream.Read(buffer, 0, buffer.Length);
+                        int bytesRead = stream.Read(buffer, 0, buffer.Length);
 
                         if (bytesRead > 0)
                         {
@@ -74,13 +83,13 @@ namespace ElteLix.SecurePullPrint.Service
                             string challenge2 = SppSessionPrincipal.CachePrincipal("0", Environment.MachineName).ToAuthorization();
                             string response = $"{ticket}=={Core.Service.JalvitorAuthenticationScheme} {challenge1}, {Core.Service.SppSessionTicketScheme} ticket=\"{challenge2}\"";
 
-                            if (serverStream != null)
+                            if (stream != null)
                             {
-                                Service.Utilities.SendDataToPipe(serverStream, response);
+                                Service.Utilities.SendDataToPipe(stream, response);
                             }
                         }
 
-                        serverStream.Disconnect();
+                        stream.Disconnect();
                     }
                 }
                 catch (IOException ex)
@@ -90,6 +99,16 @@ namespace ElteLix.SecurePullPrint.Service
                 catch (Exception ex)
                 {
                     Logger.LogError(ex, "A Named Pipe communications channel error has occurred.");
+                }
+                finally
+                {
+                    Interlocked.CompareExchange(ref serverStream, null, stream);
+                    stream?.Dispose();
+                }
+
+                if (listenerThread != Thread.CurrentThread)
+                {
+                    break;
                 }
 
                 Logger.LogError("The Named Pipe listening thread has stopped.  Restarting...");
@@ -112,18 +131,19 @@ namespace ElteLix.SecurePullPrint.Service
                 {
                     try
                     {
-                        var client = new NamedPipeClientStream(
+                        using (var client = new NamedPipeClientStream(
                             ".",
                             NamedPipeChannel.PipeName,
                             PipeDirection.InOut,
                             PipeOptions.WriteThrough
-                        );
-
-                        client.Connect(15000);
-
-                        if (Utilities.SendDataToPipe(client, ticket, false))
+                        ))
                         {
-                            data = Utilities.ReceiveDataFromPipe(client);
+                            client.Connect(15000);
+
+                            if (Utilities.SendDataToPipe(client, ticket, false))
+                            {
+                                data = Utilities.ReceiveDataFromPipe(client);
+                            }
                         }
                     }
                     catch (Exception ex)
