@@ -65,6 +65,7 @@ namespace ElteLix.SecurePullPrint.Service
         {
             int now = Environment.TickCount;
 
+            lock (sessions)
             for (;;)
             {
                 if (sessions.TryPeek(out SppSessionPrincipal peekValue) is false)
