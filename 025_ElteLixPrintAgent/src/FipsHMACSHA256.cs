@@ -7,7 +7,7 @@ namespace ElteLix.PrintAgent
     {
         public FipsHMACSHA256(byte[] key)
         {
-            InitializeKey(key);
+            Key = key;
         }
 
         public override int HashSize
@@ -65,7 +65,7 @@ namespace ElteLix.PrintAgent
                 m_outer[i] ^= 0x5C;
             }
 
-            HashInnerBufferOnce();
+            Initialize();
         }
 
         private void HashInnerBufferOnce()
