@@ -21,8 +21,8 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             {
                 try
                 {
-                    var baseBoardQuery =
-                        new ManagementObjectSearcher("select * from Win32_SystemEnclosure");
+                    using (var baseBoardQuery =
+                        new ManagementObjectSearcher("select * from Win32_SystemEnclosure"))
                     using (var mobjs = baseBoardQuery.Get())
                     {
                         var baseboards = mobjs.GetEnumerator();
