@@ -55,7 +55,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
                         IPAddress = ipaddr,
                         Guid = guid,
                         Gateway = i.GetIPProperties().GatewayAddresses.Select(gw => gw.Address.ToString()).FirstOrDefault(),
-                        NodeType = NetworkAdapter.ParseNodeType(i.GetIPProperties().GetIPv4Properties()?.ToString() ?? ""),
+                        NodeType = NetworkAdapter.ParseNodeType(IPGlobalProperties.GetIPGlobalProperties().NodeType.ToString().Replace("Peer2Peer", "PeerToPeer")),
                         DNS = string.Join("|",i.GetIPProperties().DnsAddresses.Select(x => x.ToString()).ToArray()),
                         Type = i.NetworkInterfaceType.ToString()
                     };
