@@ -849,8 +849,8 @@ namespace ElteLix.PrintAgent
             if (!mayBeMatch)
             {
                 if (doesBelongToComplete
-                    || heuristic.IsOwnerOf(ReceivedJobContents.FootprintImageGraph)
-                    || heuristic.IsRelativelyRareIn(ReceivedJobContents.FootprintImageGraph, 0.75))
+                    || (heuristic.IsOwnerOf(ReceivedJobContents.FootprintImageGraph)
+                    && heuristic.IsRelativelyRareIn(ReceivedJobContents.FootprintImageGraph, 0.75)))
                 {
                     return "FootprintImage";
                 }
