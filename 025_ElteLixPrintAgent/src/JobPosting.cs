@@ -298,22 +298,24 @@ namespace ElteLix.PrintAgent
             {
                 using(WebClient client = new WebClient())
                 {
-                    Stream data = client.OpenRead(url);
-
-                    if(data == null)
+                    using(Stream data = client.OpenRead(url))
                     {
-                        return null;
+                        if(data == null)
+                        {
+                            return null;
+                        }
+
+                        using(StreamReader reader = new StreamReader(data))
+                        {
+                            if(reader == null)
+                            {
+                                return null;
+                            }
+
+                            var responseString = reader.ReadToEnd();
+                            return Newtonsoft.Json.Linq.JObject.Parse(responseString)["data"]?.ToString();
+                        }
                     }
-
-                    StreamReader reader = new StreamReader(data);
-
-                    if(reader == null)
-                    {
-                        return null;
-                    }
-
-                    var responseString = reader.ReadToEnd();
-                    return Newtonsoft.Json.Linq.JObject.Parse(responseString)["data"]?.ToString();
                 }
             }
             catch(Exception ex)
