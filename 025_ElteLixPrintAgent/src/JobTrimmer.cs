@@ -86,7 +86,7 @@ namespace ElteLix.PrintAgent
 
         private bool MatchFieldName(string fieldName, string attributePath)
         {
-            var index = fieldName.IndexOf("+>");
+            var index = fieldName.IndexOf("->");
 
             if(index >= 0)
             {
@@ -155,16 +155,17 @@ namespace ElteLix.PrintAgent
                             {
                                 if(string.IsNullOrEmpty(trimmedString) && TrimEmptyStrings)
                                 {
+                                    trimmedString = null;
+
                                     switch(obj)
                                     {
                                         case Job job when(propertyName == nameof(job.SourceMachine)):
                                         {
                                             job.SourceMachine = job.User;
+                                            trimmedString = job.User;
                                             break;
                                         }
                                     }
-
-                                    trimmedString = null;
                                 }
 
                                 string trimePrefix =
