@@ -49,7 +49,8 @@ namespace ElteLix.PrintAgent
                 var files = new DirectoryInfo(dirPath).GetFiles();
                 {
                     // Sort files based on the creation date.
-                    var names = files.OrderBy(f => f.CreationTimeUtc).Select(f => f.Name).ToArray();
+                    var names = files.Where(f => f.Name.EndsWith(".reason.txt", StringComparison.OrdinalIgnoreCase) == false)
+                        .OrderBy(f => f.CreationTimeUtc).Select(f => f.Name).ToArray();
 
                     // Process each file.
                     foreach (var name in names)
@@ -204,7 +205,7 @@ namespace ElteLix.PrintAgent
             catch (Exception e)
             {
                 Log.ReportError(_("[HrJobUploadProcessing.ReadJob_NoThrow] An error occurred while reading a job submission file ({0}{1}): {2}"), fullPath,
-                    Log.CreateExceptionString(e));
+                    string.Empty, Log.CreateExceptionString(e));
             }
             finally
             {
