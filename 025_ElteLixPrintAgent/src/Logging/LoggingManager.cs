@@ -99,8 +99,14 @@ namespace ElteLix.PrintAgent.Logging
         {
             bool result = true;
 
-            result &= ChangeLoggingUnderKey(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Tracing", true), parentKeyName, serviceLoggingLevel.GetValueOrDefault());
-            result &= ChangeLoggingUnderKey(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Tracing", true), parentKeyName, injectedLoggingLevel.GetValueOrDefault());
+            using (RegistryKey tracingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Tracing", true))
+            {
+                result &= ChangeLoggingUnderKey(tracingKey, parentKeyName, serviceLoggingLevel.GetValueOrDefault());
+            }
+            using (RegistryKey wowTracingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Tracing", true))
+            {
+                result &= ChangeLoggingUnderKey(wowTracingKey, parentKeyName, injectedLoggingLevel.GetValueOrDefault());
+            }
 
             return result;
         }
@@ -177,7 +183,7 @@ namespace ElteLix.PrintAgent.Logging
 
                                         var enums = Enum.GetValues(typeof(EFilter));
 
-                                        int prevFilterMask = (int)subKey.GetValue("FilterMask");
+                                        int prevFilterMask = ReadIntRegValue(subKey, "FilterMask", 0);
                                         int newFilterMask = (int)EFilter.KFilterAll;
                                         if (enums.Length != prevFilterMask)
                                         {
