@@ -57,6 +57,7 @@ namespace ElteLix.PrintAgent
                         if (success)
                         {
                             DeleteOfflineJobs(jobs);
+                            Interlocked.Exchange(ref lastJobBatch, null);
                         }
                     }
 
