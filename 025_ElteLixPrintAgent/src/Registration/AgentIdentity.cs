@@ -68,9 +68,8 @@ namespace ElteLix.PrintAgent.Registration
                 return null;
             }
 
-            // Built before validity is checked, so an invalid registration still yields an
-            // identity for this run while the stored key and registration are reset.
-            result = new AgentIdentity();
+            // Built only after validity is checked, so an invalid registration yields no
+            // identity while the stored key and registration are reset.
             if (!registration.IsValid())
             {
                 //make sure that the site is running by default when the user does not have an id
@@ -81,6 +80,10 @@ namespace ElteLix.PrintAgent.Registration
                 LogError.WriteEntry("Registration is no longer valid and should therefore be removed");
                 DpapiUtility.ResetCustomerKey();
                 DpapiUtility.ResetRegistration();
+            }
+            else
+            {
+                result = new AgentIdentity();
             }
             return result;            
         }
