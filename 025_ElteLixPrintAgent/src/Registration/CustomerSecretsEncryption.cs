@@ -33,7 +33,7 @@ namespace ElteLix.PrintAgent.Registration
             string path = Utilities.PathCombine(dir, InstallPasswordFileName);
 
             string password;
-            if (_password == null)
+            if (folder != null || _password == null)
             {
                 if (!File.Exists(path))
                 {
