@@ -31,6 +31,7 @@ namespace ElteLix.PrintAgent
 
         public void Dispose()
         {
+            lifetimeEvents.ServiceStopping -= CancelTransfer;
             cancellationTokenSource.Dispose();
         }
 
@@ -120,6 +121,7 @@ namespace ElteLix.PrintAgent
             new Thread(new ParameterizedThreadStart(obj =>
             {
                 transferer.ZipAndTransferLogs();
+                transferer.Dispose();
             })).Start(transferer);
         }
 
@@ -127,10 +129,11 @@ namespace ElteLix.PrintAgent
         {
             Logger.Instance.LogDebug("Started transferring log files");
 
+            FileStream stream = null;
             try
             {
                 // can't use using() because AttachmentStream will be closed later and a end-of-upload exception will be generated
-                var stream = File.Open(zippedLogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                stream = File.Open(zippedLogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var TransferFileRequest = new TransferFileRequest
                 {
                     UploadFileInfo = new UploadFileInfo
@@ -148,6 +151,7 @@ namespace ElteLix.PrintAgent
             catch (Exception e)
             {
                 Logger.Instance.LogError("RemoteLogTransferer: Failed to transfer log files - {0}", e.Message);
+                stream?.Dispose();
                 return false;
             }
         }
@@ -159,14 +163,15 @@ namespace ElteLix.PrintAgent
                 var logFiles = EnumerateLogFiles();
 
                 Logger.Instance.LogDebug("{0} log files found", logFiles.Length);
-                if (logFiles.Length == 0)
-                    return;
+                if (logFiles.Length != 0)
 
                 using (var beacon = new BeaconService())
                 {
                     var correlationId = Guid.NewGuid().ToString();
                     foreach (var logFile in logFiles)
                     {
+                        if (cancellationTokenSource.IsCancellationRequested)
+                            return;
                         var zippedLogFile = ZipLogFile(logFile);
                         if (TransferLogFile(zippedLogFile, correlationId, beacon))
                         {
@@ -184,6 +189,8 @@ namespace ElteLix.PrintAgent
                         var correlationId = Guid.NewGuid().ToString();
                         foreach (var logFile in macLogFiles)
                         {
+                            if (cancellationTokenSource.IsCancellationRequested)
+                                return;
                             var zippedLogFile = ZipLogFile(logFile);
                             if (TransferLogFile(zippedLogFile, correlationId, beacon))
                             {
@@ -199,6 +206,8 @@ namespace ElteLix.PrintAgent
                 {
                     foreach (var logFile in additionalFiles)
                     {
+                        if (cancellationTokenSource.IsCancellationRequested)
+                            return;
                         if (logFile == null)
                             continue;
 
@@ -223,6 +232,8 @@ namespace ElteLix.PrintAgent
                     {
                         foreach (var logFile in logFiles2)
                         {
+                            if (cancellationTokenSource.IsCancellationRequested)
+                                return;
                             var zippedLogFile = ZipLogFile(logFile);
                             using (var beacon = new BeaconService())
                             {
@@ -242,6 +253,8 @@ namespace ElteLix.PrintAgent
                 {
                     foreach (var logFile in logFiles1)
                     {
+                        if (cancellationTokenSource.IsCancellationRequested)
+                            return;
                         var zippedLogFile = ZipLogFile(logFile);
                         using (var beacon = new BeaconService())
                         {
