@@ -69,10 +69,13 @@ namespace ElteLix.PrintAgent
 
         protected virtual void Dispose(bool disposing)
         {
-            if (timer != null)
+            lock (syncRoot)
             {
-                timer.Dispose();
-                timer = null;
+                if (timer != null)
+                {
+                    timer.Dispose();
+                    timer = null;
+                }
             }
         }
 
@@ -172,6 +175,8 @@ namespace ElteLix.PrintAgent
                 if (DateTime.Now > scheduledStartTime)
                 {
                     TimeSpan elapsedSpan = new TimeSpan(now.Ticks - scheduledStartTime.Ticks);
+                    if (period > TimeSpan.Zero)
+                        elapsedSpan = TimeSpan.FromTicks(elapsedSpan.Ticks % period.Ticks);
                     wait = period - elapsedSpan;
                 }
                 else
@@ -182,7 +187,7 @@ namespace ElteLix.PrintAgent
             else  // from-to
             {
                 TimeSpan nowSecIgnoredTs = TimeSpan.Parse(now.ToString("HH:mm"));
-                if (nowSecIgnoredTs >= runStartTime && nowSecIgnoredTs < runEndTime)
+                if (runStartTime < runEndTime ? (nowSecIgnoredTs >= runStartTime && nowSecIgnoredTs < runEndTime) : (nowSecIgnoredTs >= runStartTime || nowSecIgnoredTs < runEndTime))
                 {
                     // start it right away when not yet scheduled
                     wait = timer == null ? TimeSpan.Zero : period;
@@ -198,26 +203,32 @@ namespace ElteLix.PrintAgent
                 }
             }
 
-            if (wait >= TimeSpan.Zero)
+            lock (syncRoot)
             {
-                if (timer == null)
+                if (wait >= TimeSpan.Zero)
                 {
-                    timer = new Timer(OnRun, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+                    if (timer == null)
+                    {
+                        timer = new Timer(OnRun, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+                    }
+
+                    timeToWait = wait;
+                    timer.Change(wait, Timeout.InfiniteTimeSpan);
+
+                    SaveToRegistry();
                 }
-
-                timeToWait = wait;
-                timer.Change(wait, Timeout.InfiniteTimeSpan);
-
-                SaveToRegistry();
             }
         }
 
         public void Unschedule()
         {
-            if (timer != null)
+            lock (syncRoot)
             {
-                timer.Dispose();
-                timer = null;
+                if (timer != null)
+                {
+                    timer.Dispose();
+                    timer = null;
+                }
             }
         }
 
@@ -228,9 +239,12 @@ namespace ElteLix.PrintAgent
 
         public void ForceRunNow()
         {
-            if (timer != null)
+            lock (syncRoot)
             {
-                timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                if (timer != null)
+                {
+                    timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                }
             }
         }
 
@@ -239,7 +253,12 @@ namespace ElteLix.PrintAgent
             try
             {
                 // schedule next run right away so it doesn't occurr again all day
-                Schedule();
+                lock (syncRoot)
+                {
+                    if (timer == null)
+                        return;
+                    Schedule();
+                }
 
                 Thread thread = new Thread(threadStart);
                 thread.Start(this);
@@ -275,6 +294,7 @@ namespace ElteLix.PrintAgent
         int maxRetryCount;
 
         Timer timer = null;
+        readonly object syncRoot = new object();
 
         int exponentialBackoff;
 
