@@ -36,6 +36,7 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public void Start()
         {
+            ReadSettings();
             var securePullPrintEnabled = SettingsManager.Instance.Settings.SecurePullPrint?.Enabled == true;
             var isSecurePullPrintServiceRunning = IsSecurePullPrintServiceRunning();
 
@@ -104,7 +105,7 @@ namespace ElteLix.PrintAgent
 
             Log.ReportDebug(102921, $" [OnMonitoringTimer] Currently there are {securePrintCachedFiles.Count()} files in the cache. There are {PIDs.Count()} processes running."); // log the active state of things
 
-            if ((securePrintCachedFiles.Count() > 0) && (PIDs.Count() == 0)) //if there is at least one file in the cache, but no SRS process is currently running on the computer then we must restart the service to reprocess the cache and upload the job to the right place
+            if (SettingsManager.Instance.Settings.SecurePullPrint?.Enabled == true && (securePrintCachedFiles.Count() > 0) && (PIDs.Count() == 0)) //if there is at least one file in the cache, but no SRS process is currently running on the computer then we must restart the service to reprocess the cache and upload the job to the right place
             {
                 Log.ReportDebug(102921, $"[OnMonitoringTimer] Currently there are files in the cache, but no SRS processes running. Restarting SecurePrintService service..."); // reports that a service restart is going to happen
                 // Stop and start each block this timer thread, polling once a second with no time
