@@ -226,7 +226,7 @@ namespace ElteLix.PrintAgent
             }
             else
             {
-                encrypted = Convert.ToBase64String(SaltedProtectData.Protect(password, Encoding.ASCII.GetBytes(input)));
+                encrypted = Convert.ToBase64String(SaltedProtectData.Protect(password, Encoding.UTF8.GetBytes(input)));
             }
 
             return encrypted;
@@ -255,7 +255,7 @@ namespace ElteLix.PrintAgent
 
             try
             {
-                return Encoding.ASCII.GetString(SaltedProtectData.Unprotect(password, base64.Base64Decode()));
+                return Encoding.UTF8.GetString(SaltedProtectData.Unprotect(password, base64.Base64Decode()));
             }
             catch (Exception)
             {
@@ -312,9 +312,9 @@ namespace ElteLix.PrintAgent
         private static string LegacyDecrypt(string base64, bool throwOnError = false)
         {
             string legacyClear = null;
-            byte[] clear = Unprotect(base64.Base64Decode());
             try
             {
+                byte[] clear = Unprotect(base64.Base64Decode());
                 legacyClear = Encoding.ASCII.GetString(clear);
             }
             catch (Exception exception)

@@ -101,7 +101,7 @@ namespace JobProcessor.Tests
         public void EncryptionHelpersRoundTripAndDetectTampering()
         {
             Assert.Equal("secret", SecurityUtil.Decrypt(SecurityUtil.Encrypt("secret", () => "pw"), () => "pw"));
-            Assert.ThrowsAny<CryptographicException>(() => SecurityUtil.Decrypt(SecurityUtil.Encrypt("secret", () => "pw"), () => "other"));
+            Assert.ThrowsAny<CryptographicException>(() => SecurityUtil.Decrypt(SecurityUtil.Encrypt("secret", () => "pw"), () => "other", throwOnError: true));
             Assert.Equal("machine", SecurityUtil.Unprotect(SecurityUtil.Protect("machine")));
             Assert.Equal("bytes", Encoding.UTF8.GetString(SecurityUtil.Unprotect(SecurityUtil.Protect(Encoding.UTF8.GetBytes("bytes")))));
 
