@@ -40,6 +40,9 @@ namespace ElteLix.PrintAgent
             try
             {
                 registeredWaitHandle?.Unregister(null);
+                registeredWaitHandle = null;
+                waitHandle?.Dispose();
+                waitHandle = null;
             }
             catch (Exception ex)
             {
