@@ -225,8 +225,9 @@ namespace ElteLix.PrintAgent
 
             internal static SettingCache LoadFromCacheFile()
             {
+                var lastModified = File.Exists(SettingsCacheFilename) ? File.GetLastWriteTimeUtc(SettingsCacheFilename) : DateTime.MinValue;
                 var settings = LoadSettingsFromFileNoThrow();
-                return settings == null ? null : new SettingCache(settings);
+                return settings == null ? null : new SettingCache(settings) { LastModifiedTimeUtc = lastModified };
             }
 
             private static string SettingsCacheFilename
@@ -269,13 +270,7 @@ namespace ElteLix.PrintAgent
 
             public Settings SettingsFromBeacon { get; private set; }
 
-            public DateTime LastModifiedTimeUtc
-            {
-                get
-                {
-                    return File.Exists(SettingsCacheFilename) ? File.GetLastWriteTimeUtc(SettingsCacheFilename) : DateTime.MinValue;
-                }
-            }
+            public DateTime LastModifiedTimeUtc { get; private set; }
 
             public string BaseSettings { get; private set; }
 
