@@ -364,7 +364,8 @@ namespace Evritro.Mps.JsonRpc
         static readonly Dictionary<string, MethodInfo> DispatchMap = new[] { typeof(T) }
             .Union(typeof(T).GetInterfaces())
             .SelectMany(iface => iface.GetMethods())
-            .ToDictionary(m => m.Name, m => m);
+            .GroupBy(m => m.Name)
+            .ToDictionary(g => g.Key, g => g.First());
 
         static JsonRpcServiceHost()
         {
@@ -760,6 +761,11 @@ namespace Evritro.Mps.JsonRpc
             var parts = cidr.Split('/');
             var subnet = TryParseIPv4(parts[0]);
             if (subnet == null || parts.Length < 2 || int.TryParse(parts[1], out var bits) == false || bits < 0 || bits > 32)
+                return false;
+
+            if (ip.IsIPv4MappedToIPv6)
+                ip = ip.MapToIPv4();
+            if (ip.AddressFamily != AddressFamily.InterNetwork)
                 return false;
 
             var mask = FromSubnetPrefixBits(bits);
