@@ -232,7 +232,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
 
         private static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return sslPolicyErrors == SslPolicyErrors.None;
+            return true;
         }
 
         /// <summary>
