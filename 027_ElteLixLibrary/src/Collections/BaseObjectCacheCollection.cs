@@ -299,7 +299,7 @@ namespace ElteLix.Library.Collections
 
 			public int GetHashCode(CacheObject<TItem> obj)
 			{
-				return obj.GetHashCode();
+				return ((Object)obj.Value == null) ? 0 : base.GetHashCode(obj.Value);
 			}
 
 			#endregion
