@@ -126,9 +126,9 @@ namespace ElteLix.Library.Collections
             {
                 if (disposing)
                 {
-                    // Locks the list itself, not _locker, so this does not exclude other members
+                    // Locks _locker, so this excludes other members
                     // that lock _locker.
-                    lock (cache)
+                    lock (ObjectCache<TObject>._locker)
                     {
                         cache.Clear();
                     }
@@ -201,8 +201,8 @@ namespace ElteLix.Library.Collections
         {
             if (this.disposed)
             {
-                // This also throws on timer and thread-pool threads that run after disposal.
-                throw new ObjectDisposedException(this.GetType().FullName);
+                // Timer and thread-pool threads that run after disposal simply return.
+                return;
             }
 
             try
@@ -222,7 +222,7 @@ namespace ElteLix.Library.Collections
                         expiredObjects = cache.Where(co => !co.IsValid).ToList();
 
                         // remove all items in the list that are invalid.
-                        cache.RemoveAll(co => !co.IsValid);
+                        cache.RemoveAll(co => expiredObjects.Contains(co));
                     }
 
                     // if any of the invalid items are IDisposable dispose of them, this should trigger their disposal.
@@ -272,7 +272,7 @@ namespace ElteLix.Library.Collections
                 {
                     // Need to capture this, otherwise System.Core.dll throws a NullReferenceException, though a NullReference should not be able to
                     // be thrown in this case.
-                    CacheObject<TObject> tmpObject1 = cache.LastOrDefault(co => co.IsValid);
+                    CacheObject<TObject> tmpObject1 = cache.FirstOrDefault(co => co.IsValid);
                     if (tmpObject1 != null)
                     {
                         obj = tmpObject1.Value;
@@ -296,9 +296,9 @@ namespace ElteLix.Library.Collections
                     throw new ObjectDisposedException(this.GetType().FullName);
                 }
 
-                // Locks the list, not _locker. Counts only valid entries, so Count can be smaller
+                // Counts only valid entries, so Count can be smaller
                 // than the list until the next sweep.
-                lock (cache)
+                lock (ObjectCache<TObject>._locker)
                 {
                     return cache.Count(co => co.IsValid);
                 }
@@ -466,8 +466,13 @@ namespace ElteLix.Library.Collections
 
             lock (ObjectCache<TObject>._locker)
             {
-                // Raises no CollectionChanged event and does not dispose the removed values.
+                // Does not dispose the removed values.
                 cache.Clear();
+            }
+
+            if (CollectionChanged != null)
+            {
+                CollectionChanged(this, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
             }
         }
 
@@ -525,8 +530,8 @@ namespace ElteLix.Library.Collections
             bool removed = false;
             lock (ObjectCache<TObject>._locker)
             {
-                // Matches expired entries too, and throws when a stored Value is null.
-                var tmpObject1 = (from co in cache where co.Value.Equals(item) select co).FirstOrDefault();
+                // Matches expired entries too.
+                var tmpObject1 = (from co in cache where EqualityComparer<TObject>.Default.Equals(co.Value, item) select co).FirstOrDefault();
                 if (tmpObject1 != null)
                 {
                     removed = cache.Remove(tmpObject1);
