@@ -7,7 +7,7 @@ using ElteLix.Library.ExtensionMethods;
 namespace ElteLix.Library.Collections
 {
 	/// <summary>
-	/// Enqueue appends at the tail and Dequeue takes from that same tail, so the most recently
+	/// Enqueue appends at the tail and Dequeue takes from the head, so the earliest
 	/// enqueued current item comes out first.
 	/// </summary>
 	public class QueueObjectCacheCollection<TItem> : BaseObjectCacheCollection<TItem>
@@ -67,13 +67,13 @@ namespace ElteLix.Library.Collections
 			{
 				CacheObject<TItem> cacheItem = null;
 
-				// Expired entries found at the tail are discarded without being disposed and
+				// Expired entries found at the head are discarded without being disposed and
 				// without raising an event. The loop continues until it finds a current item or
 				// the list is empty.
 				while (this.values.Count != 0)
 				{
-					cacheItem = this.values.Last.Value;
-					this.values.RemoveLast();
+					cacheItem = this.values.First.Value;
+					this.values.RemoveFirst();
 
 					if (cacheItem.LifeTimeToken.IsCurrent)
 					{
