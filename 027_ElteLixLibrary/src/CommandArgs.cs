@@ -80,6 +80,7 @@ namespace ElteLix.Library {
 
 			// Remember whether or not the help parameter was supplied on the command-line...
 			var helpParameterFound = false;
+			string missingParameter = null;
 			
 			// Loop through the properties of the container class...
 			var type = container.GetType();
@@ -161,12 +162,16 @@ namespace ElteLix.Library {
 					}
 					
 					// Check that we found all compulsory parameters...
-					if (!helpParameterFound && parameterAttribute.Compulsory && !parameterFound) {
-						throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, Properties.SR.CompulsoryParameterNotSupplied, parameterAttribute.Name));
+					if (parameterAttribute.Compulsory && !parameterFound && missingParameter == null) {
+						missingParameter = parameterAttribute.Name;
 					}
 					
 					break;
 				}
+			}
+
+			if (!helpParameterFound && missingParameter != null) {
+				throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, Properties.SR.CompulsoryParameterNotSupplied, missingParameter));
 			}
 
 			// Check for unsupported switches and parameters...
