@@ -215,7 +215,7 @@ namespace ElteLix.Library {
 
 		public void Write(object value) {
 			// Work out the type of value we are writing...
-			switch (Type.GetTypeCode(value.GetType())) {
+			switch (Type.GetTypeCode(value == null ? null : value.GetType())) {
 				case TypeCode.Boolean:
 					Write(Convert.ToBoolean(value, CultureInfo.InvariantCulture));
 					break;
