@@ -178,15 +178,15 @@ namespace ElteLix.Library {
 			}
 			
 			// Do it...
+			bool enforceConstraints = DataSet.EnforceConstraints;
 			try {
 				// Opening once keeps all the fills on one connection; Fill leaves an already open
 				// connection open.
 				Connection.Open();
 
 				// Disable constraints so that referential integrity does not get violated...
-				bool enforceConstraints = DataSet.EnforceConstraints;
 				// Constraints stay off while parent and child tables load in any order; if a fill
-				// throws they are not restored.
+				// throws they are restored in the finally block.
 				DataSet.EnforceConstraints = false;
 
 				foreach (DbDataAdapter dataAdapter in dataAdapters) {
@@ -209,7 +209,15 @@ namespace ElteLix.Library {
 				DataSet.EnforceConstraints = enforceConstraints;
 			}
 			finally {
-				Connection.Close();
+				try {
+					DataSet.EnforceConstraints = enforceConstraints;
+				}
+				catch (ConstraintException) {
+					// Throws only after a failure, when partial data breaks them; the first error goes on.
+				}
+				finally {
+					Connection.Close();
+				}
 			}
 			return retVal;
 		}
