@@ -119,6 +119,8 @@ namespace ElteLix.Library
 					}
 				}
 
+				bool[]
+					usedB = new bool[ tableB.Rows.Count ];
 				// iterate over all rows in tableA and check their presence in tableB (by value)
 				for( int rowAIndex = 0; rowAIndex < tableA.Rows.Count; rowAIndex++ )
 				{
@@ -129,11 +131,13 @@ namespace ElteLix.Library
 					for( int rowBIndex = 0; rowBIndex < tableB.Rows.Count; rowBIndex++ )
 					{
 						// Rows are matched by value anywhere in tableB, so row order is ignored;
-						// duplicates are not counted, so A={x,x,y} and B={x,y,y} still match in
-						// both directions.
-						if( CompareRows( tableA.Rows[ rowAIndex ], tableB.Rows[ rowBIndex ], tableA.Columns.Count ) )
+						// each row of tableB is matched at most once, so repeated rows must occur
+						// equally often in both tables.
+						if( !usedB[ rowBIndex ] && CompareRows( tableA.Rows[ rowAIndex ], tableB.Rows[ rowBIndex ], tableA.Columns.Count ) )
 						{
 							foundMatch = true;
+							usedB[ rowBIndex ] = true;
+							break;
 						}
 					}
 
@@ -217,13 +221,12 @@ namespace ElteLix.Library
 			{
 				// Contains is checked against the list as it stands, so values already in the list
 				// are not added again; DBNull and empty strings are skipped.
-				if( !targetList.Contains( row[ columnName ] ) && ( DBNull.Value != row[ columnName ] ) )
+				if( !targetList.Contains( row[ columnName ].ToString() ) && ( DBNull.Value != row[ columnName ] ) )
 				{
 					if( ( !( row[ columnName ] is string ) ) || ( ( row[ columnName ] as string ).Length != 0 ) )
 					{
-						// The cast throws InvalidCastException for a non-string value, since only
-						// strings pass the length test without a cast failure.
-						targetList.Add( (string)row[ columnName ] );
+						// A non-string value is added in its string form.
+						targetList.Add( row[ columnName ].ToString() );
 					}
 				}
 			}
@@ -250,13 +253,13 @@ namespace ElteLix.Library
 				tempList = new ArrayList();
 			foreach( DataRow row in table.Rows )
 			{
-				// Duplicates are checked against targetList, not tempList, so a value repeated in
-				// the table is added twice here.
-				if( !targetList.Contains( row[ columnName ] ) && ( DBNull.Value != row[ columnName ] ) )
+				// Duplicates are checked against both targetList and tempList, so a value repeated in
+				// the table is added once here.
+				if( !targetList.Contains( row[ columnName ].ToString() ) && !tempList.Contains( row[ columnName ].ToString() ) && ( DBNull.Value != row[ columnName ] ) )
 				{
 					if( ( !( row[ columnName ] is string ) ) || ( ( row[ columnName ] as string ).Length != 0 ) )
 					{
-						tempList.Add( (string)row[ columnName ] );
+						tempList.Add( row[ columnName ].ToString() );
 					}
 				}
 			}
@@ -327,13 +330,13 @@ namespace ElteLix.Library
 					table = dataset.Tables[ tableName ];
 				foreach( DataRow row in table.Rows )
 				{
-					if( !targetList.Contains( row[ columnName ] ) && ( DBNull.Value != row[ columnName ] ) )
+					if( !targetList.Contains( row[ columnName ].ToString() ) && ( DBNull.Value != row[ columnName ] ) )
 					{
 						// we can't be sure whether it's actually a string because the colum itself was
 						// NOT constrained to being of string type when the data was defined
 						if( ( !( row[ columnName ] is string ) ) || ( ( row[ columnName ] as string ).Length != 0 ) )
 						{
-							targetList.Add( (string)row[ columnName ] );
+							targetList.Add( row[ columnName ].ToString() );
 						}
 					}
 				}
