@@ -581,7 +581,7 @@ internal sealed class EtwLogImpl
                 // The limit is in megabytes; for example, 10 gives 10 * 1024 * 1024 = 10,485,760
                 // bytes. The check runs after writing, so the line that crosses the limit goes
                 // into the backup.
-                if (size >= this.maxFileSizeMB * 1024 * 1024)
+                if (size >= (long)this.maxFileSizeMB * 1024 * 1024)
                 {
                     // Deleted first because File.Move fails when the destination exists. Only one
                     // backup is kept; the previous one is lost.
