@@ -98,7 +98,7 @@ namespace ElteLix.Library.ExtensionMethods
 				// ToString joins flag names with ", ", hence the split and trim. A name without a
 				// DescriptionAttribute stands for itself.
 				var field = value.GetType().GetField(values[i].Trim());
-				var attribs = (System.ComponentModel.DescriptionAttribute[])field.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
+				var attribs = field == null ? new System.ComponentModel.DescriptionAttribute[0] : (System.ComponentModel.DescriptionAttribute[])field.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
 				descriptions[i] = attribs.Length > 0 ? attribs[0].Description : values[i].Trim();
 			}
 			return string.Join(", ", descriptions);
