@@ -79,7 +79,7 @@ namespace ElteLix.Library.ExtensionMethods
                 }
             }
 
-            if (type != null)
+            if (type != null && value != null)
             {
                 string ret = string.Empty;
                 // An empty format calls ToString(); any other format calls ToString(format,
@@ -100,8 +100,8 @@ namespace ElteLix.Library.ExtensionMethods
                 return ret;
             }
 
-            // Null means no such member, and the caller then keeps the placeholder text as
-            // written.
+            // Null means no such member or a null member value, and the caller then keeps the
+            // placeholder text as written.
             return null;
         }
 
