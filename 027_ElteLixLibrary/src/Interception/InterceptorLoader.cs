@@ -149,6 +149,10 @@ namespace ElteLix.Library.Interception
             {
                 Log.ReportWarning("[InterceptorLoader.GetInterceptors] Failed to scan the directory '{0}'. {1}", directory, ex.Message);
             }
+            catch (UnauthorizedAccessException ex)
+            {
+                Log.ReportWarning("[InterceptorLoader.GetInterceptors] Failed to scan the directory '{0}'. {1}", directory, ex.Message);
+            }
 
             return new FileSystemInfo[0];
         }
