@@ -228,7 +228,8 @@ namespace ElteLix.Library
             ValidateSource(sourceDirectory);
 
             DirectoryInfo dir = new DirectoryInfo(sourceDirectory);
-            return (FileAttributes.ReparsePoint == (dir.Attributes & FileAttributes.ReparsePoint));
+            return (FileAttributes.ReparsePoint == (dir.Attributes & FileAttributes.ReparsePoint))
+                && GetJunctionPointTarget(sourceDirectory) != null;
         }
 
         private static byte[] NormalizeTargetDirectory(string directory)
