@@ -541,7 +541,7 @@ namespace ElteLix.Library
 
                 // Check to see if we need to rename the log file now.
                 // Note that the file should never go over the limit.
-                if (maxFileSizeMB > 0 && filePos >= maxFileSizeMB * 1024 * 1024)
+                if (maxFileSizeMB > 0 && filePos >= maxFileSizeMB * 1024L * 1024L)
                 {
                     // Rename the file.
                     // Delete the old file first, if it exists.
