@@ -6,7 +6,7 @@ namespace ElteLix.Library.NTrace
     /// <summary>
     /// Values are one byte wide because the field overlays byte 4 of the header.
     /// </summary>
-    public enum EventClassType
+    public enum EventClassType : byte
     {
         Information        = 0x00,
         Start              = 0x01,
