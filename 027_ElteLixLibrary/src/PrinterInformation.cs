@@ -1189,14 +1189,14 @@ namespace ElteLix.Library
                else
                {
                   // If the printerSettings object has an associated printer name, get the SafeGlobalLockHandle for it. 
+                  IDisposable devModeOwner = null;
                   if (null != printerInformation.printerSettings && !String.IsNullOrEmpty(printerInformation.printerSettings.PrinterName))
                   {
-                     using (var devModeHandle = NativeMethods.PrinterSettingsToDevModePtr(printerInformation.printerSettings))
-                     {
-                        // The device-mode pointer is valid only while devModeHandle is alive, so
-                        // SetPrinter must run inside this using block.
-                        Misc.AccessSafeHandle(devModeHandle, (handle) => printerInformation.printerInfo2.pDevMode = handle);
-                     }
+                     var devModeHandle = NativeMethods.PrinterSettingsToDevModePtr(printerInformation.printerSettings);
+                     devModeOwner = devModeHandle;
+                     // The device-mode pointer is valid only while devModeHandle is alive, so
+                     // it is disposed only after SetPrinter has run.
+                     Misc.AccessSafeHandle(devModeHandle, (handle) => printerInformation.printerInfo2.pDevMode = handle);
                   }
                   try
                   {
@@ -1211,6 +1211,10 @@ namespace ElteLix.Library
                      // The pointer is cleared even when SetPrinter fails, so no freed address
                      // stays in the structure for a later Save.
                      printerInformation.printerInfo2.pDevMode = IntPtr.Zero;
+                     if (null != devModeOwner)
+                     {
+                        devModeOwner.Dispose();
+                     }
                   }
                }
             }
