@@ -28,7 +28,7 @@ namespace ElteLix.Library
         /// <summary>
         /// Default key size.
         /// </summary>
-        public const int DefaultKeySize = 1024;
+        public const int DefaultKeySize = 2048;
 
         /// <summary>
         /// Constructor that allocates a new crypto object.
@@ -77,6 +77,7 @@ namespace ElteLix.Library
         /// <param name="keySize">The key size.</param>
         public void CreateAndPersistKey(int keySize)
         {
+            Dispose();
             cryptoAlgorithm = new RSACryptoServiceProvider(keySize, cspParams);
         }
 
