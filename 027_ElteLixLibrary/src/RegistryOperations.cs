@@ -24,7 +24,9 @@ namespace ElteLix.Library
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Validated at code-level but not by analysis tool.")]
         public static void CreateRegistryKey(string keyName)
         {
-            Registry.LocalMachine.CreateSubKey(keyName);
+            using (Registry.LocalMachine.CreateSubKey(keyName))
+            {
+            }
         }
         
         /// <summary>
