@@ -274,18 +274,19 @@ namespace ElteLix.Library
         {
             if (whereTypeStringHashTable == null)
             {
-                whereTypeStringHashTable = new Hashtable(6);
-                whereTypeStringHashTable.Add(WhereType.Equal, "=");
-                whereTypeStringHashTable.Add(WhereType.GreaterThan, ">");
-                whereTypeStringHashTable.Add(WhereType.GreaterThanOrEqual, ">=");
-                whereTypeStringHashTable.Add(WhereType.LessThan, "<");
-                whereTypeStringHashTable.Add(WhereType.LessThanOrEqual, "<=");
-                whereTypeStringHashTable.Add(WhereType.NotEqual, "<>");
-                whereTypeStringHashTable.Add(WhereType.Like, "LIKE");
+                Hashtable table = new Hashtable(6);
+                table.Add(WhereType.Equal, "=");
+                table.Add(WhereType.GreaterThan, ">");
+                table.Add(WhereType.GreaterThanOrEqual, ">=");
+                table.Add(WhereType.LessThan, "<");
+                table.Add(WhereType.LessThanOrEqual, "<=");
+                table.Add(WhereType.NotEqual, "<>");
+                table.Add(WhereType.Like, "LIKE");
 
                 // Mappings for binary WhereType operators.
-                whereTypeStringHashTable.Add(WhereType.BitAnd, "&");
-                whereTypeStringHashTable.Add(WhereType.NotBitAnd, "&");
+                table.Add(WhereType.BitAnd, "&");
+                table.Add(WhereType.NotBitAnd, "&");
+                whereTypeStringHashTable = table;
             }
 
             return (string)whereTypeStringHashTable[whereType];
