@@ -162,7 +162,12 @@ namespace ElteLix.Library
             // this dialect uses TOP at all; the LIMIT form is appended at the end instead.
             builder.Append( vendorSqlHelper.MakeTopStatement(topCount) );
 
-            if (SelectColumns.Count == 0)
+            if (SelectColumns.Count == 0 && (options & Options.Count) != 0 && (options & Options.Distinct) == 0)
+            {
+                // A plain count with no columns chosen counts rows.
+                builder.Append("*");
+            }
+            else if (SelectColumns.Count == 0)
             {
                 // With no columns chosen, every base column is added to SelectColumns itself, so
                 // later builds keep selecting all columns until Reset or ResetSelect.
@@ -340,12 +345,14 @@ namespace ElteLix.Library
         public static string CompareJoinTypeToString( SelectCommand.CompareJoinTypes compareJoinType )
         {
             // The table is created lazily and without locking; in a race each thread builds an
-            // identical table.
+            // identical table, and it is published only once filled.
             if (compareJoinTypeStringHashTable == null)
             {
-                compareJoinTypeStringHashTable = new Hashtable( 2 );
-                compareJoinTypeStringHashTable.Add( CompareJoinTypes.And, " AND " );
-                compareJoinTypeStringHashTable.Add( CompareJoinTypes.Or, " OR " );
+                Hashtable table = new Hashtable( 2 );
+                table.Add( CompareJoinTypes.And, " AND " );
+                table.Add( CompareJoinTypes.Or, " OR " );
+                System.Threading.Thread.MemoryBarrier();
+                compareJoinTypeStringHashTable = table;
             }
             return (string) compareJoinTypeStringHashTable[compareJoinType];
         }
