@@ -18,6 +18,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The Web response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/", ResponseFormat = WebMessageFormat.Json)]
         [Description("List devices from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -33,6 +34,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/{identifier}", ResponseFormat = WebMessageFormat.Json)]
         [Description("Retrieve a device from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -51,6 +53,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The Web response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/?operation={operation}&identifiers={identifiers}", ResponseFormat = WebMessageFormat.Json)]
         [Description("List devices from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
