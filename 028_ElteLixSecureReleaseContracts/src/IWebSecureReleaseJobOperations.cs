@@ -19,6 +19,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/", ResponseFormat = WebMessageFormat.Json)]
         [Description("List jobs from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -34,6 +35,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/{identifier}", ResponseFormat = WebMessageFormat.Json)]
         [Description("Retrieve a job from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
