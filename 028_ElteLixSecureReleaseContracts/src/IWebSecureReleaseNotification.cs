@@ -22,6 +22,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebInvoke(UriTemplate = "/", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         [FaultContract(typeof(ProductVersionException))]
         [FaultContract(typeof(SecureReleaseException))]
@@ -36,6 +37,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/{eventId}", ResponseFormat = WebMessageFormat.Json)]
         [FaultContract(typeof(ProductVersionException))]
         [FaultContract(typeof(SecureReleaseException))]
@@ -53,6 +55,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/{eventId}?operation={operation}", ResponseFormat = WebMessageFormat.Json)]
         [FaultContract(typeof(ProductVersionException))]
         [FaultContract(typeof(SecureReleaseException))]
