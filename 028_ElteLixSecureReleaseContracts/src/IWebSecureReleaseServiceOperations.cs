@@ -19,6 +19,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/JobActivities", ResponseFormat = WebMessageFormat.Json)]
         [Description("List job activities from the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -34,6 +35,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/JobActivities", ResponseFormat = WebMessageFormat.Json)]
         [Description("Register job activity step in the Secure Release system.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -46,6 +48,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/Servers", ResponseFormat = WebMessageFormat.Json)]
         [Description("List servers.")]
         [FaultContract(typeof(ProductVersionException))]
@@ -58,6 +61,7 @@ namespace ElteLix.SecureRelease.Contracts
         /// <returns>
         /// The HTTP/JSON response.
         /// </returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/SecurePortPrinters", ResponseFormat = WebMessageFormat.Json)]
         [Description("List secure port printers.")]
         [FaultContract(typeof(ProductVersionException))]
