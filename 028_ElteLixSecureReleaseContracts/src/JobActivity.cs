@@ -86,7 +86,7 @@ namespace ElteLix.SecureRelease.Contracts
                 return false;
             }
 
-            return Name.Equals(other.Name) && Steps.Equals(other.Steps);
+            return Name.Equals(other.Name) && Steps.SequenceEqual(other.Steps);
         }
 
         /// <summary>
