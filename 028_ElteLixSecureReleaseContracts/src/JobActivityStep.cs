@@ -186,7 +186,7 @@ namespace ElteLix.SecureRelease.Contracts
 
             // Identity is the exact runtime type plus Name. State, timing and lifetime are
             // ignored, so steps can be found by name in lists.
-            return Name.Equals(other.Name);
+            return object.Equals(Name, other.Name);
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace ElteLix.SecureRelease.Contracts
         public override int GetHashCode()
         {
             // The hash uses Name only, which keeps it consistent with Equals.
-            return Name.GetHashCode();
+            return Name != null ? Name.GetHashCode() : 0;
         }
 
         /// <summary>
