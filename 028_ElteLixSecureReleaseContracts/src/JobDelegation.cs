@@ -123,7 +123,10 @@ namespace ElteLix.SecureRelease.Contracts
         /// </returns>
         public override int GetHashCode()
         {
-            return (this.Delegator != null ? this.Delegator.GetHashCode() : 0) ^ (this.Delegates != null ? this.Delegates.GetHashCode() : 0);
+            return (this.Delegator != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(this.Delegator) : 0)
+                   ^ (this.Delegates != null
+                          ? this.Delegates.Aggregate(17, (h, d) => unchecked((h * 31) + (d != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(d) : 0)))
+                          : 0);
         }
 
         /// <summary>
