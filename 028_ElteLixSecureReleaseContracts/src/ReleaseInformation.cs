@@ -82,9 +82,8 @@ namespace ElteLix.SecureRelease.Contracts
 		/// </returns>
 		public override string ToString()
 		{
-			// Requires NetworkEndpoint to be set; with a null endpoint this throws
-			// NullReferenceException.
-			return this.NetworkEndpoint.ToString();
+			// A null endpoint yields an empty string.
+			return (this.NetworkEndpoint != null ? this.NetworkEndpoint.ToString() : string.Empty);
 		}
 		#endregion
 
