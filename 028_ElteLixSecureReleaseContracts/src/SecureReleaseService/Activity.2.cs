@@ -71,8 +71,8 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService
                 return (Device.DeviceId == other.Device.DeviceId);
             }
 
-            // An activity without a device never equals any activity, itself included.
-            return false;
+            // An activity without a device equals only itself.
+            return ReferenceEquals(this, other);
         }
 
         public override int GetHashCode()
