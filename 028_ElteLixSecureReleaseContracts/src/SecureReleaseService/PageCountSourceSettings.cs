@@ -5,6 +5,8 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService
     using System.Linq;
     using System.Runtime.Serialization;
 
+    [Serializable]
+    [DataContract(Namespace = "http://schemas.evritro.com/SecureRelease/Contracts")]
     public class PageCountSourceDriverOverrides
     {
         public PageCountSourceDriverOverrides()
