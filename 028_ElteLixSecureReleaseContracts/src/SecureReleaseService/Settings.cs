@@ -14,8 +14,7 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService
     {
         /// <summary>
         /// Properties assigned only here, not in SetDefaultValuesForIntroducedProperties, get no
-        /// default from that method. This applies to UseWindowsPrintInfoOnPageCountFailure and
-        /// SnmpSettings.
+        /// default from that method. This applies to UseWindowsPrintInfoOnPageCountFailure.
         /// </summary>
         public Settings()
         {
@@ -169,6 +168,7 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService
             RawPrintClientSettings = new RawPrintClientSettings();
             PageCountSourceSettings = new PageCountSourceSettings();
             AllowUnknownDocumentType = false;
+            SnmpSettings = new SnmpSettings();
             IncludeJobIdInJobNameToPrinter = true;
         }
     }
