@@ -192,9 +192,9 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService.WorkstationJobSer
                 throw new ArgumentNullException("propertiesXml");
             }
 
-            // Clearing before parsing means malformed XML leaves the job with no properties, and a
-            // repeated Name makes Add throw with only the earlier elements loaded.
-            properties.Clear();
+            // Parsing into a separate dictionary means malformed XML or a repeated Name throws
+            // before the existing properties are touched.
+            var parsed = new Dictionary<string, JobProperty>();
 
             var root = XElement.Parse(propertiesXml);
 
@@ -210,7 +210,13 @@ namespace ElteLix.SecureRelease.Contracts.SecureReleaseService.WorkstationJobSer
                 // TypeCode, so "2" with Int32 becomes the int 2.
                 var propertyValue = Convert.ChangeType((string)element.Attribute("Value"), propertyType, CultureInfo.InvariantCulture);
 
-                properties.Add(propertyName, new JobProperty() { Name = propertyName, TypeCode = propertyType, Value = propertyValue });
+                parsed.Add(propertyName, new JobProperty() { Name = propertyName, TypeCode = propertyType, Value = propertyValue });
+            }
+
+            properties.Clear();
+            foreach (var pair in parsed)
+            {
+                properties.Add(pair.Key, pair.Value);
             }
         }
     }
