@@ -18,14 +18,27 @@ namespace ElteLix.SecurePullPrint.Core
         {
             using (var printServer = new PrintServer())
             {
-                var securePrinters = printServer.GetPrintQueues()
+                var allQueues = printServer.GetPrintQueues().ToArray();
+                var securePrinters = allQueues
                     .Where(x => x.QueuePort?.Name?.IndexOf("secureprint", StringComparison.OrdinalIgnoreCase) > 0 ||
-                                x.QueuePort?.Name == "SecureDeliveryPort");
+                                x.QueuePort?.Name == "SecureDeliveryPort")
+                    .ToArray();
 
-                // SingleOrDefault throws if more than one matching queue has the configured full
-                // name.
-                return securePrinters.Where(queue => queue.FullName == Service.Settings.SecurePrinterName).SingleOrDefault()
-                       ?? securePrinters.FirstOrDefault();
+                PrintQueue result = null;
+                try
+                {
+                    // SingleOrDefault throws if more than one matching queue has the configured full
+                    // name.
+                    result = securePrinters.Where(queue => queue.FullName == Service.Settings.SecurePrinterName).SingleOrDefault()
+                             ?? securePrinters.FirstOrDefault();
+                    return result;
+                }
+                finally
+                {
+                    foreach (var queue in allQueues)
+                        if (queue != result)
+                            queue.Dispose();
+                }
             }
         }
 
