@@ -232,7 +232,7 @@ namespace ElteLix.SecurePullPrint.Service
             // and falls back to the machine name.
             var allowFindOnline = string.IsNullOrEmpty(domain);
 
-            var userKey = UserFactory.UserFrom(user, domain ?? Environment.MachineName, allowFindOnline);
+            var userKey = UserFactory.UserFrom(user, string.IsNullOrEmpty(domain) ? Environment.MachineName : domain, allowFindOnline);
 
             try
             {
