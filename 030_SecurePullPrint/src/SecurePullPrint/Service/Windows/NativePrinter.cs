@@ -146,10 +146,14 @@ namespace SecurePullPrint.Service.Windows
 				portData.cbSize = (uint)size;
 				int dwNeeded, pdwStatus;
 
-				bool returnValue = NativeMethods.XcvData(safePrinterHandle, "AddPort", ref portData, size, null, 0, out pdwStatus, out dwNeeded);
+				bool returnValue = NativeMethods.XcvData(safePrinterHandle, "AddPort", ref portData, size, null, 0, out dwNeeded, out pdwStatus);
 				if (!returnValue)
 				{
 					throw new Exception(string.Format("Could not create Tcp port for {0} ) - {1}", dwNeeded, Marshal.GetLastWin32Error()));
+				}
+				if (pdwStatus != ERROR_SUCCESS)
+				{
+					throw new Win32Exception(pdwStatus);
 				}
 			}
 		}
@@ -354,7 +358,7 @@ namespace SecurePullPrint.Service.Windows
 		public static bool DeletePortMonitor(string portMonitorName)
 		{
 			return NativeMethods.DeleteMonitor(
-				null, null, "Secure Delivery Port");
+				null, null, portMonitorName);
 		}
 
 		private static SafePrinterHandle OpenPrinter(
