@@ -167,7 +167,7 @@ namespace SecurePullPrint.Service.Windows
         {
         }
 
-        public bool IsPrintingOverHttpDisabled( string userSid = "S-1-5-21-1000000001-1000000002-1000000003-1001")
+        public bool IsPrintingOverHttpDisabled( string userSid = null)
         {
             try
             {
