@@ -168,10 +168,18 @@ namespace SecurePullPrint.Service.Windows
                 // Process names are matched without case, but only the first match is compared by
                 // full path, so a configuration tool from another folder does not block the
                 // switch.
-                if (configOpen.Length >= 1)
+                try
                 {
-                    if (string.Compare(Path.GetFullPath(configOpen[0].MainModule.FileName).TrimEnd('\\'), Path.GetFullPath(configurationExe).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0)
-                        throw new ApplicationException("Configuration tool is currently open");
+                    if (configOpen.Length >= 1)
+                    {
+                        if (string.Compare(Path.GetFullPath(configOpen[0].MainModule.FileName).TrimEnd('\\'), Path.GetFullPath(configurationExe).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0)
+                            throw new ApplicationException("Configuration tool is currently open");
+                    }
+                }
+                finally
+                {
+                    foreach (Process p in configOpen)
+                        p.Dispose();
                 }
 
                 // Quotes are stripped so the region cannot close the quoted argument, and trailing
@@ -188,8 +196,11 @@ namespace SecurePullPrint.Service.Windows
 
                 // The flag is set only after the tool has started; an exception before this leaves
                 // switching allowed.
-                if (Process.Start(startInfo) == null)
-                    throw new ApplicationException("Configuration tool returned an error. Cannot switch at this time");
+                using (Process started = Process.Start(startInfo))
+                {
+                    if (started == null)
+                        throw new ApplicationException("Configuration tool returned an error. Cannot switch at this time");
+                }
 
                 SwitchingRegions = true;
             }
