@@ -94,7 +94,7 @@ namespace SecurePullPrint.Service.Windows
             if (string.IsNullOrEmpty(path)) { throw new ArgumentException("'path' cannot be empty."); }
             // The path must stay relative under GarnoDor. ".." and characters that are invalid
             // in paths are rejected before anything is combined.
-            if (path.Contains("..") || path.Contains("\n") || path.Any(c => _invalidPathChars.Contains(c)))
+            if (path.Contains("..") || path.Contains("\n") || path.Any(c => _invalidPathChars.Contains(c)) || Path.IsPathRooted(path))
             {
                 throw new ArgumentException("'path' contains invalid characters.");
             }
