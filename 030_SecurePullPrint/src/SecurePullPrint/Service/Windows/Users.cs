@@ -125,7 +125,7 @@ namespace SecurePullPrint.Service.Windows
                 using (var shell = secureprintKey.CreateSubKey("shell"))
                 using (var open = shell.CreateSubKey("open"))
                 using (var command = open.CreateSubKey("command"))
-                    command.SetValue("", $"\"{exePath}\" %1 --");
+                    command.SetValue("", $"\"{exePath}\" \"%1\" --");
             }
         }
 
