@@ -118,5 +118,24 @@ namespace JobProcessor.Tests
                 Assert.Equal(reference.ComputeHash(data), fips.ComputeHash(data));
             }
         }
+
+        [Fact]
+        public void FipsHmacTakesAKeyLongerThanItsBlockAndAKeySetLater()
+        {
+            var key = Encoding.UTF8.GetBytes(new string('k', 100));
+            var data = Encoding.UTF8.GetBytes("PUT\n/path\nDate");
+            using (var fips = new FipsHMACSHA256(key))
+            using (var reference = new HMACSHA256(key))
+            {
+                Assert.Equal(reference.ComputeHash(data), fips.ComputeHash(data));
+                Assert.Equal(reference.Key, fips.Key);
+            }
+            using (var fips = new FipsHMACSHA256(new byte[] { 1 }))
+            using (var reference = new HMACSHA256(Encoding.UTF8.GetBytes("consumer-secret")))
+            {
+                fips.Key = reference.Key;
+                Assert.Equal(reference.ComputeHash(data), fips.ComputeHash(data));
+            }
+        }
     }
 }
