@@ -86,6 +86,18 @@ namespace DirectoryServiceAssistant.Tests
         }
 
         [Fact]
+        public void SavedSettingsReloadWithTheAddedFieldsOnce()
+        {
+            string saved = file + ".twice.xml";
+            AdSettings.LoadSettingsFromFile(file).SaveSettingsToFile(saved);
+            AdSettings.LoadSettingsFromFile(saved).SaveSettingsToFile(saved);
+
+            AdSettings reloaded = AdSettings.LoadSettingsFromFile(saved);
+            Assert.Equal(new[] { "Email", "Department", "Username", "EmployeeId" }, reloaded.Settings.Fields.Select(f => f.Name));
+            Assert.Equal(new[] { "EmployeeId", "Email", "Department" }, reloaded.Settings.OutputFields);
+        }
+
+        [Fact]
         public void DroppedAttributeTagMapsTheFieldAndErrorsBlockTheSave()
         {
             AdSettings settings = AdSettings.LoadSettingsFromFile(file);
