@@ -25,5 +25,17 @@ namespace JobProcessor.Tests
             }
         }
 
+        [Fact]
+        public void AFixedStartTimeTaskIsRescheduledOnceItsPeriodHasPassedSinceTheStart()
+        {
+            // start equals end (midnight) and a period of a second that has passed many times today
+            var ran = new ManualResetEvent(false);   // left open: a run already started may still set it
+            using (var task = new ScheduledTask("TestFixedStartTask", _ => ran.Set(), TimeSpan.Zero, TimeSpan.Zero, TimeSpan.FromSeconds(1)))
+            {
+                task.Schedule();
+                Assert.True(task.Scheduled);
+                Assert.True(ran.WaitOne(5000));
+            }
+        }
     }
 }
