@@ -129,6 +129,28 @@ namespace JobProcessor.Tests
         }
 
         [Fact]
+        public void SessionTicketPipeStaysClosedAfterStopAndAnswersAgainAfterStart()
+        {
+            PolicyServiceHostFactory.InitializeInstance(null);
+            var channel = new NamedPipeChannel();
+            channel.Start();
+            channel.Stop();
+            try
+            {
+                Thread.Sleep(6000);   // longer than the listener's 5 s wait before it builds a new pipe
+                using (var client = new System.IO.Pipes.NamedPipeClientStream(".", NamedPipeChannel.PipeName, System.IO.Pipes.PipeDirection.InOut))
+                    Assert.Throws<TimeoutException>(() => client.Connect(1000));
+
+                channel.Start();
+                Assert.Equal(0, NamedPipeChannel.HandleHandleSessionTicketRequest(new[] { "/ticket", "t-43" }));
+            }
+            finally
+            {
+                channel.Stop();
+            }
+        }
+
+        [Fact]
         public void HrFilesDroppedForUploadAndAdSettingsReachTheServer()
         {
             string upload = Path.Combine(LocalConfig.Current.AutomaticHrFileUploadPath, "upload");
