@@ -81,6 +81,28 @@ namespace JobProcessor.Tests
         }
 
         [Fact]
+        public void ProfilerTracingKeyWithoutAFilterMaskIsGivenOne()
+        {
+            Assert.NotNull(AgentRegistration.GetDefaultAgentRegistration() ?? AgentRegistration.GetDefaultAgentRegistration());
+            const string parent = @"SOFTWARE\Microsoft\Tracing\SppService";
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(parent + @"\Profiler").Dispose();
+            try
+            {
+                ElteLix.PrintAgent.Logging.LoggingManager.Start();
+                TestAgent.PutSettings(s => s.RemoteDiagnosticsControl = new ElteLix.PrintAgent.Contracts.AgentSettings.RemoteDiagnosticsControl { ServiceLoggingLevel = ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Info });
+
+                using (var profiler = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(parent + @"\Profiler"))
+                {
+                    Assert.Equal(3, profiler.GetValue("FilterMask"));
+                }
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(parent, false);
+            }
+        }
+
+        [Fact]
         public void TwoLogRotationsWithinOneSecondKeepBothArchives()
         {
             using (var logger = new ElteLix.PrintAgent.Logging.FileLogger("Rotate", Path.Combine(TestAgent.DataPath, "rotation"), false, true, 1 << 20))
