@@ -159,5 +159,12 @@ namespace JobProcessor.Tests
                 Assert.Equal(reference.ComputeHash(data), fips.ComputeHash(data));
             }
         }
+
+        [Fact]
+        public void SitePasswordEncryptionKeepsNonAsciiCharacters()
+        {
+            var encrypted = SecurityUtil.EncryptWithPassword("Grüße-пароль", "{PDv1}site-password");
+            Assert.Equal("Grüße-пароль", SecurityUtil.DecryptWithPassword(encrypted, "{PDv1}site-password"));
+        }
     }
 }
