@@ -166,5 +166,11 @@ namespace JobProcessor.Tests
             var encrypted = SecurityUtil.EncryptWithPassword("Grüße-пароль", "{PDv1}site-password");
             Assert.Equal("Grüße-пароль", SecurityUtil.DecryptWithPassword(encrypted, "{PDv1}site-password"));
         }
+
+        [Fact]
+        public void DecryptReturnsAPlainTextValueAsItIs()
+        {
+            Assert.Equal("proxy-secret", SecurityUtil.Decrypt("proxy-secret", () => "pw"));
+        }
     }
 }
