@@ -57,6 +57,14 @@ namespace Evritro.Mps.JsonRpc.Tests
         }
 
         [Fact]
+        public void IPv6AddressesAreCheckedAgainstAnIPv4CidrWithoutThrowing()
+        {
+            Assert.True(Utilities.IsIpInSubnet(IPAddress.Parse("::ffff:192.168.1.77"), "192.168.1.0/24"));
+            Assert.False(Utilities.IsIpInSubnet(IPAddress.Parse("::ffff:192.168.2.77"), "192.168.1.0/24"));
+            Assert.False(Utilities.IsIpInSubnet(IPAddress.IPv6Loopback, "192.168.1.0/24"));
+        }
+
+        [Fact]
         public void LocalAddressAndSubnet()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
