@@ -41,5 +41,28 @@ namespace Evritro.Mps.JsonRpc.Tests
             Assert.IsType<InvalidOperationException>(e.InnerException);
             Assert.Equal("boom", e.InnerException.Message);
         }
+
+        public interface IOverloadedService
+        {
+            string Echo(string text);
+            int Sum(int a, int b);
+            int Sum(int a, int b, int c);
+        }
+
+        sealed class OverloadedService : IOverloadedService
+        {
+            public string Echo(string text) => text;
+            public int Sum(int a, int b) => a + b;
+            public int Sum(int a, int b, int c) => a + b + c;
+        }
+
+        [Fact]
+        public void ServiceHostServesAnInterfaceWithOverloadedMethods()
+        {
+            IJsonRequestHandler host = new JsonRpcServiceHost<IOverloadedService>(new OverloadedService());
+            var response = host.Process(new JsonRpcRequest { Method = "Echo", Params = new System.Collections.Generic.Dictionary<string, object> { { "text", "hi" } } });
+            Assert.Null(response.Error);
+            Assert.Equal("hi", response.Result);
+        }
     }
 }
