@@ -54,5 +54,19 @@ namespace ElteLix.Library.Tests
             Assert.Equal(1, current.Renewals);
             Assert.Equal(0, stale.Renewals);
         }
+
+        [Fact]
+        public void QueueDequeuesInTheOrderItemsWereEnqueued()
+        {
+            var queue = ObjectCacheManager.CreateQueueObjectCacheCollection<string>();
+            queue.Enqueue("first", new PerpetualLifetimeToken());
+            queue.Enqueue("second", new PerpetualLifetimeToken());
+            queue.Enqueue("third", new PerpetualLifetimeToken());
+
+            Assert.Equal("first", queue.Dequeue());
+            Assert.Equal("second", queue.Dequeue());
+            Assert.Equal("third", queue.Dequeue());
+            Assert.Null(queue.Dequeue());
+        }
     }
 }
