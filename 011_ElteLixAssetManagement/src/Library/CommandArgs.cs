@@ -73,6 +73,7 @@ namespace ElteLix.AssetManagement.Library
 		    }
 
 		    bool displayHelp = false;
+		    string missingParameter = null;
 
 		    foreach (PropertyInfo property in container.GetType().GetProperties())
 		    {
@@ -95,8 +96,8 @@ namespace ElteLix.AssetManagement.Library
 		                        throw new FormatException(string.Format(CultureInfo.InvariantCulture, "The switch property {0} must be of type System.Boolean but is of type {1}.", property.Name, property.PropertyType.ToString()));
 		                    }
 
-		                    // The help flag only affects compulsory checks on properties handled
-		                    // after this one, because properties are processed one at a time.
+		                    // The help flag lifts the compulsory checks, which run after all
+		                    // properties are processed.
 		                    if (string.Compare(Strings.CommandLineHelpSwitch, truth, true, CultureInfo.InvariantCulture) == 0)
 		                    {
 		                        displayHelp = true;
@@ -144,15 +145,20 @@ namespace ElteLix.AssetManagement.Library
 		                }
 		            }
 
-		            // A compulsory parameter that is missing is allowed once the help switch has
-		            // been seen.
-		            if (!displayHelp && valueAttribute.Compulsory && !valueAttained)
+		            // The first missing compulsory parameter is reported after the loop, unless
+		            // the help switch has been seen.
+		            if (valueAttribute.Compulsory && !valueAttained && missingParameter == null)
 		            {
-		                throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, Strings.ErrorCompulsoryParameterNotSupplied, valueAttribute.Name));
+		                missingParameter = valueAttribute.Name;
 		            }
 
 		            break;
 		        }
+		    }
+
+		    if (!displayHelp && missingParameter != null)
+		    {
+		        throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, Strings.ErrorCompulsoryParameterNotSupplied, missingParameter));
 		    }
 		}
 	}
