@@ -43,6 +43,16 @@ namespace ElteLix.Library.Tests
         }
 
         [Fact]
+        public void LargeMaxSizeDoesNotRollOverEveryLine()
+        {
+            Log.MaxFileSizeMB = 4096;
+            Log.ReportInfo("first");
+            Log.ReportInfo("second");
+            Assert.False(File.Exists(logFile + ".bak"));
+            Assert.Contains("first", File.ReadAllText(logFile));
+        }
+
+        [Fact]
         public void DebugLevelAndOnlyErrorsDecideWhatReachesTheFile()
         {
             Log.DebugLevel = 5;
