@@ -57,5 +57,13 @@ namespace ElteLix.Library.Tests
             command.Top(1);
             Assert.Throws<InvalidOperationException>(() => command.Build());
         }
+
+        [Fact]
+        public void CountWithNoSelectedColumnsCountsRows()
+        {
+            var command = CreateCommand(SqlSyntaxOptions.None);
+            command.Build(SelectCommand.Options.Count);
+            Assert.Equal("SELECT COUNT(*) FROM Jobs", command.Command.CommandText);
+        }
     }
 }
