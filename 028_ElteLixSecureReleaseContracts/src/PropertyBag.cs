@@ -242,9 +242,9 @@ namespace ElteLix.SecureRelease.Contracts
         {
             ArgumentValidator.ValidateArgumentNotNull("propertiesXml", propertiesXml);
 
-            // The bag is cleared before parsing. If the XML is malformed or an entry fails, the
-            // bag is left empty or partly filled rather than unchanged.
-            properties.Clear();
+            // Parsing fills a separate dictionary, so malformed XML or a failing entry leaves the
+            // bag unchanged.
+            var parsed = new Dictionary<string, Property>();
             // Every child element is read whatever its name. The Version attribute is not checked.
             foreach (var propertyXml in XElement.Parse(propertiesXml).Elements())
             {
@@ -256,7 +256,13 @@ namespace ElteLix.SecureRelease.Contracts
                 // value on every machine, for example "2" with Int32 gives 2.
                 var value = Convert.ChangeType((string)propertyXml.Attribute("Value"), typeCode, CultureInfo.InvariantCulture);
                 // A name that appears twice makes Add throw ArgumentException.
-                properties.Add(name, new Property(typeCode, name, value));
+                parsed.Add(name, new Property(typeCode, name, value));
+            }
+
+            properties.Clear();
+            foreach (var pair in parsed)
+            {
+                properties.Add(pair.Key, pair.Value);
             }
         }
     }
