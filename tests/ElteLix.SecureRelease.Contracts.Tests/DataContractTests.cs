@@ -62,6 +62,17 @@ namespace ElteLix.SecureRelease.Contracts.Tests
         }
 
         [Fact]
+        public void OlderSettings_GetSnmpSettings()
+        {
+            var xml = XDocument.Parse(new Settings().ToXml());
+            xml.Descendants().Where(e => e.Name.LocalName == "SnmpSettings").Remove();
+
+            var read = BaseContract.FromXml<Settings>(xml.ToString());
+
+            Assert.NotNull(read.SnmpSettings);
+        }
+
+        [Fact]
         public void OldDeviceInformation_MovesPrintGroupsOutOfPropertyBag()
         {
             var device = new DeviceInformation(4);
