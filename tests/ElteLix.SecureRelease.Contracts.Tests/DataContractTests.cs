@@ -87,6 +87,18 @@ namespace ElteLix.SecureRelease.Contracts.Tests
         }
 
         [Fact]
+        public void WorkstationJob_KeepsPropertiesWhenPropertiesXmlIsRefused()
+        {
+            var job = new SecureReleaseService.WorkstationJobServiceCompatibility.JobInformation();
+            job.PropertiesXml = "<Properties Version=\"1.0\"><Property Name=\"Copies\" Value=\"2\" TypeCode=\"Int32\" /></Properties>";
+
+            Assert.Throws<ArgumentException>(() => job.PropertiesXml = "<Properties Version=\"1.0\"><Property Name=\"Tray\" Value=\"1\" TypeCode=\"Int32\" /><Property Name=\"Tray\" Value=\"2\" TypeCode=\"Int32\" /></Properties>");
+
+            Assert.Equal(new[] { "Copies" }, job.Properties.Keys);
+            Assert.Equal(2, job.Properties["Copies"].Value);
+        }
+
+        [Fact]
         public void ListJobsRequestClone_IsASeparateCopy()
         {
             var request = new ListJobsRequest(new List<string> { "alice" });
