@@ -146,6 +146,13 @@ namespace WinSpoolerService.Tests
         }
 
         [Fact]
+        public void UserScopeStorage_RefusesAFullPath()
+        {
+            var files = (IUserScopeStorage)Activator.CreateInstance(typeof(Program).Assembly.GetType("SecurePullPrint.Service.Windows.UserScopeStorage"), true);
+            Assert.Throws<ArgumentException>(() => files.Read("alice", "CORP", Path.Combine(Path.GetTempPath(), "a.dat")));
+        }
+
+        [Fact]
         public void ServiceWithTheWindowsClasses_AnswersThePrintAgent_AndTakesJobsOnItsIppQueue()
         {
             var folder = Path.Combine(Path.GetTempPath(), "spp-win-" + Guid.NewGuid().ToString("N"));
