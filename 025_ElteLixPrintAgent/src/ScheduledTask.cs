@@ -69,14 +69,7 @@ namespace ElteLix.PrintAgent
 
         protected virtual void Dispose(bool disposing)
         {
-            lock (syncRoot)
-            {
-                if (timer != null)
-                {
-                    timer.Dispose();
-                    timer = null;
-                }
-            }
+            Unschedule();
         }
 
         public void Dispose()
