@@ -326,38 +326,35 @@ namespace SecurePullPrint.Service.Mac
 			{
 				return false;
 			}
-			bool? flag = securePrintService.SettingsManager?.Settings?.SecureReleaseSettings.CloudIppQueueCreationEnabled;
-			bool flag2 = true;
+			bool? cloudIppQueueCreationEnabled = securePrintService.SettingsManager?.Settings?.SecureReleaseSettings.CloudIppQueueCreationEnabled;
 			// Only an explicit true counts; null settings or a missing service give false.
-			return flag.GetValueOrDefault() == flag2 && flag.HasValue;
+			return cloudIppQueueCreationEnabled.GetValueOrDefault() == true && cloudIppQueueCreationEnabled.HasValue;
 		}
 
 		private bool IsAdAuthEnabled()
 		{
 			ISecurePrintService securePrintService = ServiceLocator.SecurePrintService;
-			bool flag;
+			bool isDeviceProvider;
 			if (securePrintService == null)
 			{
-				flag = false;
+				isDeviceProvider = false;
 			}
 			else
 			{
 				AuthenticationProvider? authProvider = securePrintService.SettingsManager?.Settings?.SecureReleaseSettings.AuthenticationProvider;
-				AuthenticationProvider authenticationProvider = AuthenticationProvider.Device;
 				// True only when the provider is Device and email authentication is explicitly
 				// false. A null setting at any level gives false.
-				flag = authProvider.GetValueOrDefault() == authenticationProvider && authProvider.HasValue;
+				isDeviceProvider = authProvider.GetValueOrDefault() == AuthenticationProvider.Device && authProvider.HasValue;
 			}
-			if (flag)
+			if (isDeviceProvider)
 			{
 				ISecurePrintService securePrintService2 = ServiceLocator.SecurePrintService;
 				if (securePrintService2 == null)
 				{
 					return false;
 				}
-				bool? devProvider = securePrintService2.SettingsManager?.Settings?.SecureReleaseSettings.EmailAuthenticationEnabled;
-				bool flag2 = false;
-				return devProvider.GetValueOrDefault() == flag2 && devProvider.HasValue;
+				bool? emailAuthenticationEnabled = securePrintService2.SettingsManager?.Settings?.SecureReleaseSettings.EmailAuthenticationEnabled;
+				return emailAuthenticationEnabled.GetValueOrDefault() == false && emailAuthenticationEnabled.HasValue;
 			}
 			return false;
 		}
