@@ -67,8 +67,8 @@ namespace SecurePullPrint.Service.Mac
 				}
 				try
 				{
-					byte[] base64EncodedTag = Convert.FromBase64String(tag.Last());
-					return JsonConvert.DeserializeObject<DirectPrinter>(Encoding.UTF8.GetString(base64EncodedTag));
+					byte[] decodedTag = Convert.FromBase64String(tag.Last());
+					return JsonConvert.DeserializeObject<DirectPrinter>(Encoding.UTF8.GetString(decodedTag));
 				}
 				catch (Exception ex)
 				{

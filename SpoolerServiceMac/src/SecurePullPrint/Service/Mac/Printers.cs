@@ -300,7 +300,7 @@ namespace SecurePullPrint.Service.Mac
 			{
 				// SDP queues that carry a direct-print tag belong to single devices, so they are
 				// skipped. Only an untagged SDP queue counts as the secure queue.
-				pi = GetSdpSecurePrinters().FirstOrDefault((PrinterInfo pi2) => DetectDirectPrint(pi2.Name) == null);
+				pi = GetSdpSecurePrinters().FirstOrDefault((PrinterInfo sdpPrinter) => DetectDirectPrint(sdpPrinter.Name) == null);
 				Logger.Log("[Printers.GetInstalledSecurePrintQueueInfo] Detecting SdpSecurePrinters");
 			}
 			else if (PrinterPortType == PrinterPortType.Ipp)
@@ -394,14 +394,14 @@ namespace SecurePullPrint.Service.Mac
 		{
 			try
 			{
-				string trimmed = MacHelper.ExecuteCmd("/usr/bin/lpstat", "-l -p " + QuoteArgument(printerName)).StdOut.Split('\n').FirstOrDefault((string line) => line.Contains("Description:"));
-				if (trimmed == null)
+				string descriptionLine = MacHelper.ExecuteCmd("/usr/bin/lpstat", "-l -p " + QuoteArgument(printerName)).StdOut.Split('\n').FirstOrDefault((string line) => line.Contains("Description:"));
+				if (descriptionLine == null)
 				{
 					return null;
 				}
 				// Keeps the text after the first colon, so "Description: Secure Printer" gives
 				// "Secure Printer".
-				return trimmed.Remove(0, trimmed.IndexOf(":", StringComparison.Ordinal) + 1).Trim();
+				return descriptionLine.Remove(0, descriptionLine.IndexOf(":", StringComparison.Ordinal) + 1).Trim();
 			}
 			catch (Exception ex)
 			{
