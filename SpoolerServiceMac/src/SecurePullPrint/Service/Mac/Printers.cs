@@ -417,8 +417,7 @@ namespace SecurePullPrint.Service.Mac
 		private static IEnumerable<PrinterInfo> GetPrinters(Predicate<PrinterInfo> predicate, string printerTypeForLogging = null)
 		{
 			MacHelper.ExecuteCmdResult execResult = MacHelper.ExecuteCmd("/usr/bin/lpstat", "-v", -1, true, true);
-			string[] array = (execResult.StdOut ?? "").Split('\n');
-			foreach (string line in array)
+			foreach (string line in (execResult.StdOut ?? "").Split('\n'))
 			{
 				Match m = PrinterNameAndDeviceUriPattern.Match(line);
 				if (m.Success)
