@@ -132,10 +132,10 @@ namespace SecurePullPrint.Service.Mac
                     throw new Exception("getpeereid failed.");
 
                 var caller = Mono.Unix.Native.Syscall.getpwuid((uint)uid);
-                var users = Mono.Unix.Native.Syscall.getgrgid(caller.pw_gid)?.gr_name?.Split('\\');
+                var groupNameParts = Mono.Unix.Native.Syscall.getgrgid(caller.pw_gid)?.gr_name?.Split('\\');
 
                 var userName = caller.pw_name;
-                var userDomain = users != null && users.Length > 1 ? users[0] : Environment.MachineName.Split('.')[0];
+                var userDomain = groupNameParts != null && groupNameParts.Length > 1 ? groupNameParts[0] : Environment.MachineName.Split('.')[0];
 
                 string response = null;
 
