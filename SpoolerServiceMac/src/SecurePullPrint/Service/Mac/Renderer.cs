@@ -133,11 +133,11 @@ namespace SecurePullPrint.Service.Mac
                     byte[] byteTemplate = this.templateManager.Value.TryGetTemplateData(this.Branding + "-" + CardRegistrationTemplate + ".pcl");
                     // Throws KeyNotFoundException when Texts lacks RegistrationCode. That is also
                     // caught and becomes null.
-                    string RegistrationCode = data.Texts["RegistrationCode"];
+                    string registrationCode = data.Texts["RegistrationCode"];
                     var code = Encoding.UTF8.GetBytes("REGO-CODE");
                     // The template must contain the placeholder exactly once, or rendering fails
                     // and returns null.
-                    return ReplaceExactOnce(byteTemplate, code, Encoding.UTF8.GetBytes(RegistrationCode));
+                    return ReplaceExactOnce(byteTemplate, code, Encoding.UTF8.GetBytes(registrationCode));
                 }
                 else if (templateName?.IndexOf(CardRegistrationDisabled, StringComparison.OrdinalIgnoreCase) != -1)
                 {
