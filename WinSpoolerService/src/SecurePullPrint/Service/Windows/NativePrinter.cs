@@ -250,7 +250,7 @@ namespace SecurePullPrint.Service.Windows
 
 		public static IList<NativeMethods.PRINTER_INFO_2> GetLocalPrinters()
 		{
-			uint bytesNotNeeded;
+			uint probePrintersReturned;
 			const uint level2 = 2;
 			NativeMethods.PrinterEnumFlags flags = NativeMethods.PrinterEnumFlags.PRINTER_ENUM_LOCAL;
 			uint bytesNeeded;
@@ -258,7 +258,7 @@ namespace SecurePullPrint.Service.Windows
 			using (SafeLocalAllocHandle printerEnumBufferHandle = new SafeLocalAllocHandle())
 			{
 				// This is the same sizing probe. A zero size means there are no local printers.
-				NativeMethods.EnumPrinters(flags, null, level2, printerEnumBufferHandle, 0, out bytesNeeded, out bytesNotNeeded);
+				NativeMethods.EnumPrinters(flags, null, level2, printerEnumBufferHandle, 0, out bytesNeeded, out probePrintersReturned);
 			}
 
 			if (bytesNeeded == 0)
@@ -300,22 +300,22 @@ namespace SecurePullPrint.Service.Windows
 		public static IList<string> GetLocalPrinterDriverNames()
 		{
 			// Start at 2048 bytes and grow to the size the API reports.
-			uint bytesNeeded = 2048;
-			uint bytesNotNeeded;
+			uint bufferSize = 2048;
+			uint bytesNeeded;
 			int cbStruct = Marshal.SizeOf(typeof(NativeMethods.DRIVER_INFO_1));
 
 			while (true)
 			{
-				using (SafeLocalAllocHandle printerEnumBufferHandle = SafeLocalAllocHandle.Allocate((int)bytesNeeded))
+				using (SafeLocalAllocHandle printerEnumBufferHandle = SafeLocalAllocHandle.Allocate((int)bufferSize))
 				{
-					uint printersReturned;
+					uint driversReturned;
 
 					// The "Windows 4.0" that is commonly used in examples is not correct.
-					if (NativeMethods.EnumPrinterDrivers(null, "Windows x64", 1, printerEnumBufferHandle, bytesNeeded, out bytesNotNeeded, out printersReturned))
+					if (NativeMethods.EnumPrinterDrivers(null, "Windows x64", 1, printerEnumBufferHandle, bufferSize, out bytesNeeded, out driversReturned))
 					{
 						List<string> printerDrivers = new List<string>();
 						IntPtr p = printerEnumBufferHandle.DangerousGetHandle();
-						for (int i = 0; i < printersReturned; i++)
+						for (int i = 0; i < driversReturned; i++)
 						{
 							NativeMethods.DRIVER_INFO_1 driverInfo = Marshal.PtrToStructure<NativeMethods.DRIVER_INFO_1>((IntPtr)p + cbStruct * i);
 							printerDrivers.Add(driverInfo.pName);
@@ -332,13 +332,13 @@ namespace SecurePullPrint.Service.Windows
 						}
 						// Throwing when the reported size is no larger than the one tried keeps
 						// the loop from retrying with the same size forever.
-						if (bytesNotNeeded <= bytesNeeded)
+						if (bytesNeeded <= bufferSize)
 						{
 							throw new Win32Exception(lastError);
 						}
 					}
 				}
-				bytesNeeded = bytesNotNeeded;
+				bufferSize = bytesNeeded;
 			}
 		}
 
