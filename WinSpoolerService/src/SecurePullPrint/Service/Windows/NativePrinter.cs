@@ -317,7 +317,7 @@ namespace SecurePullPrint.Service.Windows
 						IntPtr p = printerEnumBufferHandle.DangerousGetHandle();
 						for (int i = 0; i < driversReturned; i++)
 						{
-							NativeMethods.DRIVER_INFO_1 driverInfo = Marshal.PtrToStructure<NativeMethods.DRIVER_INFO_1>((IntPtr)p + cbStruct * i);
+							NativeMethods.DRIVER_INFO_1 driverInfo = Marshal.PtrToStructure<NativeMethods.DRIVER_INFO_1>(p + cbStruct * i);
 							printerDrivers.Add(driverInfo.pName);
 						}
 						return printerDrivers;
