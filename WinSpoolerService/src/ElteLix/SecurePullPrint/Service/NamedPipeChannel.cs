@@ -47,9 +47,9 @@ namespace ElteLix.SecurePullPrint.Service
             pipeSecurity = new PipeSecurity();
 
             // Allow the Everyone principal to read from and write to the pipe.
-            var systemSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-            pipeSecurity.AddAccessRule(new PipeAccessRule(systemSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(everyoneSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
             // Allow the current owner full control over the pipe. In the event the code
             // is running under localsystem this adds localsystem permission so it can still connect
