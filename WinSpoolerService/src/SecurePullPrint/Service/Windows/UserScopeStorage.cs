@@ -49,9 +49,7 @@ namespace SecurePullPrint.Service.Windows
                 {
                     if (File.Exists(targetFile))
                     {
-                        var content = File.ReadAllBytes(targetFile);
-
-                        return content;
+                        return File.ReadAllBytes(targetFile);
                     }
 
                     // A missing file yields null rather than an empty array, so callers can tell
