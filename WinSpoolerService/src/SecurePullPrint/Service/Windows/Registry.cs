@@ -197,8 +197,7 @@ namespace SecurePullPrint.Service.Windows
 
                         // If the key exists but the value is missing, this unboxing throws. The
                         // catch block then reports the feature as not disabled.
-                        var val = (int)key.GetValue("DisableHTTPPrinting");
-                        return val == 1;
+                        return (int)key.GetValue("DisableHTTPPrinting") == 1;
                     }
                 }
             }
