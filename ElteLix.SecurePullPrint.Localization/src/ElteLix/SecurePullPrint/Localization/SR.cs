@@ -121,12 +121,12 @@ namespace ElteLix.SecurePullPrint.Localization
 				if (!string.IsNullOrWhiteSpace(line) && !line.StartsWith("#"))
 				{
 					// Key = Value
-					var j = line.IndexOf('=');
+					var separatorIndex = line.IndexOf('=');
 					// A line needs a key before '='; "=x" or a line with no '=' is skipped.
-					if (j >= 1)
+					if (separatorIndex >= 1)
 					{
-						var id = line.Substring(0, j).Trim();
-						var value = line.Substring(j + 1);
+						var id = line.Substring(0, separatorIndex).Trim();
+						var value = line.Substring(separatorIndex + 1);
 						// Only one pair of outer quotes is removed; the value isn't trimmed, so
 						// spaces after '=' stay.
 						if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
