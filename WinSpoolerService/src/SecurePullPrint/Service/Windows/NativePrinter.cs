@@ -287,8 +287,8 @@ namespace SecurePullPrint.Service.Windows
 						// Level-2 records are packed one after another, and their strings live
 						// later in the same buffer. The buffer must stay alive until every record
 						// is copied.
-						IntPtr printerIndex = handle + (int)i * Marshal.SizeOf(typeof(NativeMethods.PRINTER_INFO_2));
-						info = (NativeMethods.PRINTER_INFO_2)Marshal.PtrToStructure(printerIndex, typeof(NativeMethods.PRINTER_INFO_2));
+						IntPtr printerInfoPtr = handle + (int)i * Marshal.SizeOf(typeof(NativeMethods.PRINTER_INFO_2));
+						info = (NativeMethods.PRINTER_INFO_2)Marshal.PtrToStructure(printerInfoPtr, typeof(NativeMethods.PRINTER_INFO_2));
 						printerInfoList.Add(info);
 					}
 				});
