@@ -1,61 +1,26 @@
-using System;
-using System.Collections.Generic;
-using System.Xml.Linq;
-
-using ElteLix.AssetManagement;
-using ElteLix.AssetManagement.AssetDataCollectorProfile;
-using ElteLix.AssetManagement.Library.Logging;
-using ElteLix.AssetManagement.Library.Snmp;
+using System.Linq;
+using ElteLix.AssetManagement.Asset;
 
 namespace ElteLix.AssetManagement.Snmp
 {
-    /// <summary>
-    /// Event data for profile debugging. UID carries the collector instance's hash code as a
-    /// string, as HostnameLookup passes it.
-    /// </summary>
-    public class AssetCollectDebugEventArgs : EventArgs
+    public static class SnmpAssetDataCollectorSettings
     {
-        public AssetCollectDebugEventArgs(string name, string UID)
-        {
-            Name = name;
-            this.UID = UID;
-        }
-        
-        public string UID { get; private set; }
-        public string Name { get; private set; }
-    }
-    
-    public class SnmpEventArgs : AssetCollectDebugEventArgs
-    {
-        public SnmpEventArgs(string name, Lextm.SharpSnmpLib.ObjectIdentifier objectidentifier, XElement documentation,string UID)
-            : base(name, UID)
-        {
-            this.objectidentifier = objectidentifier;
-            this.Documentation = documentation;
-        }
-        public Lextm.SharpSnmpLib.ObjectIdentifier objectidentifier { get; private set; }
-        public XElement Documentation { get; private set; }
-    }
+        /// <summary>
+        /// When set, the factory hands out collectors that publish request and response events.
+        /// </summary>
+        public static bool IsProfileDebugging = false;
 
-    public class AssetSnmpGetEventArgs : SnmpEventArgs
-    {
-        public AssetSnmpGetEventArgs(string name, Lextm.SharpSnmpLib.ObjectIdentifier objectidentifier, SnmpValuesMode dataType, XElement documentation, string UID)
-            : base(name, objectidentifier, documentation,UID)
-        {
-            this.DataType = dataType;
-        }
-        public SnmpValuesMode DataType { get; private set; }
-    }
+        /// <summary>
+        /// A non-empty value here makes the debugging collectors skip the device query.
+        /// </summary>
+        public static IAssetData PreConfiguredAssetData = AssetData.Empty;
 
-    public class AssetSnmpTableEventArgs : SnmpEventArgs
-    {
-        public AssetSnmpTableEventArgs(string name, Lextm.SharpSnmpLib.ObjectIdentifier objectidentifier, IList<SnmpEventArgs> snmpColumns, XElement documentation, string UID)
-            : base(name, objectidentifier, documentation, UID)
+        /// <summary>
+        /// Null counts as empty.
+        /// </summary>
+        public static bool IsNullOrEmpty(this IAssetData assetData)
         {
-            // ReadOnlyCollection wraps the given list without copying it, so later changes to
-            // snmpColumns show through. A null list throws.
-            this.SnmpColumns = new System.Collections.ObjectModel.ReadOnlyCollection<SnmpEventArgs>(snmpColumns);
+            return assetData == null || assetData.Count() == 0;
         }
-        public System.Collections.ObjectModel.ReadOnlyCollection<SnmpEventArgs> SnmpColumns { get; private set; }
     }
 }
