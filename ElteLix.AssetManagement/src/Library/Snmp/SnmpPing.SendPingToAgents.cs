@@ -134,7 +134,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
                     var request = CreateSnmpPingMessage(asset, null);
 
-                    // check for duplicate address with concurrent dictionary is required - bug id #7907
+                    // TryAdd on the concurrent dictionary skips a second asset with the same (normalized) address
                     if (request == null)
                     {
                         OnSinglePingCompleted(asset);
