@@ -78,7 +78,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
             while (position + 2 < maintenanceInfoBytes.Length)
             {
                 // get the next record
-                var recordID = (byte)maintenanceInfoBytes[position];
+                var recordID = maintenanceInfoBytes[position];
                 // The length sits in the third byte and the second byte is never read, so each
                 // record is laid out as id, one skipped byte, length, then the value.
                 var valueLength = (int)maintenanceInfoBytes[position + 2];
