@@ -218,7 +218,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
                 bool completed = false;
 
-                bool malformed = ((object)e.Response is MalformedMessage);
+                bool malformed = (e.Response is MalformedMessage);
 
                 if ((!malformed) && (e.Response.Pdu().ErrorStatus.ToErrorCode() == ErrorCode.NoError))
                 {
