@@ -171,7 +171,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
 
 			// Favor unsecure connections.
 			for (int i = 0; i < arrayOfSecuritySupport.Length; i++)
-				if ((int) arrayOfSecuritySupport[i] == (int) IppCore.UriSecuritySupportedKeyword.None)
+				if (arrayOfSecuritySupport[i] == IppCore.UriSecuritySupportedKeyword.None)
 					return arrayOfUrlSupport[i];
 
 			// Grab anything.
