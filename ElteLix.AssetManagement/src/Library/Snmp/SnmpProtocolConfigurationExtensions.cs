@@ -18,8 +18,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
         public static string ToString(this IList<ISnmpProtocolConfiguration> configurations)
         {
-            string output = string.Join(Environment.NewLine, configurations.Select(c => c.ToString()));
-            return output;
+            return string.Join(Environment.NewLine, configurations.Select(c => c.ToString()));
         }
 
         #endregion Public Methods
