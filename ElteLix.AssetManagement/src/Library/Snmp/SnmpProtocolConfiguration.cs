@@ -585,7 +585,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 
 			// No pooled socket for this target, so a new one is created for the target's address
 			// family.
-			return new System.Net.Sockets.Socket(target.AddressFamily, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp) { Ttl = (short)255 };
+			return new System.Net.Sockets.Socket(target.AddressFamily, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp) { Ttl = 255 };
 		}
 
 		public void PoolSocket(System.Net.Sockets.Socket udpSocket, System.Net.IPEndPoint target)
