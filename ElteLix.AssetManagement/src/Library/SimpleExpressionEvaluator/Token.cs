@@ -124,10 +124,10 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
         {
             get
             {
-                string nullStr = "";
+                string result = "";
                 if (IsQualified)
-                    nullStr = qualifier;
-                return nullStr;
+                    result = qualifier;
+                return result;
             }
             set
             {
