@@ -126,13 +126,13 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
             // a gap, so the merged != null check tells these two cases apart.
             foreach (var range in ranges.OrderBy(r => r))
             {
-                var tmp = Merge(merged, range);
+                var mergedWithRange = Merge(merged, range);
 
-                if (tmp == null && merged != null)
+                if (mergedWithRange == null && merged != null)
                     result.Add(merged);
 
                 // On a gap, or on the first item, a new run starts with the current range.
-                merged = tmp ?? range;
+                merged = mergedWithRange ?? range;
             }
 
             if (merged != null)
@@ -145,20 +145,20 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
         {
             // Both inputs are consolidated first, so each list is sorted and its items are
             // disjoint, which lets the sweep below advance i and j with a single pass.
-            var tranges = Consolidate(ranges);
-            var texclus = Consolidate(exclusions);
+            var consolidatedRanges = Consolidate(ranges);
+            var consolidatedExclusions = Consolidate(exclusions);
             var merged = new List<IPv4AddressRange>();
 
             int i = 0, j = 0;
-            while (i < tranges.Count)
+            while (i < consolidatedRanges.Count)
             {
                 // Once the exclusions are used up, or the next exclusion starts after this range
                 // ends, the range survives whole.
-                if (j == texclus.Count || tranges[i]._endHostAddress < texclus[j]._startHostAddress)
+                if (j == consolidatedExclusions.Count || consolidatedRanges[i]._endHostAddress < consolidatedExclusions[j]._startHostAddress)
                 {
-                    merged.Add(tranges[i++]);
+                    merged.Add(consolidatedRanges[i++]);
                 }
-                else if (tranges[i]._startHostAddress > texclus[j]._endHostAddress)
+                else if (consolidatedRanges[i]._startHostAddress > consolidatedExclusions[j]._endHostAddress)
                 {
                     // This exclusion lies wholly below the range and cannot affect any later range
                     // either.
@@ -168,14 +168,14 @@ namespace ElteLix.AssetManagement.Library.IPAddressEnumeration
                 {
                     // The part of the range before the exclusion is kept, for example 1-10 minus
                     // 4-6 gives 1-3.
-                    if (tranges[i]._startHostAddress < texclus[j]._startHostAddress)
-                        merged.Add(new IPv4AddressRange(tranges[i]._startHostAddress, texclus[j]._startHostAddress - 1));
-                    if (tranges[i]._endHostAddress > texclus[j]._endHostAddress)
+                    if (consolidatedRanges[i]._startHostAddress < consolidatedExclusions[j]._startHostAddress)
+                        merged.Add(new IPv4AddressRange(consolidatedRanges[i]._startHostAddress, consolidatedExclusions[j]._startHostAddress - 1));
+                    if (consolidatedRanges[i]._endHostAddress > consolidatedExclusions[j]._endHostAddress)
                     {
                         // The remainder after the exclusion replaces the current range so that
                         // later exclusions are checked against it; 1-10 minus 4-6 continues as
                         // 7-10.
-                        tranges[i] = new IPv4AddressRange(texclus[j]._endHostAddress + 1, tranges[i]._endHostAddress);
+                        consolidatedRanges[i] = new IPv4AddressRange(consolidatedExclusions[j]._endHostAddress + 1, consolidatedRanges[i]._endHostAddress);
                         j++;
                     }
                     else
