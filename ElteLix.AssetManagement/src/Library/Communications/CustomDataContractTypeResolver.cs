@@ -184,12 +184,12 @@ namespace ElteLix.AssetManagement.Library.Communications
                         // on the root element.
                         if (xmlReader.MoveToContent() == XmlNodeType.Element)
                         {
-                            Type query = DataContractResolver(xmlReader.Name, xmlReader.NamespaceURI);
+                            Type type = DataContractResolver(xmlReader.Name, xmlReader.NamespaceURI);
 
-                            if (query != null)
+                            if (type != null)
                             {
-                            var cls = new System.Runtime.Serialization.DataContractSerializer(query, _knownTypes.Union(_attributeBasedKnownTypes).ToArray());
-                                return cls.ReadObject(xmlReader);
+                            var dataContractSerializer = new System.Runtime.Serialization.DataContractSerializer(type, _knownTypes.Union(_attributeBasedKnownTypes).ToArray());
+                                return dataContractSerializer.ReadObject(xmlReader);
                             }
                         }
                     }
