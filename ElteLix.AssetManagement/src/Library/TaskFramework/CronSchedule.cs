@@ -274,19 +274,19 @@ namespace ElteLix.AssetManagement.Library.TaskFramework
         private void Parse(String expression)
         {
             // Fields past the fifth are ignored, and fewer than five fields throw.
-            String[] strArrays = expression.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (strArrays.Length < 5)
+            String[] fields = expression.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (fields.Length < 5)
             {
                 throw new ArgumentException(String.Format("Cron schedule '{0}' is not valid.", expression));
             }
 
             // An empty list means the field is unrestricted; the matching checks treat it as "any
             // value".
-            minutes = Parse(strArrays[0], 0, 59);                                                   // 0-59
-            hours = Parse(strArrays[1], 0, 23);                                                     // 0-23
-            daysOfMonth = Parse(strArrays[2], 1, 31);                                               // 1-31
-            months = Parse(strArrays[3], 1, 12);                                                    // 1-12
-            daysOfWeek = Parse(strArrays[4], 0, 6);                                                 // 0-6
+            minutes = Parse(fields[0], 0, 59);                                                      // 0-59
+            hours = Parse(fields[1], 0, 23);                                                        // 0-23
+            daysOfMonth = Parse(fields[2], 1, 31);                                                  // 1-31
+            months = Parse(fields[3], 1, 12);                                                       // 1-12
+            daysOfWeek = Parse(fields[4], 0, 6);                                                    // 0-6
         }
 
         private List<Int32> Parse(String cronSection, Int32 startingAt, Int32 finishingAt, Func<String, Int32> convert = null)
