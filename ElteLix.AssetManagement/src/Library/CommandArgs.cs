@@ -81,15 +81,15 @@ namespace ElteLix.AssetManagement.Library
 
 		        foreach (CommandLineSwitchAttribute switchAttribute in switchAttributes)
 		        {
-		            string truth = switchAttribute.Name;
-		            string c = "/" + truth;
+		            string switchName = switchAttribute.Name;
+		            string switchArgument = "/" + switchName;
 
 		            foreach (string argument in arguments)
 		            {
 		                // The whole argument must equal "/" plus the name, ignoring case, so
 		                // "/HELP" matches a switch named "help". A repeated switch just sets true
 		                // again.
-		                if (string.Compare(argument, c, true, CultureInfo.InvariantCulture) == 0)
+		                if (string.Compare(argument, switchArgument, true, CultureInfo.InvariantCulture) == 0)
 		                {
 		                    if (property.PropertyType != typeof (bool))
 		                    {
@@ -98,7 +98,7 @@ namespace ElteLix.AssetManagement.Library
 
 		                    // The help flag lifts the compulsory checks, which run after all
 		                    // properties are processed.
-		                    if (string.Compare(Strings.CommandLineHelpSwitch, truth, true, CultureInfo.InvariantCulture) == 0)
+		                    if (string.Compare(Strings.CommandLineHelpSwitch, switchName, true, CultureInfo.InvariantCulture) == 0)
 		                    {
 		                        displayHelp = true;
 		                    }
