@@ -12,13 +12,11 @@ namespace ElteLix.AssetManagement.Configuration
         /// </summary>
         public MutableSnmpConfiguration()
         {
-            // These literals repeat the constants in SnmpConfiguration and must be kept in step
-            // when a default changes.
-            DefaultPort = 161;
-            DefaultCommunity = "public";
-            RequestTimeout = 2000;
-            RequestRetries = 3;
-            PingRequestDelay = 20;
+            DefaultPort = SnmpConfiguration.DefaultDefaultPort;
+            DefaultCommunity = SnmpConfiguration.DefaultDefaultCommunity;
+            RequestTimeout = SnmpConfiguration.DefaultRequestTimeout;
+            RequestRetries = SnmpConfiguration.DefaultRequestRetries;
+            PingRequestDelay = SnmpConfiguration.DefaultPingRequestDelay;
             // Shares the static DefaultProtocolConfigurations instance, whereas SnmpConfiguration
             // builds a fresh one per instance.
             ProtocolConfigurations = SnmpConfiguration.DefaultProtocolConfigurations;
