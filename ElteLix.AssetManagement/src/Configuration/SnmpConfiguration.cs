@@ -14,10 +14,9 @@ namespace ElteLix.AssetManagement.Configuration
         public const int DefaultPingRequestDelay = 20;
 
         /// <summary>
-        /// Built once from the literal "public" rather than from DefaultDefaultCommunity, so the
-        /// two must be changed together.
+        /// Built once, from DefaultDefaultCommunity.
         /// </summary>
-        public static readonly ISnmpProtocolConfigurations DefaultProtocolConfigurations = GetDefaultProtocolConfigurations("public");
+        public static readonly ISnmpProtocolConfigurations DefaultProtocolConfigurations = GetDefaultProtocolConfigurations(DefaultDefaultCommunity);
 
         /// <summary>
         /// Each instance builds its own protocol configurations instead of sharing
