@@ -11,7 +11,7 @@ namespace ElteLix.AssetManagement.Configuration
         /// Defaults are a concurrency limit of 10 with hostname lookup enabled.
         /// </summary>
         public MutableCollectionSettings()
-            : this(10, false)
+            : this(CollectionSettings.DefaultConcurrencyLimit, CollectionSettings.DefaultDisableHostnameLookup)
         {
         }
 
