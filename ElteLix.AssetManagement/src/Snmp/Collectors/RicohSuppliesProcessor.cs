@@ -56,7 +56,7 @@ namespace ElteLix.AssetManagement.Snmp.Collectors
                         string colorant = ConvertTonerTypeToColorant(tonerType);
                         if (!string.IsNullOrEmpty(colorant))
                         {
-                            List<DataRow> matchingRows = consumableTonerSupplyRows.Where(row2 => string.Compare(row2.Field<string>("Colorant"), colorant, StringComparison.OrdinalIgnoreCase) == 0).ToList();
+                            List<DataRow> matchingRows = consumableTonerSupplyRows.Where(supplyRow => string.Compare(supplyRow.Field<string>("Colorant"), colorant, StringComparison.OrdinalIgnoreCase) == 0).ToList();
                             // The level is only written when exactly one row matches. With zero or
                             // several matching rows it cannot tell which supply to update, so none
                             // change.
