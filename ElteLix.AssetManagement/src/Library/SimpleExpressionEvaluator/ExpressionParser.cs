@@ -168,13 +168,13 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         token.OpIndex = rpnExpr.Count;
                         rpnExpr.Add((Element)token);
                         condition.Push((Element)token);
-                        ElementType elementType1 = ElementType.Null;
+                        ElementType openingConditionType = ElementType.Null;
                         if (stackFuncs.Count > 0)
                         {
                             token = (Token)stackFuncs.Pop();
-                            elementType1 = token.ElementType;
+                            openingConditionType = token.ElementType;
                         }
-                        if (elementType1 != ElementType.CondTrue)
+                        if (openingConditionType != ElementType.CondTrue)
                         {
                             throw new ApplicationException("True condition missing from conditional expression");
                         }
@@ -189,15 +189,15 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
 
                     case ElementType.GroupEnd:
                         rpnCtrl.PopStack(true);
-                        ElementType elementType2 = ElementType.Null;
+                        ElementType openingGroupType = ElementType.Null;
                         if (stackFuncs.Count > 0)
                         {
                             token = (Token)stackFuncs.Pop();
-                            elementType2 = token.ElementType;
+                            openingGroupType = token.ElementType;
                         }
-                        if (elementType2 != ElementType.GroupStart)
+                        if (openingGroupType != ElementType.GroupStart)
                         {
-                            if (elementType2 == ElementType.Function)
+                            if (openingGroupType == ElementType.Function)
                             {
                                 if (currFunc.elemCnt > 0)
                                 {
@@ -207,7 +207,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                             }
                             else
                             {
-                                if (elementType2 == ElementType.CondTrue)
+                                if (openingGroupType == ElementType.CondTrue)
                                 {
                                     throw new ApplicationException("False condition missing from conditional expression");
                                 }
@@ -218,7 +218,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         while (condition.Count > currFunc.condCnt)
                         {
                             token = (Token)condition.Pop();
-                            if (elementType2 == ElementType.Function)
+                            if (openingGroupType == ElementType.Function)
                             {
                                 ((ConditionalOperator)rpnExpr[token.OpIndex]).CondGoto = rpnExpr.Count - 1;
                             }
