@@ -100,7 +100,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                     case ElementType.HexLiteral:
                     case ElementType.UCLiteral:
                     case ElementType.Constant:
-                        rpnExpr.Add((Element)token);
+                        rpnExpr.Add(token);
                         if (currFunc.func != null)
                         {
                             ++currFunc.elemCnt;
@@ -109,7 +109,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         break;
 
                     case ElementType.Identifier:
-                        rpnExpr.Add((Element)token);
+                        rpnExpr.Add(token);
                         if (currFunc.func != null)
                         {
                             ++currFunc.elemCnt;
@@ -126,7 +126,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         currfunctions.Push(currFunc);
                         currFunc.elemCnt = 0;
                         currFunc.func = new Function(token);
-                        stackFuncs.Push((Element)token);
+                        stackFuncs.Push(token);
                         break;
 
                     case ElementType.Argument:
@@ -153,21 +153,21 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         break;
 
                     case ElementType.Assignment:
-                        stackFuncs.Push((Element)token);
+                        stackFuncs.Push(token);
                         break;
 
                     case ElementType.CondTrue:
                         rpnCtrl.AddStack(token);
                         rpnCtrl.SetCondEnd();
                         token.OpIndex = rpnExpr.Count;
-                        rpnExpr.Add((Element)token);
+                        rpnExpr.Add(token);
                         break;
 
                     case ElementType.CondFalse:
                         rpnCtrl.PopStack(false);
                         token.OpIndex = rpnExpr.Count;
-                        rpnExpr.Add((Element)token);
-                        condition.Push((Element)token);
+                        rpnExpr.Add(token);
+                        condition.Push(token);
                         ElementType openingConditionType = ElementType.Null;
                         if (stackFuncs.Count > 0)
                         {
@@ -182,7 +182,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                         break;
 
                     case ElementType.GroupStart:
-                        stackFuncs.Push((Element)token);
+                        stackFuncs.Push(token);
                         currFunc.condCnt = condition.Count;
                         currfunctions.Push(currFunc);
                         break;
@@ -203,7 +203,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                                 {
                                     ++currFunc.func.ArgCount;
                                 }
-                                rpnExpr.Add((Element)currFunc.func);
+                                rpnExpr.Add(currFunc.func);
                             }
                             else
                             {
@@ -254,7 +254,7 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                 {
                     throw new ApplicationException("False condidtion missing from condition expression");
                 }
-                rpnExpr.Add((Element)token);
+                rpnExpr.Add(token);
             }
             return rpnExpr;
         }
