@@ -59,16 +59,16 @@ namespace ElteLix.AssetManagement.Snmp
             if (parts.Length < 3 && Uri.TryCreate("snmp://" + parts[0], UriKind.Absolute, out result) && result.Port > 0)
             {
 
-                string community2 = parts.Length > 1 ? ExtractNamedValue<string>("Community", parts[1], AssetManagementConfiguration.DefaultSnmpCommunity) : AssetManagementConfiguration.DefaultSnmpCommunity;
+                string uriCommunity = parts.Length > 1 ? ExtractNamedValue<string>("Community", parts[1], AssetManagementConfiguration.DefaultSnmpCommunity) : AssetManagementConfiguration.DefaultSnmpCommunity;
                 if (result.HostNameType == UriHostNameType.Dns)
                 {
-                    return new SnmpAssetAddress(result.DnsSafeHost, result.Port, community2);
+                    return new SnmpAssetAddress(result.DnsSafeHost, result.Port, uriCommunity);
                 }
 
                 // An IP host is parsed back from DnsSafeHost into an address.
                 if (IPAddress.TryParse(result.DnsSafeHost, out var ipAddress))
                 {
-                    return new SnmpAssetAddress(ipAddress, result.Port, community2);
+                    return new SnmpAssetAddress(ipAddress, result.Port, uriCommunity);
                 }
             }
             // Null input returns null, but any other string that cannot be parsed throws.
