@@ -482,21 +482,21 @@ namespace ElteLix.SecureRelease.Library.Lpr
 
             // Per RFC 1179, 'f' prints the data as plain formatted text, while 'l' passes control
             // characters through.
-            LprControlFileLine b;
+            LprControlFileLine dataFileLine;
             switch (dataFormat)
             {
                 case PrintJobDataFormat.Formatted:
-                    b = new GenericControlFileLine('f', dataFileName);
+                    dataFileLine = new GenericControlFileLine('f', dataFileName);
                     break;
 
                 case PrintJobDataFormat.Raw:
-                    b = new GenericControlFileLine('l', dataFileName);
+                    dataFileLine = new GenericControlFileLine('l', dataFileName);
                     break;
 
                 default:
                     throw new InvalidEnumArgumentException("dataFormat", (int)dataFormat, typeof(PrintJobDataFormat));
             }
-            controlLines.Add(b);
+            controlLines.Add(dataFileLine);
             // The N line is cut to 131 characters.
             controlLines.Add(new FileNameControlFileLine('N', jobName.Substring(0, Math.Min(131, jobName.Length))));
             // Per RFC 1179, the U line tells the server to remove the data file once it has
