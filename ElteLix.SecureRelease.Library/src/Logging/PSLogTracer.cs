@@ -66,7 +66,7 @@ namespace ElteLix.SecureRelease.Library.Logging
         /// <returns></returns>
         private static string FormatMessage(LogComponent component, string entryFormat)
         {
-            // Use the invariant culture here so that the tags are formatted the same way regardless of the current culture (RDR-49912).
+            // Use the invariant culture here so that the tags are formatted the same way regardless of the current culture.
             return string.Format(CultureInfo.InvariantCulture,
                 "[{0}] {1}",
                 component,

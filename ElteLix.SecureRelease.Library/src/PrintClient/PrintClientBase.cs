@@ -81,15 +81,15 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                 {
                     if (this.CloseTimeout > 0)
                     {
-                        // Pause before closing the socket. (RDR-38149)
+                        // Pause before closing the socket.
                         Thread.Sleep(this.CloseTimeout);
                     }
 
-                    // (RDR-44481) Close underlying NetworkStream to release the TcpClient connection.
+                    // Close underlying NetworkStream to release the TcpClient connection.
                     this.tcpClient.GetStream().Close();
                 }
 
-                // (RDR-44481) Close the TcpClient connection.
+                // Close the TcpClient connection.
                 this.tcpClient.Client.Close();
 
                 this.tcpClient.Close();
@@ -177,7 +177,7 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                     try
                     {
                         // Bind to a source port within the configured alternative source port range.
-                        // Set ExclusiveAddressUse = false with port number assignment to promote sharing (RDR-39086).
+                        // Set ExclusiveAddressUse = false with port number assignment to promote sharing.
                         if (this.UseAlternativeSourcePorts)
                         {
                             LogTracer.TraceEntry(this.LogComponent, "[Connect] Using local port {0}.", this.currentSourcePort);
@@ -253,7 +253,7 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                         LogTracer.TraceErrorEntry(this.LogComponent, "[Connect] Attempt {0} to connect to the remote endpoint failed.", attempt + 1);
 
                         // Ignore any error due to the current port being in use and try to connect with the next one.
-                        // If all ports are in use, throw an exception that reports it. (RDR-38159)
+                        // If all ports are in use, throw an exception that reports it.
                         if (EAddressInUse == e.ErrorCode)
                         {
                             if (attempt == alternatePortRange - 1)
