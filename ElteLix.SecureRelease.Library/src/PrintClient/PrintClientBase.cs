@@ -140,7 +140,7 @@ namespace ElteLix.SecureRelease.Library.PrintClient
                 }
                 else
                 {
-                    connectingArgs = new ClientConnectingEventArgs((EndPoint)this.currentEndPoint);
+                    connectingArgs = new ClientConnectingEventArgs(this.currentEndPoint);
                 }
 
                 // Handlers may set Cancel. The resulting OperationCanceledException is not a
