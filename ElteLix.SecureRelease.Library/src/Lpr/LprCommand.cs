@@ -80,7 +80,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		{
 			// Code 2 opens a job; the sub-commands that follow share codes 1 to 3 with their own
 			// meanings.
-			get { return (byte)2; }
+			get { return 2; }
 		}
 	}
 
@@ -95,7 +95,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		public override byte CommandCode
 		{
 			// Within a receive-job sequence, code 1 means abort the job, not print waiting jobs.
-			get { return (byte)1; }
+			get { return 1; }
 		}
 	}
 
@@ -198,7 +198,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		/// </summary>
 		public override byte CommandCode
 		{
-			get { return (byte)2; }
+			get { return 2; }
 		}
 	}
 
@@ -222,7 +222,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		/// </summary>
 		public override byte CommandCode
 		{
-			get { return (byte)3; }
+			get { return 3; }
 		}
 	}
 }

@@ -110,7 +110,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		/// </summary>
 		public override byte CommandCode
 		{
-			get { return (byte)3; }
+			get { return 3; }
 		}
 	}
 
@@ -131,7 +131,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		/// </summary>
 		public override byte CommandCode
 		{
-			get { return (byte)4; }
+			get { return 4; }
 		}
 	}
 
@@ -187,7 +187,7 @@ namespace ElteLix.SecureRelease.Library.Lpr
 		/// </summary>
 		public override byte CommandCode
 		{
-			get { return (byte)5; }
+			get { return 5; }
 		}
 	}
 }
