@@ -27,7 +27,7 @@ namespace ElteLix.IppCore.Net
 		private readonly object startStopLock = new object();
 		
 		#region Win32 Error List
-		const int RROR_SHARING_VIOLATION = 32;
+		const int ERROR_SHARING_VIOLATION = 32;
 		const int ERROR_UNEXP_NET_ERR = 59;
 		public const int ERROR_OPERATION_ABORTED = 995;
 		#endregion
@@ -156,7 +156,7 @@ namespace ElteLix.IppCore.Net
 					Stop();
 					var sex = e as SocketException;
 					if (sex?.SocketErrorCode == SocketError.AddressAlreadyInUse) {
-						throw new HttpListenerException(RROR_SHARING_VIOLATION);
+						throw new HttpListenerException(ERROR_SHARING_VIOLATION);
 					} else {
 						throw new HttpListenerException(ERROR_UNEXP_NET_ERR, e.Message);
 					}
