@@ -154,8 +154,8 @@ namespace ElteLix.IppCore.Net
 					// Undoes any endpoints already opened and frees the queue before the error is
 					// reported.
 					Stop();
-					var sex = e as SocketException;
-					if (sex?.SocketErrorCode == SocketError.AddressAlreadyInUse) {
+					var socketException = e as SocketException;
+					if (socketException?.SocketErrorCode == SocketError.AddressAlreadyInUse) {
 						throw new HttpListenerException(ERROR_SHARING_VIOLATION);
 					} else {
 						throw new HttpListenerException(ERROR_UNEXP_NET_ERR, e.Message);
