@@ -141,7 +141,7 @@ namespace ElteLix.IppCore.Server
                             ThreadPool.QueueUserWorkItem(HandlerThread, context);
                         }
                     }
-                    catch (HttpListenerException ex) when (ex.ErrorCode == 995)
+                    catch (HttpListenerException ex) when (ex.ErrorCode == HttpListener.ERROR_OPERATION_ABORTED)
                     {
                         Logger.LogInfo("HttpListener stopped.", null);
                     }
