@@ -228,9 +228,9 @@ namespace ElteLix.IppCore.Server
                 {
                     // Each supported printer URI is returned with its host replaced by the one the
                     // client used, one per line, separated by CRLF.
-                    var uris = Printer.PrinterUriSupported.Select(uri2 => new UriBuilder(uri2) { Host = context.Request.Url.Host }.ToString());
-                    var str = string.Join("\r\n", uris);
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(str);
+                    var uris = Printer.PrinterUriSupported.Select(supportedUri => new UriBuilder(supportedUri) { Host = context.Request.Url.Host }.ToString());
+                    var uriList = string.Join("\r\n", uris);
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(uriList);
                     context.Response.ContentType = "text/plain";
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.Close(bytes, true);
@@ -429,11 +429,11 @@ namespace ElteLix.IppCore.Server
                 // The split is at the first colon, so the password may contain colons:
                 // "user:pa:ss" gives user "user" and password "pa:ss". Invalid Base64 or a missing
                 // colon ends in the catch and returns null.
-                var iSeperator = userNamePasswordPair.IndexOf(':');
+                var separatorIndex = userNamePasswordPair.IndexOf(':');
                 return new NetworkCredential
                 {
-                    UserName = userNamePasswordPair.Substring(0, iSeperator),
-                    Password = userNamePasswordPair.Substring(iSeperator + 1)
+                    UserName = userNamePasswordPair.Substring(0, separatorIndex),
+                    Password = userNamePasswordPair.Substring(separatorIndex + 1)
                 };
             }
             catch
