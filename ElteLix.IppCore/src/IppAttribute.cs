@@ -315,17 +315,17 @@ namespace ElteLix.IppCore
                         {
                             // c - 55 maps 'A' to 10 and 'F' to 15. Non-hex characters are skipped,
                             // and an odd last digit is dropped.
-                            var x = c >= '0' && c <= '9' ? c - '0' : (c >= 'A' && c <= 'F' ? c - 55 : -1);
-                            if (x >= 0)
+                            var digit = c >= '0' && c <= '9' ? c - '0' : (c >= 'A' && c <= 'F' ? c - 55 : -1);
+                            if (digit >= 0)
                             {
                                 if (first.HasValue)
                                 {
-                                    bytes.Add((byte)(first.Value * 16 + x));
+                                    bytes.Add((byte)(first.Value * 16 + digit));
                                     first = null;
                                 }
                                 else
                                 {
-                                    first = x;
+                                    first = digit;
                                 }
                             }
                         }
@@ -353,9 +353,9 @@ namespace ElteLix.IppCore
                     }
                     throw new ArgumentException("Value must be Resolution for 'Resolution' attribute");
                 case IppAttributeTag.RangeOfInteger:
-                    if (value is RangeOfIntegers i)
+                    if (value is RangeOfIntegers range)
                     {
-                        return BinaryReaderBE.GetBytes(i.LowerBound).Concat(BinaryReaderBE.GetBytes(i.UpperBound)).ToArray();
+                        return BinaryReaderBE.GetBytes(range.LowerBound).Concat(BinaryReaderBE.GetBytes(range.UpperBound)).ToArray();
                     }
                     throw new ArgumentException("Value must be RangeOfInteger for 'RangeOfInteger' attribute");
                 case IppAttributeTag.TextWithLanguage:
@@ -508,8 +508,8 @@ namespace ElteLix.IppCore
                 {
                     var xFeed = BinaryReaderBE.ReadInt32(head.ValueRawBytes, 0);
                     var feed = BinaryReaderBE.ReadInt32(head.ValueRawBytes, 4);
-                    var u = head.ValueRawBytes[8];
-                    value = new Resolution((uint)xFeed, (uint)feed, u);
+                    var unit = head.ValueRawBytes[8];
+                    value = new Resolution((uint)xFeed, (uint)feed, unit);
                     break;
                 }
                 case IppAttributeTag.RangeOfInteger:
@@ -602,9 +602,9 @@ namespace ElteLix.IppCore
                 // EndCollection; the chain must hold one or this throws on null.
                 while (pendingCollectionCount > 0 || (head.NextValue.Tag != IppAttributeTag.MemberAttributeName && head.NextValue.Tag != IppAttributeTag.EndCollection))
                 {
-                    IppAttribute a;
-                    attr.NextValue = a = new IppAttribute(head = head.NextValue, false);
-                    attr = a;
+                    IppAttribute nextAttr;
+                    attr.NextValue = nextAttr = new IppAttribute(head = head.NextValue, false);
+                    attr = nextAttr;
                     if (attr.Tag == IppAttributeTag.EndCollection)
                     {
                         pendingCollectionCount--;
