@@ -184,8 +184,8 @@ namespace ElteLix.IppCore
 
 				if (names.Any(x => !Attributes.ContainsKey(x)))
 				{
-					var m = string.Join(",", names.Except(Attributes.Keys));
-					throw new InvalidOperationException("Required attributes not populated: " + m);
+					var missing = string.Join(",", names.Except(Attributes.Keys));
+					throw new InvalidOperationException("Required attributes not populated: " + missing);
 				}
 			}
 
@@ -196,10 +196,10 @@ namespace ElteLix.IppCore
 
 			foreach (var name in names)
 			{
-				IppAttribute a;
-				if (!Attributes.TryGetValue(name, out a)) a = new IppAttribute(IppAttributeTag.Unsupported, name);
-				a = a ?? new IppAttribute(IppAttributeTag.NoValue, name);
-				attrs.Add(a);
+				IppAttribute attr;
+				if (!Attributes.TryGetValue(name, out attr)) attr = new IppAttribute(IppAttributeTag.Unsupported, name);
+				attr = attr ?? new IppAttribute(IppAttributeTag.NoValue, name);
+				attrs.Add(attr);
 			}
 			return attrs;
 		}
@@ -221,11 +221,11 @@ namespace ElteLix.IppCore
 
 		protected IppAttributeAttribute GetAnnotation(string propertyName)
 		{
-			IppAttributeAttribute aa;
+			IppAttributeAttribute annotation;
 			// The key is converted the same way as in GetReflectedIppAttributes so the lookups
 			// match. Returns null when no annotated property has that name.
-			ReflectedIppAttributes.TryGetValue(IppFormatter.CamelCaseToDashSeparated(propertyName), out aa);
-			return aa;
+			ReflectedIppAttributes.TryGetValue(IppFormatter.CamelCaseToDashSeparated(propertyName), out annotation);
+			return annotation;
 		}
 
 		/// <summary>
@@ -239,7 +239,7 @@ namespace ElteLix.IppCore
 
 		protected void SetValue<T>(string propertyName, T value)
 		{
-			var aa = GetAnnotation(propertyName);
+			var annotation = GetAnnotation(propertyName);
 			var attrName = IppFormatter.CamelCaseToDashSeparated(propertyName);
 			// A null Nullable or array value keeps a NoValue placeholder. Any other null removes
 			// the attribute. The change event fires in every case.
@@ -249,8 +249,8 @@ namespace ElteLix.IppCore
 
 				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>) || type.IsArray)
 				{
-					var a = new IppAttribute(IppAttributeTag.NoValue, attrName);
-					Attributes[attrName] = a;
+					var attr = new IppAttribute(IppAttributeTag.NoValue, attrName);
+					Attributes[attrName] = attr;
 				}
 				else
 				{
@@ -260,8 +260,8 @@ namespace ElteLix.IppCore
 			}
 			else
 			{
-				var a = new IppAttribute(aa.Type, attrName, value);
-				Attributes[attrName] = a;
+				var attr = new IppAttribute(annotation.Type, attrName, value);
+				Attributes[attrName] = attr;
 			}
 
 			FirePropertyChanged(propertyName);
@@ -271,12 +271,12 @@ namespace ElteLix.IppCore
 		{
 			try
 			{
-				string n = IppFormatter.CamelCaseToDashSeparated(propertyName);
-				IppAttribute a;
-				Attributes.TryGetValue(n, out a);
+				string attrName = IppFormatter.CamelCaseToDashSeparated(propertyName);
+				IppAttribute attr;
+				Attributes.TryGetValue(attrName, out attr);
 				// A missing attribute yields default(T). Conversion errors are logged and
 				// rethrown.
-				return a == null ? default(T) : a.GetValue<T>();
+				return attr == null ? default(T) : attr.GetValue<T>();
 
 			} catch (Exception e)
 			{
@@ -374,10 +374,10 @@ namespace ElteLix.IppCore
 			var reflected = new Dictionary<string, IppAttributeAttribute>();
 			foreach (var p in this.GetType().GetProperties())
 			{
-				var aa = (IppAttributeAttribute)p.GetCustomAttributes(typeof(IppAttributeAttribute), true).FirstOrDefault();
-				if (aa != null)
+				var annotation = (IppAttributeAttribute)p.GetCustomAttributes(typeof(IppAttributeAttribute), true).FirstOrDefault();
+				if (annotation != null)
 				{
-					reflected.Add(IppFormatter.CamelCaseToDashSeparated(p.Name), aa);
+					reflected.Add(IppFormatter.CamelCaseToDashSeparated(p.Name), annotation);
 				}
 			}
 			return reflected;
