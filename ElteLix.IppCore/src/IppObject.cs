@@ -296,7 +296,7 @@ namespace ElteLix.IppCore
 			includeRequiredAttributes = false;
 			bool requestedAll = false;
 			bool requestedNone = false;
-			bool requestedPresribe = false;
+			bool requestedPrinterDescription = false;
 			bool requestedTemplate = false;
 			bool requestedJob = false;
 
@@ -320,7 +320,7 @@ namespace ElteLix.IppCore
 						continue;
 
 					case "printer-description":
-						requestedPresribe = true;
+						requestedPrinterDescription = true;
 						continue;
 
 					case "job-template":
@@ -340,7 +340,7 @@ namespace ElteLix.IppCore
 			if (requestedNone)
 				return new string[0];
 
-			if (requestedPresribe)
+			if (requestedPrinterDescription)
 				requestedNames.AddRange(RequiredPrinterDescriptionAttributes);
 
 			if (requestedTemplate) requestedNames.AddRange(TypicalJobTemplateAttributes);
