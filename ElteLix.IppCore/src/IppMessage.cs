@@ -231,8 +231,8 @@ namespace ElteLix.IppCore
 
 		public static IppMessage Unpack(string base64String)
 		{
-			var b = Decompress(Convert.FromBase64String(base64String));
-			return new IppMessage(b, 0, b.Length);
+			var bytes = Decompress(Convert.FromBase64String(base64String));
+			return new IppMessage(bytes, 0, bytes.Length);
 		}
 
 		private static byte[] Compress(byte[] data)
