@@ -374,7 +374,7 @@ namespace ElteLix.IppCore
                 Uri.Compare(JobUri, jobUri, UriComponents.PathAndQuery, UriFormat.UriEscaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
-        internal void HandelRequest(IppMessage request, IppMessage response, CallContext callContext)
+        internal void HandleRequest(IppMessage request, IppMessage response, CallContext callContext)
         {
             if (TimeAtProcessing == null)
             {

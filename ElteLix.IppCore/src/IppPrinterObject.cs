@@ -2521,7 +2521,7 @@ namespace ElteLix.IppCore {
                         break;
                     }
 
-                    j1.HandelRequest(request, reply, callContext);
+                    j1.HandleRequest(request, reply, callContext);
                     break;
 
                 case IppOperation.CancelMyJobs:
@@ -2534,7 +2534,7 @@ namespace ElteLix.IppCore {
 
                     lock (Jobs) {
                         foreach (var j2 in Jobs.Where(x => x.JobOriginatingUserName == requestingUserName1 && x.JobState <= JobState.ProcessingStopped)) {
-                            j2.HandelRequest(request, reply, callContext);
+                            j2.HandleRequest(request, reply, callContext);
                         }
                     }
                     break;
