@@ -2415,7 +2415,7 @@ namespace ElteLix.IppCore {
                         break;
                     }
 
-                    var finisings = request.GetJobAttr("finishings")?.GetValue<Finishings[]>();
+                    var finishings = request.GetJobAttr("finishings")?.GetValue<Finishings[]>();
                     var jobFromApp = new JobInfo {
 
                         JobName = request.GetOperationAttr("job-name")?.GetValue<string>(),
@@ -2424,7 +2424,7 @@ namespace ElteLix.IppCore {
                         AuthenticatedUsername = authenticatedUsername,
 
                         Media = GetMedia(request),
-                        Finishings = finisings == null ? null : string.Join(",", finisings.Select(x => x.CamelCaseToDashSeparated())),
+                        Finishings = finishings == null ? null : string.Join(",", finishings.Select(x => x.CamelCaseToDashSeparated())),
 
                         DocumentName = request.GetOperationAttr("document-name")?.GetValue<string>(),
                         DocumentFormat = request.GetOperationAttr("document-format")?.GetValue<string>(),
@@ -2448,11 +2448,11 @@ namespace ElteLix.IppCore {
 
                         ippJob.NumberOfDocuments = 1;
 
-                        var hu = request.GetJobAttr("job-hold-until")?.GetValue<string>();
+                        var holdUntil = request.GetJobAttr("job-hold-until")?.GetValue<string>();
                         if (Paused) {
                             ippJob.JobState = JobState.Pending;
                             ippJob.JobStateReasons = new[] { JobStateReasonsKeyword.PrinterStopped };
-                        } else if (hu != null && hu != "no-hold") {
+                        } else if (holdUntil != null && holdUntil != "no-hold") {
                             ippJob.JobState = JobState.PendingHeld;
                             ippJob.JobStateReasons = new[] { JobStateReasonsKeyword.JobHoldUntilSpecified };
                         } else {
@@ -2511,30 +2511,30 @@ namespace ElteLix.IppCore {
                     var jobId = request.GetOperationAttr("job-id")?.GetValueNoThrow<int>() ?? -1;
                     var jobUri = request.GetOperationAttr("job-uri")?.GetValueNoThrow<Uri>();
 
-                    IppJobObject j1;
+                    IppJobObject targetJob;
                     lock (Jobs) {
-                        j1 = Jobs.FirstOrDefault(x => x.Match(jobId, jobUri));
+                        targetJob = Jobs.FirstOrDefault(x => x.Match(jobId, jobUri));
                     }
 
-                    if (j1 == null) {
+                    if (targetJob == null) {
                         reply.StatusCode = IppStatusCode.ClientErrorNotFound;
                         break;
                     }
 
-                    j1.HandleRequest(request, reply, callContext);
+                    targetJob.HandleRequest(request, reply, callContext);
                     break;
 
                 case IppOperation.CancelMyJobs:
 
-                    var requestingUserName1 = request.GetOperationAttr("requesting-user-name")?.GetValueNoThrow<string>();
-                    if (requestingUserName1 == null) {
+                    var cancellingUserName = request.GetOperationAttr("requesting-user-name")?.GetValueNoThrow<string>();
+                    if (cancellingUserName == null) {
                         reply.StatusCode = IppStatusCode.ClientErrorBadRequest;
                         break;
                     }
 
                     lock (Jobs) {
-                        foreach (var j2 in Jobs.Where(x => x.JobOriginatingUserName == requestingUserName1 && x.JobState <= JobState.ProcessingStopped)) {
-                            j2.HandleRequest(request, reply, callContext);
+                        foreach (var userJob in Jobs.Where(x => x.JobOriginatingUserName == cancellingUserName && x.JobState <= JobState.ProcessingStopped)) {
+                            userJob.HandleRequest(request, reply, callContext);
                         }
                     }
                     break;
