@@ -2563,7 +2563,7 @@ namespace ElteLix.IppCore {
                     break;
             }
 
-            if (reply.UnsupportedAttributes.Count > 0 && (int)reply.StatusCode < 0x0100) {
+            if (reply.UnsupportedAttributes.Count > 0 && (int)reply.StatusCode < IppStatusCodeCategory.ErrorInformational) {
                 reply.StatusCode = IppStatusCode.StatusOkIgnoredOrSubstitutedAttributes;
             }
 
