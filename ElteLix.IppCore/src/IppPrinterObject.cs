@@ -39,10 +39,10 @@ namespace ElteLix.IppCore {
                 throw new ArgumentException("bad relativeUri");
             }
 
-            var cname = ToCompactName(name);
-            var ruri = relativeUri ?? cname;
+            var compactName = ToCompactName(name);
+            var printerPath = relativeUri ?? compactName;
 
-            Uri = new Uri(ReplaceWildCard(baseUri).TrimEnd('/') + "/" + ruri);
+            Uri = new Uri(ReplaceWildCard(baseUri).TrimEnd('/') + "/" + printerPath);
             if (baseSecureUri == null) {
                 PrinterUriSupported = new[] {
                     Uri
@@ -51,7 +51,7 @@ namespace ElteLix.IppCore {
                 UriAuthenticationSupported = new[] { UriAuthenticationSupportedKeyword.RequestingUserName };
 
             } else {
-                SecureUri = new Uri(ReplaceWildCard(baseSecureUri).TrimEnd('/') + "/" + ruri);
+                SecureUri = new Uri(ReplaceWildCard(baseSecureUri).TrimEnd('/') + "/" + printerPath);
 
                 PrinterUriSupported = new[] {
                     Uri,
@@ -69,7 +69,7 @@ namespace ElteLix.IppCore {
                 };
             }
 
-            CompactName = cname;
+            CompactName = compactName;
             PrinterName = name;
             PrinterState = new[] { ElteLix.IppCore.PrinterState.Idle };
             PrinterStateReasons = new[] {
@@ -433,13 +433,13 @@ namespace ElteLix.IppCore {
 
         public void SetMediaCols(Predicate<MediaCollection> predicate = null) {
 
-            var db = MediaCollection.GetMediaCols(MediaCollection.Database, predicate);
-            var arr = MediaCollection.GetMediaCols(MediaCollection.CommonMedia, predicate);
+            var databaseCols = MediaCollection.GetMediaCols(MediaCollection.Database, predicate);
+            var readyCols = MediaCollection.GetMediaCols(MediaCollection.CommonMedia, predicate);
             var defaultKey = MediaCollection.GetMediaDefault();
             
-            MediaColDatabase = db;
-            MediaColReady = arr;
-            MediaColDefault = db.FirstOrDefault(x => GetMediaKey(x) == defaultKey) ?? db.First(); 
+            MediaColDatabase = databaseCols;
+            MediaColReady = readyCols;
+            MediaColDefault = databaseCols.FirstOrDefault(x => GetMediaKey(x) == defaultKey) ?? databaseCols.First(); 
             MediaColSupported = new[] {
                 "media-type",
                 "media-size",
@@ -461,9 +461,9 @@ namespace ElteLix.IppCore {
                     }
                 }).ToArray();
             
-            MediaSupported = db.Select(GetMediaKey).ToArray();
+            MediaSupported = databaseCols.Select(GetMediaKey).ToArray();
             MediaDefault = GetMediaKey(MediaColDefault);
-            MediaReady = arr.Select(GetMediaKey).ToArray();
+            MediaReady = readyCols.Select(GetMediaKey).ToArray();
         }
 
         public static string GetMediaKey(Collection col) {
@@ -2249,8 +2249,8 @@ namespace ElteLix.IppCore {
                 var name = ia.Name;
                 if (name == "printer-uri-supported" || name == "printer-icons" || name == "printer-more-info" || name == "printer-supply-info-uri") {
                     try {
-                        var arr = ia.GetValue<Uri[]>().Select(x => new UriBuilder(x) { Host = host }.Uri).ToArray();
-                        return new IppAttribute(IppAttributeTag.Uri, ia.Name, arr);
+                        var uris = ia.GetValue<Uri[]>().Select(x => new UriBuilder(x) { Host = host }.Uri).ToArray();
+                        return new IppAttribute(IppAttributeTag.Uri, ia.Name, uris);
                     } catch {
 
                     }
