@@ -35,7 +35,7 @@ namespace ElteLix.IppCore {
                 throw new ArgumentException("baseUri");
             }
 
-            if (relativeUri != null && !Uri.TryCreate(relativeUri, UriKind.Relative, out var outrelUri)) {
+            if (relativeUri != null && !Uri.TryCreate(relativeUri, UriKind.Relative, out _)) {
                 throw new ArgumentException("bad relativeUri");
             }
 
