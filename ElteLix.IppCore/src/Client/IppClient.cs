@@ -144,9 +144,9 @@ namespace ElteLix.IppCore.Client
       var requestedAttributes = new string[] { "uri-security-supported", "printer-uri-supported", "document-format-supported", "urf-supported" };
 
       IppMessage response = null;
-      foreach(var ipp in new[] { new Version(2, 0), new Version(1, 1) })
+      foreach(var version in new[] { new Version(2, 0), new Version(1, 1) })
       {
-        var request = new IppMessage(IppOperation.GetPrinterAttributes) { Version = ipp };
+        var request = new IppMessage(IppOperation.GetPrinterAttributes) { Version = version };
         request.OperationAttributes.Add(new IppAttribute(IppAttributeTag.Uri, "printer-uri", PrinterUri));
         request.OperationAttributes.Add(new IppAttribute(IppAttributeTag.Keyword, "requested-attributes", requestedAttributes));
 
@@ -158,7 +158,7 @@ namespace ElteLix.IppCore.Client
 
         if (response.StatusCode != IppStatusCode.ServerErrorVersionNotSupported)
         {
-          ProtocolVersion = ipp;
+          ProtocolVersion = version;
           break;
         }
       }
@@ -350,11 +350,11 @@ namespace ElteLix.IppCore.Client
 
         var getJobResponse = this.Send(getJobRequest);
         CheckIppResponse(getJobResponse, IppClientErrorCode.Unknown);
-        var pc = getJobResponse.GetJobAttr("job-impressions-completed")?.GetValue<int>();
+        var pagesCompleted = getJobResponse.GetJobAttr("job-impressions-completed")?.GetValue<int>();
         var jobState = getJobResponse.GetJobAttr("job-state")?.GetValue<JobState>();
         // Kept across iterations so the timeout message can report the last reason seen.
         lastError = getJobResponse.GetJobAttr("job-state-reasons")?.GetValue<string>();
-        Log($"[IppClient.ReleaseJob] Pages Completed:{pc}, State:{jobState}, StateReason:{lastError}");
+        Log($"[IppClient.ReleaseJob] Pages Completed:{pagesCompleted}, State:{jobState}, StateReason:{lastError}");
         if (jobState == JobState.Completed)
         {
           Log("[IppClient.ReleaseJob] Job printed.");
@@ -398,13 +398,13 @@ namespace ElteLix.IppCore.Client
       // Add or correct document-format
       if (!string.IsNullOrEmpty(job.DocumentFormat))
       {
-        var docFormatIPpAttribute = new IppAttribute(IppAttributeTag.MimeMediaType, "document-format", job.DocumentFormat);
+        var docFormatAttribute = new IppAttribute(IppAttributeTag.MimeMediaType, "document-format", job.DocumentFormat);
         var docFormatAttrIndex = request.OperationAttributes.FindIndex(x => x.Name == "document-format");
         // Appended at the end of the operation attributes when absent; an existing entry is
         // replaced in place so its position is kept.
         if (docFormatAttrIndex < 0)
         {
-          request.OperationAttributes.Add(docFormatIPpAttribute);
+          request.OperationAttributes.Add(docFormatAttribute);
           Log("[IppClient.CorrectJobRequest] Add document-format Operational attribute: " + job.DocumentFormat);
         }
         // Only correct document-format if set
@@ -413,7 +413,7 @@ namespace ElteLix.IppCore.Client
           var origDocFormat = request.OperationAttributes[docFormatAttrIndex].GetValue<string>();
           if (origDocFormat != job.DocumentFormat)
           {
-            request.OperationAttributes[docFormatAttrIndex] = docFormatIPpAttribute;
+            request.OperationAttributes[docFormatAttrIndex] = docFormatAttribute;
             Log("[IppClient.CorrectJobRequest] Replace document-format attribute from '" + origDocFormat + "' to '" + job.DocumentFormat + "'");
           }
         }
@@ -431,12 +431,12 @@ namespace ElteLix.IppCore.Client
     /// Busy gets its own ServerBusy code so callers can retry; every other status at or above
     /// 0x0400 uses the caller's code. Success and informational codes pass.
     /// </summary>
-    private void CheckIppResponse(IppMessage vjResponse, IppClientErrorCode codeForUnclassifiedError)
+    private void CheckIppResponse(IppMessage response, IppClientErrorCode codeForUnclassifiedError)
     {
-      string msg = "Ipp response gives error: " + vjResponse.StatusCode.ToString();
-      if (vjResponse.StatusCode == IppStatusCode.ServerErrorBusy)
+      string msg = "Ipp response gives error: " + response.StatusCode.ToString();
+      if (response.StatusCode == IppStatusCode.ServerErrorBusy)
         throw new IppClientException(msg) { ErrorCode = IppClientErrorCode.ServerBusy };
-      if ((short)vjResponse.StatusCode >= IppStatusCodeCategory.ErrorClient)
+      if ((short)response.StatusCode >= IppStatusCodeCategory.ErrorClient)
         throw new IppClientException(msg) { ErrorCode = codeForUnclassifiedError };
     }
 
