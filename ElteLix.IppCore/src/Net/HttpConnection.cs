@@ -212,8 +212,8 @@ namespace ElteLix.IppCore.Net
 
 					//Reply to HTTP OPTIONS request from exchange
 					var options_response = "HTTP/1.1 200 OK\r\nContent-Length: 0\r\nAllow: GET,POST,PUT\r\n\r\n";
-					var buf2 = Encoding.UTF8.GetBytes(options_response);
-					newStream.Write(buf2, 0, buf2.Length);
+					var options_buf = Encoding.UTF8.GetBytes(options_response);
+					newStream.Write(options_buf, 0, options_buf.Length);
 					newStream.Flush();
 					Logger.Log("[HttpConnection.UpgradeToTlsWhenRequested] replied to OPTIONS request as 200 OK.");
 
