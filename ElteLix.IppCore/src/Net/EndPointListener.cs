@@ -22,10 +22,10 @@ namespace ElteLix.IppCore.Net
             }
             endpoint = ipEndpoint;
 
-            var inetAddresFamily = ipEndpoint.Address.AddressFamily;
+            var addressFamily = ipEndpoint.Address.AddressFamily;
 
-            sock = new Socket(inetAddresFamily, SocketType.Stream, ProtocolType.Tcp);
-            if (Socket.OSSupportsIPv6 && inetAddresFamily == AddressFamily.InterNetworkV6)
+            sock = new Socket(addressFamily, SocketType.Stream, ProtocolType.Tcp);
+            if (Socket.OSSupportsIPv6 && addressFamily == AddressFamily.InterNetworkV6)
             {
                 // DualMode lets one IPv6 socket also accept IPv4 clients.
                 sock.DualMode = true;
