@@ -16,13 +16,13 @@ namespace ElteLix.IppCore.Net
             int read_count = 0;
             while (read_count < size)
             {
-                int l = src.Read(buffer, 0, System.Math.Min(size - read_count, buffer.Length));
-                if (l == 0)
+                int bytesRead = src.Read(buffer, 0, System.Math.Min(size - read_count, buffer.Length));
+                if (bytesRead == 0)
                 {
                     throw new IOException("Source stream is unexpectly closed.");
                 }
-                dst.Write(buffer, 0, l);
-                read_count += l;
+                dst.Write(buffer, 0, bytesRead);
+                read_count += bytesRead;
             }
         }
 
