@@ -7,7 +7,7 @@ namespace ElteLix.IppCore
     {
         public static string CamelCaseToDashSeparated(this Enum e) => IppFormatter.CamelCaseToDashSeparated(Convert.ToString(e));
 
-        public static T DashSeparatedToCamelCase<T>(this string str) where T : struct => IppFormatter.DashSeparatedToEnum<T>(str);
+        public static T DashSeparatedToEnum<T>(this string str) where T : struct => IppFormatter.DashSeparatedToEnum<T>(str);
     }
 
     public static class IppFormatter
