@@ -179,13 +179,13 @@ namespace ElteLix.SecureRelease.Contracts
 
                 // Only step states change during the walk, never the list itself, so the
                 // enumerator stays valid.
-                List<JobActivityStep>.Enumerator en = Steps.GetEnumerator();
+                List<JobActivityStep>.Enumerator stepEnumerator = Steps.GetEnumerator();
 
                 // With no steps nothing happens, and the activity stays InProgress.
-                if (en.MoveNext())
+                if (stepEnumerator.MoveNext())
                 {
                     // Fetch our current job as a reference point.
-                    JobActivityStep prev = en.Current;
+                    JobActivityStep prev = stepEnumerator.Current;
 
                     // With a single step, only that step is validated, and its own completion
                     // decides the activity.
@@ -193,11 +193,11 @@ namespace ElteLix.SecureRelease.Contracts
 
                     // It is possible that this job activity was previously complete, but we updated it to expect more work
                     // So we need to handle this case outside of the loop. Proceed to perform validation
-                    while (ValidateStep(en) && en.MoveNext())
+                    while (ValidateStep(stepEnumerator) && stepEnumerator.MoveNext())
                     {
                         // For now, we only mark a step as completed if we have actually *been* told that, so we can
                         // be progressive in our implementation.
-                        JobActivityStep item = en.Current;
+                        JobActivityStep item = stepEnumerator.Current;
 
                         // A later step that has left NotStarted settles the one before it: an
                         // unstarted predecessor becomes Skipped, and a running one becomes
