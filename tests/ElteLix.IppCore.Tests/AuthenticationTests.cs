@@ -6,7 +6,7 @@ using Xunit;
 namespace ElteLix.IppCore.Tests
 {
     /// <summary>
-    /// Job 1, HTTP Basic through IUserAuthenticator: 401 without credentials, 403 when refused.
+    /// HTTP Basic through IUserAuthenticator: 401 without credentials, 403 when refused.
     /// </summary>
     public class AuthenticationTests : IClassFixture<ServerFixture>
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace ElteLix.IppCore.Tests
 {
     /// <summary>
-    /// Job 2: IppClient against the project's IppServer, and the server against CUPS's ipptool.
+    /// IppClient against the project's IppServer, and the server against CUPS's ipptool.
     /// </summary>
     public class IppClientTests : IClassFixture<ServerFixture>
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace ElteLix.IppCore.Tests
 {
     /// <summary>
-    /// Job 3: encode/decode round trip, dump, Pack/Unpack. Job 4: ipptool files and the validator.
+    /// Encode/decode round trip, dump, Pack/Unpack; ipptool files and the validator.
     /// </summary>
     public class IppMessageTests
     {

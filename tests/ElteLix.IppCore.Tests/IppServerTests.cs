@@ -10,7 +10,7 @@ using Xunit;
 namespace ElteLix.IppCore.Tests
 {
     /// <summary>
-    /// Job 1: IppServer on 127.0.0.1 answers IPP over its own HTTP stack.
+    /// IppServer on 127.0.0.1 answers IPP over its own HTTP stack.
     /// </summary>
     public class IppServerTests : IClassFixture<ServerFixture>
     {
