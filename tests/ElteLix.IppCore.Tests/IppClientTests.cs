@@ -48,8 +48,8 @@ namespace ElteLix.IppCore.Tests
             Assert.False(File.Exists(Path.Combine(fx.DumpFolder, "[carol] refused")));
 
             client.IppsOnly = true;
-            var ex2 = Assert.Throws<IppClientException>(() => client.ReleaseJob(Job("ipps"), false));
-            Assert.Equal(IppClientErrorCode.ServerIppsNotSupported, ex2.ErrorCode);
+            var ippsEx = Assert.Throws<IppClientException>(() => client.ReleaseJob(Job("ipps"), false));
+            Assert.Equal(IppClientErrorCode.ServerIppsNotSupported, ippsEx.ErrorCode);
         }
 
         /// <summary>

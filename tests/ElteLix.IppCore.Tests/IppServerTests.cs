@@ -87,12 +87,12 @@ namespace ElteLix.IppCore.Tests
             Assert.Equal("held data", File.ReadAllText(Path.Combine(fx.DumpFolder, "[alice] held")));
 
             var created = Send(Request(IppOperation.CreateJob, JobName("to-cancel")));
-            var id2 = IdOf(created);
-            Assert.Equal(JobState.PendingHeld, StateOf(Send(Request(IppOperation.HoldJob, JobId(id2)))));
-            Assert.Equal(JobState.Canceled, StateOf(Send(Request(IppOperation.CancelJob, JobId(id2)))));
+            var cancelId = IdOf(created);
+            Assert.Equal(JobState.PendingHeld, StateOf(Send(Request(IppOperation.HoldJob, JobId(cancelId)))));
+            Assert.Equal(JobState.Canceled, StateOf(Send(Request(IppOperation.CancelJob, JobId(cancelId)))));
             // A canceled job can be neither released nor canceled again.
-            Assert.Equal(IppStatusCode.ClientErrorNotPossible, Send(Request(IppOperation.ReleaseJob, JobId(id2))).StatusCode);
-            Assert.Equal(IppStatusCode.ClientErrorNotPossible, Send(Request(IppOperation.CancelJob, JobId(id2))).StatusCode);
+            Assert.Equal(IppStatusCode.ClientErrorNotPossible, Send(Request(IppOperation.ReleaseJob, JobId(cancelId))).StatusCode);
+            Assert.Equal(IppStatusCode.ClientErrorNotPossible, Send(Request(IppOperation.CancelJob, JobId(cancelId))).StatusCode);
         }
 
         [Fact]
@@ -155,14 +155,14 @@ namespace ElteLix.IppCore.Tests
                 var half = body.Length / 2;
                 Write(s, Encoding.ASCII.GetBytes(head + half.ToString("x") + "\r\n"), body.Take(half).ToArray(),
                     Encoding.ASCII.GetBytes("\r\n" + (body.Length - half).ToString("x") + "\r\n"), body.Skip(half).ToArray(), Encoding.ASCII.GetBytes("\r\n0\r\n\r\n"));
-                var r1 = ReadResponse(s);
-                Assert.Equal(200, r1.Item1);
-                Assert.Equal(IppStatusCode.StatusOk, new IppMessage(r1.Item2, 0, r1.Item2.Length).StatusCode);
+                var chunkedReply = ReadResponse(s);
+                Assert.Equal(200, chunkedReply.Item1);
+                Assert.Equal(IppStatusCode.StatusOk, new IppMessage(chunkedReply.Item2, 0, chunkedReply.Item2.Length).StatusCode);
 
                 Write(s, Encoding.ASCII.GetBytes("POST /ipp/print HTTP/1.1\r\n" + host + "Content-Length: " + body.Length + "\r\n\r\n"), body);
-                var r2 = ReadResponse(s);
-                Assert.Equal(200, r2.Item1);
-                Assert.Equal(PrinterState.Idle, new IppMessage(r2.Item2, 0, r2.Item2.Length).PrinterAttributes.Single().GetValue<PrinterState>());
+                var lengthReply = ReadResponse(s);
+                Assert.Equal(200, lengthReply.Item1);
+                Assert.Equal(PrinterState.Idle, new IppMessage(lengthReply.Item2, 0, lengthReply.Item2.Length).PrinterAttributes.Single().GetValue<PrinterState>());
 
                 Write(s, Encoding.ASCII.GetBytes("NONSENSE\r\n\r\n"));
                 Assert.Equal(400, ReadResponse(s).Item1);
