@@ -109,7 +109,7 @@ namespace ElteLix.SecureRelease.Library.Tests
                 {
                     return null;
                 }
-                line.Append(line.Length == 0 ? ((int)b).ToString() : ((char)b).ToString());
+                line.Append(line.Length == 0 ? b.ToString() : ((char)b).ToString());
             }
             return line.ToString();
         }
