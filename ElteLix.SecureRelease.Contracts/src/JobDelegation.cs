@@ -105,14 +105,12 @@ namespace ElteLix.SecureRelease.Contracts
                 return false;
             }
 
-            var jobDelegationLeft = other;
-
             // SIDs compare case-insensitively. Delegates must match in order and count, two null
             // lists are equal, and a null list never equals an empty one.
-            return string.Equals(this.Delegator, jobDelegationLeft.Delegator, StringComparison.OrdinalIgnoreCase)
-                   && this.Delegates == null == (jobDelegationLeft.Delegates == null)
+            return string.Equals(this.Delegator, other.Delegator, StringComparison.OrdinalIgnoreCase)
+                   && this.Delegates == null == (other.Delegates == null)
                    && (this.Delegates == null
-                       || this.Delegates.SequenceEqual(jobDelegationLeft.Delegates, StringComparer.OrdinalIgnoreCase));
+                       || this.Delegates.SequenceEqual(other.Delegates, StringComparer.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -58,10 +58,9 @@ namespace ElteLix.SecureRelease.Contracts
 			{
 				return false;
 			}
-			NetworkEndpoint networkEndpoint = other;
 			// Address comparison is ordinal and case-sensitive, so "HOST" and "host" are different
 			// endpoints. Ports compare by value.
-			return String.Equals(this.Address, networkEndpoint.Address) && Object.Equals(this.Port, networkEndpoint.Port);
+			return String.Equals(this.Address, other.Address) && Object.Equals(this.Port, other.Port);
 		}
 
 		/// <summary>
