@@ -18,8 +18,9 @@ using PolicyNotifications = ElteLix.PrintAgent.PolicyNotificationService.PolicyN
 namespace JobProcessor.Tests
 {
     /// <summary>
-    /// Issue 7: the policy service, policy notification, the session-ticket pipe, the HR file and AD settings
-    /// uploads, the settings-invalidation event and the Active Directory export against slapd on 127.0.0.1.
+    /// The policy service, policy notification, the session-ticket pipe, the HR file and AD settings uploads,
+    /// the settings-invalidation event, the home device history and the Active Directory export against slapd
+    /// on 127.0.0.1.
     /// </summary>
     public class PrintAgentServicesTests : AgentTest, IClassFixture<SlapdFixture>
     {
