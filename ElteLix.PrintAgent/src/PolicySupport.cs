@@ -1,6 +1,6 @@
-// Written for the build: the members the policy service, policy notification and session-ticket pipe call that
-// the first commit lacks (the other half of PolicyNotificationService, Globals' UI app names, JenkinsHash, the
-// pipe helpers and auth scheme names of the secure-pull-print core).
+// The members the policy service, policy notification and session-ticket pipe call: the other half of
+// PolicyNotificationService, Globals' UI app names, JenkinsHash, the pipe helpers and auth scheme names of the
+// secure-pull-print core.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Written (missing in the first commit): what DeviceMonitoringManager calls on the device monitor's tallies.
+// What DeviceMonitoringManager calls on the device monitor's tallies.
 using System.Collections.Generic;
 using System.Threading;
 using ElteLix.PrintAgent.Logging;

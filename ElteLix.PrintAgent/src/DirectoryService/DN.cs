@@ -1,4 +1,4 @@
-// Written for the build: DN, RDN and RDNComponent, the parsed distinguished name that RDNList/RDNComponentList (RDN.cs) hold.
+// DN, RDN and RDNComponent, the parsed distinguished name that RDNList/RDNComponentList (RDN.cs) hold.
 using System;
 using System.Collections.Generic;
 using System.Text;

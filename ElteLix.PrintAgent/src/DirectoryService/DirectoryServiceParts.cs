@@ -1,5 +1,5 @@
-// Written for the build: the halves of the partial classes ActiveDirectoryService, ActiveDirectoryQueryDomain and Group
-// that the first commit lacks, with the members their other halves call.
+// The halves of the partial classes ActiveDirectoryService, ActiveDirectoryQueryDomain and Group that hold the
+// members their other halves call.
 using System.Text;
 
 namespace ElteLix.PrintAgent.DirectoryService

@@ -1,5 +1,5 @@
-// Written for the build: the halves of the data contracts NetworkAdapter, NetworkConfiguration and LogicalPrinterJob
-// that HomeDeviceDetection.cs and NetworkAdapters.cs use and DataContractClasses.cs lacks, NetworkStateMask, and the
+// The halves of the data contracts NetworkAdapter, NetworkConfiguration and LogicalPrinterJob that
+// HomeDeviceDetection.cs and NetworkAdapters.cs use beside those in DataContractClasses.cs, NetworkStateMask, and the
 // registry and host-address helpers the heuristics read.
 using System;
 using System.Net;

@@ -1,4 +1,4 @@
-// Written for the build: the half of the partial class ScheduledTaskHelper that the first commit lacks (the triggers Schedule sets).
+// The half of the partial class ScheduledTaskHelper that holds the triggers Schedule sets.
 using System;
 using Microsoft.Win32.TaskScheduler;
 
