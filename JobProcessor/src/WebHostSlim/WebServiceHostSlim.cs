@@ -89,13 +89,13 @@ namespace ElteLix.PrintAgent.WebHostSlim
             // HttpListener prefixes must end with a slash; without one, Prefixes.Add throws.
             if (!uri.Path.EndsWith("/")) uri.Path += "/";
 
-            var isteningListener = new HttpListener();
-            isteningListener.Prefixes.Add(uri.ToString());
+            var httpListener = new HttpListener();
+            httpListener.Prefixes.Add(uri.ToString());
             try
             {
-                isteningListener.Start();
-                listener = isteningListener;
-                isteningListener.BeginGetContext(GetContextCallback, isteningListener);
+                httpListener.Start();
+                listener = httpListener;
+                httpListener.BeginGetContext(GetContextCallback, httpListener);
             }
             catch (HttpListenerException httpListenerException) when (httpListenerException.ErrorCode == 32)
             {
@@ -104,7 +104,7 @@ namespace ElteLix.PrintAgent.WebHostSlim
                 throw new HttpListenerException(httpListenerException.ErrorCode, $"HTTP could not register URL {uri.ToString()} because TCP port {uri.Port} is being used by another application");
             }
             // The field is set only after Start succeeds, so a failed Open leaves the host closed.
-            listener = isteningListener;
+            listener = httpListener;
         }
 
         public void Close()
@@ -134,16 +134,16 @@ namespace ElteLix.PrintAgent.WebHostSlim
             // After Close has cleared the field, a late callback returns here instead of calling
             // EndGetContext on a stopped listener.
             if (listener == null) return;
-            var isteningListener = (HttpListener)ar.AsyncState;
+            var httpListener = (HttpListener)ar.AsyncState;
             try
             {
-                var context = isteningListener.EndGetContext(ar);
+                var context = httpListener.EndGetContext(ar);
                 // Each request runs on the thread pool, so a slow operation does not hold up
                 // accepting the next request.
                 ThreadPool.QueueUserWorkItem(DispatchWebRequest, context);
                 // Re-arming follows the hand-off; if EndGetContext throws, the catch block re-arms
                 // while the listener is still listening.
-                isteningListener.BeginGetContext(GetContextCallback, isteningListener);
+                httpListener.BeginGetContext(GetContextCallback, httpListener);
             }
             catch (Exception ex)
             {
@@ -152,11 +152,11 @@ namespace ElteLix.PrintAgent.WebHostSlim
 
                 if (listener == null)
                     Logger.Log("HttpListener stopped.");
-                else if (isteningListener.IsListening)
+                else if (httpListener.IsListening)
                 {
                     try
                     {
-                        isteningListener.BeginGetContext(GetContextCallback, isteningListener);
+                        httpListener.BeginGetContext(GetContextCallback, httpListener);
                     }
                     catch (Exception rearmEx)
                     {
