@@ -204,9 +204,9 @@ namespace ElteLix.PrintAgent.Logging
             // "Agent_<yyyy-MM-ddTHH-mm-ss>.log". Further rotations in the same second get a
             // numeric suffix so earlier archives are kept.
             var date = DateTime.Now.ToString("s").Replace(":", "-");
-            var filename2 = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}.log", filename, date));
-            for (var n = 1; File.Exists(filename2); n++)
-                filename2 = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}_{2}.log", filename, date, n));
+            var archiveFilename = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}.log", filename, date));
+            for (var n = 1; File.Exists(archiveFilename); n++)
+                archiveFilename = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}_{2}.log", filename, date, n));
 
             // The stream must be closed before the file can be moved.
             fileStream.Close();
@@ -218,8 +218,8 @@ namespace ElteLix.PrintAgent.Logging
                     Directory.CreateDirectory(LogArchiveFolder);
                 }
 
-                File.Delete(filename2);
-                File.Move(LogFilename, filename2);
+                File.Delete(archiveFilename);
+                File.Move(LogFilename, archiveFilename);
                 moved = true;
 
                 // Pruning runs on a pool thread, so rotation returns before old archives are
@@ -228,7 +228,7 @@ namespace ElteLix.PrintAgent.Logging
             }
             catch (Exception ex)
             {
-                LogLogError("Failed to rotate log file to {0} with errors: {1}", filename2, ex.Message);
+                LogLogError("Failed to rotate log file to {0} with errors: {1}", archiveFilename, ex.Message);
             }
             // Runs even if the move failed; the log that was not moved is then appended to.
             PrepareLogStream(!moved);
