@@ -249,8 +249,8 @@ namespace ElteLix.PrintAgent
                 var keyHash = new FipsHMACSHA256(primaryPassword.Base64Decode());
                 var keyPassword = Convert.ToBase64String(keyHash.ComputeHash(Encoding.UTF8.GetBytes(password)));
                 var bytes = DecryptCustomerSecretV1(base64.Base64Decode(), keyPassword);
-                var base641 = bytes.ToUTF8String();
-                return DecryptCustomerSecretV1(base641.Base64Decode(), password).ToUTF8String();
+                var innerBase64 = bytes.ToUTF8String();
+                return DecryptCustomerSecretV1(innerBase64.Base64Decode(), password).ToUTF8String();
             }
 
             try
