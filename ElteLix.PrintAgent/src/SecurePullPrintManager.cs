@@ -274,13 +274,12 @@ namespace ElteLix.PrintAgent
                 }
 
                 var regKey = PrintServer.StaticDriverRegKeyName;
-                var val = (string)RegistryOperations.ReadRegistryValue(regKey, PrintServer.RegValueNameSecurePortName, string.Empty);
+                var securePortName = (string)RegistryOperations.ReadRegistryValue(regKey, PrintServer.RegValueNameSecurePortName, string.Empty);
 
-                if (!string.IsNullOrEmpty(val))
+                if (!string.IsNullOrEmpty(securePortName))
                 {
-                    var securepPort = val;
                     ManagementPortMonitors managementPortMonitors = new ManagementPortMonitors(Environment.MachineName);
-                    managementPortMonitors.RemovePort(securepPort);
+                    managementPortMonitors.RemovePort(securePortName);
                     // The registry value is cleared only after RemovePort returns. If removal
                     // throws, the value stays and a later run tries again.
                     RegistryOperations.DeleteRegistryValueNoThrow(regKey, PrintServer.RegValueNameSecurePortName);
