@@ -71,10 +71,10 @@ namespace ElteLix.PrintAgent
                     
                     // Registration failures are logged and give null, so resolution continues with
                     // the fallbacks.
-                    var authT = RegisterUser(user, true);
+                    var authenticationType = RegisterUser(user, true);
                     // After Active Directory registration the per-user lookup is retried once,
                     // following a fixed 5-second wait that blocks the calling thread.
-                    if (authT == "ActiveDirectory")
+                    if (authenticationType == "ActiveDirectory")
                     {
                         Logger.Log("[InformationProtectionManager.ResolveInformationProtection] ActiveDirectory AuthenticationType detected. Try GetInformationProtectionForUser again after 5 seconds.");
                         Thread.Sleep(5000);
