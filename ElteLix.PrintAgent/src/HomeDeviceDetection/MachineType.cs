@@ -21,24 +21,24 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             {
                 try
                 {
-                    using (var baseBoardQuery =
+                    using (var enclosureQuery =
                         new ManagementObjectSearcher("select * from Win32_SystemEnclosure"))
-                    using (var mobjs = baseBoardQuery.Get())
+                    using (var enclosures = enclosureQuery.Get())
                     {
-                        var baseboards = mobjs.GetEnumerator();
+                        var enclosureEnumerator = enclosures.GetEnumerator();
                         // Only the first enclosure returned by the query is read.
-                        baseboards.MoveNext();
+                        enclosureEnumerator.MoveNext();
 
-                        using (var baseBoard = (ManagementObject)baseboards.Current)
+                        using (var enclosure = (ManagementObject)enclosureEnumerator.Current)
                         {
                             // Only the first entry of ChassisTypes decides the chassis type.
-                            var chTypes = (ushort[])baseBoard.GetPropertyValue("ChassisTypes");
-                            if (chTypes.Length > 0)
+                            var chassisTypes = (ushort[])enclosure.GetPropertyValue("ChassisTypes");
+                            if (chassisTypes.Length > 0)
                             {                               
                                     // Mobile computers give type 8, 9, 10, or 14, desktops give 3-7,13,15,16.
                                     // Values outside those ranges indicate unknown, or perhaps server hardware.
                                     // See http://technet.microsoft.com/library/cc196064.aspx for a list & description
-                                    ChassisType = (MachineChassis)chTypes[0];
+                                    ChassisType = (MachineChassis)chassisTypes[0];
                             }
                             else
                             {                                
