@@ -109,8 +109,8 @@ namespace ElteLix.PrintAgent.DirectoryService
             // Writes the lower-cased property names of every mapping as one CSV row.
             var list = Settings.FieldExtractor.ListAllFieldProperties();
 
-            var csvWallArray = list.ToArray();
-            csvWriter.Write(csvWallArray);
+            var propertyRow = list.ToArray();
+            csvWriter.Write(propertyRow);
         }
 
         /// <summary>
