@@ -32,7 +32,6 @@ namespace ElteLix.PrintAgent.Registration
         /// </summary>
         private static void WriteIniEntry(TextWriter writer, string name, object value)
         {
-            var objString = System.Convert.ToString(value);
             writer.WriteLine("{0}={1}", name, value);
         }
         /// <summary>
