@@ -168,12 +168,12 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
                 // networkHash.
                 var configStrings = nics.Select(n => $"{n.IPAddress}|{n.Gateway}|{domainName}");
                 var networkStrings = nics.Select(n => $"{n.IPAddress}|{n.Gateway}");
-                var networkStrings2 = new string[] { $"{HttpRuntime.Instance.UserHostAddress()}"};
+                var hostAddressStrings = new string[] { $"{HttpRuntime.Instance.UserHostAddress()}"};
                 // Union also removes duplicates, so two adapters with the same ip|gateway count
                 // once. The cast to uint reinterprets negative hashes, e.g. -1 becomes 4294967295.
                 // The value is stored in the history file, so the way it is computed must stay the
                 // same for stored entries to keep matching.
-                var networkHash=  (uint)string.Join("|", networkStrings.Union(networkStrings2)).GetHashCode();
+                var networkHash=  (uint)string.Join("|", networkStrings.Union(hostAddressStrings)).GetHashCode();
                 // hash on ip/gateway but not domain - clear toggle providing using another network that has same gateway ip address
                 var configHash = (uint)string.Join("|", configStrings).GetHashCode();
 
