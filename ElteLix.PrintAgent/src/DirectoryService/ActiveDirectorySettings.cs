@@ -472,7 +472,7 @@ namespace ElteLix.PrintAgent.DirectoryService
         {
             // Lists each distinct non-empty mapped property once, lower-cased, starting
             // unprotected before types are assigned.
-            var mappings = Fields.Select(s1 => s1.Mappings).ToArray();
+            var mappings = Fields.Select(field => field.Mappings).ToArray();
             var profile = new InformationProtection()
             {
                 Fields = mappings
