@@ -254,7 +254,7 @@ namespace ElteLix.PrintAgent
                 // The first two bytes hold a little-endian length of the RSA-wrapped key. For
                 // example, bytes 0x00 0x01 give 256, so bytes 2..257 are the RSA block and the
                 // rest is AES ciphertext.
-                int keyLen = ((int)(buf[0])) + ((int)(buf[1]) << 8);
+                int keyLen = buf[0] + (buf[1] << 8);
                 // A zero length means the whole remainder is one RSA block holding the text
                 // itself, with no AES layer.
                 byte[] payloadData = new byte[keyLen > 0 ? keyLen : buf.Length - 2];
