@@ -218,8 +218,6 @@ namespace ElteLix.PrintAgent
 
                 if (saveEncrypted)
                 {
-                    string file_name = Path.GetFileName(fullpath);
-
                     SecurityUtil.MachineEncrypt(file, (s) => serializer.WriteObject(s, obj));
                 }
                 else
@@ -239,11 +237,10 @@ namespace ElteLix.PrintAgent
                 // When we have to read a file encrypted with a previous version, we will get an exception coming from the decryption step.
                 try
                 {
-                    string file_name = Path.GetFileName(fullpath); 
                     SecurityUtil.MachineDecrypt(file, (s) => ret = (T)serializer.ReadObject(s));
                     return ret;
                 }
-                catch (System.Exception e1)
+                catch (System.Exception)
                 {
                 }
 
@@ -255,7 +252,7 @@ namespace ElteLix.PrintAgent
                     SecurityUtil.Decrypt(file, file_name, (s) => ret = (T)serializer.ReadObject(s));
                     return ret;
                 }
-                catch (System.Exception e2)
+                catch (System.Exception)
                 {
                 }
             }
@@ -285,8 +282,6 @@ namespace ElteLix.PrintAgent
                     encoding = Encoding.UTF8;
                 }
                 byte[] plainBytes = encoding.GetBytes(text);
-                string file_name = Path.GetFileName(fullpath);
-
                 SecurityUtil.MachineEncrypt(file, (cs) => { cs.Write(plainBytes, 0, plainBytes.Length); });
             }
         }
@@ -315,7 +310,7 @@ namespace ElteLix.PrintAgent
                 }
                 return text;
             }
-            catch (System.Exception e2)
+            catch (System.Exception)
             {
             }
 
@@ -335,7 +330,7 @@ namespace ElteLix.PrintAgent
                 }
                 return text;
             }
-            catch (System.Exception e1)
+            catch (System.Exception)
             {
             }
 
