@@ -226,7 +226,6 @@ namespace ElteLix.PrintAgent.Registration
                 string proxyPassword = "";
                 string consumerCredsKey = "";
                 string consumerCredsSecret = "";
-                string serverData = "";
                 string customerId = "";
                 string customerName = "";
                 string spSitePassword = "";
@@ -234,7 +233,6 @@ namespace ElteLix.PrintAgent.Registration
                 // key then carries null.
                 string spSitePwd = null;
                 string spRsaKey = "";
-                string spPrimaryKey = "";
                 string enforceCertificateValidation = "false";
                 string serverProtocolVersion = "V1";
                 string publicApis = "";
