@@ -123,18 +123,18 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
             Logger.LogVerbose("Send Policy Notification");
             Logger.LogVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}'");
 
-            bool temp = false;
+            bool cancelled = false;
 
             SendNotification(user, domain, jobId, notificationXml, Globals.UserUiExe, jn =>
             {
-                temp = jn.Cancelled;
+                cancelled = jn.Cancelled;
 
-                Logger.LogVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - cancel: '{temp}'");
+                Logger.LogVerbose($"SendPolicyNotification for user '{user}', domain '{domain}', jobId '{jobId}' completed - cancel: '{cancelled}'");
             },
                 // policy notifications timeout by default
                 true);
 
-            cancel = temp;
+            cancel = cancelled;
         }
 
         //GET SPP AUTH NOTIFICATION
@@ -246,9 +246,9 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                     else
                     {
                         // couldn't launch worker exe for some reason for notification - bail out
-                        if (notifications.TryRemove(jobKey, out JobNotification temp))
+                        if (notifications.TryRemove(jobKey, out JobNotification removedNotification))
                         {
-                            temp.Cancel();
+                            removedNotification.Cancel();
                         }
                         Logger.LogError($"Couldn't launch notification exe for the above reason - bailing out");
                         throw new Exception("Couldn't launch notification exe for unknown reason - see print agent logs - job will be cancelled");
