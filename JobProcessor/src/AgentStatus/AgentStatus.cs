@@ -141,10 +141,10 @@ namespace ElteLix.PrintAgent.AgentStatus
 
             try
             {
-                string action1 = lastResponse.Action == null ? null : $"Action:{lastResponse.Action.Name}";
+                string actionText = lastResponse.Action == null ? null : $"Action:{lastResponse.Action.Name}";
                 int rulesCount = lastResponse.Downloads == null ? 0 : lastResponse.Downloads.Count(d => d.Type == AgentDownloadType.DeviceCollectionRules);
                 int updateCount = lastResponse.Downloads == null ? 0 : lastResponse.Downloads.Count(d => d.Type == AgentDownloadType.WindowsUpdate || d.Type == AgentDownloadType.MacUpdate || d.Type == AgentDownloadType.JalvitorUpdate);
-                Logger.Log("[AgentStatus.ProcessAgentUpdates] Server response - {0} rules:{1} updates:{2}", action1, rulesCount, updateCount);
+                Logger.Log("[AgentStatus.ProcessAgentUpdates] Server response - {0} rules:{1} updates:{2}", actionText, rulesCount, updateCount);
 
                 // Downloads are processed only when no action ran or the action returned false.
                 // True signals that a service stop is pending.
