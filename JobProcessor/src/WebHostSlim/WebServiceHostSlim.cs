@@ -268,11 +268,11 @@ namespace ElteLix.PrintAgent.WebHostSlim
                     }
                     context.Response.Close();
                 }
-                catch (Exception e2)
+                catch (Exception responseException)
                 {
-                    string errorMessage2 = e2.InnerException?.Message ?? e2.Message;
-                    Logger.LogError("[WebServiceHostSlim.DispatchWebRequest] Exception occured: " + errorMessage2);
-                    Logger.LogError(e2.InnerException?.StackTrace ?? e2.StackTrace);
+                    string responseErrorMessage = responseException.InnerException?.Message ?? responseException.Message;
+                    Logger.LogError("[WebServiceHostSlim.DispatchWebRequest] Exception occured: " + responseErrorMessage);
+                    Logger.LogError(responseException.InnerException?.StackTrace ?? responseException.StackTrace);
                 }
             }
             finally
