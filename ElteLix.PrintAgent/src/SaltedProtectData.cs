@@ -70,9 +70,9 @@ namespace ElteLix.PrintAgent
                     int encryptedLength = data.Length - encryptedOffset - 16;
 
                     // Check HMAC
-                    byte[] mac = data.Skip(data.Length - 16).ToArray();
-                    byte[] mac2 = hmac.ComputeHash(data, 0, data.Length - 16).Take(16).ToArray();
-                    if (!mac.SequenceEqual(mac2))
+                    byte[] storedMac = data.Skip(data.Length - 16).ToArray();
+                    byte[] computedMac = hmac.ComputeHash(data, 0, data.Length - 16).Take(16).ToArray();
+                    if (!storedMac.SequenceEqual(computedMac))
                         throw new CryptographicException("Calculated HMAC not equal to one in header");
 
                     using (var decryptor = aes.CreateDecryptor())
