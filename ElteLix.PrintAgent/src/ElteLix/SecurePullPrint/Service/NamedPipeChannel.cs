@@ -79,9 +79,9 @@ namespace ElteLix.SecurePullPrint.Service
                         if (bytesRead > 0)
                         {
                             string ticket = Encoding.UTF8.GetString(buffer, 0, bytesRead).TrimEnd('\0');
-                            string challenge1 = SppSessionPrincipal.GetAuthenticateHeaderValue();
-                            string challenge2 = SppSessionPrincipal.CachePrincipal("0", Environment.MachineName).ToAuthorization();
-                            string response = $"{ticket}=={Core.Service.JalvitorAuthenticationScheme} {challenge1}, {Core.Service.SppSessionTicketScheme} ticket=\"{challenge2}\"";
+                            string jalvitorChallenge = SppSessionPrincipal.GetAuthenticateHeaderValue();
+                            string sessionTicketChallenge = SppSessionPrincipal.CachePrincipal("0", Environment.MachineName).ToAuthorization();
+                            string response = $"{ticket}=={Core.Service.JalvitorAuthenticationScheme} {jalvitorChallenge}, {Core.Service.SppSessionTicketScheme} ticket=\"{sessionTicketChallenge}\"";
 
                             if (stream != null)
                             {
