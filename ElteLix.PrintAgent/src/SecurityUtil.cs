@@ -57,8 +57,8 @@ namespace ElteLix.PrintAgent
 
         public static Func<string> ProtectDataPasswordProvider
         {
-            set { er = value; }
-            private get { return er ?? PlatformProtectData.Get0OrDefaultPassword; }
+            set { passwordProvider = value; }
+            private get { return passwordProvider ?? PlatformProtectData.Get0OrDefaultPassword; }
         }
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace ElteLix.PrintAgent
             public const string SitePassword = "SitePassword";
         }
 
-        static Func<string> er;
+        static Func<string> passwordProvider;
         //These values are required
         //for compatibility with Electron.Library
         static byte[] aditionalEntropy = new byte[] {
