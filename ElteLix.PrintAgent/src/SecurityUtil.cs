@@ -168,8 +168,7 @@ namespace ElteLix.PrintAgent
             try
             {
                 string password = passwordProvider.CustomeProviderOrDefault() ?? PlatformProtectData.Get1OrDefaultPassword(0, input);               
-                var encrypted = Convert.ToBase64String(SaltedProtectData.Protect(password, Encoding.UTF8.GetBytes(input)));
-                return encrypted;
+                return Convert.ToBase64String(SaltedProtectData.Protect(password, Encoding.UTF8.GetBytes(input)));
             }
             catch
             {

@@ -567,8 +567,7 @@ namespace ElteLix.PrintAgent
                 // run again on every load.
                 PostProcessSettings(invokerLocalCache);
 
-                var localSettings = new SettingCache(invokerLocalCache);
-                return localSettings;
+                return new SettingCache(invokerLocalCache);
             }
 
             private static void PostProcessSettings(AgentSettings.Settings settings)

@@ -372,8 +372,7 @@ namespace ElteLix.PrintAgent.DirectoryService
         {
             using (var stream = new StringReader(xml))
             {
-                var settings = ReadSettings(stream);
-                return settings;
+                return ReadSettings(stream);
             }
         }
 

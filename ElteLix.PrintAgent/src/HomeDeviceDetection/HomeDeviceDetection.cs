@@ -259,8 +259,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
             var netSelected = devices.NetworkConfigurations.IndexOf(devices.NetworkConfigurations.FirstOrDefault(n => n.NetworkHash == networkConfig.NetworkHash));
             // The state is mapped by numeric value, so the NetworkStateMask and Heuristics bit
             // values must stay aligned.
-            Heuristics networkState = ((Heuristics)(int)Enum.Parse(typeof(NetworkStateMask), devices.NetworkConfigurations[netSelected].BecameNetworkState.ToString()));
-			return networkState;
+            return (Heuristics)(int)Enum.Parse(typeof(NetworkStateMask), devices.NetworkConfigurations[netSelected].BecameNetworkState.ToString());
         }
 
         /// <summary>
