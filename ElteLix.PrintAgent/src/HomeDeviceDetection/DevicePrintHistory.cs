@@ -5,8 +5,6 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
 
-using TFile = System.IO.FileInfo;
-
 namespace ElteLix.PrintAgent.HomeDeviceDetection
 {
     /// <summary>
@@ -72,7 +70,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
         {
             try
             {
-                var file = new TFile(NetworkCacheFilename);
+                var file = new FileInfo(NetworkCacheFilename);
                 // A missing file returns null without a warning, and the caller then creates a
                 // fresh history.
                 if (!file.Exists)
@@ -105,7 +103,7 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
         {
             try
             {
-                var file = new TFile(NetworkCacheFilename);
+                var file = new FileInfo(NetworkCacheFilename);
                 // The PrintAgent folder is created on the first save.
                 if (!file.Directory.Exists)
                     file.Directory.Create();
