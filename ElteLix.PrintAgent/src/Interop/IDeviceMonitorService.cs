@@ -13,8 +13,6 @@ using ElteLix.Library;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 
-using SparseArrayList = System.Collections.ArrayList;
-
 namespace ElteLix.PrintAgent.Interop
 {
     /// <summary>
