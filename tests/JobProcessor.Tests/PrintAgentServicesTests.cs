@@ -112,7 +112,7 @@ namespace JobProcessor.Tests
             try
             {
                 Console.SetOut(output);
-                result = NamedPipeChannel.HandleHandleSessionTicketRequest(new[] { "/ticket", "t-42" });
+                result = NamedPipeChannel.HandleSessionTicketRequest(new[] { "/ticket", "t-42" });
             }
             finally
             {
@@ -143,7 +143,7 @@ namespace JobProcessor.Tests
                     Assert.Throws<TimeoutException>(() => client.Connect(1000));
 
                 channel.Start();
-                Assert.Equal(0, NamedPipeChannel.HandleHandleSessionTicketRequest(new[] { "/ticket", "t-43" }));
+                Assert.Equal(0, NamedPipeChannel.HandleSessionTicketRequest(new[] { "/ticket", "t-43" }));
             }
             finally
             {

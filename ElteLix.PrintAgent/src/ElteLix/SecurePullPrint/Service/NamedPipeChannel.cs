@@ -117,7 +117,7 @@ namespace ElteLix.SecurePullPrint.Service
             }
         }
 
-        public static int HandleHandleSessionTicketRequest(string[] args)
+        public static int HandleSessionTicketRequest(string[] args)
         {
             try
             {

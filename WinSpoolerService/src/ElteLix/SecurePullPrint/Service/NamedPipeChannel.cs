@@ -329,7 +329,7 @@ namespace ElteLix.SecurePullPrint.Service
         /// returns 0, or prints the error and returns -1. /pipename: overrides the default pipe
         /// name.
         /// </summary>
-        public static int HandleHandleSessionTicketRequest(string[] args)
+        public static int HandleSessionTicketRequest(string[] args)
         {
             string pipeName = args.Where(arg => arg.StartsWith("/pipename:"))
                 .FirstOrDefault()?.Substring("/pipename:".Length) ?? PipeName;

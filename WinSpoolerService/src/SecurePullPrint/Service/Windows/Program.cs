@@ -29,7 +29,7 @@ namespace SecurePullPrint.Service.Windows
             {
                 // Answers the session ticket request and exits before any services, logging or the
                 // spooler are set up.
-                Environment.ExitCode = NamedPipeChannel.HandleHandleSessionTicketRequest(args);
+                Environment.ExitCode = NamedPipeChannel.HandleSessionTicketRequest(args);
                 return;
             }
 
