@@ -320,11 +320,11 @@ namespace Evritro.Mps.JsonRpc
                     // provide authorization info if authorizationProvider is not null
                     var authorizationInfo = AuthorizationProvider?.GetAuthorization(subprotocol ?? routingInfo);
 
-                    var routingInfo2 = PrepareRoutingInfo();
+                    var clientInfo = PrepareRoutingInfo();
 
                     // The reply has three newline-separated lines: routing key, authorization
                     // (empty when there is no provider), and client-info JSON.
-                    var message = string.Join("\n", routingInfo, authorizationInfo, routingInfo2);
+                    var message = string.Join("\n", routingInfo, authorizationInfo, clientInfo);
                     webSocketClient?.SendAsync(Encoding.UTF8.GetBytes(message));
 
                     Logger.Info("[WebSocketExchangeClient.webSocketClient_OnMessage] Connected to cloud with routing key: " + RoutingKey);
