@@ -681,11 +681,11 @@ namespace Evritro.Mps.JsonRpc
                 {
                     if (a.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        var n = GetNetworkAddress(ip, a.IPv4Mask);
-                        var m = GetNetworkAddress(a.Address, a.IPv4Mask);
-                        if (n.Equals(m))
+                        var ipNetwork = GetNetworkAddress(ip, a.IPv4Mask);
+                        var localNetwork = GetNetworkAddress(a.Address, a.IPv4Mask);
+                        if (ipNetwork.Equals(localNetwork))
                         {
-                            return m + "/" + GetSubnetPrefixBits(a.IPv4Mask);
+                            return localNetwork + "/" + GetSubnetPrefixBits(a.IPv4Mask);
                         }
                     }
                 }
@@ -702,12 +702,12 @@ namespace Evritro.Mps.JsonRpc
             if (ipAdressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            byte[] networkAddressBytes = new byte[ipAdressBytes.Length];
+            for (int i = 0; i < networkAddressBytes.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                networkAddressBytes[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
             }
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddressBytes);
         }
 
         /// <summary>
