@@ -193,7 +193,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 								Log.ReportInfo("Need to update port name for '{0}'.", port.PortName);
 
 								//perform correction
-								bool deleteOldPort = false;
+								bool keepOldPort = false;
 								string oldPort = port.PortName;
 
 								// On success, port.PortName now holds the new name and the new
@@ -223,7 +223,7 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 									}
 								}
 
-								if (!deleteOldPort)
+								if (!keepOldPort)
 								{
 									// Runs only after every printer has been moved, so no printer
 									// is left on the deleted port.
