@@ -165,11 +165,11 @@ namespace ElteLix.PrintAgent.PortCorrectionTool
 						{
 							for (var i = 0; i < portsReturned; i++)
 							{
-								var printerinfo2 = (NativeMethods.PORT_INFO_2)Marshal.PtrToStructure(
+								var portInfo2 = (NativeMethods.PORT_INFO_2)Marshal.PtrToStructure(
 									(IntPtr)((long)handle + i * Marshal.SizeOf(typeof(NativeMethods.PORT_INFO_2))), typeof(NativeMethods.PORT_INFO_2));
 								// The server name passed on already has its \\ prefix, and Port
 								// strips and rebuilds it.
-								retList.Add(new Port(printerinfo2, serverName));
+								retList.Add(new Port(portInfo2, serverName));
 							}
 						}))
 					{
