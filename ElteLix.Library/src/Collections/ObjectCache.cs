@@ -33,7 +33,7 @@ namespace ElteLix.Library.Collections
             /// <summary>
             /// The time the <typeparamref name="TCacheObject"/> expires (UTC)
             /// </summary>
-            private DateTimeOffset valueCreated;
+            private DateTimeOffset expiryTime;
             /// <summary>
             /// Create an instance of the CacheObject
             /// </summary>
@@ -41,8 +41,8 @@ namespace ElteLix.Library.Collections
             /// <param name="lifeTime">Amount of time the object should be cached</param>
             public CacheObject(TCacheObject value, TimeSpan lifeTime)
             {
-                // This field holds the expiry time, not the creation time: now plus lifeTime.
-                this.valueCreated = new DateTimeOffset(System.DateTime.UtcNow).Add(lifeTime);
+                // The expiry time is now plus lifeTime.
+                this.expiryTime = new DateTimeOffset(System.DateTime.UtcNow).Add(lifeTime);
                 this.Value = value;
             }
 
@@ -52,7 +52,7 @@ namespace ElteLix.Library.Collections
             /// </summary>
             internal CacheObject(CacheObject<TCacheObject> item)
             {
-                this.valueCreated = item.valueCreated;
+                this.expiryTime = item.expiryTime;
                 this.Value = item.Value;
             }
 
@@ -68,7 +68,7 @@ namespace ElteLix.Library.Collections
                 get
                 {
                     // An entry stops being valid as soon as its expiry time is reached.
-                    return this.valueCreated > System.DateTime.UtcNow;
+                    return this.expiryTime > System.DateTime.UtcNow;
                 }
             }
 
@@ -272,11 +272,11 @@ namespace ElteLix.Library.Collections
                 {
                     // Need to capture this, otherwise System.Core.dll throws a NullReferenceException, though a NullReference should not be able to
                     // be thrown in this case.
-                    CacheObject<TObject> tmpObject1 = cache.FirstOrDefault(co => co.IsValid);
-                    if (tmpObject1 != null)
+                    CacheObject<TObject> entry = cache.FirstOrDefault(co => co.IsValid);
+                    if (entry != null)
                     {
-                        obj = tmpObject1.Value;
-                        cache.Remove(tmpObject1);
+                        obj = entry.Value;
+                        cache.Remove(entry);
                     }
                 }
             }
@@ -329,10 +329,10 @@ namespace ElteLix.Library.Collections
                 // Searches expired entries too and returns the raw list index, which can differ
                 // from the valid-only index used by the indexer. Throws when a stored Value is
                 // null.
-                var tmpObject1 = (from co in cache where co.Value.Equals(item) select co).FirstOrDefault();
-                if (tmpObject1 != null)
+                var entry = (from co in cache where co.Value.Equals(item) select co).FirstOrDefault();
+                if (entry != null)
                 {
-                    return cache.IndexOf((CacheObject<TObject>)tmpObject1);
+                    return cache.IndexOf((CacheObject<TObject>)entry);
                 }
                 else
                 {
@@ -489,9 +489,9 @@ namespace ElteLix.Library.Collections
 
             lock (ObjectCache<TObject>._locker)
             {
-                var tmpObject1 = (from co in cache where (co.IsValid && co.Value.Equals(item)) select co).FirstOrDefault();
+                var entry = (from co in cache where (co.IsValid && co.Value.Equals(item)) select co).FirstOrDefault();
 
-                return tmpObject1 != null;
+                return entry != null;
             }
         }
 
@@ -531,10 +531,10 @@ namespace ElteLix.Library.Collections
             lock (ObjectCache<TObject>._locker)
             {
                 // Matches expired entries too.
-                var tmpObject1 = (from co in cache where EqualityComparer<TObject>.Default.Equals(co.Value, item) select co).FirstOrDefault();
-                if (tmpObject1 != null)
+                var entry = (from co in cache where EqualityComparer<TObject>.Default.Equals(co.Value, item) select co).FirstOrDefault();
+                if (entry != null)
                 {
-                    removed = cache.Remove(tmpObject1);
+                    removed = cache.Remove(entry);
                 }
             }
 
@@ -556,16 +556,16 @@ namespace ElteLix.Library.Collections
                 throw new ObjectDisposedException(this.GetType().FullName);
             }
 
-            IEnumerable<CacheObject<TObject>> tmpCol = null;
+            IEnumerable<CacheObject<TObject>> validEntries = null;
 
             // Snapshot under the lock so callers can enumerate without holding it; entries are
             // checked again because they may expire during enumeration.
             lock (ObjectCache<TObject>._locker)
             {
-                tmpCol = (from co in cache where co.IsValid select co).ToList();
+                validEntries = (from co in cache where co.IsValid select co).ToList();
             }
 
-            foreach (var cacheObject in tmpCol)
+            foreach (var cacheObject in validEntries)
             {
                 if (cacheObject.IsValid)
                 {
