@@ -332,7 +332,7 @@ namespace ElteLix.Library.Collections
                 var entry = (from co in cache where co.Value.Equals(item) select co).FirstOrDefault();
                 if (entry != null)
                 {
-                    return cache.IndexOf((CacheObject<TObject>)entry);
+                    return cache.IndexOf(entry);
                 }
                 else
                 {
@@ -569,7 +569,7 @@ namespace ElteLix.Library.Collections
             {
                 if (cacheObject.IsValid)
                 {
-                    yield return (TObject)cacheObject.Value;
+                    yield return cacheObject.Value;
                 }
             }
 
