@@ -772,7 +772,7 @@ namespace ElteLix.Library
          if (isValid && (null != printerHandle))
          {
             // Check to see if the printer name is just the printer part of a different qualified printer name
-            var thePrinterInformation = PrinterInformation.GetPrinterInformation(printerHandle, 2);
+            var thePrinterInformation = PrinterInformation.GetPrinterInformation(printerHandle, PrinterInformationLevel2);
             string checkName;
             // A name with a backslash is compared with the qualified name, and a bare name with
             // the unqualified one. The printer counts as valid only if the name the spooler
@@ -925,7 +925,7 @@ namespace ElteLix.Library
             using (var allocHandle = new SafeLocalAllocHandle())
             {
                uint printersReturned;
-               NativeMethods.EnumPrinters(flags, serverName, 5, allocHandle, 0, out requiredSize, out printersReturned);
+               NativeMethods.EnumPrinters(flags, serverName, PrinterInformationLevel5, allocHandle, 0, out requiredSize, out printersReturned);
             }
 
             // A zero size means there is nothing to list, or the sizing call failed. Either way
@@ -938,7 +938,7 @@ namespace ElteLix.Library
             using (var allocHandle = SafeLocalAllocHandle.Allocate((int) requiredSize, LocalAllocFlags.LMEM_FIXED))
             {
                uint printersReturned;
-               var enumResult = NativeMethods.EnumPrinters(flags, serverName, 5, allocHandle, requiredSize,
+               var enumResult = NativeMethods.EnumPrinters(flags, serverName, PrinterInformationLevel5, allocHandle, requiredSize,
                   out requiredSize, out printersReturned);
                if (!enumResult)
                {
@@ -1181,7 +1181,7 @@ namespace ElteLix.Library
                printerInformation.SetPortNames();
                if (PrinterInformationLevel5 == printerInformation.printerInfoLevel)
                {
-                  if (!NativeMethods.SetPrinter(printerHandle, 5, ref printerInformation.printerInfo5, NativeMethods.PrinterCommand.None))
+                  if (!NativeMethods.SetPrinter(printerHandle, PrinterInformationLevel5, ref printerInformation.printerInfo5, NativeMethods.PrinterCommand.None))
                   {
                      throw new Win32Exception(Marshal.GetLastWin32Error());
                   }
@@ -1200,7 +1200,7 @@ namespace ElteLix.Library
                   }
                   try
                   {
-                     if (false == NativeMethods.SetPrinter(printerHandle, 2, ref printerInformation.printerInfo2,
+                     if (false == NativeMethods.SetPrinter(printerHandle, PrinterInformationLevel2, ref printerInformation.printerInfo2,
                         NativeMethods.PrinterCommand.None))
                      {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
