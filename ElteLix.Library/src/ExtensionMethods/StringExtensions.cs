@@ -170,13 +170,13 @@ namespace ElteLix.Library.ExtensionMethods
                 String formatInstructions = string.Empty;
                 // Only the first colon splits name from format, so "Time:hh:mm" gives name "Time"
                 // and format "hh:mm".
-                int firstColin = group.Value.IndexOf(":");
-                if (firstColin == -1)
+                int firstColon = group.Value.IndexOf(":");
+                if (firstColon == -1)
                     propertyOrFieldName = group.Value;
                 else
                 {
-                    propertyOrFieldName = group.Value.Substring(0, firstColin);
-                    formatInstructions = group.Value.Substring(firstColin + 1);
+                    propertyOrFieldName = group.Value.Substring(0, firstColon);
+                    formatInstructions = group.Value.Substring(firstColon + 1);
                 }
 
                 string val = getValue(objectToFormat, propertyOrFieldName, formatInstructions, formatProvider);
