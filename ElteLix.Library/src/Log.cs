@@ -1,4 +1,4 @@
-// The static Log facade, cut out of PortCorrectionTool/src/Library/Log.cs (its LogImpl copy stays out: 027 has the newer LogImpl.cs).
+// The static Log facade; the LogImpl it hands every call to is in LogImpl.cs.
 using System;
 using System.Configuration;
 using System.Diagnostics;
