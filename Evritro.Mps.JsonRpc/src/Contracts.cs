@@ -1,4 +1,4 @@
-// Contracts of the JSON-RPC library: the interfaces and enums its classes and callers (022 CloudConnector) use.
+// Contracts of the JSON-RPC library: the interfaces and enums its classes and callers (the CloudConnector) use.
 using System.Collections.Generic;
 
 namespace Evritro.Mps.JsonRpc
