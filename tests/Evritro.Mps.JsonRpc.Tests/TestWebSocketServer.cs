@@ -96,11 +96,11 @@ namespace Evritro.Mps.JsonRpc.Tests
 
         public void SendClose(string reason)
         {
-            var r = Encoding.UTF8.GetBytes(reason);
-            var payload = new byte[2 + r.Length];
+            var reasonBytes = Encoding.UTF8.GetBytes(reason);
+            var payload = new byte[2 + reasonBytes.Length];
             payload[0] = 1000 >> 8;
             payload[1] = 1000 & 0xff;
-            r.CopyTo(payload, 2);
+            reasonBytes.CopyTo(payload, 2);
             Send(8, payload);
         }
 
@@ -129,14 +129,14 @@ namespace Evritro.Mps.JsonRpc.Tests
                 long length = head[1] & 0x7f;
                 if (length == 126)
                 {
-                    var l = ReadExactly(2);
-                    length = (l[0] << 8) | l[1];
+                    var lengthBytes = ReadExactly(2);
+                    length = (lengthBytes[0] << 8) | lengthBytes[1];
                 }
                 else if (length == 127)
                 {
-                    var l = ReadExactly(8);
+                    var lengthBytes = ReadExactly(8);
                     length = 0;
-                    foreach (var x in l) length = (length << 8) | x;
+                    foreach (var x in lengthBytes) length = (length << 8) | x;
                 }
                 var mask = (head[1] & 0x80) != 0 ? ReadExactly(4) : null;
                 var payload = ReadExactly((int)length);
