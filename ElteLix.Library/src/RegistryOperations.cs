@@ -203,8 +203,8 @@ namespace ElteLix.Library
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Validated at code-level but not by analysis tool.")]
         public static object ReadRegistryValue(string keyName, string valueName)
         {
-            var defaultValue = ReadRegistryValue(keyName, valueName, null);
-            return defaultValue == null ? string.Empty : defaultValue;
+            var value = ReadRegistryValue(keyName, valueName, null);
+            return value == null ? string.Empty : value;
         }
 
         /// <summary>
@@ -401,9 +401,9 @@ namespace ElteLix.Library
             {
                 using (var regKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, netBiosName))
                 {
-                    using (var regValue = regKey.OpenSubKey(keyName))
+                    using (var subKey = regKey.OpenSubKey(keyName))
                     {
-                        return regValue == null ? null : regValue.GetValue(valueName);
+                        return subKey == null ? null : subKey.GetValue(valueName);
                     }
                 }
             }
