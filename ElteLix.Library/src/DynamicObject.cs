@@ -165,9 +165,7 @@ namespace ElteLix.Library
 
         private PropertyInfo GetConcreteProperty(string memberName)
         {
-            var prop = this.GetType().GetProperty(memberName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-
-            return prop;
+            return this.GetType().GetProperty(memberName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         /// <summary>
