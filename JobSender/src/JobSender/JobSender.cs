@@ -224,14 +224,14 @@ namespace ElteLix.PrintAgent.JobSender
 			if (!toInstall)
 			{
 				string exe = Path.Combine(KeyValueStorage.BaseInstallPath, "GarnoDor", "SpoolerServiceMac/SpoolerServiceMac");
-				var result2 = MacHelper.ExecuteCmd(exe, "-removequeues", timeoutMs: 15000, dontThrow: true);
-				if (result2.Succeeded)
+				var removeQueuesResult = MacHelper.ExecuteCmd(exe, "-removequeues", timeoutMs: 15000, dontThrow: true);
+				if (removeQueuesResult.Succeeded)
 				{
 					Logger.Log("[JobSender.ConfigurateSpoolerService] Queue removal succeeded.");
 				}
 				else
 				{
-					Logger.LogError($"[JobSender.ConfigurateSpoolerService] Failed removing queue. {result2}");
+					Logger.LogError($"[JobSender.ConfigurateSpoolerService] Failed removing queue. {removeQueuesResult}");
 				}
 			}
 
@@ -253,9 +253,9 @@ namespace ElteLix.PrintAgent.JobSender
 		{
 			try
 			{
-				var logLevelWister = (int)level;
+				var logLevelValue = (int)level;
 				var defaultCenter = (NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter;
-				var userInfo = NSDictionary.FromObjectAndKey(NSNumber.FromInt32(logLevelWister), new NSString("PALoggingLevel"));
+				var userInfo = NSDictionary.FromObjectAndKey(NSNumber.FromInt32(logLevelValue), new NSString("PALoggingLevel"));
 				// Broadcast to all sessions so other agent processes can pick up the new level.
 				defaultCenter.PostNotificationName("PAChangeLoggingLevel", "", userInfo, NSNotificationFlags.PostToAllSessions);
 			}
