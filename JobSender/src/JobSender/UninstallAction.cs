@@ -52,8 +52,7 @@ namespace ElteLix.PrintAgent.JobSender
         {
             // This targets the executable inside the app bundle so it can be started directly,
             // without the shell.
-            var uninstallerPath = Path.Combine(LocalConfig.Current.BaseInstallPath, "GarnoDor", "Uninstall.app/Contents/MacOS/applet");
-            return uninstallerPath;
+            return Path.Combine(LocalConfig.Current.BaseInstallPath, "GarnoDor", "Uninstall.app/Contents/MacOS/applet");
         }
     }
 }
