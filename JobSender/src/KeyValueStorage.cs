@@ -5,7 +5,7 @@ using ElteLix.PrintAgent.Logging;
 namespace ElteLix.PrintAgent
 {
 	/// <summary>
-	/// this class provides persistence to underlying key-value downloadDetails settings store.
+	/// this class provides persistence to underlying key-value settings store.
 	/// </summary>
 	class KeyValueStorage : IKeyValueStorage
 	{
