@@ -24,8 +24,8 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
         /// StopService fills this when the spooler is stopped, and StartService gets the same list
         /// back. It is cleared before each stop so repeated runs do not pile up names.
         /// </summary>
-        private List<string> SpoolerDenpendantServices = new List<string>();
-        private List<string> SecurePrintDenpendantServices = new List<string>();
+        private List<string> SpoolerDependentServices = new List<string>();
+        private List<string> SecurePrintDependentServices = new List<string>();
         /// <summary>
         /// Deleted on every non-rollback update after the manifest copies. Some entries carry a
         /// subfolder.
@@ -182,8 +182,8 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
             {
                 // Stopping the spooler first records its dependents so StartServices can bring
                 // them back.
-                SpoolerDenpendantServices.Clear();
-                EnablePrintSpoolerService(false, SpoolerDenpendantServices);
+                SpoolerDependentServices.Clear();
+                EnablePrintSpoolerService(false, SpoolerDependentServices);
             }
 
             // 2. Stop service to be removed.
@@ -200,8 +200,8 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
 
             if (Helper.IsServiceInstalled(Constants.SecurePrintServiceName))
             {
-                SecurePrintDenpendantServices.Clear();
-                StopService(Constants.SecurePrintServiceName, SecurePrintDenpendantServices);
+                SecurePrintDependentServices.Clear();
+                StopService(Constants.SecurePrintServiceName, SecurePrintDependentServices);
             }
 
             // 3. Stop service to be upgraded.
@@ -345,11 +345,11 @@ namespace ElteLix.PrintAgent.PrintAgentUpdater
         {
             if (ShouldRestartSpooler)
             {
-                EnablePrintSpoolerService(true, SpoolerDenpendantServices);
+                EnablePrintSpoolerService(true, SpoolerDependentServices);
             }
             if (Helper.IsServiceInstalled(Constants.SecurePrintServiceName))
             {
-                StartService(Constants.SecurePrintServiceName, SecurePrintDenpendantServices);
+                StartService(Constants.SecurePrintServiceName, SecurePrintDependentServices);
             }
             base.StartServices(rollbackMode);
         }
