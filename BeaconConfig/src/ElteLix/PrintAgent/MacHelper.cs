@@ -21,13 +21,13 @@ namespace ElteLix.PrintAgent
             {
                 try
                 {
-                    using (var d = NSDictionary.FromFile("/System/Library/CoreServices/SystemVersion.plist"))
+                    using (var plist = NSDictionary.FromFile("/System/Library/CoreServices/SystemVersion.plist"))
                     {
                         // Combines ProductName and ProductVersion from the system plist, e.g. "Mac
                         // OS X" and "10.12.3".
-                        var version = (NSString)(d.ObjectForKey((NSString)"ProductName") as NSString);
-                        var build = (NSString)(d.ObjectForKey((NSString)"ProductVersion") as NSString);
-                        osPlatformString = (string)version + " " + (string)build;
+                        var productName = (NSString)(plist.ObjectForKey((NSString)"ProductName") as NSString);
+                        var productVersion = (NSString)(plist.ObjectForKey((NSString)"ProductVersion") as NSString);
+                        osPlatformString = (string)productName + " " + (string)productVersion;
 
                     }
                 }
