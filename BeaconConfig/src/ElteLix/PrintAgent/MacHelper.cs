@@ -25,8 +25,8 @@ namespace ElteLix.PrintAgent
                     {
                         // Combines ProductName and ProductVersion from the system plist, e.g. "Mac
                         // OS X" and "10.12.3".
-                        var productName = (NSString)(plist.ObjectForKey((NSString)"ProductName") as NSString);
-                        var productVersion = (NSString)(plist.ObjectForKey((NSString)"ProductVersion") as NSString);
+                        var productName = plist.ObjectForKey((NSString)"ProductName") as NSString;
+                        var productVersion = plist.ObjectForKey((NSString)"ProductVersion") as NSString;
                         osPlatformString = (string)productName + " " + (string)productVersion;
 
                     }
