@@ -43,13 +43,13 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public static void ShutdownLogging()
         {
-            var l = GlobalLogger;
-            if (l != null)
+            var logger = GlobalLogger;
+            if (logger != null)
             {
                 // Removed from the logger list before disposal, so no message is written to a
                 // closed file.
-                Logger.RemoveLogger(l);
-                (l as IDisposable)?.Dispose();
+                Logger.RemoveLogger(logger);
+                (logger as IDisposable)?.Dispose();
             }
         }
 
