@@ -263,9 +263,9 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
         {
 			Logger.Log($"Removing the Secure Pull Print Queues");
 
-			var soulerServiceMac = Path.Combine(LocalConfig.Current.BaseInstallPath, "GarnoDor", "SpoolerServiceMac/SpoolerServiceMac");
+			var spoolerServiceMac = Path.Combine(LocalConfig.Current.BaseInstallPath, "GarnoDor", "SpoolerServiceMac/SpoolerServiceMac");
 			// Waits up to 15 seconds and never throws.
-			var result = MacHelper.ExecuteCmd(soulerServiceMac, "-removequeues", 15000, dontThrow: true, waitForExit: true);
+			var result = MacHelper.ExecuteCmd(spoolerServiceMac, "-removequeues", 15000, dontThrow: true, waitForExit: true);
 			if (!result.Succeeded)
 			{
 				Logger.LogError($"Failed removing queue. {result}");
