@@ -50,10 +50,10 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 			{
 				runSilent = HasFlag(args, silentArg),
 				register = HasFlag(args, registerArg),
-				stashReg = HasValue(args, stashRegArg),
-				switchReg = HasValue(args, switchRegArg),
+				stashReg = GetValue(args, stashRegArg),
+				switchReg = GetValue(args, switchRegArg),
 				clearReg = HasFlag(args, clearRegArg),
-				configFolder = HasValue(args, folderArg),
+				configFolder = GetValue(args, folderArg),
 				dontStartServices = HasFlag(args, dontStartServicesArg),
 				showHelp = HasFlag(args, helpArg1) || HasFlag(args, helpArg2)
 			};
@@ -66,7 +66,7 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 		{
 			foreach (var arg in args)
 			{
-				// Uses the current culture for the case-insensitive comparison, unlike HasValue
+				// Uses the current culture for the case-insensitive comparison, unlike GetValue
 				// which is ordinal.
 				if (String.Compare(arg, variable, StringComparison.CurrentCultureIgnoreCase) == 0)
 					return true;
@@ -79,7 +79,7 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 		/// Get argument values from the command line.
 		/// Expecting argument format <code>-arg:"value"</code> to be supplied endingly, and comparison is not case sensitive.
 		/// </summary>
-		private static string HasValue (string[] args, string variable)
+		private static string GetValue (string[] args, string variable)
 		{
 			foreach (var arg in args)
 			{
