@@ -46,7 +46,7 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
         public static Options ParseArgs(string[] args)
 		{
 			DumpArgs(args);
-			var options = new Options
+			return new Options
 			{
 				runSilent = HasFlag(args, silentArg),
 				register = HasFlag(args, registerArg),
@@ -57,7 +57,6 @@ namespace ElteLix.PrintAgent.PrintAgentConfiguration
 				dontStartServices = HasFlag(args, dontStartServicesArg),
 				showHelp = HasFlag(args, helpArg1) || HasFlag(args, helpArg2)
 			};
-			return options;
 		}
 
 		#region Utilities for processing args.
