@@ -467,12 +467,12 @@ namespace BeaconConfig
 				var url = NSUrl.FromFilename (LocalConfig.Current.DeploymentPath);
 				// A file named InstallConfig.ini in the config folder is loaded without asking.
 				// The open panel is shown only when that file is absent.
-				var dir = MainClass.options.configFolder + "/InstallConfig.ini";
+				var installConfigFile = MainClass.options.configFolder + "/InstallConfig.ini";
 
-				Logger.Log ("MainWindowController.LoadDeploymentFile] loading file " + dir);
+				Logger.Log ("MainWindowController.LoadDeploymentFile] loading file " + installConfigFile);
 
 				// if a file is not present then we have to got to open-file-dialog instead of loading by default, like Linux Config
-				if (!File.Exists(dir)) {
+				if (!File.Exists(installConfigFile)) {
 					var dialog = NSOpenPanel.OpenPanel;
 					dialog.DirectoryUrl = url;
 					dialog.CanChooseDirectories = false;
@@ -486,7 +486,7 @@ namespace BeaconConfig
 						}
 						
 						// Multiple selection is not enabled, so only the first URL is used.
-						dir = dialog.Urls [0].Path;
+						installConfigFile = dialog.Urls [0].Path;
 						
 						dialog.Close ();
 						
@@ -499,7 +499,7 @@ namespace BeaconConfig
 				AgentRegistration newRegistration;
 
 				// with .net xml file you have to give it the file name not just the directory..
-				InstallConfig.ReadInstallConfigFile(dir, false, out newRegistration);
+				InstallConfig.ReadInstallConfigFile(installConfigFile, false, out newRegistration);
 
 				// if this registration file does not have secure keys, then registration will not proceen
 				// and deployment disk image will not be created
