@@ -127,7 +127,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                     // anyway.
                     try
                     {
-                        if (0x00000001 == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.FaultCheckingEnabled))
+                        if ((uint)SettingsFields.FaultCheckingEnabled == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.FaultCheckingEnabled))
                         {
                             // Booleans are stored as DWORDs; the default is turned into 1 or 0
                             // first so the same conversion handles both a stored number and the
@@ -135,7 +135,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                             faultCheckingEnabled = Convert.ToBoolean(ReadFromRegistry(faultToleranceKey, Registry.FaultCheckingEnabledValue, Convert.ToInt32(DefaultFaultCheckingEnabled, CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
                         }
 
-                        if (0x00000002 == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.FaultCheckJobFrequency))
+                        if ((uint)SettingsFields.FaultCheckJobFrequency == ((uint)fieldsRequiringRefresh & (uint)SettingsFields.FaultCheckJobFrequency))
                         {
                             faultCheckJobFrequency = Convert.ToInt32(ReadFromRegistry(faultToleranceKey, Registry.FaultCheckJobFrequencyValue, DefaultFaultCheckJobFrequency), CultureInfo.InvariantCulture);
                         }
