@@ -98,7 +98,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             {
                 foreach (string qn in queueNames)
                 {
-                    Log.ReportDebug(5, "[PrintJobWatcher.AddWatchedQueues] Adding queue '{0}'.", qn);
+                    Log.ReportDebug(Log.DetailMedium, "[PrintJobWatcher.AddWatchedQueues] Adding queue '{0}'.", qn);
 
                     // Validation throws before anything is started, so a bad name aborts the
                     // remaining names. Queues added earlier in the same call stay watched.
@@ -166,7 +166,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             // This holds regardless of the configured purge states.
             if (state.Deleted && PrintJobStatus.Complete == jobInfo.Status)
             {
-                Log.ReportDebug(5,
+                Log.ReportDebug(Log.DetailMedium,
                 "[PrintJobWatcher.CheckStalledJob] Job ID {0} for queue '{1}' is being considered a canceled job.",
                 jobInfo.JobId,
                 jobInfo.PrinterName);
@@ -180,7 +180,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                 {
                     if (stalledState.Value == jobInfo.Status)
                     {
-                        Log.ReportDebug(5,
+                        Log.ReportDebug(Log.DetailMedium,
                             "[PrintJobWatcher.CheckStalledJob] Job ID {0} for queue '{1}' is being considered"
                             + " stalled because its status is {2} (0x{2:x}) [{3}].",
                             jobInfo.JobId,
@@ -193,7 +193,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             }
             if (!isStalled)
             {
-                Log.ReportDebug(5,
+                Log.ReportDebug(Log.DetailMedium,
                 "[PrintJobWatcher.CheckStalledJob] Job ID {0} for queue '{1}' has a status of {2} (0x{2:x}),"
                 + " which is not recognized as a stalled status.  Ignoring.",
                 jobInfo.JobId,
@@ -755,7 +755,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             {
                 foreach (string qn in queueNames)
                 {
-                    Log.ReportDebug(5, "[PrintJobWatcher.RemoveWatchedQueues] Removing queue '{0}'.", qn);
+                    Log.ReportDebug(Log.DetailMedium, "[PrintJobWatcher.RemoveWatchedQueues] Removing queue '{0}'.", qn);
 
                     int queueIndex = Utilities.FindIndexCaseInsensitive(this.watchedQueues, qn);
                     if (queueIndex >= 0)

@@ -107,7 +107,7 @@ namespace ElteLix.PrintAgent.PrintTracker
             // no event is raised for it.
             if ((this.spoolerServiceRunning) && (!oldStatus))
             {
-                Log.ReportDebug(5, "[SpoolerRestartMonitor.OnPollTimer] Spooler transitioned to running state.");
+                Log.ReportDebug(Log.DetailMedium, "[SpoolerRestartMonitor.OnPollTimer] Spooler transitioned to running state.");
                 OnSpoolerRestarted(EventArgs.Empty);
             }
         }

@@ -56,7 +56,7 @@ namespace ElteLix.PrintAgent.PrintTracker
         void ScanAndRecordPrinters()
         {
             // Scan the print queues for new printers
-            ElteLix.Library.Log.ReportDebug(5, "[ZeroImpactPrinterProcessor.ScanAndRecordPrinters] Starting.");
+            ElteLix.Library.Log.ReportDebug(ElteLix.Library.Log.DetailMedium, "[ZeroImpactPrinterProcessor.ScanAndRecordPrinters] Starting.");
 
             // The first printer whose file cannot be written stops the scan, because the exception
             // is rethrown and the remaining printers are skipped.
@@ -65,7 +65,7 @@ namespace ElteLix.PrintAgent.PrintTracker
                 WriteLogicalPrinterBatchFile(printerInfo);
             }
 
-            ElteLix.Library.Log.ReportDebug(5, "[ZeroImpactPrinterProcessor.ScanAndRecordPrinters] Finished.");
+            ElteLix.Library.Log.ReportDebug(ElteLix.Library.Log.DetailMedium, "[ZeroImpactPrinterProcessor.ScanAndRecordPrinters] Finished.");
         }
 
         public static string ValidateTrackerSpoolDirectory(string trackerSpoolDirectory)
@@ -95,7 +95,7 @@ namespace ElteLix.PrintAgent.PrintTracker
 
         void WriteLogicalPrinterBatchFile(ElteLix.Library.PrinterInformation printerInfo)
         {
-            ElteLix.Library.Log.ReportDebug(5, "[ZeroImpactPrinterProcessor.WriteLogicalPrinterBatchFile] Printer '{0}'", printerInfo.QualifiedPrinterName);
+            ElteLix.Library.Log.ReportDebug(ElteLix.Library.Log.DetailMedium, "[ZeroImpactPrinterProcessor.WriteLogicalPrinterBatchFile] Printer '{0}'", printerInfo.QualifiedPrinterName);
 
             // *** There is no avoiding using a physical file here. We create the file with FileAccess.Write
             // *** and FileShare.None. This gives us write access to the file and prevents any other component
