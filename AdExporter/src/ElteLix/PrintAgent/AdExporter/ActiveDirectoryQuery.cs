@@ -76,7 +76,7 @@ namespace ElteLix.PrintAgent.AdExporter
         {
             if (Settings.LdapConfiguration.SearchPaths != null && Settings.LdapConfiguration.SearchPaths.Length > 0)
             {
-                Log.ReportDebug(5, "Using ldap search paths");
+                Log.ReportDebug(Log.DetailMedium, "Using ldap search paths");
 
                 foreach (var searchPath in Settings.LdapConfiguration.SearchPaths)
                 {
@@ -84,7 +84,7 @@ namespace ElteLix.PrintAgent.AdExporter
                     // not stop the others.
                     try
                     {
-                        Log.ReportDebug(5, "Using ldap search path '{0}'", searchPath);
+                        Log.ReportDebug(Log.DetailMedium, "Using ldap search path '{0}'", searchPath);
 
                         DirectoryEntry directoryEntry;
                         if (Settings.LdapConfiguration.Authentication == null)
@@ -118,7 +118,7 @@ namespace ElteLix.PrintAgent.AdExporter
             }
             else
             {
-                Log.ReportDebug(5, "Searching for forests and domains");
+                Log.ReportDebug(Log.DetailMedium, "Searching for forests and domains");
 
                 ForestSearcher forestSearcher = new ForestSearcher(Settings);
                 var forests = forestSearcher.FindForests(null);
@@ -172,7 +172,7 @@ namespace ElteLix.PrintAgent.AdExporter
         /// </summary>
         public void UploadFiles(string[] filenames=null)
         {
-            Log.ReportDebug(5, "Uploading files");
+            Log.ReportDebug(Log.DetailMedium, "Uploading files");
 
             filenames = filenames ?? Directory.GetFiles(OutputPath, "HrExport_*.csv");
 

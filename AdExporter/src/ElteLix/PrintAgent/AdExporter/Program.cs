@@ -61,12 +61,12 @@ namespace ElteLix.PrintAgent.AdExporter
                 {
                     if (string.Compare(argument, "/upload", StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        Log.ReportDebug(5, "Setting Upload flag");
+                        Log.ReportDebug(Log.DetailMedium, "Setting Upload flag");
                         uploadFiles = true;
                     }
                     else if (string.Compare(argument, "/uploadonly", StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        Log.ReportDebug(5, "Setting Upload Only flag");
+                        Log.ReportDebug(Log.DetailMedium, "Setting Upload Only flag");
                         exportFiles = false;
                         uploadFiles = true;
                     }
@@ -80,7 +80,7 @@ namespace ElteLix.PrintAgent.AdExporter
 
                 if (help)
                 {
-                    Log.ReportDebug(5, "Displaying help text");
+                    Log.ReportDebug(Log.DetailMedium, "Displaying help text");
 
                     Console.WriteLine("AdExporter.exe");
                     Console.WriteLine();
@@ -103,7 +103,7 @@ namespace ElteLix.PrintAgent.AdExporter
 
                     if (exportFiles)
                     {
-                        Log.ReportDebug(5, "Exporting HR data to a csv file");
+                        Log.ReportDebug(Log.DetailMedium, "Exporting HR data to a csv file");
                         Console.WriteLine("Exporting HR data to a csv file");
                         DateTime sTime = DateTime.Now;
                         outputFilename = adq.Export();
@@ -116,12 +116,12 @@ namespace ElteLix.PrintAgent.AdExporter
                         // stays in the output folder.
                         if (LocalConfig.Current.IsPrintAgentInstalled == false)
                         {
-                            Log.ReportDebug(5, "Cannot upload as a Print Agent installation was not detected on this machine");
+                            Log.ReportDebug(Log.DetailMedium, "Cannot upload as a Print Agent installation was not detected on this machine");
                             Console.WriteLine("Cannot upload as a Print Agent installation was not detected on this machine");
                         }
                         else
                         {
-                            Log.ReportDebug(5, "Uploading HR data to the server");
+                            Log.ReportDebug(Log.DetailMedium, "Uploading HR data to the server");
                             Console.WriteLine("Uploading HR data to the server");
                             DateTime sTime = DateTime.Now;
                             // After an export only the new file is uploaded; with /UploadOnly the
