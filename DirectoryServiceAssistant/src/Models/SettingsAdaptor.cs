@@ -42,8 +42,8 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
                     }
                     if (firstMap.ValueReplacements != null)
                     {
-                        var replaceVale = firstMap.ValueReplacements.Select(x => new ValueReplace() { Name = x.Value, Value = x.With });
-                        fieldMapping.ReplaceValues.AddRange(replaceVale);
+                        var replaceValues = firstMap.ValueReplacements.Select(x => new ValueReplace() { Name = x.Value, Value = x.With });
+                        fieldMapping.ReplaceValues.AddRange(replaceValues);
                     }
                     // Any non-empty trim list counts as whitespace trimming; the exact trim
                     // characters are not carried into the model.
