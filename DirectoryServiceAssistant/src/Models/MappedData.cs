@@ -59,7 +59,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
             if (fieldMapping != null && !fieldMapping.HasError)
             {
                 // Find the field mapping, and update the settings with it.
-                SettingsAdaptor.UpdateFieldMaping(this.adSettings.Settings, fieldMapping);
+                SettingsAdaptor.UpdateFieldMapping(this.adSettings.Settings, fieldMapping);
                 // Marks the settings as having unsaved changes.
                 this.adSettings.IsDirty = true;
 

@@ -57,7 +57,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         }
 
 
-        public static void UpdateFieldMaping(ActiveDirectorySettings settings, FieldMapping fieldMapping)
+        public static void UpdateFieldMapping(ActiveDirectorySettings settings, FieldMapping fieldMapping)
         {
             if (settings == null) { throw new ArgumentNullException("settings"); }
             if (fieldMapping == null) { throw new ArgumentNullException("fieldMapping"); }
