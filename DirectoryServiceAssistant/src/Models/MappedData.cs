@@ -93,10 +93,10 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         private void UpdateData(string field, string extractedData)
         {
             // we attemtp to locate the entry in use.
-            MappedDataEntry mdp = this[field];
-            if (mdp != null)
+            MappedDataEntry entry = this[field];
+            if (entry != null)
             {
-                mdp.ExtractedData = extractedData;
+                entry.ExtractedData = extractedData;
             }
         }
 
