@@ -40,7 +40,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant
 
         private string headHtml;
 
-        private const string tailTmeplate = @"
+        private const string tailTemplate = @"
             </body>
             </html>";
 
@@ -120,12 +120,12 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant
             
 
             // A data URI embeds the image so the page needs no external file.
-            html.Append("<img alt=\"tip\" src=\"data:image/png;base64, " + ReadLightBuldImageInBase64() + "\"/>");
+            html.Append("<img alt=\"tip\" src=\"data:image/png;base64, " + ReadLightBulbImageInBase64() + "\"/>");
 
             html.Append("Additional fields can be added by dragging them from the 'Directory Entry' table and dropping into the required location in the 'Mapping of User Fields' table.");
             html.Append("<br /><br />");
 
-            html.Append("<img alt=\"tip\" src=\"data:image/png;base64, " + ReadLightBuldImageInBase64() + "\"/>");
+            html.Append("<img alt=\"tip\" src=\"data:image/png;base64, " + ReadLightBulbImageInBase64() + "\"/>");
 
             html.Append("The 'Advanced Field Mapping' screen can also be used to provide finer control over how the Directory Entry fields are chosen.");
             return html.ToString();
@@ -134,7 +134,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant
         /// <summary>
         /// Requires at least one image in imageList.
         /// </summary>
-        private string ReadLightBuldImageInBase64()
+        private string ReadLightBulbImageInBase64()
         {
             if (LightBulbImage == null)
             {
@@ -178,7 +178,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant
         {
             get
             {
-                return tailTmeplate;
+                return tailTemplate;
             }
         }
 
