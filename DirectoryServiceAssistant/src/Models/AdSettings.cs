@@ -61,7 +61,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         /// <returns>The helper class instance.</returns>
         public static AdSettings LoadSettings()
         {
-            AdSettings obj = new AdSettings();
+            AdSettings adSettings = new AdSettings();
 
             // read the xml config file
             _settingsFilePath = DefaultSettingsFilePath();
@@ -72,11 +72,11 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
                 return null;
             }
 
-            obj.Settings = ActiveDirectorySettings.ReadSettings(_settingsFilePath);
+            adSettings.Settings = ActiveDirectorySettings.ReadSettings(_settingsFilePath);
 
-            obj.PrepareForEdit();
+            adSettings.PrepareForEdit();
 
-            return obj;
+            return adSettings;
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         /// <returns>The helper class instance.</returns>
         public static AdSettings LoadSettingsFromFile(string filePath)
         {
-            AdSettings obj = new AdSettings();
+            AdSettings adSettings = new AdSettings();
             // read the xml config file
             if (!File.Exists(filePath))
             {
@@ -96,14 +96,14 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
                 return null;
             }
 
-            obj.Settings = ActiveDirectorySettings.ReadSettings(filePath);
+            adSettings.Settings = ActiveDirectorySettings.ReadSettings(filePath);
 
-            obj.PrepareForEdit();
+            adSettings.PrepareForEdit();
 
             // Recorded only after the read succeeds, so a missing file keeps the previous path.
             _settingsFilePath = filePath;
 
-            return obj;
+            return adSettings;
         }
 
         private static string DefaultSettingsFilePath()
@@ -129,12 +129,12 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         /// <returns>The helper class instance.</returns>
         public static AdSettings LoadSettings(string xml)
         {
-            AdSettings obj = new AdSettings();
-            obj.Settings = ActiveDirectorySettings.LoadSettings(xml);
+            AdSettings adSettings = new AdSettings();
+            adSettings.Settings = ActiveDirectorySettings.LoadSettings(xml);
 
-            obj.PrepareForEdit();
+            adSettings.PrepareForEdit();
 
-            return obj;
+            return adSettings;
         }
 
         /// <summary>
