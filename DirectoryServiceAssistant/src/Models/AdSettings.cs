@@ -602,11 +602,11 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         {
             // The local copy keeps a handler that unsubscribes between the check and the call from
             // causing a null invocation.
-            var r = PropertyChanged;
-            if (r != null)
+            var handler = PropertyChanged;
+            if (handler != null)
             {
                 var e = new System.ComponentModel.PropertyChangedEventArgs(propertyName);
-                r(this, e);
+                handler(this, e);
             }
         }
     }
