@@ -9,7 +9,7 @@ using WeifenLuo.WinFormsUI.Docking;
 namespace ElteLix.PrintAgent.DirectoryServiceAssistant
 {
     /// <summary>
-    /// The directory browser (written for the missing control that DirectorySearchHandler names):
+    /// The directory browser that DirectorySearchHandler names:
     /// a tree of the configured LDAP paths, searched page by page in the background, and the
     /// 'Directory Entry' table of the selected entry, whose attributes are dragged onto the
     /// field mapping.

@@ -7,7 +7,7 @@ using WeifenLuo.WinFormsUI.Docking;
 namespace ElteLix.PrintAgent.DirectoryServiceAssistant
 {
     /// <summary>
-    /// Main window (written for the missing shell): a DockPanel holding the field mapping, the
+    /// Main window: a DockPanel holding the field mapping, the
     /// mapping explanation, the search range editor and the directory browser, with File
     /// Open/Save/Save As of ActiveDirectorySettings.xml.
     /// </summary>

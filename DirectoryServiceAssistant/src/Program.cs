@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace ElteLix.PrintAgent.DirectoryServiceAssistant
 {
     /// <summary>
-    /// Start of DirectoryServiceAssistant.exe (written for the missing start).
+    /// Start of DirectoryServiceAssistant.exe.
     /// </summary>
     static class Program
     {
