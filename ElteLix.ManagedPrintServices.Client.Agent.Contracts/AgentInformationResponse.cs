@@ -14,7 +14,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts
     }
 
     /// <summary>
-    /// A download offered by the server. Same shape as the print agent's AgentDownload (part 018),
+    /// A download offered by the server. Same shape as the print agent's AgentDownload,
     /// with this agent's download types.
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]

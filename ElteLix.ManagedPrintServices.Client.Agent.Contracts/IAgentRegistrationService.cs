@@ -53,7 +53,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts
     }
 
     /// <summary>
-    /// A named public endpoint: the print agent's <see cref="PrintAgent.Contracts.Api"/> (part 018).
+    /// A named public endpoint: the print agent's <see cref="PrintAgent.Contracts.Api"/>.
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
     public class Api : PrintAgent.Contracts.Api
@@ -62,7 +62,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts
 
     /// <summary>
     /// The customer's keys from the registration file: the site key, the RSA key pair (XML) and
-    /// the site password (same shape as the print agent's CustomerKeys, part 025).
+    /// the site password (same shape as the print agent's CustomerKeys).
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
     public class CustomerKeys

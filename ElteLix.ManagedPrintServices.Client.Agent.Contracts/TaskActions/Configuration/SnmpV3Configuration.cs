@@ -6,7 +6,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Config
 {
     /// <summary>
     /// One SNMPv3 credential set: the print agent's <see cref="PrintAgent.Contracts.SnmpV3Configuration"/>
-    /// (part 018). Protocol names are the <see cref="AuthenticationProtocol"/> and <see cref="PrivacyProtocol"/> names.
+    /// Protocol names are the <see cref="AuthenticationProtocol"/> and <see cref="PrivacyProtocol"/> names.
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
     public class SnmpV3Configuration : PrintAgent.Contracts.SnmpV3Configuration
