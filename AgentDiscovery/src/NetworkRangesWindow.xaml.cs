@@ -212,18 +212,17 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
         private void AddCommunity_Click(object sender, RoutedEventArgs e)
         {
-            string str = this.textBoxCommunity.Text.Trim();
-            this.Settings.SnmpCommunities.Add(str);
+            string community = this.textBoxCommunity.Text.Trim();
+            this.Settings.SnmpCommunities.Add(community);
             this.textBoxCommunity.Text = string.Empty;
         }
 
         private void AddSnmpV3_Click(object sender, RoutedEventArgs e)
         {
             int? count = this.Settings?.SnmpV3Configurations?.Count;
-            int num = 10;
             // At most 10 SNMPv3 profiles are allowed. A null Settings or null list skips the
             // check.
-            if (count.GetValueOrDefault() >= num & count.HasValue)
+            if (count >= 10)
             {
                 string messageBoxText = Properties.Resources.UIWarningMaxConfigurations;
                 MessageBox.Show((Window)this, messageBoxText, this.Title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -232,12 +231,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             {
                 SnmpV3Editor snmpV3Editor = new SnmpV3Editor();
                 snmpV3Editor.Owner = (Window)this;
-                SnmpV3Editor snmpV3Editor1 = snmpV3Editor;
-                bool? nullable = snmpV3Editor1.ShowDialog();
-                bool flag = true;
-                if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+                if (snmpV3Editor.ShowDialog() != true)
                     return;
-                SnmpV3Configuration snmpV3Configuration = this.MapToConfiguration(snmpV3Editor1.Profile);
+                SnmpV3Configuration snmpV3Configuration = this.MapToConfiguration(snmpV3Editor.Profile);
                 this.Settings.SnmpV3Configurations.Add(snmpV3Configuration);
             }
         }
@@ -251,12 +247,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             SnmpV3Configuration savedConfiguration = this.Settings.SnmpV3Configurations[selectedIndex];
             SnmpV3Editor snmpV3Editor = new SnmpV3Editor(savedConfiguration);
             snmpV3Editor.Owner = (Window)this;
-            SnmpV3Editor snmpV3Editor1 = snmpV3Editor;
-            bool? nullable = snmpV3Editor1.ShowDialog();
-            bool flag = true;
-            if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+            if (snmpV3Editor.ShowDialog() != true)
                 return;
-            savedConfiguration = this.MapToConfiguration(snmpV3Editor1.Profile);
+            savedConfiguration = this.MapToConfiguration(snmpV3Editor.Profile);
             // The profile is replaced in place at its index, keeping its order.
             this.Settings.SnmpV3Configurations[selectedIndex] = savedConfiguration;
         }
@@ -300,9 +293,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private void MoveV3Config(bool up)
         {
             int selectedIndex = this.v3ConfigListBox.SelectedIndex;
-            int num = selectedIndex + (up ? -1 : 1);
-            this.Settings.SwapSnmpV3Configurations(selectedIndex, num);
-            this.v3ConfigListBox.SelectedIndex = num;
+            int targetIndex = selectedIndex + (up ? -1 : 1);
+            this.Settings.SwapSnmpV3Configurations(selectedIndex, targetIndex);
+            this.v3ConfigListBox.SelectedIndex = targetIndex;
         }
 
         private void ExcludeRange_Click(object sender, RoutedEventArgs e)
@@ -321,12 +314,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                 string message = this.CheckIpRange(range, this.EditingAddressRange);
                 if (string.IsNullOrEmpty(message))
                 {
-                    long num1 = (long)range.End - (long)range.Start + 1L;
-                    if (num1 > 65535L && !exclude)
+                    long addressCount = (long)range.End - (long)range.Start + 1L;
+                    if (addressCount > 65535L && !exclude)
                     {
                         string text = string.Format((IFormatProvider)CultureInfo.CurrentUICulture, Properties.Resources.LargeRangeConfirmation, new object[1]
                         {
-                            (object) num1
+                            (object) addressCount
                         });
                         if (MessageBox.Show((Window)this, text, this.Title, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
                             return false;
@@ -334,9 +327,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                     // When no range is being edited, IndexOf(null) returns -1 and the range is
                     // appended. Otherwise the edited entry is replaced in place, so its position
                     // in the list is kept.
-                    int num2 = this.Settings.DiscoveryRanges.IndexOf((AddressRange)this.EditingAddressRange);
-                    if (num2 >= 0)
-                        this.Settings.DiscoveryRanges[num2] = range;
+                    int editedIndex = this.Settings.DiscoveryRanges.IndexOf((AddressRange)this.EditingAddressRange);
+                    if (editedIndex >= 0)
+                        this.Settings.DiscoveryRanges[editedIndex] = range;
                     else
                         this.Settings.DiscoveryRanges.Add(range);
                     // Selecting the new range raises ListBoxRange_SelectionChanged, which clears
@@ -366,11 +359,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             this.IPType.SelectedIndex = 0;
             // Parses the range's display text by stripping the parentheses and splitting on '-'. A
             // single address yields one part, which leaves the To box empty.
-            string[] strArray = addressRange.ToString().Trim('(', ')').Split('-');
-            if (strArray.Length == 0)
+            string[] rangeParts = addressRange.ToString().Trim('(', ')').Split('-');
+            if (rangeParts.Length == 0)
                 return;
-            this.fromTextBox.Text = strArray[0];
-            this.toTextBox.Text = strArray.Length > 1 ? strArray[1] : "";
+            this.fromTextBox.Text = rangeParts[0];
+            this.toTextBox.Text = rangeParts.Length > 1 ? rangeParts[1] : "";
             this.EditingAddressRange = addressRange;
             // Focus is deferred until the double-click has finished processing, otherwise the list
             // item would take focus back.
@@ -426,9 +419,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private void MoveCommunity(bool up)
         {
             int selectedIndex = this.listBoxCommunities.SelectedIndex;
-            int num = selectedIndex + (up ? -1 : 1);
-            this.Settings.SwapSnmpCommunities(selectedIndex, num);
-            this.listBoxCommunities.SelectedIndex = num;
+            int targetIndex = selectedIndex + (up ? -1 : 1);
+            this.Settings.SwapSnmpCommunities(selectedIndex, targetIndex);
+            this.listBoxCommunities.SelectedIndex = targetIndex;
         }
 
         public void LoadFromService_Click(object sender, RoutedEventArgs e)
@@ -462,8 +455,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                             }
                             else
                             {
-                                IEnumerable<SnmpV3Configuration> enumerable = this.Settings.SnmpV3Configurations;
-                                configurations = enumerable ?? Enumerable.Empty<SnmpV3Configuration>();
+                                configurations = this.Settings.SnmpV3Configurations ?? Enumerable.Empty<SnmpV3Configuration>();
                             }
                             serviceDiscoverySettings.RepopulateSnmpV3Configs(configurations);
                             // The edit is cleared before Settings is replaced, because the edited
@@ -499,18 +491,15 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.CheckFileExists = true;
             openFileDialog.Filter = "Network Address Ranges (.txt)|*.txt";
-            OpenFileDialog openFileDialog1 = openFileDialog;
-            bool? nullable = openFileDialog1.ShowDialog((Window)this);
-            bool flag = true;
-            if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+            if (openFileDialog.ShowDialog((Window)this) != true)
                 return;
             try
             {
                 // Lines are trimmed and blank lines are skipped. Each line becomes a non-ad hoc
                 // range. Parsing happens while RepopulateDiscoveryRange enumerates, so a bad line
                 // is reported by the catch below.
-                IEnumerable<AddressRange> item = Enumerable.Select<string, AddressRange>(Enumerable.Where<string>(Enumerable.Select<string, string>((IEnumerable<string>)File.ReadAllLines(openFileDialog1.FileName), (Func<string, string>)(line => line.Trim())), (Func<string, bool>)(line => !string.IsNullOrEmpty(line))), (Func<string, AddressRange>)(line => new AddressRange(line, false)));
-                this.Settings.RepopulateDiscoveryRange(item);
+                IEnumerable<AddressRange> ranges = Enumerable.Select<string, AddressRange>(Enumerable.Where<string>(Enumerable.Select<string, string>((IEnumerable<string>)File.ReadAllLines(openFileDialog.FileName), (Func<string, string>)(line => line.Trim())), (Func<string, bool>)(line => !string.IsNullOrEmpty(line))), (Func<string, AddressRange>)(line => new AddressRange(line, false)));
+                this.Settings.RepopulateDiscoveryRange(ranges);
             }
             catch (Exception ex)
             {
@@ -548,9 +537,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         {
             int selectedIndex = this.listBoxCommunities.SelectedIndex;
             int count = this.listBoxCommunities.SelectedItems.Count;
-            string str = this.textBoxCommunity.Text.Trim();
+            string community = this.textBoxCommunity.Text.Trim();
             // Add is disabled for blank text and for a community already in the list.
-            this.buttonAddCommunity.IsEnabled = !string.IsNullOrWhiteSpace(str) && !this.Settings.SnmpCommunities.Contains(str);
+            this.buttonAddCommunity.IsEnabled = !string.IsNullOrWhiteSpace(community) && !this.Settings.SnmpCommunities.Contains(community);
             this.buttonDeleteCommunity.IsEnabled = selectedIndex >= 0;
             this.buttonMoveCommunityUp.IsEnabled = count == 1 && selectedIndex > 0;
             // Down is allowed only for a single selection that is not the last item.
