@@ -40,18 +40,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         public NetworkRangesWindow(DiscoverySettings settings)
         {
             this.InitializeComponent();
-            ((Window)this).Title = BrandingHelper.GetBrandedName(Properties.Resources.Caption_MainWindow);
+            this.Title = BrandingHelper.GetBrandedName(Properties.Resources.Caption_MainWindow);
             // The window edits a DiscoverySettings built from the given one. Callers read the
             // result through Settings.
             this.Settings = new DiscoverySettings(settings);
-            ((FrameworkElement)this).DataContext = (object)this.Settings;
+            this.DataContext = this.Settings;
             // Without the local service nothing can be uploaded or loaded, so both auto-upload
             // options are turned off and the load button is disabled.
             if (!this.Settings.CheckIsLocalServiceRunning())
             {
                 this.Settings.AutoUploadOptions = false;
                 this.Settings.AutoUploadScanResults = false;
-                ((UIElement)this.buttonLoadFromService).IsEnabled = false;
+                this.buttonLoadFromService.IsEnabled = false;
             }
             // Handlers are attached after InitializeComponent, so the XAML's initial IsSelected
             // does not run IPType_SelectionChanged.
@@ -63,11 +63,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             this.listBoxCommunities.SelectionChanged += new SelectionChangedEventHandler(this.ListBoxCommunity_SelectionChanged);
             // Drops the edit flag when the window closes so no range in Settings stays marked as
             // being edited.
-            this.Closed += (EventHandler)((c, d) => this.EditingAddressRange = (AddressRange)null);
+            this.Closed += (c, d) => this.EditingAddressRange = null;
             // Sets the initial button states, because no change event has fired yet.
-            this.EnableDisableRangeButtons((object)this, EventArgs.Empty);
-            this.EnableDisableCommunityButtons((object)this, EventArgs.Empty);
-            this.EnableDisableSnmpV3Buttons((object)this, EventArgs.Empty);
+            this.EnableDisableRangeButtons(this, EventArgs.Empty);
+            this.EnableDisableCommunityButtons(this, EventArgs.Empty);
+            this.EnableDisableSnmpV3Buttons(this, EventArgs.Empty);
         }
 
         public DiscoverySettings Settings { get; private set; }
@@ -109,7 +109,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             else
             {
                 // Host mode cannot edit a range, so any range edit in progress is dropped.
-                this.EditingAddressRange = (AddressRange)null;
+                this.EditingAddressRange = null;
                 this.setIPv4RangesControls(Visibility.Hidden);
                 this.setHostAddressControls(Visibility.Visible);
                 this.ResetIpv4RangeInput();
@@ -137,12 +137,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
         private void setIPv4RangesControls(Visibility visible)
         {
-            ((UIElement)this.buttonAddRange).Visibility = ((UIElement)this.buttonExcludeRange).Visibility = ((UIElement)this.fromTextBox).Visibility = ((UIElement)this.toTextBox).Visibility = ((UIElement)this.rangeLabel).Visibility = visible;
+            this.buttonAddRange.Visibility = this.buttonExcludeRange.Visibility = this.fromTextBox.Visibility = this.toTextBox.Visibility = this.rangeLabel.Visibility = visible;
         }
 
         private void setHostAddressControls(Visibility visible)
         {
-            ((UIElement)this.hostAddressTextBox).Visibility = ((UIElement)this.buttonAddHostAddress).Visibility = visible;
+            this.hostAddressTextBox.Visibility = this.buttonAddHostAddress.Visibility = visible;
         }
 
         private void AddHostAddress()
@@ -157,13 +157,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         {
             this.fromTextBox.Clear();
             this.toTextBox.Clear();
-            ((UIElement)this.fromTextBox).Focus();
+            this.fromTextBox.Focus();
         }
 
         private void ResetHostAddressInput()
         {
             this.hostAddressTextBox.Clear();
-            ((UIElement)this.hostAddressTextBox).Focus();
+            this.hostAddressTextBox.Focus();
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
@@ -225,12 +225,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             if (count >= 10)
             {
                 string messageBoxText = Properties.Resources.UIWarningMaxConfigurations;
-                MessageBox.Show((Window)this, messageBoxText, this.Title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show(this, messageBoxText, this.Title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             else
             {
                 SnmpV3Editor snmpV3Editor = new SnmpV3Editor();
-                snmpV3Editor.Owner = (Window)this;
+                snmpV3Editor.Owner = this;
                 if (snmpV3Editor.ShowDialog() != true)
                     return;
                 SnmpV3Configuration snmpV3Configuration = this.MapToConfiguration(snmpV3Editor.Profile);
@@ -246,7 +246,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             int selectedIndex = this.v3ConfigListBox.SelectedIndex;
             SnmpV3Configuration savedConfiguration = this.Settings.SnmpV3Configurations[selectedIndex];
             SnmpV3Editor snmpV3Editor = new SnmpV3Editor(savedConfiguration);
-            snmpV3Editor.Owner = (Window)this;
+            snmpV3Editor.Owner = this;
             if (snmpV3Editor.ShowDialog() != true)
                 return;
             savedConfiguration = this.MapToConfiguration(snmpV3Editor.Profile);
@@ -264,8 +264,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                 ContextName = (profile.ContextName ?? "").Trim(),
                 AuthenticationProtocol = profile.AuthenticationProtocol.ToString(),
                 PrivacyProtocol = profile.PrivacyProtocol.ToString(),
-                AuthenticationPassword = profile.IsAuthPasswordRequired ? profile.EffectiveAuthPassword : (string)null,
-                PrivacyPassword = profile.IsPrivacyPasswordRequired ? profile.EffectivePrivPassword : (string)null
+                AuthenticationPassword = profile.IsAuthPasswordRequired ? profile.EffectiveAuthPassword : null,
+                PrivacyPassword = profile.IsPrivacyPasswordRequired ? profile.EffectivePrivPassword : null
             };
         }
 
@@ -274,7 +274,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             int selectedIndex = this.v3ConfigListBox.SelectedIndex;
             // Takes a snapshot with ToList because removing items changes SelectedItems while it
             // is enumerated.
-            foreach (SnmpV3Configuration configuration in Enumerable.ToList<SnmpV3Configuration>(Enumerable.OfType<SnmpV3Configuration>((System.Collections.IEnumerable)this.v3ConfigListBox.SelectedItems)))
+            foreach (SnmpV3Configuration configuration in Enumerable.ToList<SnmpV3Configuration>(Enumerable.OfType<SnmpV3Configuration>(this.v3ConfigListBox.SelectedItems)))
                 this.Settings.SnmpV3Configurations.Remove(configuration);
             // Reselects the item above the old first selection, or the first item. Nothing is
             // selected if nothing was selected before.
@@ -319,23 +319,23 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                     {
                         string text = string.Format((IFormatProvider)CultureInfo.CurrentUICulture, Properties.Resources.LargeRangeConfirmation, new object[1]
                         {
-                            (object) addressCount
+                            addressCount
                         });
-                        if (MessageBox.Show((Window)this, text, this.Title, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
+                        if (MessageBox.Show(this, text, this.Title, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
                             return false;
                     }
                     // When no range is being edited, IndexOf(null) returns -1 and the range is
                     // appended. Otherwise the edited entry is replaced in place, so its position
                     // in the list is kept.
-                    int editedIndex = this.Settings.DiscoveryRanges.IndexOf((AddressRange)this.EditingAddressRange);
+                    int editedIndex = this.Settings.DiscoveryRanges.IndexOf(this.EditingAddressRange);
                     if (editedIndex >= 0)
                         this.Settings.DiscoveryRanges[editedIndex] = range;
                     else
                         this.Settings.DiscoveryRanges.Add(range);
                     // Selecting the new range raises ListBoxRange_SelectionChanged, which clears
                     // EditingAddressRange and ends edit mode.
-                    this.rangeListBox.SelectedItem = (object)range;
-                    this.rangeListBox.ScrollIntoView((object)range);
+                    this.rangeListBox.SelectedItem = range;
+                    this.rangeListBox.ScrollIntoView(range);
                     return true;
                 }
                 this.ShowErrorMessage(message);
@@ -351,7 +351,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private void ListBoxRangeItem_MouseDoubleClick(object sender, RoutedEventArgs e)
         {
             ListBoxItem source = sender as ListBoxItem;
-            AddressRange addressRange = source == null ? (AddressRange)null : source.Content as AddressRange;
+            AddressRange addressRange = source == null ? null : source.Content as AddressRange;
             // Only verified ranges can be loaded back into the inputs for editing.
             if (addressRange == null || !addressRange.Verified)
                 return;
@@ -367,33 +367,33 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             this.EditingAddressRange = addressRange;
             // Focus is deferred until the double-click has finished processing, otherwise the list
             // item would take focus back.
-            this.Dispatcher.BeginInvoke((Delegate)(Action)(() =>
+            this.Dispatcher.BeginInvoke((Action)(() =>
             {
-                ((UIElement)this.fromTextBox).Focus();
+                this.fromTextBox.Focus();
                 this.fromTextBox.SelectAll();
             }));
         }
 
         private void ListBoxSnmpV3Item_MouseDoubleClick(object sender, RoutedEventArgs e)
         {
-            this.EditSnmpV3_Click(sender, (RoutedEventArgs)e);
+            this.EditSnmpV3_Click(sender, e);
         }
 
         private void ListBoxRange_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            this.EditingAddressRange = (AddressRange)null;
-            this.EnableDisableRangeButtons((object)this, EventArgs.Empty);
+            this.EditingAddressRange = null;
+            this.EnableDisableRangeButtons(this, EventArgs.Empty);
         }
 
         private void ListBoxCommunity_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            this.EnableDisableCommunityButtons((object)this, EventArgs.Empty);
+            this.EnableDisableCommunityButtons(this, EventArgs.Empty);
         }
 
         private void DeleteRange_Click(object sender, RoutedEventArgs e)
         {
             int selectedIndex = this.rangeListBox.SelectedIndex;
-            foreach (AddressRange range in Enumerable.ToList<AddressRange>(Enumerable.OfType<AddressRange>((System.Collections.IEnumerable)this.rangeListBox.SelectedItems)))
+            foreach (AddressRange range in Enumerable.ToList<AddressRange>(Enumerable.OfType<AddressRange>(this.rangeListBox.SelectedItems)))
                 this.Settings.DiscoveryRanges.Remove(range);
             if (selectedIndex >= 0)
                 this.rangeListBox.SelectedIndex = Math.Max(selectedIndex - 1, 0);
@@ -402,7 +402,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private void DeleteCommunity_Click(object sender, RoutedEventArgs e)
         {
             int selectedIndex = this.listBoxCommunities.SelectedIndex;
-            foreach (string snmpCommunity in Enumerable.ToList<string>(Enumerable.OfType<string>((System.Collections.IEnumerable)this.listBoxCommunities.SelectedItems)))
+            foreach (string snmpCommunity in Enumerable.ToList<string>(Enumerable.OfType<string>(this.listBoxCommunities.SelectedItems)))
                 this.Settings.SnmpCommunities.Remove(snmpCommunity);
             if (selectedIndex >= 0)
                 this.listBoxCommunities.SelectedIndex = Math.Max(selectedIndex - 1, 0);
@@ -449,7 +449,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                             // Loading from the service replaces the ranges and communities but
                             // keeps the SNMPv3 profiles currently in the window, since they are
                             // copied into the service settings first.
-                            if ((object) this.Settings == null)
+                            if (this.Settings == null)
                             {
                                 configurations = Enumerable.Empty<SnmpV3Configuration>();
                             }
@@ -460,11 +460,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
                             serviceDiscoverySettings.RepopulateSnmpV3Configs(configurations);
                             // The edit is cleared before Settings is replaced, because the edited
                             // range belongs to the old range list.
-                            this.EditingAddressRange = (AddressRange)null;
+                            this.EditingAddressRange = null;
                             // Settings and DataContext are both replaced so every binding moves to
                             // the new object.
                             this.Settings = new DiscoverySettings(serviceDiscoverySettings);
-                            ((FrameworkElement)this).DataContext = (object)this.Settings;
+                            this.DataContext = this.Settings;
                         }
                     }));
                 }
@@ -483,7 +483,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private void LoadFromNetwork_Click(object sender, RoutedEventArgs e)
         {
             // Replaces the discovery ranges with ranges derived from the local network adapters.
-            this.Settings.RepopulateDiscoveryRange((IEnumerable<AddressRange>)AddressRange.GetIpRangesFromLocalAdaptors());
+            this.Settings.RepopulateDiscoveryRange(AddressRange.GetIpRangesFromLocalAdaptors());
         }
 
         private void LoadFromFile_Click(object sender, RoutedEventArgs e)
@@ -491,14 +491,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.CheckFileExists = true;
             openFileDialog.Filter = "Network Address Ranges (.txt)|*.txt";
-            if (openFileDialog.ShowDialog((Window)this) != true)
+            if (openFileDialog.ShowDialog(this) != true)
                 return;
             try
             {
                 // Lines are trimmed and blank lines are skipped. Each line becomes a non-ad hoc
                 // range. Parsing happens while RepopulateDiscoveryRange enumerates, so a bad line
                 // is reported by the catch below.
-                IEnumerable<AddressRange> ranges = Enumerable.Select<string, AddressRange>(Enumerable.Where<string>(Enumerable.Select<string, string>((IEnumerable<string>)File.ReadAllLines(openFileDialog.FileName), (Func<string, string>)(line => line.Trim())), (Func<string, bool>)(line => !string.IsNullOrEmpty(line))), (Func<string, AddressRange>)(line => new AddressRange(line, false)));
+                IEnumerable<AddressRange> ranges = Enumerable.Select<string, AddressRange>(Enumerable.Where<string>(Enumerable.Select<string, string>(File.ReadAllLines(openFileDialog.FileName), (Func<string, string>)(line => line.Trim())), (Func<string, bool>)(line => !string.IsNullOrEmpty(line))), (Func<string, AddressRange>)(line => new AddressRange(line, false)));
                 this.Settings.RepopulateDiscoveryRange(ranges);
             }
             catch (Exception ex)
@@ -514,14 +514,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private string CheckIpRange(AddressRange range, AddressRange exemption)
         {
             if (range.AdhocEntry)
-                return (string)null;
+                return null;
             if (range.Start > range.End)
                 return Properties.Resources.UIReversedRangeText;
             if (range.Start == 0U || range.End == 0U)
                 return Properties.Resources.UIInvalidAllZeroText;
             if (range.Start == uint.MaxValue || range.End == uint.MaxValue)
                 return Properties.Resources.UIInvalidAllFFText;
-            return (string)null;
+            return null;
         }
 
         private void EnableDisableRangeButtons(object sender, EventArgs e)
@@ -568,7 +568,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             }
             else
             {
-                MessageBox.Show((Window) this, message, this.Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(this, message, this.Title, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 
@@ -587,13 +587,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         public bool IsBusy
         {
             get => (bool) this.GetValue(NetworkRangesWindow.IsBusyProperty);
-            set => this.SetValue(NetworkRangesWindow.IsBusyProperty, (object) value);
+            set => this.SetValue(NetworkRangesWindow.IsBusyProperty, value);
         }
 
         public string BusyText
         {
             get => (string) this.GetValue(NetworkRangesWindow.BusyTextProperty);
-            set => this.SetValue(NetworkRangesWindow.BusyTextProperty, (object) value);
+            set => this.SetValue(NetworkRangesWindow.BusyTextProperty, value);
         }
     }
 }
