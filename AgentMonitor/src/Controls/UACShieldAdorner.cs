@@ -18,20 +18,20 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.Controls
         protected override void OnRender(DrawingContext drawingContext)
         {
             // Leaves a 4-pixel margin above and below the icon, 8 in total.
-            double y = uacsa_adorned_element.ActualHeight - 8.0;
+            double iconHeight = uacsa_adorned_element.ActualHeight - 8.0;
             base.OnRender(drawingContext);
-            if (uacsa_adorned_element.Visibility != Visibility.Visible || y <= 0.0)
+            if (uacsa_adorned_element.Visibility != Visibility.Visible || iconHeight <= 0.0)
             {
                 return;
             }
 
             // Icon height is capped to the space available and the width is scaled to keep the
-            // aspect ratio. Example: item 20 high, 16x16 image: y=12, height 12, top (20-12)/2=4,
-            // rect (4,4,12,12).
-            double num = Math.Min(y, uacsa_image_source.Height);
-            double num2 = (uacsa_adorned_element.ActualHeight - num) / 2.0;
+            // aspect ratio. Example: item 20 high, 16x16 image: iconHeight=12, size 12,
+            // top (20-12)/2=4, rect (4,4,12,12).
+            double size = Math.Min(iconHeight, uacsa_image_source.Height);
+            double offsetTop = (uacsa_adorned_element.ActualHeight - size) / 2.0;
             // The left edge is fixed 4 pixels in from the item's edge.
-            var rectangle = new Rect(4.0, num2, uacsa_image_source.Width * num / uacsa_image_source.Height, num);
+            var rectangle = new Rect(4.0, offsetTop, uacsa_image_source.Width * size / uacsa_image_source.Height, size);
             drawingContext.DrawImage(uacsa_image_source, rectangle);
         }
     }
