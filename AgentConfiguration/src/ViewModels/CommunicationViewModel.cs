@@ -56,12 +56,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         int updateScheduleNextTimeInProgress = 0;
 
         [ImportingConstructor]
-        public CommunicationViewModel(ICommunicationService communicationService, IMessageBox messageBox, IWindowManager windowNanager,
+        public CommunicationViewModel(ICommunicationService communicationService, IMessageBox messageBox, IWindowManager windowManager,
             IEventAggregator events)
         {
             this.communicationService = communicationService;
             this.messageBox = messageBox;
-            windowManager = windowNanager;
+            this.windowManager = windowManager;
             this.events = events;
             events.Subscribe(this);
             mpsConfiguration = new MPSConfiguration();
