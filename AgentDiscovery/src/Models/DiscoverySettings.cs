@@ -36,7 +36,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models
 
         public DiscoverySettings()
         {
-            concurrencyLimit = 10;
+            concurrencyLimit = AssetManagement.Configuration.CollectionSettings.DefaultConcurrencyLimit;
             performHostnameLookup = true;
             autoUploadScanResults = true;
             autoUploadOptions = true;
