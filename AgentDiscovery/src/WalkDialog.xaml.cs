@@ -22,8 +22,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// instance's settings carry over between uses.
         /// </summary>
         private SaveFileDialog dialog;
-        private string snmpAssetIPPatten = @"^(?<ip>(?:(?:[0-9]{0,3})\.){3}(?:[0-9]{0,3}))$";
-        private string snnpAssetHostnamePattern = @"^(?<hostname>(?:[a-zA-z0-9\-]*\.?)+)";
+        private string snmpAssetIPPattern = @"^(?<ip>(?:(?:[0-9]{0,3})\.){3}(?:[0-9]{0,3}))$";
+        private string snmpAssetHostnamePattern = @"^(?<hostname>(?:[a-zA-z0-9\-]*\.?)+)";
 
         public WalkDialog() : base()
         {
@@ -97,7 +97,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         
         private bool TryParseIPAddress(string asset, out IPAddress addr)
         {
-            Match ipmatch = Regex.Match(asset, snmpAssetIPPatten, RegexOptions.IgnoreCase);
+            Match ipmatch = Regex.Match(asset, snmpAssetIPPattern, RegexOptions.IgnoreCase);
             if (ipmatch == null || !ipmatch.Success)
             {
                 addr = IPAddress.None;
@@ -109,18 +109,18 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
         private bool TryParseHostname(string asset, out IPAddress addr)
         {
-            bool addressError = false;
+            bool resolved = false;
             // addr stays IPAddress.None when the pattern does not match.
             addr = IPAddress.None;
 
-            Match hostnamematch = Regex.Match(asset, snnpAssetHostnamePattern, RegexOptions.IgnoreCase);
+            Match hostnamematch = Regex.Match(asset, snmpAssetHostnamePattern, RegexOptions.IgnoreCase);
             if (hostnamematch != null && hostnamematch.Success)
             {
-                addressError = NetworkHelper.TryResolveHostnameToIPAddress(hostnamematch.Groups["hostname"].Value, out addr);
+                resolved = NetworkHelper.TryResolveHostnameToIPAddress(hostnamematch.Groups["hostname"].Value, out addr);
             }
 
             // Returns the resolver's result unchanged.
-            return addressError;
+            return resolved;
         }
 
         /// <summary>
