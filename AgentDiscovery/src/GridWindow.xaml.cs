@@ -494,8 +494,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         {
             get
             {
-                bool a = (this.IsAgentRegistered && this.HasValidDevice && !this.IsPostingServer);
-                return a;
+                return (this.IsAgentRegistered && this.HasValidDevice && !this.IsPostingServer);
             }
         }
         #region private data
@@ -510,8 +509,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// <summary>
         /// Column indexes follow the XAML order: 0 SystemName, 1 Make, 2 Model, 3 SerialNumber, 4
         /// Hostname, 5 IPAddress. The shares sum to 100% in both cases, and Hostname gets 0 when
-        /// hidden. For example, with ActualWidth 1017 and a scrollbar of 17, v = 1000, and with
-        /// hostname the widths are 180, 140, 200, 200, 140 and 140.
+        /// hidden. For example, with ActualWidth 1017 and a scrollbar of 17, availableWidth = 1000,
+        /// and with hostname the widths are 180, 140, 200, 200, 140 and 140.
         /// </summary>
         private void dataGrid_SizeChanged_1(object sender, SizeChangedEventArgs e)
         {
@@ -519,26 +518,26 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
             // Width is clamped at 0 so that a control narrower than the scrollbar cannot give
             // negative column widths.
-            double v = Math.Max(0, ActualWidth - SystemParameters.VerticalScrollBarWidth);
-            double remainingSpace = includeHostname ? v * 0.18 : v * 0.22;
-            // Floor keeps the total of the column widths at or below v, so the rounding alone does
-            // not add a horizontal scrollbar.
-            gridView.Columns[0].Width = Math.Floor(remainingSpace);
+            double availableWidth = Math.Max(0, ActualWidth - SystemParameters.VerticalScrollBarWidth);
+            double columnWidth = includeHostname ? availableWidth * 0.18 : availableWidth * 0.22;
+            // Floor keeps the total of the column widths at or below availableWidth, so the rounding
+            // alone does not add a horizontal scrollbar.
+            gridView.Columns[0].Width = Math.Floor(columnWidth);
 
-            remainingSpace = includeHostname ? v * 0.14 : v * 0.16;
-            gridView.Columns[1].Width = Math.Floor(remainingSpace);
+            columnWidth = includeHostname ? availableWidth * 0.14 : availableWidth * 0.16;
+            gridView.Columns[1].Width = Math.Floor(columnWidth);
 
-            remainingSpace = includeHostname ? v * 0.2 :  v * 0.23;
-            gridView.Columns[2].Width = Math.Floor(remainingSpace);
+            columnWidth = includeHostname ? availableWidth * 0.2 :  availableWidth * 0.23;
+            gridView.Columns[2].Width = Math.Floor(columnWidth);
 
-            remainingSpace = includeHostname ? v * 0.2 : v * 0.23;
-            gridView.Columns[3].Width = Math.Floor(remainingSpace);
+            columnWidth = includeHostname ? availableWidth * 0.2 : availableWidth * 0.23;
+            gridView.Columns[3].Width = Math.Floor(columnWidth);
 
-            remainingSpace = includeHostname ? v * 0.14 : v * 0 ;
-            gridView.Columns[4].Width = Math.Floor(remainingSpace);
+            columnWidth = includeHostname ? availableWidth * 0.14 : availableWidth * 0 ;
+            gridView.Columns[4].Width = Math.Floor(columnWidth);
 
-            remainingSpace = includeHostname ? v * 0.14 : v * 0.16;
-            gridView.Columns[5].Width = Math.Floor(remainingSpace);
+            columnWidth = includeHostname ? availableWidth * 0.14 : availableWidth * 0.16;
+            gridView.Columns[5].Width = Math.Floor(columnWidth);
         }
 
         #endregion
