@@ -54,9 +54,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 			this.animationTimer.Interval = TimeSpan.FromMilliseconds(80);
 			this.animationTimer.Tick += (s, e) => {
 				RotateTransform rt = myDrawingGroup.Transform as RotateTransform;
-				double tmp = rt.Angle + 7.5;
+				double angle = rt.Angle + 7.5;
 				// Keeps the angle at or below 360 so it never grows without bound.
-				rt.Angle = tmp > 360 ? tmp - 360 : tmp;
+				rt.Angle = angle > 360 ? angle - 360 : angle;
 			};
 
 			this.animationTimer.Start();
