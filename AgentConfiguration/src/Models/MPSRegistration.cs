@@ -283,16 +283,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.Models
             // The legacy format needs no password. Decryption or JSON errors are thrown to the
             // caller.
             byte[] unprotectedBytes = AgentRegistration.DecryptLegacyMPSCustomerSecret(bytes);
-            InitialSetupCredentials result = JsonConvert.DeserializeObject<InitialSetupCredentials>(Encoding.UTF8.GetString(unprotectedBytes));
-
-            return result;
+            return JsonConvert.DeserializeObject<InitialSetupCredentials>(Encoding.UTF8.GetString(unprotectedBytes));
         }
 
         internal static InitialSetupCredentials DecryptInitialSetupCredentials(string password, byte[] bytes)
         {
             byte[] unprotectedBytes = AgentRegistration.DecryptMPSCustomerSecretV1(password, bytes);
-            InitialSetupCredentials result = JsonConvert.DeserializeObject<InitialSetupCredentials>(Encoding.UTF8.GetString(unprotectedBytes));
-            return result;
+            return JsonConvert.DeserializeObject<InitialSetupCredentials>(Encoding.UTF8.GetString(unprotectedBytes));
         }
         #endregion
     }

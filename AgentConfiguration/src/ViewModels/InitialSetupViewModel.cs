@@ -297,8 +297,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
             events.PublishOnUIThread(new BusyEvent(true, "Testing Server Connection"));
 
             ProxySetting proxySetting = new ProxySetting(config);
-            bool success = communicationService.TestServerUri(config.Communication.ServerUrl, config.Communication.EnforceCertificateValidation, proxySetting, out _);
-            return success;
+            return communicationService.TestServerUri(config.Communication.ServerUrl, config.Communication.EnforceCertificateValidation, proxySetting, out _);
         }
 
         private bool RegisterAgent(IAgentConfiguration _, out bool setupPasswordNeeded, string initialSetupPasswordFile = null)

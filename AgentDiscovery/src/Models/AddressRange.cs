@@ -184,8 +184,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery.Models
 
             // ForExclusion is set after construction; Range reads it on each access, so the
             // parentheses still appear.
-            var result = new AddressRange(from, to) { ForExclusion = forExclusion };
-            return result;
+            return new AddressRange(from, to) { ForExclusion = forExclusion };
         }
 
         public static IEnumerable<AddressRange> GetIpRangesFromLocalAdaptors()

@@ -373,8 +373,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
         {
             get
             {
-                string txt = string.Format(CultureInfo.CurrentUICulture, Strings.UIMenuItemRestartMPSText, BrandingHelper.ProductShortName);
-                return txt;
+                return string.Format(CultureInfo.CurrentUICulture, Strings.UIMenuItemRestartMPSText, BrandingHelper.ProductShortName);
             }
         }
 
@@ -382,8 +381,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Monitor.ViewModels
         {
             get
             {
-                string txt = string.Format(CultureInfo.CurrentUICulture, Strings.UIMenuItemStartConfigUIText, BrandingHelper.ProductShortName);
-                return txt;
+                return string.Format(CultureInfo.CurrentUICulture, Strings.UIMenuItemStartConfigUIText, BrandingHelper.ProductShortName);
             }
         }
 
