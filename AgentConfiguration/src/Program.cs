@@ -82,7 +82,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration
                 var arguments = CommunicationService.GetArguments();
                 // Only a value bool.TryParse accepts as true enables silent mode. Anything else,
                 // or no value, leaves it off.
-                var isSilentMode = arguments.TryGetValue("SILENTMODE", out var silentstr1) && bool.TryParse(silentstr1, out var issilent1) && issilent1;
+                var isSilentMode = arguments.TryGetValue("SILENTMODE", out var silentModeText) && bool.TryParse(silentModeText, out var silentModeValue) && silentModeValue;
                 if (arguments.ContainsKey("CONFIGAGENT"))
                 {
                     InitializeConfiguration(true);
