@@ -224,17 +224,17 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         {
             // This walks the first selected device. DG_SNMPWalk_Click raises the same event with
             // null in place of a device.
-            Device aContact = (Device)dataGrid.SelectedItems[0];
-            if (aContact != null)
-                OnDeviceWalkRequested(aContact);
+            Device device = (Device)dataGrid.SelectedItems[0];
+            if (device != null)
+                OnDeviceWalkRequested(device);
         }
 
         private void DGItem_Copy_Click(object sender, RoutedEventArgs e)
         {
-            Device aContact = (Device)dataGrid.SelectedItems[0];
-            if (aContact != null)
+            Device device = (Device)dataGrid.SelectedItems[0];
+            if (device != null)
             {
-                string json = aContact.ToJson();
+                string json = device.ToJson();
                 // Copies the selected device's JSON, indented, to the clipboard as plain text.
                 Clipboard.SetData(DataFormats.Text, Utilities.IndentJson(json));
             }

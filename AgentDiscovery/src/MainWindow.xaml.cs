@@ -629,11 +629,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
 
         private void UpdateMainWindowCornerRadius(bool isGridOut)
         {
-            var nornalRadius = new CornerRadius(2);
+            var normalRadius = new CornerRadius(2);
             var gridOutRadius = new CornerRadius(2, 0, 0, 2);
 
-            this.bkBorder.CornerRadius = isGridOut ? gridOutRadius : nornalRadius;
-            this.edgeBorder.CornerRadius = isGridOut ? gridOutRadius : nornalRadius;
+            this.bkBorder.CornerRadius = isGridOut ? gridOutRadius : normalRadius;
+            this.edgeBorder.CornerRadius = isGridOut ? gridOutRadius : normalRadius;
         }
 
         private void StartAutoScanWhenSet()

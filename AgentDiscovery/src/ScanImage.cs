@@ -39,9 +39,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery {
 				Color tempCol = Color.FromScRgb(brushAlpha, 255, 255, 255);
 				LinearGradientBrush lineBrush =
 					new LinearGradientBrush(Color.FromScRgb(tempCol.ScA * 0.125f, 255, 255, 255), tempCol, 0.0);
-				GeometryDrawing bob = new GeometryDrawing(null, new Pen(lineBrush, 4), lineGeo);
-				bob.Freeze();
-				myDrawingGroup.Children.Add(bob);
+				GeometryDrawing lineDrawing = new GeometryDrawing(null, new Pen(lineBrush, 4), lineGeo);
+				lineDrawing.Freeze();
+				myDrawingGroup.Children.Add(lineDrawing);
 				brushAlpha *= 0.8f;
 			}
 

@@ -45,17 +45,17 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         /// </summary>
         static DependencyObject GetParent(DependencyObject child)
         {
-            var contentElement = child as FrameworkContentElement;
-            if (contentElement != null)
+            var frameworkContentElement = child as FrameworkContentElement;
+            if (frameworkContentElement != null)
             {
-                var parent = contentElement.Parent;
+                var parent = frameworkContentElement.Parent;
                 if (parent != null) return parent;
             }
 
-            var contentElement2 = child as ContentElement;
-            if (contentElement2 != null)
+            var contentElement = child as ContentElement;
+            if (contentElement != null)
             {
-                var parent = ContentOperations.GetParent(contentElement2);
+                var parent = ContentOperations.GetParent(contentElement);
                 if (parent != null) return parent;
             }
 
