@@ -633,8 +633,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                     Helper.Log("[Main](SpawnProgressUI) Starting '{0}' to session {1}", Assembly.GetExecutingAssembly().Location, targetSessionId);
                     // Balloon mode is forced when no initiator session was given, because the
                     // target was only guessed as the active session.
-                    var commanLine = $"{"/RunProgressUI"} {(usage.InitiatorSessionId < 0 || usage.ShowBalloon ? "/ShowBalloon" : "")}";
-                    NativeMethods.StartUserProgram(Assembly.GetExecutingAssembly().Location, commanLine, targetSessionId);
+                    var commandLine = $"{"/RunProgressUI"} {(usage.InitiatorSessionId < 0 || usage.ShowBalloon ? "/ShowBalloon" : "")}";
+                    NativeMethods.StartUserProgram(Assembly.GetExecutingAssembly().Location, commandLine, targetSessionId);
                 }
                 catch (Exception e)
                 {

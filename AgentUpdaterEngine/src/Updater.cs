@@ -342,7 +342,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 string[] rollbackFileList;
                 // Reading the backup list comes before any process is stopped, so a missing or
                 // unreadable backup fails without disturbing the running agent.
-                var rollbackOrginalVersion = GetRollbackOrginaVersion(backupFolderPath, out rollbackFileList);
+                var rollbackOriginalVersion = GetRollbackOriginalVersion(backupFolderPath, out rollbackFileList);
 
                 CheckOtherUsersRunningApplications();
 
@@ -357,7 +357,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                         RollbackUpdate(backupFolderPath, rollbackFileList);
                         // The version is committed only after every file is restored, so a failed
                         // restore leaves the recorded version at the updated one.
-                        CommitVersion(rollbackOrginalVersion);
+                        CommitVersion(rollbackOriginalVersion);
                         // Only success is recorded for rollback; a failing rollback writes no
                         // history line.
                         UpdateHistory(true, false);
@@ -551,10 +551,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             return path;
         }
 
-        private Version GetRollbackOrginaVersion(string backupFolderPath, out string[] rollbackFileList)
+        private Version GetRollbackOriginalVersion(string backupFolderPath, out string[] rollbackFileList)
         {
             var versionFile = Path.Combine(backupFolderPath, PropertiesStrings.BackupVersionFile);
-            Version rollbackOrginaVersion = null;
+            Version rollbackOriginalVersion = null;
             if (Helper.DirectoryExist(backupFolderPath) && Helper.FileExist(versionFile))
             {
                 string[] listFromFile = Helper.GetListFromFile(versionFile)
@@ -562,11 +562,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                                                 .ToArray();
 
                 int length = listFromFile.Length;
-                if (length > 0 && Version.TryParse(listFromFile[0], out rollbackOrginaVersion))
+                if (length > 0 && Version.TryParse(listFromFile[0], out rollbackOriginalVersion))
                 {
                     rollbackFileList = new string[length - 1];
                     Array.Copy(listFromFile, 1, rollbackFileList, 0, length - 1);
-                    return rollbackOrginaVersion;
+                    return rollbackOriginalVersion;
                 }
                 throw new UpdateException(UpdateResults.RollbackMissingBackup);
             }
@@ -822,7 +822,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             try
             {
                 // The version file lists the original version first and then each file actually
-                // copied, which is the format GetRollbackOrginaVersion reads back.
+                // copied, which is the format GetRollbackOriginalVersion reads back.
                 using (var writer = Helper.CreateRollbackVersionFile(backupFolderPath))
                 {
                     // write the original version as the first string in the backup version file
@@ -976,10 +976,10 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 foreach (var historyLine in historyList.Where(s => s.StartsWith(string.Format("{0}|{1}|", failureMark, updateMark))))
                 {
                     // Each line will be like: Failure|Update|1.6.0.0|<datetime>
-                    var tildeList = historyLine.Split('|');
+                    var historyFields = historyLine.Split('|');
                     Version ver;
                     // At least four fields are required so a truncated line is ignored.
-                    if (tildeList.Length > 3 && Version.TryParse(tildeList[2], out ver) && ver == updaterVersion)
+                    if (historyFields.Length > 3 && Version.TryParse(historyFields[2], out ver) && ver == updaterVersion)
                     {
                         retryCount++;
                     }

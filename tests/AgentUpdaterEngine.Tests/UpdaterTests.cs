@@ -89,13 +89,13 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater.Tests
             Assert.Equal(UpdaterShared.UpdaterVersion, new Common.AgentConfiguration.ProductSettings(true).Version);
 
             var args = new object[] { backup, null };
-            Assert.Equal(new Version(0, 0, 0, 1), Call(updater, "GetRollbackOrginaVersion", args));
+            Assert.Equal(new Version(0, 0, 0, 1), Call(updater, "GetRollbackOriginalVersion", args));
             Call(updater, "RollbackUpdate", backup, args[1]);
 
             Assert.Equal("old", File.ReadAllText(Path.Combine(install, "UpdaterTestFiles", "a.txt")));
             Assert.False(File.Exists(Path.Combine(install, "UpdaterTestFiles", "b.txt")));
             Assert.False(Directory.Exists(backup));
-            Assert.Equal(UpdateResults.RollbackMissingBackup, Assert.Throws<UpdateException>(() => Call(updater, "GetRollbackOrginaVersion", args)).Reason);
+            Assert.Equal(UpdateResults.RollbackMissingBackup, Assert.Throws<UpdateException>(() => Call(updater, "GetRollbackOriginalVersion", args)).Reason);
         }
 
         [Fact]
