@@ -95,7 +95,7 @@ namespace ElteLix.PrintAgent.Updater
             // For rollback the target is read from the first line of the backup manifest; a
             // missing or unreadable manifest throws RollbackMissingBackup before any service is
             // touched.
-            Version targetVersion = rollbackMode ? GetRollbackOrginalVersion() : UpdaterVersion;
+            Version targetVersion = rollbackMode ? GetRollbackOriginalVersion() : UpdaterVersion;
             Helper.NotifyProgress("{0} {1} with version {2} to {3} ...",
                 rollbackMode ? "Rolling back" : "Updating",
                 AppInfo.ApplicationName,
@@ -434,12 +434,12 @@ namespace ElteLix.PrintAgent.Updater
             return Path.Combine(backupFolderPath, UpdaterBase.backupVersionFile);
         }
 
-        private Version GetRollbackOrginalVersion() {
+        private Version GetRollbackOriginalVersion() {
             try {
                 return new Version(Helper.GetListFromFile(GetRollbackManifestFile()).First());
             }
             catch (Exception e) {
-                Logger.LogError("[Updater.GetRollbackOrginalVersion] Failed to get rollback original version: {0}", e.Message);
+                Logger.LogError("[Updater.GetRollbackOriginalVersion] Failed to get rollback original version: {0}", e.Message);
                 throw new UpdateException(UpdateResults.RollbackMissingBackup);
             }
         }
