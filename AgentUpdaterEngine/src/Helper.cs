@@ -78,7 +78,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             Logger.Log(message, args);
         }
 
-        public static void LogExecption(Exception e, string message = "", params object[] args)
+        public static void LogException(Exception e, string message = "", params object[] args)
         {
             // An empty message falls back to the generic update-failure text.
             if (String.IsNullOrEmpty(message)) message = Strings.MessageExceptionDuringUpdate;
@@ -250,7 +250,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             catch (Exception ex)
             {
                 // Failures are only logged, so a missing or locked task never stops the update.
-                Helper.LogExecption(ex, "[Updater](InitialUpdater) Failed to {0} monitor check serice task schedule", enabled ? "enable" : "disable");
+                Helper.LogException(ex, "[Updater](InitialUpdater) Failed to {0} monitor check serice task schedule", enabled ? "enable" : "disable");
             }
         }
 
@@ -333,7 +333,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception e)
             {
-                LogExecption(e, "Failed to get process id of service {0}", serviceName);
+                LogException(e, "Failed to get process id of service {0}", serviceName);
                 // -1 marks a lookup failure, separate from the 0 the lookup may return itself.
                 pid = -1;
             }
@@ -399,12 +399,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             return true;
         }
 
-        public static void CopyFile(string orginFilePath, string newFilePath)
+        public static void CopyFile(string sourceFilePath, string newFilePath)
         {
             // A failure to create the folder is only logged, so File.Copy then throws for the
             // missing directory.
             EnsureParentFolderCreated(newFilePath);
-            File.Copy(orginFilePath, newFilePath, true);
+            File.Copy(sourceFilePath, newFilePath, true);
         }
 
         public static void DeleteFile(string filePath)

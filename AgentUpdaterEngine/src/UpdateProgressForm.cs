@@ -638,7 +638,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 }
                 catch (Exception e)
                 {
-                    Helper.LogExecption(e, "Failed to run ProgressUI into session {0}", targetSessionId);
+                    Helper.LogException(e, "Failed to run ProgressUI into session {0}", targetSessionId);
                 }
             }
             else
@@ -670,7 +670,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
                 catch (Exception e)
                 {
                     var title = Helper.BrandedApplicationTitle;
-                    Helper.LogExecption(e, string.Format(System.Globalization.CultureInfo.CurrentUICulture, Strings.UpdaterFailedWithExceptionMessage, title, Helper.GetExceptionMessage(e)));
+                    Helper.LogException(e, string.Format(System.Globalization.CultureInfo.CurrentUICulture, Strings.UpdaterFailedWithExceptionMessage, title, Helper.GetExceptionMessage(e)));
                     Helper.NotifyProgress(Helper.GetExceptionMessage(e));
                     Helper.NotifyError(string.Format(Strings.Culture, Strings.RunFailureMessage, Helper.BrandedApplicationTitle, usage.ExecutionType) + "\r\n\r\n" + Helper.GetExceptionMessage(e));
                 }

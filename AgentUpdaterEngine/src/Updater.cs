@@ -676,7 +676,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception e)
             {
-                Helper.LogExecption(e, "[Updater](KillExistingRunningUIApps) Failed to force clos running Agent processes.");
+                Helper.LogException(e, "[Updater](KillExistingRunningUIApps) Failed to force clos running Agent processes.");
                 // Any failure to close or kill a process becomes FileInUsePreCopyCheckFailed,
                 // stopping the update before files are copied.
                 throw new UpdateException(UpdateResults.FileInUsePreCopyCheckFailed);
@@ -735,7 +735,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception ex)
             {
-                Helper.LogExecption(ex, "Failed to {0} Agent service", enabled ? "start" : "stop");
+                Helper.LogException(ex, "Failed to {0} Agent service", enabled ? "start" : "stop");
                 if (enabled)
                 {
                     UpdaterShared.WriteEventLog("Failed to start the Agent Service after application update.", EventLogEntryType.Error);
@@ -768,7 +768,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception ex)
             {
-                Helper.LogExecption(ex, "[Updater](StopAgentService) Failed to stop Agent service");
+                Helper.LogException(ex, "[Updater](StopAgentService) Failed to stop Agent service");
                 failed = true;
             }
 
@@ -803,7 +803,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception ex)
             {
-                Helper.LogExecption(ex, "[Updater](StopAgentService) Failed to force close Agent service {0}", serviceName);
+                Helper.LogException(ex, "[Updater](StopAgentService) Failed to force close Agent service {0}", serviceName);
                 throw new UpdateException(UpdateResults.CanNotStopServices);
             }
         }
@@ -874,7 +874,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception ex)
             {
-                Helper.LogExecption(ex, "[Updater](ApplyUpdates) Failed to copy update files");
+                Helper.LogException(ex, "[Updater](ApplyUpdates) Failed to copy update files");
 
                 // The failure is recorded before rollback, so it counts toward the retry limit
                 // even if the rollback itself then throws.
@@ -1020,7 +1020,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception ex)
             {
-                Helper.LogExecption(ex, "[Updater](UpdateHistory) Failed to write update history file");
+                Helper.LogException(ex, "[Updater](UpdateHistory) Failed to write update history file");
             }
         }
 
@@ -1035,7 +1035,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Updater
             }
             catch (Exception e)
             {
-                Helper.LogExecption(e, "Failed to mark service need attention");
+                Helper.LogException(e, "Failed to mark service need attention");
             }
         }
 
