@@ -58,8 +58,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
         private DateTime startTime = DateTime.Now;
         private CancellationTokenSource cancellationTokenSource = null;
         private WindowSettings settings;
-        private const string MaxWindowButonText = "1";
-        private const string RestoreWindowButonText = "2";
+        private const string MaxWindowButtonText = "1";
+        private const string RestoreWindowButtonText = "2";
         private Binding gridWidthBinding = new Binding("Values")
         {
             ElementName = "mainWindow",
@@ -84,12 +84,12 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Discovery
             {
                 if (this.WindowState == WindowState.Normal)
                 {
-                    this.btnMax.Text = MaxWindowButonText;
+                    this.btnMax.Text = MaxWindowButtonText;
                     this.btnMax.ToolTip = Properties.Resources.ButtonMaximizeTooltip;
                 }
                 else
                 {
-                    this.btnMax.Text = RestoreWindowButonText;
+                    this.btnMax.Text = RestoreWindowButtonText;
                     this.btnMax.ToolTip = Properties.Resources.ButtonRestoreTooltip;
                 }
             };

@@ -43,7 +43,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
         private string description;
         private string configurationText;
         private string actionText;
-        private bool showActionButon;
+        private bool showActionButton;
         private bool hasFatalError;
         private string initialSetupPasswordFile;
         private readonly IEventAggregator events;
@@ -127,14 +127,14 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
 
         public bool ShowActionButton
         {
-            get => showActionButon;
+            get => showActionButton;
             set
             {
-                if (showActionButon == value)
+                if (showActionButton == value)
                 {
                     return;
                 }
-                showActionButon = value;
+                showActionButton = value;
                 NotifyOfPropertyChange(() => ShowActionButton);
             }
         }
