@@ -94,15 +94,15 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
 			// Addresses and correlation ids are paired by position; when fewer ids than addresses
 			// are given, the remaining uploads carry an empty correlation id, and extra ids are
 			// ignored.
-			System.Collections.IEnumerator en = config.NetworkAddresses.GetEnumerator();
-			System.Collections.IEnumerator ic = config.Correlation.GetEnumerator();
-			while (en.MoveNext())
+			System.Collections.IEnumerator addressEnumerator = config.NetworkAddresses.GetEnumerator();
+			System.Collections.IEnumerator correlationEnumerator = config.Correlation.GetEnumerator();
+			while (addressEnumerator.MoveNext())
 			{
-				String hostName = (String)en.Current;
+				String hostName = (String)addressEnumerator.Current;
 				String correlationGuid = "";
-				if (ic.MoveNext())
+				if (correlationEnumerator.MoveNext())
 				{
-					correlationGuid = (String)ic.Current;
+					correlationGuid = (String)correlationEnumerator.Current;
 				}
 
 				// Each host is handled in its own try block so one bad address or failed walk is

@@ -81,11 +81,11 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
             {
                 string fileName = Path.Combine(AgentConfiguration.Instance.Product.DiagnosticsPath, "AgentServiceFC.log");
 
-                if (File.Exists(fileName) && DateTime.TryParse(File.ReadAllText(fileName), out DateTime dt1))
+                if (File.Exists(fileName) && DateTime.TryParse(File.ReadAllText(fileName), out DateTime timestamp))
                 {
                     // For example, a timestamp written 23 hours ago gives Error, and one written
                     // 25 hours ago gives Healthy.
-                    if (DateTime.UtcNow.Subtract(dt1) < TimeSpan.FromHours(24))
+                    if (DateTime.UtcNow.Subtract(timestamp) < TimeSpan.FromHours(24))
                     {
                         state = AgentState.Error;
                     }
