@@ -81,11 +81,11 @@ namespace ElteLix.PrintAgent.Updater
 			foreach (string arg in args)
 			{
 				// "/InitiatorSessionId:5" gives option "/InitiatorSessionId" and value "5". With
-				// no colon, se is -1 and the value is the whole argument.
-				int se = arg.IndexOf(':');
+				// no colon, separatorIndex is -1 and the value is the whole argument.
+				int separatorIndex = arg.IndexOf(':');
 
-				string option = (se == -1) ? arg : arg.Substring(0, se);
-				string value = arg.Substring(se + 1);
+				string option = (separatorIndex == -1) ? arg : arg.Substring(0, separatorIndex);
+				string value = arg.Substring(separatorIndex + 1);
 
 				// Quotes are removed only when the value both starts and ends with one: "\"a b\""
 				// becomes "a b".
