@@ -11,9 +11,9 @@ using ElteLix.PrintAgent.Logging;
 namespace ElteLix.PrintAgent
 {
     /// <summary>
-    /// Turns the tracker's PrintJob XML and LogicalPrinter XML (the elements 012's PrintJobInfo and
+    /// Turns the tracker's PrintJob XML and LogicalPrinter XML (the elements PrintProfiler's PrintJobInfo and
     /// LogicalPrinterInfo write) into a Job for the server. Called by BeaconServer.PostJob, the Mac
-    /// JobSender and JobUploadProcessing. (025's JobParser reads another job schema and stays out.)
+    /// JobSender and JobUploadProcessing. (ElteLix.PrintAgent's JobParser reads another job schema and stays out.)
     /// </summary>
     public static class JobParser
     {

@@ -1,4 +1,4 @@
-// Stand-in for Gma.QrCodeNet (QrCode.Net, not served): QrEncoder/QrCode/BitMatrix as 020 calls them; the encoding is done by the served QRCoder.
+// Stand-in for Gma.QrCodeNet (QrCode.Net, not served): QrEncoder/QrCode/BitMatrix as SecurePullPrint.TemplatePrint calls them; the encoding is done by the served QRCoder.
 using System.Collections;
 using QRCoder;
 

@@ -1,5 +1,5 @@
 // Stand-in for SolmeLio.SerilogUtilities (in-house package, not served): the tracing registry layout of
-// the print tracker's native components, as 025's LoggingManager uses it.
+// the print tracker's native components, as the Print Agent's LoggingManager uses it.
 using System;
 
 namespace SolmeLio.SerilogUtilities

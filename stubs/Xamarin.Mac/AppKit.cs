@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Mac's AppKit (not served): a plain stand-in of the macOS host with the members BeaconConfig
-// (007) and JobSender (002) call. There is no screen: windows, controls and panels keep their state, buttons raise
+// and JobSender call. There is no screen: windows, controls and panels keep their state, buttons raise
 // their events, alerts and panels print their text and answer the first button / Cancel.
 using System;
 using System.Collections.Generic;

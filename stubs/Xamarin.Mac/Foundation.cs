@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Mac's Foundation (not served): the members JobSender (002) and BeaconConfig (007) call.
+// Stand-in for Xamarin.Mac's Foundation (not served): the members JobSender and BeaconConfig call.
 // NSString/NSNumber/NSDictionary hold their values for real; .plist files are read and written by plist-cil.
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,3 @@
-// ArgumentValidator is ElteLix.Library's (027); this alias lets the callers in this assembly,
+// ArgumentValidator is ElteLix.Library's; this alias lets the callers in this assembly,
 // which name it without a namespace, use that one class.
 global using ArgumentValidator = ElteLix.Library.ArgumentValidator;

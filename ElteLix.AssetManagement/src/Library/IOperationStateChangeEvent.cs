@@ -23,7 +23,7 @@ namespace ElteLix.AssetManagement.Library
 
         RanToCompletion = 7,
 
-        // Names used by discovery (014).
+        // Names used by AgentDiscovery.
         Ready = Idle,
         Starting = WaitingToRun,
         Started = WaitingToRun,

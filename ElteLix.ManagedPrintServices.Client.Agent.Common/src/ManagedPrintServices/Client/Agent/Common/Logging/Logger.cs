@@ -8,7 +8,7 @@ using PrintAgentLogger = ElteLix.PrintAgent.Logging.Logger;
 namespace ElteLix.ManagedPrintServices.Client.Agent.Common.Logging
 {
     /// <summary>
-    /// Logging of the agent programs, on the print agent's logging (018 <c>ElteLix.PrintAgent.Logging</c>):
+    /// Logging of the agent programs, on the print agent's logging (<c>ElteLix.PrintAgent.Logging</c>):
     /// the Initialize* calls set up its loggers (file, trace, console) the way each program needs.
     /// </summary>
     public static class Logger
