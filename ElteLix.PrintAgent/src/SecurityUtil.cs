@@ -57,8 +57,8 @@ namespace ElteLix.PrintAgent
 
         public static Func<string> ProtectDataPasswordProvider
         {
-            set { passwordProvider = value; }
-            private get { return passwordProvider ?? PlatformProtectData.Get0OrDefaultPassword; }
+            set { protectDataPasswordProvider = value; }
+            private get { return protectDataPasswordProvider ?? PlatformProtectData.Get0OrDefaultPassword; }
         }
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace ElteLix.PrintAgent
             public const string SitePassword = "SitePassword";
         }
 
-        static Func<string> passwordProvider;
+        static Func<string> protectDataPasswordProvider;
         //These values are required
         //for compatibility with Electron.Library
         static byte[] aditionalEntropy = new byte[] {
