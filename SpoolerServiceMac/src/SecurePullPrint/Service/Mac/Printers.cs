@@ -328,7 +328,7 @@ namespace SecurePullPrint.Service.Mac
 			}
 			bool? cloudIppQueueCreationEnabled = securePrintService.SettingsManager?.Settings?.SecureReleaseSettings.CloudIppQueueCreationEnabled;
 			// Only an explicit true counts; null settings or a missing service give false.
-			return cloudIppQueueCreationEnabled.GetValueOrDefault() == true && cloudIppQueueCreationEnabled.HasValue;
+			return cloudIppQueueCreationEnabled == true;
 		}
 
 		private bool IsAdAuthEnabled()
@@ -344,7 +344,7 @@ namespace SecurePullPrint.Service.Mac
 				AuthenticationProvider? authProvider = securePrintService.SettingsManager?.Settings?.SecureReleaseSettings.AuthenticationProvider;
 				// True only when the provider is Device and email authentication is explicitly
 				// false. A null setting at any level gives false.
-				isDeviceProvider = authProvider.GetValueOrDefault() == AuthenticationProvider.Device && authProvider.HasValue;
+				isDeviceProvider = authProvider == AuthenticationProvider.Device;
 			}
 			if (isDeviceProvider)
 			{
@@ -354,7 +354,7 @@ namespace SecurePullPrint.Service.Mac
 					return false;
 				}
 				bool? emailAuthenticationEnabled = securePrintService2.SettingsManager?.Settings?.SecureReleaseSettings.EmailAuthenticationEnabled;
-				return emailAuthenticationEnabled.GetValueOrDefault() == false && emailAuthenticationEnabled.HasValue;
+				return emailAuthenticationEnabled == false;
 			}
 			return false;
 		}
