@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 namespace ElteLix.ManagedPrintServices.Client.Agent.Contracts.TaskActions.Configuration
 {
     /// <summary>
-    /// One SNMPv3 credential set: the print agent's <see cref="PrintAgent.Contracts.SnmpV3Configuration"/>
+    /// One SNMPv3 credential set: the print agent's <see cref="PrintAgent.Contracts.SnmpV3Configuration"/>.
     /// Protocol names are the <see cref="AuthenticationProtocol"/> and <see cref="PrivacyProtocol"/> names.
     /// </summary>
     [DataContract(Namespace = AgentDataContract.Namespace)]
