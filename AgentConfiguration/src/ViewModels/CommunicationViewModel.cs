@@ -540,6 +540,9 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                 // configuration.
                 mpsConfiguration.ConfigInstance.SaveConfiguration();
 
+                // The result of the last connection test, read before the reset below clears it.
+                bool connectionTestSucceeded = CanPingServer();
+
                 // Marks everything as saved and resets the test state so the save button disables.
                 OnSettingChanged(true);
 
@@ -597,7 +600,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Configuration.ViewModels
                 // During first-time setup the result of the last connection test, not a new test,
                 // is reported to the setup flow.
                 if (InInitialSetup)
-                    events.PublishOnUIThread(new ConfigurationDoneEvent() { ConnectionTestSucceeded = CanPingServer() } );
+                    events.PublishOnUIThread(new ConfigurationDoneEvent() { ConnectionTestSucceeded = connectionTestSucceeded } );
             }
             catch (Exception exception)
             {
