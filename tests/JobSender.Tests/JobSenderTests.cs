@@ -66,6 +66,12 @@ namespace JobSender.Tests
             Assert.Contains("<Rule>r1</Rule>", xml);
             Assert.Contains("PolicySettings", xml);
             Assert.EndsWith("</Settings>", xml);
+
+            // The Verbose service logging level turns on verbose logging.
+            var log = MacHost.AppData + "/Logs/JobSender.log";
+            File.Delete(log);
+            MacHost.PutSettings(s => s.RemoteDiagnosticsControl = new ElteLix.PrintAgent.Contracts.AgentSettings.RemoteDiagnosticsControl { ServiceLoggingLevel = ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Verbose }, "-fetchSettings -sendSavedJobs");
+            Assert.Contains(" v JobSender]", File.ReadAllText(log));
         }
 
         [Fact]

@@ -155,13 +155,13 @@ namespace ElteLix.PrintAgent.JobSender
 
 			if (remoteDiagnosticsControl.ServiceLoggingLevel.HasValue)
 			{
-				// Any level other than Verbose or Debug maps to Info; only Debug turns on
+				// Any level other than Verbose or Debug maps to Info; Verbose and Debug turn on
 				// verbose logging here.
 				var newLogLevel = ElteLix.Library.LogLevel.Info;
 				switch (remoteDiagnosticsControl.ServiceLoggingLevel.Value)
 				{
 					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Verbose:
-						newLogLevel = ElteLix.Library.LogLevel.Warning;
+						newLogLevel = ElteLix.Library.LogLevel.Debug;
 						break;
 					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Debug:
 						newLogLevel = ElteLix.Library.LogLevel.Debug;
