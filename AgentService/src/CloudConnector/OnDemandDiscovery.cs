@@ -33,6 +33,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.CloudConnector
         private DiscoveryConfiguration DiscoveryConfiguration { get; }
         private IAgentService AgentService { get; }
         private Action<IEvent> ForwardToEventBus { get; }
+        private Task lastReport = Task.CompletedTask;
+        private readonly object reportOrder = new object();
 
         /// <summary>
         /// When set, it replaces the real discovery action and makes status reports synchronous and
@@ -138,8 +140,8 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.CloudConnector
             else
             {
                 // Fire-and-forget, so event handlers and timer callbacks never wait on the
-                // network.
-                Task.Run(() => AgentService.ReportOperationStatus(operationStatus, noThrow: true));
+                // network; each report runs after the one before, so they arrive in order.
+                lock (reportOrder) lastReport = lastReport.ContinueWith(_ => AgentService.ReportOperationStatus(operationStatus, noThrow: true));
             }
         }
     }
