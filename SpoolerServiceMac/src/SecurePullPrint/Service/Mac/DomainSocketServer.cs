@@ -162,7 +162,9 @@ namespace SecurePullPrint.Service.Mac
                             // user: the user for which it is notified
                             // jobName: the job name
                             args = ParseArguments(reader);
-                            response = HandleNotifyJobStatus(args["status"], args["user"], args["jobName"]);
+                            response = uid != 0 && !string.Equals(userName, args["user"], StringComparison.Ordinal)
+                                ? "error access denied\n"
+                                : HandleNotifyJobStatus(args["status"], args["user"], args["jobName"]);
                             break;
 
                         case "PreviewCloudIppJob:":
@@ -174,7 +176,9 @@ namespace SecurePullPrint.Service.Mac
                             // printerName
                             Logger.Log("[DomainSocketServer.HandleRequestAsync] Handling PreviewCloudIppJob...");
                             args = ParseArguments(reader);
-                            response = HandlePreviewCloudIppJob(args);
+                            response = uid != 0 && !string.Equals(userName, args.TryGetValue("user", out var previewUser) ? previewUser : null, StringComparison.Ordinal)
+                                ? "error access denied\n"
+                                : HandlePreviewCloudIppJob(args);
                             Logger.Log("[DomainSocketServer.HandleRequestAsync] Return Response:" + response);
                             break;
 
