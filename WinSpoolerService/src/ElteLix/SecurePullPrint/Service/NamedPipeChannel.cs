@@ -136,7 +136,7 @@ namespace ElteLix.SecurePullPrint.Service
                     // Get the MPS access-token on behalf of the user.
                     case "GetUserToken:":
                         parsedArgs = await ParseArgumentsAsync(reader);
-                        response = await HandlerGetUserTokenAsync(parsedArgs, callerUsername);
+                        response = await HandlerGetUserTokenAsync(parsedArgs, callerUsername, callerUserDomainName);
                         break;
 
                     // Notify the user whether the job upload succeeded.
@@ -213,10 +213,13 @@ namespace ElteLix.SecurePullPrint.Service
             return args;
         }
 
-        private async Task<string> HandlerGetUserTokenAsync(IDictionary<string, string> args, string callerName)
+        private async Task<string> HandlerGetUserTokenAsync(IDictionary<string, string> args, string callerName, string callerDomain)
         {
             if (!args.TryGetValue("user", out var user)) { throw new InvalidOperationException("'user' parameter is required."); }
             if (!args.TryGetValue("domain", out var domain)) { domain = IPGlobalProperties.GetIPGlobalProperties().DomainName; }
+
+            // A local caller, other than SYSTEM, gets its own local user's token, whatever domain it names.
+            if (string.Equals(callerDomain, Environment.MachineName, StringComparison.OrdinalIgnoreCase) && !string.Equals(@"SYSTEM", callerName, StringComparison.OrdinalIgnoreCase)) { domain = null; }
 
             // A caller may request a token only for its own user name, except SYSTEM, which may
             // request one for any user.
