@@ -7,6 +7,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using ElteLix.AssetManagement.Collectors;
 using ElteLix.PrintAgent;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.DeviceMonitoring;
@@ -133,6 +134,26 @@ namespace JobProcessor.Tests
                     snmpd.WaitForExit(5000);
                 }
             }
+        }
+
+        [Fact]
+        public void FinishesAMonitoredJobAfterThreeIdlePolls()
+        {
+            var manager = new DeviceMonitoringManager(new DeviceMonitorConfiguration());
+            var jobGuid = Guid.NewGuid().ToString();
+            manager.MonitorPrinter("Office", "127.0.0.1");
+            manager.StartMonitoringJob("Office", jobGuid);
+            manager.AssignPageCounterCount(jobGuid, 2);
+            var job = manager.Jobs.Single();
+            manager.ProcessJobState(job.Device, 100, AssetDataEnums.PrinterStatus.Printing);
+
+            for (int i = 0; i < 3; i++)
+                manager.ProcessJobState(job.Device, 102, AssetDataEnums.PrinterStatus.Idle);
+
+            Assert.Equal(3, job.Device.ConsecutiveIdlesCount);
+            Assert.Null(job.Device.JobMonitoring);
+            Assert.Equal(JobState.Idle, job.JobState);
+            Assert.Equal(MonitorResult.Failed, job.MonitorResult);
         }
 
         [Fact]

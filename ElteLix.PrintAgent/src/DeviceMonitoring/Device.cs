@@ -19,7 +19,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
          JobMonitoring = null;
          QueryRunning = false;
          SnmpAvailable = false;
-         // Counts idle polls after a finished job; nonzero values also make diagnostics be
+         // Counts idle polls in a row; printing or warming up resets it, and nonzero values also make diagnostics be
          // included.
          ConsecutiveIdlesCount = 0;
       }

@@ -243,6 +243,7 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
             case AssetDataEnums.PrinterStatus.Idle:
             case AssetDataEnums.PrinterStatus.Unknown:
                device.DeviceState = DeviceState.Idle;
+               device.ConsecutiveIdlesCount++;
 
                // Jobs are only finalized and idle page counts taken after enough idle polls in a
                // row; the default is 3.
