@@ -307,15 +307,17 @@ namespace ElteLix.PrintAgent.DeviceMonitoring {
                         // is this device diagnosable?
                         if (device.SnmpAvailable) {
                            // are there jobs pending?
-                           if (device.JobMonitoring != null) {
-                              if (device.JobMonitoring.SpoolTime.Add(configuration.MaxEstimatedPrintTime) < DateTime.Now) {
-                                 // remove the jobs that have never finished printing on home installs
-                                 Logger.Log(string.Format("Device {2} - removing stale job for printer {0}, job {1}", device.PrinterName, device.JobMonitoring.JobGuid, device.IpAddress));
+                           lock (devicesLock) {
+                              if (device.JobMonitoring != null) {
+                                 if (device.JobMonitoring.SpoolTime.Add(configuration.MaxEstimatedPrintTime) < DateTime.Now) {
+                                    // remove the jobs that have never finished printing on home installs
+                                    Logger.Log(string.Format("Device {2} - removing stale job for printer {0}, job {1}", device.PrinterName, device.JobMonitoring.JobGuid, device.IpAddress));
 
-                                 // The job is dropped from the map as well, so later result
-                                 // queries for this GUID report Unknown.
-                                 jobs.Remove(device.JobMonitoring.JobGuid);
-                                 device.JobMonitoring = null;
+                                    // The job is dropped from the map as well, so later result
+                                    // queries for this GUID report Unknown.
+                                    jobs.Remove(device.JobMonitoring.JobGuid);
+                                    device.JobMonitoring = null;
+                                 }
                               }
                            }
                         }
