@@ -53,10 +53,9 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
                 }
                 catch (ManagementException)
                 {
-                    // WMI query failed for one of a multitude of reasons. 
-                    ChassisType = Type.GetTypeFromProgID("WbemScripting.SWbemLocator") != null
-                                      ? MachineChassis.Laptop
-                                      : MachineChassis.Unknown;
+                    // WMI query failed for one of a multitude of reasons; the chassis stays
+                    // unknown, so the next IsMobilePc call queries WMI again.
+                    ChassisType = MachineChassis.Unknown;
                 }
                 catch (Exception)
                 {
@@ -102,8 +101,8 @@ namespace ElteLix.PrintAgent.HomeDeviceDetection
 
         public static bool IsMobilePc()
         {
-            // Unknown doubles as "not read yet". A machine that reports Unknown (2) queries WMI on
-            // every call, while a cached Laptop from the WMI failure path is never re-read.
+            // Unknown doubles as "not read yet". A machine that reports Unknown (2), or whose WMI
+            // query failed, queries WMI on every call.
             if (ChassisType == MachineChassis.Unknown)
                 RefreshInfo();
 
