@@ -270,6 +270,16 @@ namespace JobProcessor.Tests
         }
 
         [Fact]
+        public void ForestSearchGoesOnPastTheComputersOwnUnreachableDomain()
+        {
+            var settings = ActiveDirectorySettings.LoadSettings(AdSettingsXml.Replace("<SearchPaths />",
+                @"<SearchPaths /><SearchForests IncludeCurrentUsers=""true""><Include><Name>corp.invalid</Name></Include></SearchForests>"));
+            Assert.Contains(settings.DomainTransforms, t => !t.Change);
+
+            Assert.Empty(new ForestSearcher(settings).FindForests());
+        }
+
+        [Fact]
         public void ExportTrimsAWholeMultiCharacterSuffix()
         {
             var settings = ActiveDirectorySettings.LoadSettings(AdSettingsXml.Replace(

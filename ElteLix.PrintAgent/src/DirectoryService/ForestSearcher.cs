@@ -65,8 +65,8 @@ namespace ElteLix.PrintAgent.DirectoryService
             //first transform the mapped domains into a forestSearching string
             foreach (DomainTransform map in Settings.DomainTransforms)
             {
-                // Only mappings with Change set are guarded by cancel and try/catch. Unchanged
-                // mappings take the branch below even after cancel.
+                // Only mappings with Change set are guarded by cancel. Unchanged mappings take the
+                // branch below even after cancel.
                 if (map.Change)
                 {
                     Forest forest = null;
@@ -93,7 +93,13 @@ namespace ElteLix.PrintAgent.DirectoryService
                 else
                 {
                     //attempt at only one mapped domain - use the last added
-                    AddSearchForest(Forest.GetForest(Settings.DomainContext(new DomainTransform[] { map })));
+                    try
+                    {
+                        AddSearchForest(Forest.GetForest(Settings.DomainContext(new DomainTransform[] { map })));
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             //finally return the foundlist
