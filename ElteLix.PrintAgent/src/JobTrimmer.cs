@@ -58,6 +58,7 @@ namespace ElteLix.PrintAgent
                 }
 
                 case ProtectionType.PostEntireField:
+                case ProtectionType.PostBackwardsCompatible:
                 {
                     return value;
                 }
