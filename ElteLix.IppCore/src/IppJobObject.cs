@@ -506,6 +506,15 @@ namespace ElteLix.IppCore
 
                 case IppOperation.SetJobAttributes:
                     {
+                        // The job description attributes are kept by the server; of them a client may set only job-name.
+                        var notSettable = request.JobAttributes.Where(x => x.Name != "job-name" && ReflectedIppAttributes.ContainsKey(x.Name)).ToList();
+                        if (notSettable.Count > 0)
+                        {
+                            response.StatusCode = IppStatusCode.ClientErrorAttributesNotSettable;
+                            response.UnsupportedAttributes.AddRange(notSettable);
+                            return;
+                        }
+
                         foreach (var attr in request.JobAttributes)
                         {
                             Attributes[attr.Name] = attr;

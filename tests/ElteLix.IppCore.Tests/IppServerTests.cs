@@ -96,6 +96,34 @@ namespace ElteLix.IppCore.Tests
         }
 
         [Fact]
+        public void SetJobAttributes_RenamesTheJob_ButRefusesReadOnlyAttributes()
+        {
+            // The server leaves Set-Job-Attributes out of operations-supported; a printer that offers it.
+            var printer = new IppPrinterObject("Set Printer", "ipp://127.0.0.1/ipp/print/");
+            printer.OperationsSupported = printer.OperationsSupported.Concat(new[] { IppOperation.SetJobAttributes }).ToArray();
+            var created = printer.ReplyTo(Request(IppOperation.CreateJob, JobName("before")));
+            var id = IdOf(created);
+
+            var rename = Request(IppOperation.SetJobAttributes, JobId(id));
+            rename.JobAttributes.Add(JobName("after"));
+            Assert.Equal(IppStatusCode.StatusOk, printer.ReplyTo(rename).StatusCode);
+
+            var readOnly = Request(IppOperation.SetJobAttributes, JobId(id));
+            readOnly.JobAttributes.Add(JobName("ignored"));
+            readOnly.JobAttributes.Add(new IppAttribute(IppAttributeTag.Enum, "job-state", (int)JobState.Completed));
+            readOnly.JobAttributes.Add(new IppAttribute(IppAttributeTag.Integer, "job-id", 4711));
+            var refused = printer.ReplyTo(readOnly);
+            Assert.Equal(IppStatusCode.ClientErrorAttributesNotSettable, refused.StatusCode);
+            Assert.Equal(new[] { "job-state", "job-id" }, refused.UnsupportedAttributes.Select(a => a.Name));
+
+            // Nothing of the refused request was applied.
+            var attrs = printer.ReplyTo(Request(IppOperation.GetJobAttributes, JobId(id)));
+            Assert.Equal(id, IdOf(attrs));
+            Assert.Equal(StateOf(created), StateOf(attrs));
+            Assert.Equal("after", attrs.JobAttributes.First(a => a.Name == "job-name").GetValue<string>());
+        }
+
+        [Fact]
         public void ValidateJob_AndGetPrinterAttributes_FollowTheRules()
         {
             Assert.Equal(IppStatusCode.StatusOk, Send(Request(IppOperation.ValidateJob)).StatusCode);
