@@ -62,6 +62,20 @@ namespace ElteLix.AssetManagement.Tests
         }
 
         [Fact]
+        public void AssignToKeepsAValueAlreadyNamedAsAssigned()
+        {
+            IAssetDataProcessor assign = new AssignTo
+            {
+                name = "Asset.Make",
+                Item = new Capture { source = "Asset.DeviceDescription", qualifier = "Asset", Pattern = new[] { @"^(?<Make>\S+)\s" } }
+            };
+
+            var data = assign.Process(null, new AssetData().AddValue("Asset.DeviceDescription", "HP LaserJet 400 M401"), AssetData.Empty);
+
+            Assert.Equal("HP", data["Asset.Make"]);
+        }
+
+        [Fact]
         public void EvaluateReadsADecimalPointInACommaCulture()
         {
             var culture = Thread.CurrentThread.CurrentCulture;

@@ -46,8 +46,8 @@ namespace ElteLix.AssetManagement.AssetDataCollectorProfile {
 
                     if (!name.IsNullOrWhiteSpace() && name != "*" && data.Count() == 1) {
                         data.First().IfNotNull(kvp => {
-                            data[name] = kvp.Value;
                             data.Remove(kvp.Key);
+                            data[name] = kvp.Value;
                         });
                     } else if (!name.IsNullOrWhiteSpace() && name != "*" && data.Count() > 1) {
                         ElteLix.AssetManagement.Library.Logging.Logger.Log(
