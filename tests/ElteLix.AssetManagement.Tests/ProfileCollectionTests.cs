@@ -76,6 +76,14 @@ namespace ElteLix.AssetManagement.Tests
         }
 
         [Fact]
+        public void EvaluateGivesTheValueOfHexAndUnicodeLiterals()
+        {
+            IVariableProperty data = new AssetData();
+            Assert.Equal("AB", ExpressionEvaluator.Evaluate("'4142'x", data, new ExpressionParser(), new ExtendedTokeniser()));
+            Assert.Equal("AB", ExpressionEvaluator.Evaluate("'00410042'u", data, new ExpressionParser(), new ExtendedTokeniser()));
+        }
+
+        [Fact]
         public void EvaluateReadsADecimalPointInACommaCulture()
         {
             var culture = Thread.CurrentThread.CurrentCulture;

@@ -75,6 +75,8 @@ namespace ElteLix.AssetManagement.Library.SimpleExpressionEvaluator
                 {
                     case ElementType.Null:
                     case ElementType.Literal:
+                    case ElementType.HexLiteral:
+                    case ElementType.UCLiteral:
                     case ElementType.Constant:
 						result = new Operand(element as Token);
 						break;
