@@ -81,5 +81,20 @@ namespace ElteLix.AssetManagement.Tests
                 }
             }
         }
+
+        private sealed class CorrelationSubscriber : Library.Eventing.OperationEventSubscriber
+        {
+            public CorrelationSubscriber(string correlationIdentifier) : base(correlationIdentifier) { }
+        }
+
+        [Fact]
+        public void SubscriberWithoutPathAcceptsItsCorrelationIdentifierOnly()
+        {
+            using (var subscriber = new CorrelationSubscriber("run-1"))
+            {
+                Assert.True(subscriber.Accepted(new Library.Eventing.Event { EventUri = Library.Eventing.EventSubscriber.CreateEventUri("AssetManagement/Discovery", "OperationStarted", "run-1") }));
+                Assert.False(subscriber.Accepted(new Library.Eventing.Event { EventUri = Library.Eventing.EventSubscriber.CreateEventUri("AssetManagement/Discovery", "OperationStarted", "run-2") }));
+            }
+        }
     }
 }

@@ -16,7 +16,8 @@ namespace ElteLix.AssetManagement.Library.Eventing
         private const string EventUriBase = "http://schemas.evritro.example/ElteLix/Eventing";
 
         /// <summary>
-        /// Sentinel template text for a subscriber with no path: it accepts every event.
+        /// Sentinel template text for a subscriber with no path: it accepts every event, narrowed
+        /// only by its correlation identifier, which is then the last segment of the address.
         /// </summary>
         private const string EventUriMatchAnything = "*";
 
@@ -30,7 +31,7 @@ namespace ElteLix.AssetManagement.Library.Eventing
         /// <summary>
         /// With a path, the template is "{path}/{EventName}/{CorrelationIdentifier}". Path "Jobs"
         /// therefore binds EventName "OperationStarted" and CorrelationIdentifier "42" from
-        /// base/Jobs/OperationStarted/42. A null or blank path accepts everything.
+        /// base/Jobs/OperationStarted/42. A null or blank path accepts every path.
         /// </summary>
         [SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors",
             Justification = "call stack reviewed")]
@@ -71,7 +72,8 @@ namespace ElteLix.AssetManagement.Library.Eventing
 
             // The wildcard case is detected by the template's text.
             if (this.EventUriTemplate.ToString() == EventUriMatchAnything)
-                return true;
+                return this.CorrelationIdentifier.IsNullOrWhiteSpace() ||
+                       Uri.UnescapeDataString(e.EventUri.Segments[e.EventUri.Segments.Length - 1]) == this.CorrelationIdentifier;
 
             var results = this.EventUriTemplate.Match(new Uri(EventUriBase), e.EventUri);
 
