@@ -196,17 +196,18 @@ namespace ElteLix.Library.Interception
 			}
 
 			/// <summary>
-			/// Tries the exact runtime type, then the Exception handler. Handlers for other base
-			/// types are skipped, e.g. an ArgumentNullException never reaches an ArgumentException
-			/// handler.
+			/// Tries the exact runtime type, then each base type up to the Exception handler, so
+			/// an ArgumentNullException reaches an ArgumentException handler.
 			/// </summary>
 			private void HandleException(IInvocation invocation, Exception exception)
 			{
-				var exceptionAction = exceptions.SingleOrDefault(kvp => kvp.Key == exception.GetType());
+				var exceptionType = exception.GetType();
+				var exceptionAction = exceptions.SingleOrDefault(kvp => kvp.Key == exceptionType);
 				// No match yields a default pair whose Key is null.
-				if (exceptionAction.Key == null)
+				while (exceptionAction.Key == null && exceptionType != typeof(Exception))
 				{
-					exceptionAction = exceptions.SingleOrDefault(kvp => kvp.Key == typeof(Exception));
+					exceptionType = exceptionType.BaseType;
+					exceptionAction = exceptions.SingleOrDefault(kvp => kvp.Key == exceptionType);
 				}
 
 				var action = exceptionAction.Value ?? ((i, e) => { throw e; });
