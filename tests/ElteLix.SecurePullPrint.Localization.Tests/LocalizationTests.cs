@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Localization;
 using Xunit;
@@ -56,6 +57,41 @@ namespace ElteLix.SecurePullPrint.Localization.Tests
                 var error = LocalizedMessages.Error("E42", parameters, GarnoDorErrors.JobUploadFailed, GarnoDorErrors.JobUploadFailed_Admin, "dev");
                 Assert.Equal("GarnoDorErrors", error.Context);
                 Assert.StartsWith("The job Report of {{user}} could not be uploaded", error.AdminMessage);
+            }
+            finally
+            {
+                File.Delete(LocalizationManager.Default.ResourceOverridePath);
+                LocalizationManager.Default.Reload();
+                try { Directory.Delete(folder, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void Reload_NeverShowsReadersTheSetWithoutTheOverride()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "spp-l10n-" + Guid.NewGuid().ToString("N"));
+            CoreConfiguration.InjectGarnoDorAppDataFolderLocator(() => folder);
+            try
+            {
+                var manager = LocalizationManager.Default;
+                manager.SaveResource(new LocalizationResourceSet
+                {
+                    Maps = new Dictionary<string, Dictionary<string, string>>
+                    {
+                        { GarnoDorErrors.JobUploadFailed.Key, new Dictionary<string, string> { { "de", "nicht hochgeladen" } } },
+                    },
+                });
+                manager.Reload();
+
+                var reloads = new Thread(() => { for (var i = 0; i < 50; i++) manager.Reload(); });
+                reloads.Start();
+                var seen = new HashSet<string>();
+                while (reloads.IsAlive)
+                {
+                    seen.Add(manager.FormatMessage(GarnoDorErrors.JobUploadFailed.Key, "de", null));
+                }
+
+                Assert.Equal(new[] { "nicht hochgeladen" }, seen);
             }
             finally
             {

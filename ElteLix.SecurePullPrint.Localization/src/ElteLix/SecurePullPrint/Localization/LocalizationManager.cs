@@ -203,12 +203,12 @@ namespace ElteLix.SecurePullPrint.Localization
 			var json = ReadManifestResource(ResourceSetFilename);
 			// A missing embedded resource or bad JSON throws out of Reload; the override step
 			// below swallows its own errors.
-			this.localizationResourceSet = JsonConvert.DeserializeObject<LocalizationResourceSet>(json);
+			var resourceSet = JsonConvert.DeserializeObject<LocalizationResourceSet>(json);
 
 			Logger.Log(
 				"[LocalizationManager.Reload] Embedded ResourceSet loaded. Entries:{0} Version:{1}",
-				localizationResourceSet.Maps?.Count,
-				localizationResourceSet.LastModified);
+				resourceSet.Maps?.Count,
+				resourceSet.LastModified);
 
             // Step 2. Merge in ResourceSet override
 			try
@@ -224,12 +224,16 @@ namespace ElteLix.SecurePullPrint.Localization
                         rsOverride?.Maps?.Count,
                         rsOverride?.LastModified);
 
-                    MergeResourceSet(localizationResourceSet, rsOverride);
+                    MergeResourceSet(resourceSet, rsOverride);
                 }
 			}
 			catch
 			{
 			}
+
+			// Published only once merged, so FormatMessage on other threads never reads a set
+			// that is being changed.
+			this.localizationResourceSet = resourceSet;
 		}
 
 		/// <summary>
@@ -337,7 +341,7 @@ namespace ElteLix.SecurePullPrint.Localization
             }
         }
 
-		// Unsafe. Should only be called before serving requests on the Spooler Service.
+		// Changes baseSet in place, so Reload calls it only on a set it has not published yet.
         private static void MergeResourceSet(LocalizationResourceSet baseSet, LocalizationResourceSet overrides)
         {
             // A null override or null Maps gives null here, not zero, and goes on to the loop.
