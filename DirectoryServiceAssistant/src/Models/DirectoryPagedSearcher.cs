@@ -46,6 +46,7 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
         private string ldapPath;
         private String ldapPathBase;
         private DirectorySearcher searcher;
+        private SearchResultCollection searchResults;
 
         private System.Collections.IEnumerator searchResultEnumerator;
 
@@ -171,7 +172,13 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
 
             if (searchResultEnumerator == null)
             {
-                searchResultEnumerator = searcher.FindAll().GetEnumerator();
+                // The previous search's results hold unmanaged memory until disposed.
+                if (searchResults != null)
+                {
+                    searchResults.Dispose();
+                }
+                searchResults = searcher.FindAll();
+                searchResultEnumerator = searchResults.GetEnumerator();
             }
 
             sw.Stop();
@@ -396,6 +403,10 @@ namespace ElteLix.PrintAgent.DirectoryServiceAssistant.Models
 
         public void Dispose()
         {
+            if (searchResults != null)
+            {
+                searchResults.Dispose();
+            }
             if (searcher != null)
             {
                 searcher.Dispose();
