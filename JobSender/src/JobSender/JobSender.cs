@@ -161,8 +161,6 @@ namespace ElteLix.PrintAgent.JobSender
 				switch (remoteDiagnosticsControl.ServiceLoggingLevel.Value)
 				{
 					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Verbose:
-						newLogLevel = ElteLix.Library.LogLevel.Debug;
-						break;
 					case ElteLix.PrintAgent.Contracts.AgentSettings.LoggingLevel.Debug:
 						newLogLevel = ElteLix.Library.LogLevel.Debug;
 						break;
