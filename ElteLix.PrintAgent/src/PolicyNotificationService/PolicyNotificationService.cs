@@ -233,7 +233,8 @@ namespace ElteLix.PrintAgent.PolicyNotificationService
                             }
                         }
 
-                        if (notifications.TryRemove(jobKey, out JobNotification removedJN))
+                        // An entry under this key is a newer notification that cancelled this one; it stays for its own response.
+                        if (notifications.TryGetValue(jobKey, out JobNotification newerJN))
                         {
                             Logger.LogVerbose($"Response received but was Cancelled before processing");
                         }
