@@ -37,6 +37,7 @@ namespace WinSpoolerService.Tests
         private sealed class LocalSession : IUsers, global::SecurePullPrint.Service.IUsersElectronSupport
         {
             public Process Started;
+            public bool StartsNothing;
             public void CreateShortcuts(string setupGuideShortcutName, string jobManagementShortcutName) { }
             public string LocalUserDomain() => "mg:test";
             public int FindALoggedInUserSession() => 1;
@@ -46,6 +47,7 @@ namespace WinSpoolerService.Tests
 
             public void StartUserProgram(int userSessionId, string exePath, string args = "")
             {
+                if (this.StartsNothing) return;
                 var mono = Type.GetType("Mono.Runtime") != null;
                 var psi = new ProcessStartInfo(mono ? "mono" : exePath, (mono ? "\"" + exePath + "\" " : "") + args) { UseShellExecute = false };
                 psi.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
@@ -123,6 +125,12 @@ namespace WinSpoolerService.Tests
             {
                 if (session.Started != null && !session.Started.HasExited) session.Started.Kill();
             }
+
+            // A client UI that never opens the pipe gives no locale instead of holding the thread.
+            ServiceLocator.Register(null, null, new LocalSession { StartsNothing = true }, null, null, null);
+            var unanswered = Task.Run(() => new Users().QueryUserSessionForLocale(1));
+            Assert.True(unanswered.Wait(30000), "the query still waits for the client UI's pipe");
+            Assert.Null(unanswered.Result);
         }
 
         [Fact]

@@ -216,8 +216,8 @@ namespace SecurePullPrint.Service.Windows
 
                 using (var pipeClient = new NamedPipeClientStream("SecurePrintPipe"))
                 {
-                    // Connect has no timeout, so this blocks until the client UI opens the pipe.
-                    pipeClient.Connect();
+                    // A client UI that doesn't open the pipe within 15 seconds times out into the catch.
+                    pipeClient.Connect(15000);
 
                     using (var reader = new StreamReader(pipeClient))
                     {
