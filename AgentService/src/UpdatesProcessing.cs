@@ -625,7 +625,7 @@ namespace ElteLix.ManagedPrintServices.Client.Agent
 
             return downloads
                 .Where(d => d.Type == AgentDownloadType.MfpSiteServiceMsi)
-                .Where(d => currentMfpVersion == null || (d.Version > currentMfpVersion && Applicable(d.AppliesToVersion, currentAgentVersion)))
+                .Where(d => (currentMfpVersion == null || d.Version > currentMfpVersion) && Applicable(d.AppliesToVersion, currentAgentVersion))
                 .OrderByDescending(d => d.Version)
                 .FirstOrDefault();
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using ElteLix.AssetManagement.Asset;
 using ElteLix.AssetManagement.Library.TaskFramework;
@@ -96,6 +97,16 @@ namespace ElteLix.ManagedPrintServices.Client.Agent.Tests
             Assert.True(AgentFixture.WaitFor(() => File.Exists(Path.Combine(product.UpdatesWorkingPath, "AgentUpdater.txt"))));
             Assert.True(File.Exists(Path.Combine(product.UpdatesPath, "AgentUpdate-99.0.zip")));
             Assert.Equal(new Version(99, 0), this.agent.Service.LatestAgentVersion);
+        }
+
+        [Fact]
+        public void MfpSiteServiceInstaller_IsOfferedOnlyForTheAgentVersionsItAppliesTo()
+        {
+            // No MFP client is installed here, so the site service would be new to the machine.
+            var elsewhere = new AgentDownload { Type = AgentDownloadType.MfpSiteServiceMsi, Version = new Version(3, 0), AppliesToVersion = "0.0.0.1" };
+            var here = new AgentDownload { Type = AgentDownloadType.MfpSiteServiceMsi, Version = new Version(2, 0), AppliesToVersion = "*" };
+            var installer = typeof(UpdatesProcessing).GetMethod("GetMfpSiteServiceInstaller", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { elsewhere, here } });
+            Assert.Same(here, installer);
         }
 
         [Fact]
