@@ -253,6 +253,11 @@ namespace ElteLix.PrintAgent
                     Schedule();
                 }
 
+                // A from-to task whose period ran past the end waits for its next start, set above.
+                TimeSpan nowSecIgnoredTs = TimeSpan.Parse(DateTime.Now.ToString("HH:mm"));
+                if (!runStartTime.Equals(runEndTime) && !(runStartTime < runEndTime ? (nowSecIgnoredTs >= runStartTime && nowSecIgnoredTs < runEndTime) : (nowSecIgnoredTs >= runStartTime || nowSecIgnoredTs < runEndTime)))
+                    return;
+
                 Thread thread = new Thread(threadStart);
                 thread.Start(this);
 

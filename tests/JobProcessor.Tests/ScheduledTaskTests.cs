@@ -37,5 +37,20 @@ namespace JobProcessor.Tests
                 Assert.True(ran.WaitOne(5000));
             }
         }
+
+        [Fact]
+        public void ARunOutsideTheWindowWaitsForTheWindowsNextStart()
+        {
+            // a window two hours ahead; the forced run stands for a period that ran past the window's end
+            int hour = DateTime.Now.Hour;
+            var ran = new ManualResetEvent(false);
+            using (var task = new ScheduledTask("TestOutsideWindowTask", _ => ran.Set(), TimeSpan.FromHours((hour + 2) % 24), TimeSpan.FromHours((hour + 3) % 24), TimeSpan.FromHours(1)))
+            {
+                task.Schedule();
+                task.ForceRunNow();
+                Assert.False(ran.WaitOne(2000));
+                Assert.True(task.Scheduled);
+            }
+        }
     }
 }
