@@ -94,6 +94,11 @@ namespace ElteLix.AssetManagement.Tests
             {
                 Assert.True(subscriber.Accepted(new Library.Eventing.Event { EventUri = Library.Eventing.EventSubscriber.CreateEventUri("AssetManagement/Discovery", "OperationStarted", "run-1") }));
                 Assert.False(subscriber.Accepted(new Library.Eventing.Event { EventUri = Library.Eventing.EventSubscriber.CreateEventUri("AssetManagement/Discovery", "OperationStarted", "run-2") }));
+
+                var started = 0;
+                subscriber.OperationStarted += (sender, args) => started++;
+                subscriber.Process(new Library.Eventing.Event { EventUri = Library.Eventing.EventSubscriber.CreateEventUri("AssetManagement/Discovery", "OperationStarted", "run-1"), EventArgs = new Library.OperationStartedEventArgs() });
+                Assert.Equal(1, started);
             }
         }
     }

@@ -121,6 +121,11 @@ namespace ElteLix.AssetManagement.Library.Eventing
 
         public string EventName(IEvent e)
         {
+            // The wildcard binds nothing: the name is the segment before the correlation
+            // identifier, or the last segment for a subscriber without one.
+            if (this.EventUriTemplate.ToString() == EventUriMatchAnything)
+                return Uri.UnescapeDataString(e.EventUri.Segments[e.EventUri.Segments.Length - (this.CorrelationIdentifier.IsNullOrWhiteSpace() ? 1 : 2)]).TrimEnd('/');
+
             return this.BoundVariable("EventName", e);
         }
 
