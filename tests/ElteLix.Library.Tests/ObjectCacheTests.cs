@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using ElteLix.Library.Collections;
 using Xunit;
 
@@ -32,6 +34,22 @@ namespace ElteLix.Library.Tests
             Assert.False(kept.Disposed);
             Assert.False(cache.ContainsKey("expired"));
             Assert.Equal(new[] { kept }, cache);
+        }
+
+        [Fact]
+        public void IndexesCountOnlyItemsThatHaveNotExpired()
+        {
+            // ObjectCache<T> is obsolete as an error, so it is reached through its list interface.
+            var type = typeof(ObjectCacheManager).Assembly.GetType("ElteLix.Library.Collections.ObjectCache`1").MakeGenericType(typeof(string));
+            var cache = (IList<string>)Activator.CreateInstance(type, TimeSpan.FromHours(1));
+            type.GetMethod("Add", new[] { typeof(string), typeof(TimeSpan) }).Invoke(cache, new object[] { "old", TimeSpan.FromMilliseconds(200) });
+            cache.Add("kept");
+            Thread.Sleep(400);   // "old" has expired, and the next sweep is an hour away
+
+            Assert.Equal("kept", cache[cache.IndexOf("kept")]);
+            cache.Insert(cache.IndexOf("kept"), "first");
+            cache.RemoveAt(cache.IndexOf("kept"));
+            Assert.Equal(new[] { "first" }, cache);
         }
 
         private class CountingToken : IObjectLifetimeToken

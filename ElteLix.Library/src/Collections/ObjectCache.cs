@@ -179,7 +179,8 @@ namespace ElteLix.Library.Collections
 
             lock (ObjectCache<TObject>._locker)
             {
-                cache.Insert(index, new CacheObject<TObject>(item, lifeTime));
+                var validEntries = cache.Where(co => co.IsValid).ToList();
+                cache.Insert(index == validEntries.Count ? cache.Count : cache.IndexOf(validEntries[index]), new CacheObject<TObject>(item, lifeTime));
             }
 
             if (CollectionChanged != null)
@@ -326,13 +327,13 @@ namespace ElteLix.Library.Collections
 
             lock (ObjectCache<TObject>._locker)
             {
-                // Searches expired entries too and returns the raw list index, which can differ
-                // from the valid-only index used by the indexer. Throws when a stored Value is
-                // null.
-                var entry = (from co in cache where co.Value.Equals(item) select co).FirstOrDefault();
+                // The index among valid entries, as the indexer counts them. Throws when a stored
+                // Value is null.
+                var validEntries = (from co in cache where co.IsValid select co).ToList();
+                var entry = (from co in validEntries where co.Value.Equals(item) select co).FirstOrDefault();
                 if (entry != null)
                 {
-                    return cache.IndexOf(entry);
+                    return validEntries.IndexOf(entry);
                 }
                 else
                 {
@@ -357,7 +358,7 @@ namespace ElteLix.Library.Collections
                 throw new ObjectDisposedException(this.GetType().FullName);
             }
 
-            // Index is a raw list position that includes expired entries still in the list.
+            // Index counts valid entries only, as the indexer does.
             this.Insert(index, item, DefaultObjectLifeTime);
         }
 
@@ -375,10 +376,10 @@ namespace ElteLix.Library.Collections
             CacheObject<TObject> removed = null;
             lock (ObjectCache<TObject>._locker)
             {
-                // Index is a raw list position, including expired entries; an out-of-range index
-                // throws from List.
-                removed = cache[index];
-                cache.RemoveAt(index);
+                // Index counts valid entries only, as the indexer does; an out-of-range index
+                // throws from ElementAt.
+                removed = cache.Where(co => co.IsValid).ElementAt(index);
+                cache.Remove(removed);
             }
 
             if (removed != null && CollectionChanged != null)
