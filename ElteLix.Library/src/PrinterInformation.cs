@@ -1426,19 +1426,19 @@ namespace ElteLix.Library
       }
 
       /// <summary>
-      /// This reads and writes the port field, not the printer parameters field.
+      /// The printer's default print processor parameters.
       /// </summary>
       public String Parameters
       {
          get
          {
             PromoteToPrinterInfo2();
-            return printerInfo2.pPortName;
+            return printerInfo2.pParameters;
          }
          set
          {
              PromoteToPrinterInfo2();
-             printerInfo2.pPortName = value;
+             printerInfo2.pParameters = value;
          }
       }
 
