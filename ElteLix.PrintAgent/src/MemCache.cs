@@ -43,8 +43,7 @@ namespace ElteLix.PrintAgent
         {
             MemCache.Default = new MemCache();
 
-            // The default policy.
-            MemCache.PolicyDefault = new Policy(86400/*1 day*/);
+            // The default policy is made by the first Add, from the configured cache timeout.
             MemCache.PolicyOneHour = new Policy(3600);
             MemCache.PolicyOneDay = new Policy(86400);
         }
