@@ -347,7 +347,7 @@ namespace ElteLix.PrintAgent
                         if(v.StartsWith("localservice.api.", StringComparison.OrdinalIgnoreCase))
                         {
                             var url = v.Substring("localservice.?".Length - 1);
-                            newValue = GetOpenIdLoginEmailFromLocalServiceNoThrow("http://localhost:8000" + url);
+                            newValue = GetOpenIdLoginEmailFromLocalServiceNoThrow("http://localhost:8000/" + url);
                         }
                         else
                         {
