@@ -540,7 +540,7 @@ namespace ElteLix.PrintAgent
                     {
                         Language = jalviTorInfoNode.Attribute("language").Value,
                         PaperSize = jalviTorInfoNode.Attribute("paper-size").Value,
-                        PaperAttributeValues = jalviTorInfoNode.Attribute("pdl-info").Value,
+                        PaperAttributeValues = new[] { jalviTorInfoNode.Attribute("pdl-info").Value },
 
                         Counts = ParseJobContents(jobDoc.Element(jc + "JobContents"),
                           out paperAttributeValues, out paperSize),
@@ -556,7 +556,7 @@ namespace ElteLix.PrintAgent
                     {
                         Language = cupsJobInfoNode.Attribute("language").Value,
                         PaperSize = cupsJobInfoNode.Attribute("paper-size").Value,
-                        PaperAttributeValues = cupsJobInfoNode.Attribute("pdl-info").Value,
+                        PaperAttributeValues = new[] { cupsJobInfoNode.Attribute("pdl-info").Value },
 
                         Counts = ParseJobContents(jobDoc.Element(jc + "JobContents"),
                           out paperAttributeValues, out paperSize),
@@ -574,7 +574,7 @@ namespace ElteLix.PrintAgent
                     {
                         Language = rpcsNComponentNode.Attribute("CountingMethod").Value,
                         PaperSize = rpcsNComponentNode.Attribute("PaperSize").Value,
-                        PaperAttributeValues = (rpcsNComponentNode.Attribute("PaperType") == null) ? null : rpcsNComponentNode.Attribute("PaperType").Value,
+                        PaperAttributeValues = (rpcsNComponentNode.Attribute("PaperType") == null) ? null : new[] { rpcsNComponentNode.Attribute("PaperType").Value },
 
                         Counts = ParseJobContents(jobDoc.Element(jc + "JobContents"),
                            out paperAttributeValues, out paperSize),
